@@ -1,0 +1,1 @@
+namespace IxvoRia.Api.DTOs;

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace IxvoRia.Api.Data.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddSequenceRuntime : Migration
+    {
+    }
+}

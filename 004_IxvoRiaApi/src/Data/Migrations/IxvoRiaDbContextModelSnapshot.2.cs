@@ -1,0 +1,7 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+
+namespace IxvoRia.Api.Data.Migrations;
+
+internal partial class IxvoRiaDbContextModelSnapshot : ModelSnapshot
+{
+}

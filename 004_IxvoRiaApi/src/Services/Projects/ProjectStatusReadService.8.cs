@@ -1,0 +1,5 @@
+namespace IxvoRia.Api.Services.Projects;
+
+public sealed partial class ProjectStatusReadService
+{
+}

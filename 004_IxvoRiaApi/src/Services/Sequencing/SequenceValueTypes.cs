@@ -1,0 +1,24 @@
+namespace IxvoRia.Api.Services.Sequencing;
+
+/// <summary>
+/// The names of the primitive sequence value types.
+/// </summary>
+public static class SequenceValueTypes
+{
+    public const string Int = "Int";
+    public const string Double = "Double";
+    public const string Bool = "Bool";
+    public const string String = "String";
+    public const string DateTime = "DateTime";
+
+    /// <summary>
+    /// Lists the same five names that IsPrimitive accepts; keep the two in step.
+    /// </summary>
+    public static readonly IReadOnlyList<string> All = [Int, Double, Bool, String, DateTime];
+
+    /// <summary>
+    /// Ordinal and case-sensitive, so "int" is not primitive.
+    /// </summary>
+    public static bool IsPrimitive(string typeName) =>
+        typeName == Int || typeName == Double || typeName == Bool || typeName == String || typeName == DateTime;
+}
