@@ -10,8 +10,8 @@ namespace IxvoRia.Api.Drivers.Sequencing;
 /// </summary>
 public sealed record CenteringSettings(
     bool Enabled = false,
-    double ToleranceArcmin = DefaultToleranceArcmin,
-    int MaxAttempts = DefaultMaxAttempts,
+    double ToleranceArcmin = CenteringSettings.DefaultToleranceArcmin,
+    int MaxAttempts = CenteringSettings.DefaultMaxAttempts,
     double ExposureSeconds = 0)
 {
     /// <summary>The platform default: centre the target, within 3 arcminutes.</summary>

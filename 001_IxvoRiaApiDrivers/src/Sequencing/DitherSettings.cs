@@ -9,12 +9,12 @@ namespace IxvoRia.Api.Drivers.Sequencing;
 /// </summary>
 public sealed record DitherSettings(
     bool Enabled = true,
-    int EveryFrames = DefaultEveryFrames,
-    double Amount = DefaultAmount,
+    int EveryFrames = DitherSettings.DefaultEveryFrames,
+    double Amount = DitherSettings.DefaultAmount,
     bool RaOnly = false,
-    double SettlePixels = DefaultSettlePixels,
-    double SettleSeconds = DefaultSettleSeconds,
-    double SettleTimeoutSeconds = DefaultSettleTimeoutSeconds)
+    double SettlePixels = DitherSettings.DefaultSettlePixels,
+    double SettleSeconds = DitherSettings.DefaultSettleSeconds,
+    double SettleTimeoutSeconds = DitherSettings.DefaultSettleTimeoutSeconds)
 {
     /// <summary>The platform default: dither every frame, 3 pixels.</summary>
     public const int DefaultEveryFrames = 1;

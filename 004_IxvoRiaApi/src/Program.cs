@@ -1,0 +1,3 @@
+using IxvoRia.Api;
+
+HostBootstrap.Build(args).Run();
