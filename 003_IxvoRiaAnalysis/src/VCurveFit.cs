@@ -17,13 +17,13 @@ public static class VCurveFit
     /// <summary>
     /// Shifts (one per zone, same order, panel n's coordinate is <c>start + step·n</c>) so the shifted
     /// clouds are one master curve; reference = zone 0. Returns <c>null</c> when any zone has fewer than
-    /// <paramref name="minPoints"/> usable points (a partial run can't be registered and must stay unoffset).
+    /// <paramref name="minSamples"/> usable points (a partial run can't be registered and must stay unoffset).
     /// </summary>
-    public static double[]? Register(IReadOnlyList<(double X, double Y)>[] zones, int minPoints = 5)
+    public static double[]? Register(IReadOnlyList<(double X, double Y)>[] zones, int minSamples = 5)
     {
         // Non-positive and NaN Y values are dropped because the error weights divide by y².
         var clouds = zones.Select(z => z.Where(p => p.Y > 0 && !double.IsNaN(p.Y)).ToArray()).ToArray();
-        if (clouds.Any(z => z.Length < minPoints)) return null;
+        if (clouds.Any(z => z.Length < minSamples)) return null;
         // Seed each panel's shift at the position of its lowest sample.
         var tau = clouds.Select(z => z.MinBy(p => p.Y).X).ToArray();
 

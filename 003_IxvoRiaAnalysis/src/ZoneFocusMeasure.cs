@@ -110,14 +110,14 @@ public static class ZoneFocusMeasure
     /// component) → zone MAD noise + annulus background → centroid on
     /// background-subtracted flux → half-flux radius at 50%.
     /// </remarks>
-    public static ZoneDetail[] MeasureDetailed(ushort[] pixels, int w, int h, bool renderPreviews)
+    public static ZoneDetail[] MeasureDetailed(ushort[] pixels, int w, int h, bool withJpeg)
     {
         var f = new float[pixels.Length];
         for (long i = 0; i < pixels.Length; i++) f[i] = pixels[i];
-        return MeasureDetailed(f, w, h, renderPreviews);
+        return MeasureDetailed(f, w, h, withJpeg);
     }
 
-    public static ZoneDetail[] MeasureDetailed(float[] img, int w, int h, bool renderPreviews)
+    public static ZoneDetail[] MeasureDetailed(float[] img, int w, int h, bool withJpeg)
     {
         int zw = (int)(w * 0.2), zh = (int)(h * 0.2);
         var zones = new[] { (0, 0), (w - zw, 0), ((w - zw) / 2, (h - zh) / 2), (0, h - zh), (w - zw, h - zh) };
@@ -206,7 +206,7 @@ public static class ZoneFocusMeasure
                     ? fwhms[fwhms.Count / 2]
                     : 0.5 * (fwhms[fwhms.Count / 2 - 1] + fwhms[fwhms.Count / 2]);
             }
-            string? preview = renderPreviews ? RenderZoneCrop(img, w, zones[z].Item1, zones[z].Item2, zw, zh) : null;
+            string? preview = withJpeg ? RenderZoneCrop(img, w, zones[z].Item1, zones[z].Item2, zw, zh) : null;
             result[z] = new ZoneDetail(medVal, stars, preview);
         }
         return result;

@@ -15,12 +15,12 @@ public partial class AboutWindow : Window
         InitializeComponent();
 
         // Must follow InitializeComponent; names must match x:Name in the XAML or this throws.
-        FindControl<TextBlock>("VersionText")!.Text = "Version " + ResolveVersion();
-        var copyright = FindControl<TextBlock>("CopyrightText")!;
+        this.FindControl<TextBlock>("VersionText")!.Text = "Version " + ResolveVersion();
+        var copyright = this.FindControl<TextBlock>("CopyrightText")!;
         // Year is taken from local time once, when the window is constructed.
         copyright.Text = $"© {DateTime.Now.Year} IxvoRia. All rights reserved.";
-        FindControl<Button>("CloseButton")!.Click += (_, _) => Close();
-        FindControl<Button>("SiteButton")!.Click += (_, _) => OpenSite();
+        this.FindControl<Button>("CloseButton")!.Click += (_, _) => Close();
+        this.FindControl<Button>("SiteButton")!.Click += (_, _) => OpenSite();
     }
 
     /// <summary>Public semver: strip the leading 'v' and any '+metadata' suffix.</summary>

@@ -31,7 +31,7 @@ public static class CollimationPreviewEmitter
             // 4000-pixel frame has width 0.025 whatever size the preview is drawn at.
             var boxes = analysis.Candidates.Select(c => new CollimationPreviewBox(
                 (double)c.X / w, (double)c.Y / h, (double)c.W / w, (double)c.H / h,
-                Chosen: c == analysis.Chosen, c.Valid, IsTarget: c == analysis.CropTarget, RejectReason: c.RejectReason)).ToList();
+                Chosen: c == analysis.Chosen, c.Valid, Evaluated: c == analysis.CropTarget, Reason: c.RejectReason)).ToList();
             // Expected-zone marker: nominal R_out = 0.15·min of the tile,
             // scaled down to a third when auto-centering.
             var r = 0.15 * Math.Min(w, h) * (autoCenter ? 1.0 / 3 : 1.0);

@@ -177,9 +177,9 @@ public static class StarCentering
             if (stall >= 3) break;
         }
 
-        // A stall or a zero-offset break also reports MaxMoves when the star is still outside the
+        // A stall or a zero-offset break also reports NotConverged when the star is still outside the
         // target.
-        return new CenteringResult(Offset(current) <= targetR ? CenteringOutcome.Centred : CenteringOutcome.MaxMoves,
+        return new CenteringResult(Offset(current) <= targetR ? CenteringOutcome.Centred : CenteringOutcome.NotConverged,
             Offset(current), targetR, moves, learned);
 
         double Offset(StarShot s) => Math.Sqrt((s.Cx - frameCx) * (s.Cx - frameCx) + (s.Cy - frameCy) * (s.Cy - frameCy));

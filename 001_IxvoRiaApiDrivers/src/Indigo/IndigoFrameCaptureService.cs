@@ -61,7 +61,7 @@ public sealed class IndigoFrameCaptureService : IFrameCaptureService, ITelescope
     /// Opens an INDIGO rig session for the telescope and takes one frame from
     /// its camera.
     /// </summary>
-    public async Task<(ushort[] Pixels, int Width, int Height)> SnapAsync(
+    public async Task<(ushort[] Rgb16Pixels, int Width, int Height)> SnapAsync(
         Guid controllerId, Guid telescopeId, string telescopeName,
         string host, int apiPort, int exposureMs, CancellationToken ct)
     {

@@ -412,14 +412,13 @@ public sealed class IndigoLiveConnection : ITelescopeLiveConnection
         bool dithering = (stats["DITHERING"]?.AsNumber() ?? 0) > 0;
 
         _ctx.GuidingSink.Submit(_ctx.TelescopeId, new GuideSample(
-            FrameNumber: frame,
-            ElapsedSec: (DateTimeOffset.UtcNow - _startedAt).TotalSeconds,
-            RaArcsec: ra * scale,
-            DecArcsec: dec * scale,
-            HFD: null,              // the guider agent does not report a star HFD
+            Frame: frame,
+            Time: (DateTimeOffset.UtcNow - _startedAt).TotalSeconds,
+            RaErrorArcsec: ra * scale,
+            DecErrorArcsec: dec * scale,
             Snr: snr > 0 ? snr : null,
-            Settling: dithering,
-            DitheredLast: dithering));
+            IsSettle: dithering,
+            IsDither: dithering));
 
         // RMS out of the same stats vector, so the chart agrees with the device
         // instead of computing its own from the sample buffer. RMSE_* is in pixels.
@@ -738,25 +737,25 @@ public sealed class IndigoLiveConnection : ITelescopeLiveConnection
             TelescopeId: _ctx.TelescopeId,
 
             // Monotonic per preview, not the device's own frame number.
-            FrameNumber: ++_previewFrame,
+            Frame: ++_previewFrame,
 
             PngBase64: Convert.ToBase64String(pngBytes),
-            SelectionWidth: selSize * StarDisplayScale,
-            SelectionHeight: selSize * StarDisplayScale,
-            Fwhm: starHfdPx,
+            Width: selSize * StarDisplayScale,
+            Height: selSize * StarDisplayScale,
+            HfdPx: starHfdPx,
 
             // px → arcsec via the guide camera's own scale. Omitted when the
             // scale is unknown.
-            FwhmArcsec: starHfdPx > 0 && pixelScale > 1.0 ? starHfdPx * pixelScale : null,
+            HfdArcsec: starHfdPx > 0 && pixelScale > 1.0 ? starHfdPx * pixelScale : null,
 
-            PeakPixel: starPeak,
-            SaturationRatio: Math.Clamp(starPeak / 255d, 0, 1),
-            SelectionX: cx - ox,
-            SelectionY: cy - oy,
+            PeakAdu: starPeak,
+            PeakPercent: Math.Clamp(starPeak / 255d, 0, 1),
+            LockX: cx - ox,
+            LockY: cy - oy,
             ox,
             oy,
             null,
-            ProfileX: starProfileX);
+            Profile: starProfileX);
 
         try
         {

@@ -177,7 +177,7 @@ public sealed class NinaApiClient
     /// Raw FITS of a NINA image-history entry (<c>/image/{index}?raw_fits=true</c>),
     /// decoded and written to <paramref name="destination"/>.
     /// </summary>
-    public async Task DownloadImageFitsAsync(int index, Stream destination, string? imageType, CancellationToken ct)
+    public async Task DownloadImageFitsAsync(int index, Stream destination, string? imageType = null, CancellationToken ct = default)
     {
         var q = "?raw_fits=true" + (imageType is null ? "" : "&imageType=" + Uri.EscapeDataString(imageType));
         // This bypasses GetAsync, so it is never retried, even though IsReadOnly would class
@@ -195,7 +195,7 @@ public sealed class NinaApiClient
 
     // ---- image history ----
 
-    public async Task<int> GetImageCountAsync(string? imageType, CancellationToken ct)
+    public async Task<int> GetImageCountAsync(string? imageType = null, CancellationToken ct = default)
     {
         var q = "?count=true" + (imageType is null ? "" : "&imageType=" + Uri.EscapeDataString(imageType));
         var element = await GetAsync<JsonElement>("/image-history" + q, ct);
@@ -208,7 +208,7 @@ public sealed class NinaApiClient
     /// The full per-exposure statistics record (<c>?all=true</c>); empty when NINA
     /// does not return an array.
     /// </summary>
-    public async Task<IReadOnlyList<NinaImageStatistics>> GetImageHistoryAsync(string? imageType, CancellationToken ct)
+    public async Task<IReadOnlyList<NinaImageStatistics>> GetImageHistoryAsync(string? imageType = null, CancellationToken ct = default)
     {
         var q = "?all=true" + (imageType is null ? "" : "&imageType=" + Uri.EscapeDataString(imageType));
         var element = await GetAsync<JsonElement>("/image-history" + q, ct);

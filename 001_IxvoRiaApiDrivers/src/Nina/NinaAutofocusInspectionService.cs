@@ -72,10 +72,10 @@ public sealed class NinaAutofocusInspectionService(ILogger<NinaAutofocusInspecti
             Temperature: run.Temperature,
             Method: run.Method,
             Duration: run.Duration,
-            FinalPosition: (int)Math.Round(calc.Position),
-            FinalHfr: calc.Value,
+            CalculatedPosition: (int)Math.Round(calc.Position),
+            CalculatedValue: calc.Value,
             Points: points,
             Fittings: run.Fittings ?? [],
-            BacklashCompensationModel: run.BacklashCompensation?.BacklashCompensationModel);
+            BacklashModel: run.BacklashCompensation?.BacklashCompensationModel);
     }
 }

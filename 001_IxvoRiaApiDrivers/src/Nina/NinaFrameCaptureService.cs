@@ -33,7 +33,7 @@ namespace IxvoRia.Api.Drivers.Nina
             _http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         }
 
-        public async Task<(ushort[] pixels, int width, int height)> SnapAsync(
+        public async Task<(ushort[] Rgb16Pixels, int Width, int Height)> SnapAsync(
             Guid controllerId, Guid telescopeId, string telescopeName, string host, int apiPort,
             int exposureMs, CancellationToken ct)
         {

@@ -216,7 +216,7 @@ public sealed class NinaLiveConnection : ITelescopeLiveConnection, IAsyncDisposa
                 _ctx.GuidingSink.Submit(_ctx.TelescopeId, new GuideSample(
                     ++_frame, (DateTimeOffset.UtcNow - _startedAt).TotalSeconds,
                     step.RADistanceRaw * scale, step.DECDistanceRaw * scale,
-                    DurationMs: null, Snr: null, Saturated: false, Dithered: !string.IsNullOrEmpty(step.Dither)));
+                    AvgDistArcsec: null, Snr: null, IsSettle: false, IsDither: !string.IsNullOrEmpty(step.Dither)));
             _lastStepId = step.Id;
         }
 
@@ -290,7 +290,7 @@ public sealed class NinaLiveConnection : ITelescopeLiveConnection, IAsyncDisposa
 
         // On the first probe, running evidence comes from the tree itself, via a trial mapping
         // with a nonzero frame total.
-        var snapshot = NinaSequenceMapper.Map(tree, isRunningEvidence: _sequenceRunning || (firstProbe && TreeLooksRunning(tree)));
+        var snapshot = NinaSequenceMapper.Map(tree, isRunning: _sequenceRunning || (firstProbe && TreeLooksRunning(tree)));
         if (snapshot is null) return; // unreadable tree — leave the store untouched
 
         // A first probe that finds a running session latches the flag on so the
@@ -306,7 +306,7 @@ public sealed class NinaLiveConnection : ITelescopeLiveConnection, IAsyncDisposa
     /// </summary>
     private static bool TreeLooksRunning(System.Text.Json.JsonElement tree)
     {
-        var probe = NinaSequenceMapper.Map(tree, isRunningEvidence: true);
+        var probe = NinaSequenceMapper.Map(tree, isRunning: true);
         // A null mapping or zero frames counts as idle.
         return probe is not null && probe.FrameTotal > 0;
     }
@@ -467,7 +467,7 @@ public sealed class NinaLiveConnection : ITelescopeLiveConnection, IAsyncDisposa
 
         _ctx.GuidingSink.Submit(_ctx.TelescopeId, new GuideSample(
             frame, t, raArcsec, decArcsec,
-            errorArcsec, snr, Saturated: false, Dithered: false));
+            errorArcsec, snr, IsSettle: false, IsDither: false));
     }
 
     private void OnPhd2ConnectionChanged(bool connected)

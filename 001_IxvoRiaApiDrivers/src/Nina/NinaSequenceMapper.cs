@@ -49,17 +49,17 @@ public static class NinaSequenceMapper
             // possible in the split between a run starting and its first item being
             // flagged. NINA acknowledged the kick, so paint the plan rather than waiting.
             return new AutorunSnapshot(
-                Running: true,
+                IsRunning: true,
                 Mode: "plan",
-                Kind: "light",
-                Target: null,
-                CurrentSub: 0,
-                TotalSubs: 0,
-                ExposureCompleted: 0,
-                ExposureTotal: 0,
-                DitherCounter: 0,
-                DitherInterval: 0,
-                Stage: "frame_start");
+                FrameType: "light",
+                TargetName: null,
+                SequenceCurrent: 0,
+                SequenceTotal: 0,
+                FrameCurrent: 0,
+                FrameTotal: 0,
+                PlanCurrent: 0,
+                PlanTotal: 0,
+                LastEventState: "frame_start");
         }
 
         // Nothing is flagged and the sequencer is not running: null keeps the card on its
@@ -80,17 +80,17 @@ public static class NinaSequenceMapper
         // Sub and dither counters are not read from the tree and stay zero; only exposure
         // progress, kind and target vary.
         return new AutorunSnapshot(
-            Running: isRunning,
+            IsRunning: isRunning,
             Mode: "plan",
-            Kind: kind,
-            Target: target,
-            CurrentSub: 0,
-            TotalSubs: 0,
-            ExposureCompleted: completed,
-            ExposureTotal: total,
-            DitherCounter: 0,
-            DitherInterval: 0,
-            Stage: "frame_start");
+            FrameType: kind,
+            TargetName: target,
+            SequenceCurrent: 0,
+            SequenceTotal: 0,
+            FrameCurrent: completed,
+            FrameTotal: total,
+            PlanCurrent: 0,
+            PlanTotal: 0,
+            LastEventState: "frame_start");
     }
 
     /// <summary>

@@ -1,4 +1,4 @@
-using IxvoRia.Api.Drivers.Asiair;
+using IxvoRia.Api.Drivers.AsiAir;
 
 namespace IxvoRia.Api.Drivers.StellaVita;
 

@@ -476,11 +476,11 @@ public sealed class StellaVitaGrpcLiveConnection : ITelescopeLiveConnection, IAs
 		double elapsed = (DateTimeOffset.UtcNow - _startedAt).TotalSeconds;
 		_ctx.GuidingSink.Submit(_ctx.TelescopeId, new GuideSample(
 			Frame: _frame,
-			TimeSec: elapsed,
-			RaDistanceRaw: step.OffsetRa, // §6.1.4: guide error in arcsec on this channel
-			DecDistanceRaw: step.OffsetDec,
-			RaDistanceGuide: null,
-			StarMass: step.StarSnr > 0 ? step.StarSnr : null));
+			Time: elapsed,
+			RaErrorArcsec: step.OffsetRa, // §6.1.4: guide error in arcsec on this channel
+			DecErrorArcsec: step.OffsetDec,
+			AvgDistArcsec: null,
+			Snr: step.StarSnr > 0 ? step.StarSnr : null));
 	}
 
 	private void OnGuideGraph(E_GuideGraph g)
@@ -555,18 +555,18 @@ public sealed class StellaVitaGrpcLiveConnection : ITelescopeLiveConnection, IAs
 		var evt = new GuideStarUpdateEvent(
 			TelescopeId: _ctx.TelescopeId,
 			Frame: _frame,
-			Version: string.Empty,
-			LockStatus: 0,
-			StarFound: 0,
-			Hfd: p.Hfd,
+			PngBase64: string.Empty,
+			Width: 0,
+			Height: 0,
+			HfdPx: p.Hfd,
 			HfdArcsec: hfdArcsec,
-			Peak: p.Peak,
-			Brightness: brightness,
+			PeakAdu: p.Peak,
+			PeakPercent: brightness,
 			LockX: _lockX ?? 0,
 			LockY: _lockY ?? 0,
-			RoiX: 0,
-			RoiY: 0,
-			Fwhm: p.Fwhm > 0 ? p.Fwhm : null,
+			CropOriginX: 0,
+			CropOriginY: 0,
+			FwhmPx: p.Fwhm > 0 ? p.Fwhm : null,
 			Profile: profileInts);
 		// Fire-and-forget publish — disconnect flips the cancellation token and lets
 		// the in-flight publish wind down.

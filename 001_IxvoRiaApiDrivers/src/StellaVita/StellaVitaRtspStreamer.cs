@@ -351,19 +351,19 @@ internal sealed class StellaVitaRtspStreamer : IAsyncDisposable
 
         var guideUpdate = new GuideStarUpdateEvent(
             TelescopeId: _ctx.TelescopeId,
-            FrameNumber: frameNumber,
+            Frame: frameNumber,
             PngBase64: pngBase64,
-            DisplayWidth: CropSize * DisplayScale,
-            DisplayHeight: CropSize * DisplayScale,
-            Hfd: hfd,
+            Width: CropSize * DisplayScale,
+            Height: CropSize * DisplayScale,
+            HfdPx: hfd,
             HfdArcsec: hfdArcsec,
-            Peak: peak,
-            PeakFraction: peakFraction,
-            PositionX: displayX,
-            PositionY: displayY,
-            IndicatorX: indicatorX,
-            IndicatorY: indicatorY,
-            Fwhm: fwhm,
+            PeakAdu: peak,
+            PeakPercent: peakFraction,
+            LockX: displayX,
+            LockY: displayY,
+            CropOriginX: indicatorX,
+            CropOriginY: indicatorY,
+            FwhmPx: fwhm,
             Profile: profile);
         _ctx.Events.Publish("GuideStarUpdate", guideUpdate, ct);
     }

@@ -101,6 +101,26 @@ public class AppSettings
     public string LicensingServerUrl { get; set; } = string.Empty;
 
     public string ReleasesUrl { get; set; } = "https://updates.example/releases";
+
+    /// <summary>
+    /// Outside addresses that default to the public services named in the code when empty; set
+    /// them to point a run or a test at another host (e.g. http://127.0.0.1:port).
+    /// </summary>
+    public string? SkySurveyImageServiceUrl { get; set; }
+    public string? SkySurveyHipsUrl { get; set; }
+    public string? StarCatalogUrl { get; set; }
+    public string? NetBirdManagementUrl { get; set; }
+    public string? TailscaleApiUrl { get; set; }
+    public string? TailscaleLoginServer { get; set; }
+
+    /// <summary>Command-line clients of the mesh providers; empty searches the usual install paths.</summary>
+    public string? NetBirdCliPath { get; set; }
+    public string? TailscaleCliPath { get; set; }
+    public string? TailscaledPath { get; set; }
+
+    /// <summary>Archives the optional tools are installed from; empty means install by hand.</summary>
+    public string? GraxpertDownloadUrl { get; set; }
+    public string? RcAstroDownloadUrl { get; set; }
 }
 
 public class SmbSettings

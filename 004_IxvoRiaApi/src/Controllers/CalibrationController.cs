@@ -21,7 +21,7 @@ public class CalibrationController(
     private static readonly PhotoType[] CalibrationTypes =
         [PhotoType.Dark, PhotoType.Flat, PhotoType.Bias];
 
-    /// <summary>Queues all New/Failed photos in a session's calibration buckets for download.</summary>
+    /// <summary>Queues all Pending/Failed photos in a session's calibration buckets for download.</summary>
     [HttpPost("sessions/{sessionId:guid}/queue-download")]
     public async Task<IActionResult> QueueDownload(Guid sessionId, [FromQuery] string photoType)
     {
@@ -41,7 +41,7 @@ public class CalibrationController(
         if (buckets.Count == 0) return NotFound();
 
         var photos = buckets.SelectMany(b => b.Photos)
-            .Where(p => p.DownloadStatus is DownloadStatus.New or DownloadStatus.Failed)
+            .Where(p => p.DownloadStatus is DownloadStatus.Pending or DownloadStatus.Failed)
             .ToList();
 
         // Clears the previous error so retried Failed photos don't show a stale message while
@@ -67,13 +67,13 @@ public class CalibrationController(
         new(
             Id:                   session.Id,
             TelescopeName:        session.Telescope?.Name ?? "Unknown telescope",
-            TargetObjectName:     session.SpaceObject?.Name,
+            SpaceObjectName:      session.SpaceObject?.Name,
             Status:               session.Status,
             StartedAt:            session.StartedAt,
             CompletedAt:          session.CompletedAt,
-            TotalFrames:          buckets.Sum(b => b.Photos.Count),
-            DownloadedCount:      buckets.Sum(b => b.Photos.Count(p => p.DownloadStatus == DownloadStatus.Downloaded)),
-            DefaultBiasBookmark:  biasBookmark,
+            TotalPhotos:          buckets.Sum(b => b.Photos.Count),
+            DownloadedPhotos:     buckets.Sum(b => b.Photos.Count(p => p.DownloadStatus == DownloadStatus.Downloaded)),
+            DefaultBiasBucket:    biasBookmark,
             Buckets:              buckets.Select(b => MapBucket(b, getChannel(b))).ToList(),
             TelescopeId:          session.TelescopeId);
 
@@ -86,7 +86,7 @@ public class CalibrationController(
             ? (int)Math.Round(b.Photos.Average(p => (double)p.Temperature!.Value))
             : (int?)b.Temperature;
 
-        // Same test as the average above, so TemperatureUniform is true exactly when the
+        // Same test as the average above, so IsTemperatureLocked is true exactly when the
         // temperature was computed from photos.
         bool computedTemperatureUniform = b.Photos.Count > 0 && b.Photos.All(p => p.Temperature.HasValue && !p.IsTemperatureManual);
 
@@ -99,15 +99,15 @@ public class CalibrationController(
             Filter:                 b.Filter,
             ExposureSeconds:        b.ExposureSeconds,
             Temperature:            computedTemp,
-            TemperatureUniform:     computedTemperatureUniform,
+            IsTemperatureLocked:    computedTemperatureUniform,
             Gain:                   b.Gain,
-            GainUniform:            computedGainUniform,
-            TotalFrames:            b.Photos.Count,
-            DownloadedCount:        b.Photos.Count(p => p.DownloadStatus == DownloadStatus.Downloaded),
-            PendingCount:           b.Photos.Count(p => p.DownloadStatus is DownloadStatus.New or DownloadStatus.Queued or DownloadStatus.Downloading),
-            FailedCount:            b.Photos.Count(p => p.DownloadStatus == DownloadStatus.Failed),
-            ApprovedCount:          b.Photos.Count(p => p.IsApproved),
-            PendingApprovalCount:   b.Photos.Count(p => !p.IsApproved),
+            IsGainLocked:           computedGainUniform,
+            TotalPhotos:            b.Photos.Count,
+            DownloadedPhotos:       b.Photos.Count(p => p.DownloadStatus == DownloadStatus.Downloaded),
+            PendingPhotos:          b.Photos.Count(p => p.DownloadStatus is DownloadStatus.Pending or DownloadStatus.Queued or DownloadStatus.Downloading),
+            FailedPhotos:           b.Photos.Count(p => p.DownloadStatus == DownloadStatus.Failed),
+            ApprovedPhotos:         b.Photos.Count(p => p.IsApproved),
+            RejectedPhotos:         b.Photos.Count(p => !p.IsApproved),
             Master:                 MasterInfoMapper.Map(b, pathResolver),
             Channel:                channel);
     }
@@ -126,18 +126,18 @@ public class CalibrationController(
             .FirstOrDefault();
 
         return new CalibrationBookmark(
-            BucketId:              b.Id,
+            Id:                    b.Id,
             PhotoType:             b.PhotoType.ToString(),
             Filter:                b.Filter,
             ExposureSeconds:       b.ExposureSeconds,
             Temperature:           b.Temperature,
             Gain:                  b.Gain,
-            TotalFrames:           b.Photos.Count,
-            DownloadedFrames:      b.Photos.Count(p => p.DownloadStatus == DownloadStatus.Downloaded),
+            TotalPhotos:           b.Photos.Count,
+            DownloadedPhotos:      b.Photos.Count(p => p.DownloadStatus == DownloadStatus.Downloaded),
             TelescopeName:         b.Session.Telescope?.Name ?? "Unknown telescope",
-            StartedAt:             b.StartedAt,
-            EndedAt:               b.EndedAt,
-            ThumbnailPhotoId:      firstThumbnailedPhoto?.Id,
+            FirstCapturedAt:       b.StartedAt,
+            LastCapturedAt:        b.EndedAt,
+            FirstPhotoId:          firstThumbnailedPhoto?.Id,
             Master:                 MasterInfoMapper.Map(b, pathResolver),
             TelescopeId:           b.Session.TelescopeId,
             Channel:               channel);

@@ -39,9 +39,9 @@ public class CollaborationProjectsController : ControllerBase
     /// <summary>Get the standard radius presets (in degrees).</summary>
     [HttpGet("presets")]
     public IActionResult Presets() => Ok(new RadiusPresetsResponse(
-        Small: 0.5,
+        Close: 0.5,
         Medium: 1.5,
-        Large: 3.0,
+        Far: 3.0,
         MaxCustom: 30.0));
 
     /// <summary>
@@ -805,7 +805,7 @@ public class CollaborationProjectsController : ControllerBase
         int approvedApplications) => new(
         p.Id,
         p.AstroKey,
-        ShareUrl: $"{Request.Scheme}://{Request.Host}/collab/{p.AstroKey}",
+        MagicLink: $"{Request.Scheme}://{Request.Host}/collab/{p.AstroKey}",
         p.ProjectName,
         p.HostDisplayName,
         p.TargetSpaceObjectId,

@@ -1,17 +1,11 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using IxvoRia.Api.AstroValidation;
 using IxvoRia.Api.Data;
 using IxvoRia.Api.DTOs;
-using IxvoRia.Api.Integrations.PlateSolving;
 using IxvoRia.Api.Models;
-using IxvoRia.Api.Realtime;
 using IxvoRia.Api.Services;
-using IxvoRia.Api.Services.Findings;
-using IxvoRia.Api.Services.Photos;
 using IxvoRia.Api.Services.Projects;
-using IxvoRia.Api.Services.TargetHints;
 
 namespace IxvoRia.Api.Controllers;
 

@@ -6,12 +6,8 @@ using IxvoRia.Api.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
-using IxvoRia.Api.Options;
 using IxvoRia.Api.Services;
-using IxvoRia.Api.Services.FitsFile;
 using IxvoRia.Api.Services.Projects;
-using IxvoRia.Api.Services.Photos;
-using IxvoRia.Api.Services.Realtime;
 using Microsoft.AspNetCore.Http.Extensions;
 
 namespace IxvoRia.Api.Controllers;

@@ -51,16 +51,16 @@ public partial class PhotosController : ControllerBase
         if (jui != null && sessionId != Guid.Empty)
             await jui.InvalidateSessionAsync(sessionId, HttpContext.RequestAborted);
 
-        // Clients are told about this photo only. Cascaded and BucketDeleted stay false because
+        // Clients are told about this photo only. BucketDeleted and SessionDeleted stay false because
         // this endpoint never removes the bucket or session.
         await jub.Clients.Group("all").SendAsync("PhotoDeleted", new PhotoDeletedEvent(
-            id, bucketId, sessionId, Cascaded: false, BucketDeleted: false));
+            id, bucketId, sessionId, BucketDeleted: false, SessionDeleted: false));
 
         // Phase 2 — background cleanup.
         await taskQueue.EnqueueAsync(
             "EntityCleanup",
             deleteFromController ? "Deleting photo (incl. controller)" : "Deleting photo",
-            new CleanupJob("Photo", id, RemoteFileDeleted: deleteFromController),
+            new CleanupJob("Photo", id, null, deleteFromController),
             correlationId: $"Photo:{id}");
 
         jue.LogInformation("Soft-deleted photo {Id}; enqueued cleanup (controller={Remote})", id, deleteFromController);
@@ -77,7 +77,7 @@ public partial class PhotosController : ControllerBase
         stackMode = stackMode?.ToLowerInvariant();
         // Any value other than the two known modes, including null or empty, falls back to photos
         // mode, so a bad query string never rejects the request.
-        if (stackMode is not (CleanupJob.StackModePhotos or CleanupJob.StackModeStacks)) stackMode = CleanupJob.StackModePhotos;
+        if (stackMode is not (StackModePhotos or StackModeStacks)) stackMode = StackModePhotos;
 
         var bucket = await jty.PhotoBuckets
             .Include(b => b.Session)
@@ -91,8 +91,9 @@ public partial class PhotosController : ControllerBase
         var sessionId = bucket.SessionId;
 
         var now = DateTimeOffset.UtcNow;
+        List<Guid> stackIds = [];
 
-        if (stackMode == CleanupJob.StackModePhotos)
+        if (stackMode == StackModePhotos)
         {
             // Runs before the soft-delete so other rows stop pointing at this bucket. With fromId
             // equal to toId, what it changes depends on the repointer's own rules.
@@ -117,8 +118,10 @@ public partial class PhotosController : ControllerBase
         }
         else
         {
-            // Stack mode: soft-delete the bucket's stack rows.
-            await jty.Stacks.Where(s => s.PhotoBucketId == bucketId)
+            // Stack mode: soft-delete the stacks that take this bucket as a light.
+            stackIds = await jty.Stacks.Where(s => s.LightEntries.Any(e => e.LightBucketId == bucketId))
+                .Select(s => s.Id).ToListAsync();
+            await jty.Stacks.Where(s => stackIds.Contains(s.Id))
                 .ExecuteUpdateAsync(s => s
                     .SetProperty(x => x.IsDeleted, true)
                     .SetProperty(x => x.DeletedAt, now));
@@ -140,21 +143,26 @@ public partial class PhotosController : ControllerBase
         if (jui != null && sessionId != Guid.Empty)
             await jui.InvalidateSessionAsync(sessionId, HttpContext.RequestAborted);
 
-        // Phase 2: enqueue the background cleanup job.
-        var correlation = stackMode == CleanupJob.StackModeStacks
-            ? $"{CleanupJob.TargetTypeStacks}:{bucketId}"
-            : $"{CleanupJob.TargetTypeBucket}:{bucketId}";
-        await taskQueue.EnqueueAsync(
-            "EntityCleanup",
-            stackMode == CleanupJob.StackModeStacks ? "Deleting stacks" : "Deleting photo bucket",
-            new CleanupJob(CleanupJob.TargetTypeBucket, bucketId, RemoteFileDeleted: deleteFromController, StackMode: stackMode),
-            correlationId: correlation);
+        // Phase 2: enqueue the background cleanup. In stacks mode each soft-deleted stack gets its
+        // own job, since a Bucket job would remove the photos this mode keeps. Correlations are
+        // "<EntityType>:<Id>", the key the cleanup handler's recovery pass looks for.
+        foreach (var (entityType, targetId) in stackMode == StackModeStacks
+                     ? stackIds.Select(sid => ("Stack", sid))
+                     : new[] { (TargetTypeBucket, bucketId) })
+            await taskQueue.EnqueueAsync(
+                "EntityCleanup",
+                stackMode == StackModeStacks ? "Deleting stacks" : "Deleting photo bucket",
+                new CleanupJob(entityType, targetId, stackMode, deleteFromController),
+                correlationId: $"{entityType}:{targetId}");
 
         jue.LogInformation("Soft-deleted bucket {BucketId} (mode={Mode}); enqueued cleanup (controller={Remote})",
             bucketId, stackMode, deleteFromController);
 
         return NoContent();
     }
+
+    /// <summary>Bucket delete modes and the cleanup entity type of a bucket.</summary>
+    private const string StackModePhotos = "photos", StackModeStacks = "stacks", TargetTypeBucket = "Bucket";
 
     private Task RepointBucketReferencesAsync(Guid fromId, Guid toId)
         => BucketReferenceRepointer.RepointAsync(jty, fromId, toId);

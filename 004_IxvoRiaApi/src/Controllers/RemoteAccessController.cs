@@ -93,7 +93,7 @@ public class RemoteAccessController : ControllerBase
                 Status: new TailscaleStatusPart(
                     State: tsStatus.State.ToString().ToLowerInvariant(),
                     Message: tsStatus.Message,
-                    LoginServer: tsStatus.LoginServer,
+                    EffectiveLoginServer: tsStatus.LoginServer,
                     StartedAt: tsStatus.LastStartedAt),
                 RouteSync: new TailscaleRouteSyncPart(
                     State: tsSynced.State.ToString().ToLowerInvariant(),

@@ -116,7 +116,7 @@ public class SharePageController : ControllerBase
             .FirstOrDefaultAsync(p => p.AstroKey == astroKey);
 
         // Only active projects get preview tags. Any other status gets the plain page.
-        if (project is not null && project.Status == CollaborationStatus.Active)
+        if (project is not null && project.Status == CollaborationProjectStatus.Active)
         {
             var ogTags = BuildCollabOgTags(project);
             html = html.Contains("<!-- og-meta -->")

@@ -46,9 +46,9 @@ public partial class StacksController : ControllerBase
 
     private void DeleteStackFolder(Guid stackId)
     {
-        // The folder itself is kept (deleteFolder: false); only its work contents are cleaned up.
+        // The folder itself is kept (keepResults: true); only its work contents are cleaned up.
         SirilProcessingService.CleanUpStackWorkDir(kee.BasePath, stackId,
-            keg, deleteFolder: false);
+            keg, keepResults: true);
     }
 
     private static StackListItem MapListItem(Stack s) => new(

@@ -10,7 +10,7 @@ namespace IxvoRia.Api.Controllers;
 public partial class StacksController : ControllerBase
 {
     [HttpPost("{id:guid}/lights")]
-    public async Task<IActionResult> AddLights(Guid id, [FromBody] AddStackLightsRequest request)
+    public async Task<IActionResult> AddLights(Guid id, [FromBody] AddLightEntriesRequest request)
     {
         if (request.LightBucketIds == null || request.LightBucketIds.Count == 0)
             return BadRequest(new

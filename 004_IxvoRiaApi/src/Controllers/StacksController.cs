@@ -31,6 +31,12 @@ public partial class StacksController : ControllerBase
         _graxpert = graxpert;
     }
 
+    // The other pieces of this class name the same fields kec, kee, kef and keg.
+    private IxvoRiaDbContext kec => _db;
+    private IStoragePathResolver kee => _pathResolver;
+    private IHubContext<IxvoRiaHub> kef => _hubContext;
+    private ILogger<StacksController> keg => _logger;
+
     [HttpGet]
     public async Task<IActionResult> GetAll()
     {
@@ -108,29 +114,17 @@ public partial class StacksController : ControllerBase
     }
 
     /// <summary>
-    /// Find range, bias assignments and light entry discard state. Shared
+    /// Calibration defaults, entry photos and bias assignments. Shared
     /// between fresh stack creation and creation from a collaboration
     /// project's contributed buckets.
     /// </summary>
     private async Task PopulateStackAsync(Stack stack, List<PhotoBucket> buckets)
     {
-        // With no buckets, Min and Max would throw, so the stack is left unpopulated and
-        // ResolutionStatus is not set to Ready.
+        // With no buckets the stack is left unpopulated.
         if (buckets.Count == 0) return;
 
-        // Find range: min/max
-        var minFind = buckets.Min(b => b.FindNumber);
-        var maxFind = buckets.Max(b => b.FindNumber);
-        stack.FindRangeMin = minFind;
-        stack.FindRangeMax = maxFind;
-
-        stack.ResolutionStatus = StackResolutionStatus.Ready;
-
-        // Populate bias assignments per filter
-        await PopulateBiasAssignmentsAsync(stack, buckets);
-
-        // Prepopulate discard tracking for light entries
-        PrepopulateLightDiscards(stack, buckets);
+        // Populate bias assignments per session
+        await PopulateStackBiasAssignmentsAsync(stack, buckets);
     }
 
     /// <summary>
@@ -187,23 +181,6 @@ public partial class StacksController : ControllerBase
             stack.Id, projectId, buckets.Count);
 
         return CreatedAtAction(nameof(GetById), new { id = stack.Id }, new { id = stack.Id });
-    }
-
-    [HttpGet("{id:guid}")]
-    public async Task<IActionResult> GetById(Guid id)
-    {
-        var stack = await _db.Stacks
-            .Include(s => s.LightEntries).ThenInclude(e => e.LightBucket).ThenInclude(b => b.Session).ThenInclude(s => s.Telescope)
-            .Include(s => s.BiasAssignments)
-            .Include(s => s.ProcessedPhotos)
-            .FirstOrDefaultAsync(s => s.Id == id);
-
-        if (stack == null)
-        {
-            return NotFound();
-        }
-
-        return Ok(MapDetail(stack));
     }
 
     /// <summary>

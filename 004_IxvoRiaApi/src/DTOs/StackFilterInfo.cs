@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using IxvoRia.Api.DataAccess;
 
 namespace IxvoRia.Api.DTOs;
 

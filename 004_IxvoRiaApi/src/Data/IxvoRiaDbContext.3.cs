@@ -1,102 +1,14 @@
-using IxvoRia.Api.Controllers;
 using IxvoRia.Api.Models;
-using IxvoRia.Api.Models.Filesystem;
 using IxvoRia.Api.Models.Projects;
 using IxvoRia.Api.Models.Sequencing;
 using Microsoft.EntityFrameworkCore;
 
 namespace IxvoRia.Api.Data;
 
-public partial class IxvoRiaDbContext(DbContextOptions<IxvoRiaDbContext> options) : DbContext(options)
+public partial class IxvoRiaDbContext
 {
-    protected override void OnModelCreating(ModelBuilder m)
+    private static void ConfigureChannelsAndStacks(ModelBuilder m)
     {
-        m.Entity<Location>(e =>
-        {
-            e.HasKey(x => x.Id);
-            e.Property(x => x.Path).IsRequired();
-            e.Property(x => x.Name).IsRequired().HasMaxLength(200);
-            e.Property(x => x.Description).HasMaxLength(1000);
-            e.Property(x => x.Verbatim).IsRequired();
-            e.Property(x => x.Public).IsRequired();
-            // One row per device, filesystem and relative path.
-            e.HasIndex(x => new { x.DeviceId, x.FilesystemId, x.RelativePath }).IsUnique();
-            // A location that still has child locations cannot be deleted; children must be
-            // removed or moved first.
-            e.HasOne(x => x.ParentLocation)
-              .WithMany(x => x.ChildLocations)
-              .HasForeignKey(x => x.ParentLocationId)
-              .OnDelete(DeleteBehavior.Restrict);
-        });
-
-        m.Entity<Scan>(e =>
-        {
-            e.HasKey(x => x.Id);
-            e.Property(x => x.RelativePath).HasMaxLength(500);
-            e.Property(x => x.Status).IsRequired();
-            e.Property(x => x.ErrorMessage).HasMaxLength(2000);
-            e.Property(x => x.Phase).HasMaxLength(30);
-            e.Property(x => x.CurrentRelativePath).HasMaxLength(1000);
-
-            e.HasOne(x => x.StartedByUser)
-              .WithMany()
-              .HasForeignKey(x => x.StartedByUserId);
-
-            // Deleting a scan also deletes its child scans through ParentScanId.
-            e.HasOne(x => x.Parent)
-              .WithMany()
-              .HasForeignKey(x => x.ParentScanId)
-              .OnDelete(DeleteBehavior.Cascade);
-
-            e.HasOne(x => x.AccountingSession)
-              .WithMany()
-              .HasForeignKey(x => x.AccountingSessionId);
-        });
-
-        m.Entity<PhotoBucket>(e =>
-        {
-            e.HasKey(x => x.Id);
-            e.Property(x => x.Name).IsRequired().HasMaxLength(200);
-
-            // Locations that still hold buckets or photos cannot be deleted.
-            e.HasOne(x => x.Location)
-                .WithMany(x => x.PhotoBuckets)
-                .HasForeignKey(x => x.LocationId)
-                .OnDelete(DeleteBehavior.Restrict);
-        });
-
-        m.Entity<Photo>(e =>
-        {
-            e.HasKey(x => x.Id);
-            e.Property(x => x.FileName).IsRequired().HasMaxLength(260);
-            e.Property(x => x.RelativePath).IsRequired().HasMaxLength(1000);
-            e.Property(x => x.FilterName).HasMaxLength(100);
-
-            // Tier 2 — all nullable so legacy photos without this metadata
-            // continue to insert cleanly.
-            e.Property(x => x.PlatformType).HasMaxLength(32);
-            e.Property(x => x.PlatformModel).HasMaxLength(64);
-            e.Property(x => x.PlatformRevision).HasMaxLength(32);
-            e.Property(x => x.TelescopeName).HasMaxLength(128);
-            e.Property(x => x.TelescopeModel).HasMaxLength(64);
-            e.Property(x => x.CameraName).HasMaxLength(128);
-            e.Property(x => x.CameraModel).HasMaxLength(64);
-            e.Property(x => x.CameraDriver).HasMaxLength(32);
-            e.Property(x => x.CameraSerial).HasMaxLength(64);
-
-            e.HasOne(x => x.Location)
-                .WithMany(x => x.Photos)
-                .HasForeignKey(x => x.LocationId)
-                .OnDelete(DeleteBehavior.Restrict);
-        });
-
-        m.Entity<Filesystem>(e =>
-        {
-            e.HasKey(x => x.Id);
-            e.Property(x => x.Name).IsRequired().HasMaxLength(200);
-            e.Property(x => x.Kind).IsRequired();
-            e.Property(x => x.DeviceId);
-        });
 
         m.Entity<UserSettings>(e =>
         {

@@ -1,52 +1,13 @@
 using Microsoft.EntityFrameworkCore;
 using IxvoRia.Api.Models;
-using IxvoRia.Api.Models.Analysis;
 using IxvoRia.Api.Models.Procedures;
 using IxvoRia.Api.Models.Sequencing;
-using IxvoRia.Api.Models.WebApplication;
 
 namespace IxvoRia.Api.Data;
 
-public class IxvoRiaDbContext(DbContextOptions<IxvoRiaDbContext> options) : DbContext(options)
+public partial class IxvoRiaDbContext
 {
-    public DbSet<TelescopeController> TelescopeControllers => Set<TelescopeController>();
-    public DbSet<Telescope> Telescopes => Set<Telescope>();
-    public DbSet<Session> Sessions => Set<Session>();
-    public DbSet<PhotoBucket> PhotoBuckets => Set<PhotoBucket>();
-    public DbSet<BucketSample> BucketSamples => Set<BucketSample>();
-    public DbSet<CatalogPack> CatalogPacks => Set<CatalogPack>();
-    public DbSet<CatalogEntry> CatalogEntries => Set<CatalogEntry>();
-    public DbSet<Channel> Channels => Set<Channel>();
-    public DbSet<FilterWheelMap> FilterWheelMaps => Set<FilterWheelMap>();
-    public DbSet<SpaceObject> SpaceObjects => Set<SpaceObject>();
-    public DbSet<Project> Projects => Set<Project>();
-    public DbSet<Script> Scripts => Set<Script>();
-    public DbSet<ScriptExecution> ScriptExecutions => Set<ScriptExecution>();
-    public DbSet<Photo> Photos => Set<Photo>();
-    public DbSet<Favorite> Favorites => Set<Favorite>();
-    public DbSet<FitsHeader> FitsHeaders => Set<FitsHeader>();
-    public DbSet<GuideStats> GuideStats => Set<GuideStats>();
-    public DbSet<PhotoAnalysis> PhotoAnalyses => Set<PhotoAnalysis>();
-    public DbSet<BlinkReview> BlinkReviews => Set<BlinkReview>();
-    public DbSet<Collaboration> Collaborations => Set<Collaboration>();
-    public DbSet<CollaborationMember> CollaborationMembers => Set<CollaborationMember>();
-    public DbSet<JoinedCollaboration> JoinedCollaborations => Set<JoinedCollaboration>();
-    public DbSet<CollaborationCreationLog> CollaborationCreationLogs => Set<CollaborationCreationLog>();
-    public DbSet<CollaborationAutoUploadLog> CollaborationAutoUploadLogs => Set<CollaborationAutoUploadLog>();
-    public DbSet<CollaborationExternalStateMap> CollaborationExternalStateMaps => Set<CollaborationExternalStateMap>();
-    public DbSet<CollaborationSet> CollaborationSets => Set<CollaborationSet>();
-    public DbSet<CollaborationSetClaim> CollaborationSetClaims => Set<CollaborationSetClaim>();
-    public DbSet<ApiTokenCard> ApiTokenCards => Set<ApiTokenCard>();
-    public DbSet<DeviceConnectionProfile> DeviceConnectionProfiles => Set<DeviceConnectionProfile>();
-    public DbSet<Sequence> Sequences => Set<Sequence>();
-    public DbSet<SequenceStep> SequenceSteps => Set<SequenceStep>();
-    public DbSet<ScheduledSequence> ScheduledSequences => Set<ScheduledSequence>();
-    public DbSet<LightFrameChoice> LightFrameChoices => Set<LightFrameChoice>();
-    public DbSet<CalibrationCaptureChoice> CalibrationCaptureChoices => Set<CalibrationCaptureChoice>();
-    public DbSet<ScheduledPlanFolder> ScheduledPlanFolders => Set<ScheduledPlanFolder>();
-    public DbSet<TelescopeProcedure> TelescopeProcedures => Set<TelescopeProcedure>();
-
-    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    private static void ConfigureTelescopes(ModelBuilder modelBuilder)
     {
         // Stores each instant as ISO 8601 round-trip text after shifting to UTC, so every stored
         // value carries a +00:00 offset and the original local offset is lost; reading parses back

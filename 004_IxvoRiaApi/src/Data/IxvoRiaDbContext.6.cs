@@ -4,29 +4,8 @@ using Microsoft.EntityFrameworkCore;
 
 namespace IxvoRia.Api.Data;
 
-public partial class IxvoRiaDbContext(DbContextOptions<IxvoRiaDbContext> options) : DbContext(options)
+public partial class IxvoRiaDbContext
 {
-    public DbSet<PhotoBucket> PhotoBuckets => Set<PhotoBucket>();
-    public DbSet<Photo> Photos => Set<Photo>();
-    public DbSet<PhotoShare> PhotoShares => Set<PhotoShare>();
-    public DbSet<Stack> Stacks => Set<Stack>();
-    public DbSet<ProcessedPhoto> ProcessedPhotos => Set<ProcessedPhoto>();
-    public DbSet<ProcessedPhotoRun> ProcessedPhotoRuns => Set<ProcessedPhotoRun>();
-    public DbSet<ProcessedPhotoShare> ProcessedPhotoShares => Set<ProcessedPhotoShare>();
-    public DbSet<Telescope> Telescopes => Set<Telescope>();
-    public DbSet<TelescopeFilterMapping> TelescopeFilterMappings => Set<TelescopeFilterMapping>();
-    public DbSet<Channel> Channels => Set<Channel>();
-    public DbSet<ImagingProfile> ImagingProfiles => Set<ImagingProfile>();
-    public DbSet<ProcessingProfile> ProcessingProfiles => Set<ProcessingProfile>();
-    public DbSet<ImportSource> ImportSources => Set<ImportSource>();
-    public DbSet<ImportSourcePhotoBucket> ImportSourcePhotoBuckets => Set<ImportSourcePhotoBucket>();
-    public DbSet<LicenseInfo> LicenseInfos => Set<LicenseInfo>();
-    public DbSet<SpaceObject> SpaceObjects => Set<SpaceObject>();
-    public DbSet<StackingDefaults> StackingDefaults => Set<StackingDefaults>();
-    public DbSet<AcquisitionSettings> AcquisitionSettings => Set<AcquisitionSettings>();
-    public DbSet<ImagingProject> ImagingProjects => Set<ImagingProject>();
-    public DbSet<ProjectTarget> ProjectTargets => Set<ProjectTarget>();
-
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
     {
         // Without this, Migrate would throw when the model differs from the latest migration
@@ -35,25 +14,8 @@ public partial class IxvoRiaDbContext(DbContextOptions<IxvoRiaDbContext> options
             warnings.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning));
     }
 
-    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    private static void ConfigurePhotosAndProjects(ModelBuilder modelBuilder)
     {
-        modelBuilder.Entity<PhotoBucket>(entity =>
-        {
-            entity.HasKey(x => x.Id);
-            entity.Property(x => x.Name).IsRequired().HasMaxLength(200);
-            entity.Property(x => x.CakeNextWhenComplete).HasDefaultValue(0);
-            entity.Property(x => x.CakeNextShutdown).HasDefaultValue(false);
-            // A bucket may have no imaging profile. Deleting the profile clears this link instead
-            // of deleting the bucket.
-            entity.Property(x => x.ImagingProfileId)
-                .IsRequired(false);
-            entity.HasIndex(x => x.ExternalId);
-            entity.HasOne(x => x.ImagingProfile)
-                .WithMany()
-                .HasForeignKey(x => x.ImagingProfileId)
-                .IsRequired(false)
-                .OnDelete(DeleteBehavior.SetNull);
-        });
 
         modelBuilder.Entity<Photo>(entity =>
         {

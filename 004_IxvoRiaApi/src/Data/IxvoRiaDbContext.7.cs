@@ -1,26 +1,15 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using IxvoRia.Api.Models;
-using IxvoRia.Api.Models.Audit;
-using IxvoRia.Api.Models.Equipment;
-using IxvoRia.Api.Models.Fov;
-using IxvoRia.Api.Models.Gallery;
-using IxvoRia.Api.Models.Guiding;
-using IxvoRia.Api.Models.Locations;
 using IxvoRia.Api.Models.Projects;
-using IxvoRia.Api.Models.Settings;
-using IxvoRia.Api.Models.Uploads;
 namespace IxvoRia.Api.Data;
 
-public partial class IxvoRiaDbContext : DbContext
+public partial class IxvoRiaDbContext
 {
-    public IxvoRiaDbContext(DbContextOptions<IxvoRiaDbContext> options) : base(options) { }
-
     /// <summary>
     /// Maps the project automation tables. The value converters are used but defined elsewhere in
     /// this partial class, and they store timestamps as text.
     /// </summary>
-    protected override void OnModelCreating(ModelBuilder builder)
+    private static void ConfigureProjectAutomation(ModelBuilder builder)
     {
         builder.Entity<ProjectTelescopeAssignment>(e =>
         {

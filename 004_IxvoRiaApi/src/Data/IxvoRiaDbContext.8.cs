@@ -1,6 +1,5 @@
 using IxvoRia.Api.Drivers;
 using IxvoRia.Api.Models;
-using IxvoRia.Api.Models.Events;
 using IxvoRia.Api.Models.Sequencing;
 using IxvoRia.Api.Models.Projects;
 using Microsoft.EntityFrameworkCore;
@@ -12,29 +11,9 @@ namespace IxvoRia.Api.Data;
 /// EF Core context over the local SQLite store; every DateTimeOffset column is saved as round-trip
 /// text so stored values sort and compare as strings.
 /// </summary>
-public class IxvoRiaDbContext(DbContextOptions<IxvoRiaDbContext> options) : DbContext(options)
+public partial class IxvoRiaDbContext
 {
-    public DbSet<Telescope> Telescopes => Set<Telescope>();
-    public DbSet<Camera> Cameras => Set<Camera>();
-    public DbSet<Target> Targets => Set<Target>();
-    public DbSet<Stack> Stacks => Set<Stack>();
-    public DbSet<StackShare> StackShares => Set<StackShare>();
-    public DbSet<Equipment> Equipment => Set<Equipment>();
-    public DbSet<ChannelSlot> ChannelSlots => Set<ChannelSlot>();
-    public DbSet<EquipmentHealthEvent> EquipmentHealthEvents => Set<EquipmentHealthEvent>();
-    public DbSet<Setup> Setups => Set<Setup>();
-    public DbSet<SequenceRoleBinding> SequenceRoleBindings => Set<SequenceRoleBinding>();
-    public DbSet<Sequence> Sequences => Set<Sequence>();
-    public DbSet<SequenceInstance> SequenceInstances => Set<SequenceInstance>();
-    public DbSet<SequenceStepRun> SequenceStepRuns => Set<SequenceStepRun>();
-    public DbSet<SequenceWatcherRun> SequenceWatcherRuns => Set<SequenceWatcherRun>();
-    public DbSet<Project> Projects => Set<Project>();
-    public DbSet<ProjectEquipmentRequirement> ProjectEquipmentRequirements => Set<ProjectEquipmentRequirement>();
-    public DbSet<ProjectExecution> ProjectExecutions => Set<ProjectExecution>();
-    public DbSet<ChannelRehomeRequest> ChannelRehomeRequests => Set<ChannelRehomeRequest>();
-    public DbSet<TelescopeCalibrationShare> TelescopeCalibrationShares => Set<TelescopeCalibrationShare>();
-
-    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    private static void ConfigureSequenceRuns(ModelBuilder modelBuilder)
     {
         // SQLite has no native DateTimeOffset support, so convert to ISO-8601 string for comparisons
         var dateTimeOffsetConverter = new ValueConverter<DateTimeOffset, string>(
@@ -175,7 +154,5 @@ public class IxvoRiaDbContext(DbContextOptions<IxvoRiaDbContext> options) : DbCo
             // correct only while all offsets match.
             e.HasIndex(x => new { x.InstanceId, x.WatcherItemId, x.TriggeredAt });
         });
-
-        base.OnModelCreating(modelBuilder);
     }
 }

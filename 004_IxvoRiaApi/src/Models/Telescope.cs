@@ -51,7 +51,7 @@ public class Telescope
     /// Derived from the controller. NotMapped so EF doesn't try to write it as a column.
     /// </summary>
     [NotMapped]
-    public TelescopeType Type => TelescopeController?.Type ?? TelescopeType.Camera;
+    public TelescopeType Type => TelescopeController?.Type ?? TelescopeType.Unknown;
 
     /// <summary>
     /// Not mapped because it follows only from the foreign key being null, so it can never disagree

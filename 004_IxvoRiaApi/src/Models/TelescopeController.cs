@@ -14,7 +14,7 @@ public class TelescopeController
 
     public string Alias { get; set; } = string.Empty;
 
-    public TelescopeType Type { get; set; } = TelescopeType.RawCamera;
+    public TelescopeType Type { get; set; } = TelescopeType.Unknown;
 
     public string ShareName { get; set; } = "EMMC Images";
 

@@ -23,7 +23,7 @@ public interface ISmbConnectionManager
     Task<List<SmbEntry>> ListAllEntriesAsync(SmbConnection connection, string directory, CancellationToken ct = default);
 
     /// <summary>Lists files matching a pattern, optionally recursively.</summary>
-    IAsyncEnumerable<(string path, long size, DateTime lastWrite)> EnumerateFilesAsync(
+    IAsyncEnumerable<(string RemotePath, long SizeBytes, DateTime ModifiedAt)> EnumerateFilesAsync(
         SmbConnection connection, string directory, string searchPattern, bool recursive, CancellationToken ct);
 
     /// <summary>Copies a remote file into a stream.</summary>

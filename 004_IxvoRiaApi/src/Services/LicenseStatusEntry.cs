@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using IxvoRia.Api.Data;
-using IxvoRia.Api.Models.Entities;
+using IxvoRia.Api.Models;
 
 namespace IxvoRia.Api.Services;
 

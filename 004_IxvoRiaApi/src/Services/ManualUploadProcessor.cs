@@ -494,7 +494,7 @@ public sealed class ManualUploadProcessor
                 sourcePath: sourcePath,
                 fileName: fileName,
                 fileSize: fileInfo.Length,
-                externalPhotoId: null,
+                telescopeControllerId: null,
                 objectName: objectName,
                 photoType: photoType.Value,
                 recordedAt: recordedAtUtc,

@@ -40,7 +40,7 @@ public partial class MetadataIndexingService : BackgroundService
         if (bucket is null) return;
         db.PhotoBuckets.Remove(bucket);
         await db.SaveChangesAsync(ct);
-        fbj.LogInformation("Phase 5: deleted empty source bucket {Id} after split", bucketId);
+        _logger.LogInformation("Phase 5: deleted empty source bucket {Id} after split", bucketId);
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ public partial class MetadataIndexingService : BackgroundService
             .FirstOrDefaultAsync(t => t.Id == telescopeId, ct);
         if (telescope is null) return;
         // A telescope deleted in the meantime is skipped above, so no event is sent for it.
-        await fbc.Clients.Group("all").SendAsync("TelescopeChanged", telescope.ToChangedEvent(fbh), ct);
+        await _hubContext.Clients.Group("all").SendAsync("TelescopeChanged", telescope.ToChangedEvent(_driverRegistry), ct);
     }
 
     /// <summary>
@@ -196,7 +196,7 @@ public partial class MetadataIndexingService : BackgroundService
         // A failed measurement leaves StarCount null, so the frame is tried again on a later pass.
         if (photo.StarCount is not null) return;
 
-        var absolutePath = fbb.ToAbsolute(photo.LocalPath);
+        var absolutePath = _pathResolver.ToAbsolute(photo.LocalPath);
         if (string.IsNullOrEmpty(absolutePath) || !File.Exists(absolutePath)) return;
 
         try
@@ -223,7 +223,7 @@ public partial class MetadataIndexingService : BackgroundService
         }
         catch (Exception ex)
         {
-            fbj.LogDebug(ex, "Star metrics failed for photo {Id}", photo.Id);
+            _logger.LogDebug(ex, "Star metrics failed for photo {Id}", photo.Id);
         }
     }
 
@@ -288,7 +288,7 @@ public partial class MetadataIndexingService : BackgroundService
                 // This is saved at once because the lookup above queries the database. A later
                 // frame with the same header then finds this row instead of adding a duplicate.
                 await db.SaveChangesAsync(ct);
-                fbj.LogInformation("Created space object {Name} from a FITS OBJECT header", headerObject);
+                _logger.LogInformation("Created space object {Name} from a FITS OBJECT header", headerObject);
             }
             // The header name may match the existing object only after case differences. In that
             // case the session already points at it and nothing moves.
@@ -302,7 +302,7 @@ public partial class MetadataIndexingService : BackgroundService
             // move.
             if (targetBucket.Id == bucket.Id) continue;
 
-            fbj.LogInformation(
+            _logger.LogInformation(
                 "Re-attributing {File}: FITS OBJECT '{Header}' overrides '{Current}' — moving to session {Session}",
                 photo.FileName, headerObject, currentName ?? "(none)", targetSession.Id);
 
@@ -327,7 +327,7 @@ public partial class MetadataIndexingService : BackgroundService
         foreach (var bucketId in emptiedBucketIds)
             await RemoveBucketAndSessionIfEmptyAsync(db, bucketId, ct);
 
-        fbj.LogInformation("Re-attributed {Count} frame(s) from their FITS OBJECT header", moved);
+        _logger.LogInformation("Re-attributed {Count} frame(s) from their FITS OBJECT header", moved);
         return true;
     }
 
@@ -341,7 +341,7 @@ public partial class MetadataIndexingService : BackgroundService
     {
         // The search window is symmetric. With 12 hours, a frame at 22:00 matches sessions
         // starting from 10:00 that day to 10:00 the next.
-        var window = TimeSpan.FromHours(fba.Value.SessionAutoGroupingHours);
+        var window = TimeSpan.FromHours(_settings.Value.SessionAutoGroupingHours);
 
         var session = await db.Sessions
             .Where(s => s.SpaceObjectId == target.Id && s.TelescopeId == source.TelescopeId
@@ -361,7 +361,7 @@ public partial class MetadataIndexingService : BackgroundService
         };
         db.Sessions.Add(created);
         await db.SaveChangesAsync(ct);
-        fbj.LogInformation("Created session {Id} for {Object} (re-attribution)", created.Id, target.Name);
+        _logger.LogInformation("Created session {Id} for {Object} (re-attribution)", created.Id, target.Name);
         return created;
     }
 
@@ -408,7 +408,7 @@ public partial class MetadataIndexingService : BackgroundService
         var sessionId = bucket.SessionId;
         db.PhotoBuckets.Remove(bucket);
         await db.SaveChangesAsync(ct);
-        fbj.LogInformation("Removed bucket {Id} left empty by re-attribution", bucketId);
+        _logger.LogInformation("Removed bucket {Id} left empty by re-attribution", bucketId);
 
         // The bucket removal has already been saved, so this count no longer includes it.
         if (await db.PhotoBuckets.AnyAsync(b => b.SessionId == sessionId, ct)) return;
@@ -417,18 +417,18 @@ public partial class MetadataIndexingService : BackgroundService
         if (session is null || session.CollaborationProjectId is not null) return;
         db.Sessions.Remove(session);
         await db.SaveChangesAsync(ct);
-        fbj.LogInformation("Removed session {Id} left empty by re-attribution", sessionId);
+        _logger.LogInformation("Removed session {Id} left empty by re-attribution", sessionId);
     }
 
     private List<FitsReader.FitsHeader>? ReadFitsHeaders(Photo photo)
     {
-        var absolutePath = fbb.ToAbsolute(photo.LocalPath);
+        var absolutePath = _pathResolver.ToAbsolute(photo.LocalPath);
         // A missing file yields null headers, and every extractor then returns null.
         if (string.IsNullOrEmpty(absolutePath) || !File.Exists(absolutePath)) return null;
         try { return FitsReader.ReadHeadersOnly(absolutePath); }
         catch (Exception ex)
         {
-            fbj.LogDebug(ex, "Could not read FITS headers for photo {Id}", photo.Id);
+            _logger.LogDebug(ex, "Could not read FITS headers for photo {Id}", photo.Id);
             return null;
         }
     }

@@ -16,6 +16,7 @@ public class NetBirdRouteSyncService : BackgroundService
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly NetBirdApiService _api;
     private readonly ILogger<NetBirdRouteSyncService> _log;
+    private readonly Microsoft.Extensions.Options.IOptions<IxvoRia.Api.Configuration.AppSettings> _settings;
 
     // Routes we manage are identified by description prefix so we never
     // touch routes the user has hand-authored in the NetBird dashboard.
@@ -42,11 +43,13 @@ public class NetBirdRouteSyncService : BackgroundService
         IServiceScopeFactory scopeFactory,
         NetBirdApiService api,
         NetBirdClientService netBird,
-        ILogger<NetBirdRouteSyncService> log)
+        ILogger<NetBirdRouteSyncService> log,
+        Microsoft.Extensions.Options.IOptions<IxvoRia.Api.Configuration.AppSettings> settings)
     {
         _scopeFactory = scopeFactory;
         _api = api;
         _log = log;
+        _settings = settings;
     }
 
     public RouteSyncStatus GetStatus() => _status;
@@ -123,7 +126,7 @@ public class NetBirdRouteSyncService : BackgroundService
         }
 
         var managementUrl = string.IsNullOrWhiteSpace(settings?.NetBirdManagementUrl)
-            ? DefaultCloudManagementUrl
+            ? (string.IsNullOrWhiteSpace(_settings.Value.NetBirdManagementUrl) ? DefaultCloudManagementUrl : _settings.Value.NetBirdManagementUrl.Trim())
             : settings!.NetBirdManagementUrl!.Trim();
         var hostname = Environment.MachineName;
 

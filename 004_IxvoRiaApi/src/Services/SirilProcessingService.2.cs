@@ -19,7 +19,7 @@ public partial class SirilProcessingService
     private async Task ProcessAsync(Guid stackId, ProcessStackRequest request,
         CancellationToken ct = default)
     {
-        using var scope = scopeFactory.CreateScope();
+        using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<IxvoRiaDbContext>();
 
         // Only included light entries are loaded; excluded entries never reach bucket reload,
@@ -38,7 +38,7 @@ public partial class SirilProcessingService
 
         // Preflight: GraXpert background extraction requires the binary on disk.
         // Fail fast and clearly instead of burning a full Siril run before hitting the error.
-        if (request.GraxpertBackgroundExtraction && graxpert?.IsReady != true)
+        if (request.GraxpertBackgroundExtraction && _graxpert?.IsReady != true)
         {
             throw new InvalidOperationException("GraXpert is not installed. Download it from the stacking options before running background extraction.");
         }
@@ -53,14 +53,14 @@ public partial class SirilProcessingService
         // Blow away the prior run's log file immediately so a client opening
         // the log viewer mid-run sees an empty page until fresh lines land —
         // otherwise they'd flash last run's error before the new log starts.
-        DeleteProcessingLogFile(paths.BasePath, stackId);
+        DeleteProcessingLogFile(_pathResolver.BasePath, stackId);
         await db.SaveChangesAsync();
-        await hubContext.Clients.Group("all").SendAsync("StackProcessingUpdated",
+        await _hubContext.Clients.Group("all").SendAsync("StackProcessingUpdated",
             new StackProcessingUpdatedEvent(stackId, "Running"));
 
         // The log writer is disposed when the method exits, after the final status has been
         // broadcast.
-        await using var logWriter = new StackLogWriter(stackId, hubContext, scopeFactory, logger);
+        await using var logWriter = new StackLogWriter(stackId, _hubContext, _scopeFactory, _logger);
         try
         {
             // A false result returns with the status still "Running"; the helper is expected to
@@ -73,9 +73,9 @@ public partial class SirilProcessingService
             stack.ProcessingStatus = "Failed";
             stack.ProcessingCompletedAt = DateTimeOffset.UtcNow;
             stack.ProcessingError = $"Calibration download failed: {ex.Message}";
-            logger.LogError(ex, "Calibration download failed for stack {Id}", stackId);
+            _logger.LogError(ex, "Calibration download failed for stack {Id}", stackId);
             await db.SaveChangesAsync();
-            await hubContext.Clients.Group("all").SendAsync("StackProcessingUpdated",
+            await _hubContext.Clients.Group("all").SendAsync("StackProcessingUpdated",
                 new StackProcessingUpdatedEvent(stackId, "Failed"));
             return;
         }
@@ -134,7 +134,7 @@ public partial class SirilProcessingService
             // partly populated row still gets cleared.
             foreach (var rel in new[] { pp.FitsPath, pp.FullResPngPath, pp.HdPngPath, pp.ThumbnailPath })
             {
-                var abs = paths.ToAbsolute(rel);
+                var abs = _pathResolver.ToAbsolute(rel);
                 if (abs != null && File.Exists(abs)) File.Delete(abs);
             }
         }
@@ -149,7 +149,7 @@ public partial class SirilProcessingService
         // at deleted files.
         await db.SaveChangesAsync();
 
-        var workDir = Path.Combine(paths.BasePath, "stacks", stackId.ToString());
+        var workDir = Path.Combine(_pathResolver.BasePath, "stacks", stackId.ToString());
 
         try
         {
@@ -173,7 +173,7 @@ public partial class SirilProcessingService
             // Store paths relative to BasePath so FileUrlHelper can rebuild the /files/... URL
             // under whatever host the client used. Absolute paths would break the moment the
             // user swapped base URLs.
-            stack.ResultPath = paths.ToRelative(resultPath);
+            stack.ResultPath = _pathResolver.ToRelative(resultPath);
             stack.RegistrationWarning = ParseRegistrationWarning(log);
 
             var resultsDir = Path.Combine(workDir, "results");
@@ -219,7 +219,7 @@ public partial class SirilProcessingService
                         StackId = stack.Id,
                         FileName = fileName,
                         SourcePath = $"stack://{stack.Id}/{fileName}",
-                        LocalPath = paths.ToRelative(fitsPath),
+                        LocalPath = _pathResolver.ToRelative(fitsPath),
                         FileSizeBytes = new FileInfo(fitsPath).Length,
                         Filter = displayFilter,
                         DownloadStatus = DownloadStatus.Downloaded,
@@ -246,7 +246,7 @@ public partial class SirilProcessingService
                 }
             }
 
-            logger.LogInformation("Siril processing completed for stack {Id}", stackId);
+            _logger.LogInformation("Siril processing completed for stack {Id}", stackId);
         }
         catch (OperationCanceledException)
         {
@@ -254,7 +254,7 @@ public partial class SirilProcessingService
             stack.ProcessingCompletedAt = DateTimeOffset.UtcNow;
             stack.ProcessingStage = null;
             stack.ProcessingError = "Processing was canceled.";
-            logger.LogInformation("Siril processing canceled for stack {Id}", stackId);
+            _logger.LogInformation("Siril processing canceled for stack {Id}", stackId);
             // Flush whatever the user saw for debugging, same as the success path.
             var canceledLog = logWriter.Snapshot();
             // The DB column is cleared only if the file write succeeded, so the log is never lost
@@ -271,7 +271,7 @@ public partial class SirilProcessingService
             stack.ProcessingCompletedAt = DateTimeOffset.UtcNow;
             stack.ProcessingStage = null;
             stack.ProcessingError = ex.Message;
-            logger.LogError(ex, "Siril processing failed for stack {Id}", stackId);
+            _logger.LogError(ex, "Siril processing failed for stack {Id}", stackId);
             // Flush the captured log to disk so the log viewer keeps a post-mortem
             // after the next preflight / reprocess clears the in-memory column.
             var failLog = logWriter.Snapshot();
@@ -292,10 +292,10 @@ public partial class SirilProcessingService
         {
             // The save failed (likely DB lock contention during long Siril run).
             // Update stack status to Failed so it doesn't get stuck in Running.
-            logger.LogError(saveEx, "Failed to save stack processing result for stack {Id}, retrying with Failed status", stackId);
+            _logger.LogError(saveEx, "Failed to save stack processing result for stack {Id}, retrying with Failed status", stackId);
             // A fresh scope and context are used because the failed context still holds the
             // pending changes that could not be saved.
-            using var retryScope = scopeFactory.CreateScope();
+            using var retryScope = _scopeFactory.CreateScope();
             var retryDb = retryScope.ServiceProvider.GetRequiredService<IxvoRiaDbContext>();
             // If the stack row is gone, nothing is written and the broadcast below still reports
             // the in-memory status.
@@ -311,12 +311,12 @@ public partial class SirilProcessingService
 
         // This broadcasts the in-memory status, which can differ from what the retry path wrote to
         // the DB.
-        await hubContext.Clients.Group("all").SendAsync("StackProcessingUpdated",
+        await _hubContext.Clients.Group("all").SendAsync("StackProcessingUpdated",
             new StackProcessingUpdatedEvent(stackId, stack.ProcessingStatus!));
 
         // Clean up the stack working directory on completion, success or failure.
         // The SSF + .seq files are regenerated on the next run.
-        CleanUpStackWorkDir(paths.BasePath, stackId, logger, true);
+        CleanUpStackWorkDir(_pathResolver.BasePath, stackId, _logger, true);
     }
 
     private static async Task WriteCombinedScriptAsync(string workDir, string calibScript, string stackScript)

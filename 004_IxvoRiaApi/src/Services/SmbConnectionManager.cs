@@ -197,7 +197,7 @@ public class SmbConnectionManager : ISmbConnectionManager
     /// descending into subdirectories when <paramref name="recursive"/> is set.
     /// Only regular-file entries are yielded.
     /// </summary>
-    public async IAsyncEnumerable<(string path, long size, DateTime lastWrite)> EnumerateFilesAsync(
+    public async IAsyncEnumerable<(string RemotePath, long SizeBytes, DateTime ModifiedAt)> EnumerateFilesAsync(
         SmbConnection connection,
         string directory,
         string searchPattern,

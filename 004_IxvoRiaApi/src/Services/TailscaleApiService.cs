@@ -32,9 +32,14 @@ public class TailscaleApiService
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     };
 
-    public TailscaleApiService(IHttpClientFactory httpFactory)
+    /// <summary>IxvoRia:TailscaleApiUrl, else <see cref="DefaultApiBaseUrl"/>.</summary>
+    private readonly string _apiBaseUrl;
+
+    public TailscaleApiService(IHttpClientFactory httpFactory,
+        Microsoft.Extensions.Options.IOptions<IxvoRia.Api.Configuration.AppSettings> settings)
     {
         _httpFactory = httpFactory;
+        _apiBaseUrl = string.IsNullOrWhiteSpace(settings.Value.TailscaleApiUrl) ? DefaultApiBaseUrl : settings.Value.TailscaleApiUrl;
     }
 
     private async Task<HttpClient> BuildAsync(string apiToken, CancellationToken ct)
@@ -42,7 +47,7 @@ public class TailscaleApiService
         var http = _httpFactory.CreateClient();
         // The trailing slash on "/api/v2/" is required so relative paths like "tailnet/..." append
         // to it instead of replacing the "v2" segment.
-        http.BaseAddress = new Uri(DefaultApiBaseUrl.TrimEnd('/') + "/api/v2/");
+        http.BaseAddress = new Uri(_apiBaseUrl.TrimEnd('/') + "/api/v2/");
         http.DefaultRequestHeaders.Authorization =
             new AuthenticationHeaderValue("Bearer", await ResolveBearerAsync(apiToken, ct));
         http.Timeout = TimeSpan.FromSeconds(10);
@@ -85,9 +90,9 @@ public class TailscaleApiService
             {
                 new KeyValuePair<string, string>("client_secret", apiToken),
             });
-            // The exchange posts to a fixed host and ignores DefaultApiBaseUrl.
+            // The exchange posts to the same API host as every other call.
             var resp = await http.PostAsync(
-                "https://api.tailscale.com/api/v2/oauth/token", body, ct);
+                _apiBaseUrl.TrimEnd('/') + "/api/v2/oauth/token", body, ct);
             if (!resp.IsSuccessStatusCode)
             {
                 var errBody = await resp.Content.ReadAsStringAsync(ct);

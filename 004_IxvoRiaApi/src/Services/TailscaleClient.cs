@@ -49,6 +49,10 @@ public record TailscaleDevice
 /// </summary>
 public record TailscaleDeviceRoutes
 {
+    /// <summary>
+    /// Both lists default to empty, so a device with no routes yields two empty arrays rather than
+    /// nulls.
+    /// </summary>
     public string[] AdvertisedRoutes { get; init; } = [];
     public string[] EnabledRoutes { get; init; } = [];
 }

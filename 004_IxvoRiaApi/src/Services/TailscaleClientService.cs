@@ -8,6 +8,7 @@ using IxvoRia.Api.Data;
 using IxvoRia.Api.Models;
 using IxvoRia.Api.Services.Provisioning;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
 
 namespace IxvoRia.Api.Services;
 
@@ -35,6 +36,7 @@ public class TailscaleClientService : BackgroundService
     private readonly TailscaleApiService _api;
     private readonly ToolProvisioner _provisioner;
     private readonly ILogger<TailscaleClientService> _log;
+    private readonly IOptions<AppSettings> _settings;
 
     private Process? _daemon;
     private string? _activeLoginServer;
@@ -96,12 +98,14 @@ public class TailscaleClientService : BackgroundService
         IServiceScopeFactory scopeFactory,
         TailscaleApiService api,
         ToolProvisioner provisioner,
-        ILogger<TailscaleClientService> log)
+        ILogger<TailscaleClientService> log,
+        IOptions<AppSettings> settings)
     {
         _scopeFactory = scopeFactory;
         _api = api;
         _provisioner = provisioner;
         _log = log;
+        _settings = settings;
     }
 
     /// <summary>
@@ -228,8 +232,8 @@ public class TailscaleClientService : BackgroundService
         }
         else
         {
-            daemonBinary = FindBinary("tailscaled", "/usr/sbin/tailscaled", "/usr/local/sbin/tailscaled");
-            cliBinary    = FindBinary("tailscale",  "/usr/bin/tailscale",   "/usr/local/bin/tailscale");
+            daemonBinary = FindBinary(_settings.Value.TailscaledPath ?? "tailscaled", "/usr/sbin/tailscaled", "/usr/local/sbin/tailscaled");
+            cliBinary    = FindBinary(_settings.Value.TailscaleCliPath ?? "tailscale",  "/usr/bin/tailscale",   "/usr/local/bin/tailscale");
 
             if (daemonBinary is null || cliBinary is null)
             {
@@ -251,7 +255,7 @@ public class TailscaleClientService : BackgroundService
         //   3. OAuth client + no daemon state → we need to MINT an auth key
         //      for the next `tailscale up`.
         var loginServer = string.IsNullOrWhiteSpace(settings.TailscaleLoginServer)
-            ? DefaultLoginServer
+            ? (string.IsNullOrWhiteSpace(_settings.Value.TailscaleLoginServer) ? DefaultLoginServer : _settings.Value.TailscaleLoginServer.Trim())
             : settings.TailscaleLoginServer.Trim();
         var apiToken     = settings.TailscaleApiToken?.Trim();
         var tailnet      = string.IsNullOrWhiteSpace(settings.TailscaleTailnet)

@@ -67,8 +67,8 @@ public sealed class AsiAirCameraOps : ICameraOps
                     AsiAirSequencerVerbs.StopExposure,
                     null,
                     ct,
-                    callTimeoutMs: _tuning.CallTimeoutMs,
-                    attempts: 1)
+                    timeoutMs: _tuning.CallTimeoutMs,
+                    maxAttempts: 1)
                 .ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)

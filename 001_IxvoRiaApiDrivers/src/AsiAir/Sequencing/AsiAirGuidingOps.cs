@@ -165,8 +165,8 @@ public sealed class AsiAirGuidingOps : IGuidingOps
                     AsiAirSequencerVerbs.GetLockPosition,
                     null,
                     ct,
-                    callTimeoutMs: _tuning.CallTimeoutMs,
-                    attempts: 4)
+                    timeoutMs: _tuning.CallTimeoutMs,
+                    maxAttempts: 4)
                 .ConfigureAwait(false);
 
             // A lock counts only when the reply is a two-element array. An empty array, null or
@@ -198,8 +198,8 @@ public sealed class AsiAirGuidingOps : IGuidingOps
                     verb,
                     @params,
                     ct,
-                    callTimeoutMs: _tuning.CallTimeoutMs,
-                    attempts: 1)
+                    timeoutMs: _tuning.CallTimeoutMs,
+                    maxAttempts: 1)
                 .ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)

@@ -59,8 +59,8 @@ public sealed class AsiAirMountOps : IMountOps
                     AsiAirSequencerVerbs.ScopeSetTrackState,
                     new[] { enabled },
                     ct,
-                    callTimeoutMs: _tuning.CallTimeoutMs,
-                    attempts: 4)
+                    timeoutMs: _tuning.CallTimeoutMs,
+                    maxAttempts: 4)
                 .ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -102,8 +102,8 @@ public sealed class AsiAirMountOps : IMountOps
                         AsiAirSequencerVerbs.ScopeAbortSlew,
                         null,
                         ct,
-                        callTimeoutMs: _tuning.StopCallTimeoutMs,
-                        attempts: 1)
+                        timeoutMs: _tuning.StopCallTimeoutMs,
+                        maxAttempts: 1)
                     .ConfigureAwait(false);
 
                 _log.LogInformation(

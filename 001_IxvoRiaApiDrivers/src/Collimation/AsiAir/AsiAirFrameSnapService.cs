@@ -26,7 +26,7 @@ public sealed class AsiAirFrameSnapService : IFrameCaptureService, ITelescopeCap
 
     public TelescopeType Type => TelescopeType.AsiAir;
 
-    public async Task<(ushort[] Pixels, int Width, int Height)> SnapAsync(
+    public async Task<(ushort[] Rgb16Pixels, int Width, int Height)> SnapAsync(
         Guid controllerId, Guid telescopeId, string telescopeName, string host,
         int apiPort, int exposureMs, CancellationToken ct)
     {

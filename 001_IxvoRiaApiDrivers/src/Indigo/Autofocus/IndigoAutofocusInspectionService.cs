@@ -97,17 +97,17 @@ public sealed class IndigoAutofocusInspectionService : IAutofocusInspectionServi
 
         return new AutofocusRun(
             // INDIGO's imager agent records no timestamp alongside the run.
-            FinishedAt: null,
+            Timestamp: null,
             // Nothing in AGENT_IMAGER_STATS names a filter. AGENT_WHEEL_FILTER
             // is what the wheel says now.
-            FilterName: FilterName(client, agent),
+            Filter: FilterName(client, agent),
             Temperature: Number(client.Get(agent, "FOCUSER_TEMPERATURE"), "TEMPERATURE"),
-            MethodName: EstimatorName(client, agent),
-            CurveType: null,
-            OptimumPosition: (int)Math.Round(optimum.Value),
-            OptimumValue: Number(stats, "HFD") ?? Number(stats, "FWHM") ?? 0,
+            Method: EstimatorName(client, agent),
+            Duration: null,
+            CalculatedPosition: (int)Math.Round(optimum.Value),
+            CalculatedValue: Number(stats, "HFD") ?? Number(stats, "FWHM") ?? 0,
             Points: Array.Empty<AutofocusPoint>(),
-            Diagnostics: diagnostics,
+            Fittings: diagnostics,
             null);
     }
 

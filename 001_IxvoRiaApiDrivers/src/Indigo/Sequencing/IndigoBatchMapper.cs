@@ -69,19 +69,19 @@ public static class IndigoBatchMapper
         }
 
         return new AutorunSnapshot(
-            Running: running,
+            IsRunning: running,
             // The process vector's SEQUENCE switch marks a plan run rather
             // than a plain autorun.
             Mode: process["SEQUENCE"]?.AsSwitch() == true ? "plan" : "autorun",
-            ImageType: FrameTypeOf(frameType),
+            FrameType: FrameTypeOf(frameType),
             TargetName: null,
-            Sequence: batchNo,
-            Repeats: batches,
-            Frame: current,
-            FramesPerSequence: total,
-            ExposureCurrent: 0, // no per-frame exposure counter in INDIGO
-            ExposureTotal: 0,
-            PhaseKind: paused || !running || current >= total
+            SequenceCurrent: batchNo,
+            SequenceTotal: batches,
+            FrameCurrent: current,
+            FrameTotal: total,
+            PlanCurrent: 0, // no per-frame exposure counter in INDIGO
+            PlanTotal: 0,
+            LastEventState: paused || !running || current >= total
                 ? "frame_complete"
                 : "frame_start");
     }
@@ -112,17 +112,17 @@ public static class IndigoBatchMapper
     }
 
     private static AutorunSnapshot Idle(string imageType) => new(
-        Running: false,
+        IsRunning: false,
         Mode: "autorun",
-        ImageType: imageType,
+        FrameType: imageType,
         TargetName: null,
-        Sequence: 0,
-        Repeats: 0,
-        Frame: 0,
-        FramesPerSequence: 0,
-        ExposureCurrent: 0,
-        ExposureTotal: 0,
-        PhaseKind: "frame_complete");
+        SequenceCurrent: 0,
+        SequenceTotal: 0,
+        FrameCurrent: 0,
+        FrameTotal: 0,
+        PlanCurrent: 0,
+        PlanTotal: 0,
+        LastEventState: "frame_complete");
 
     /// <summary>
     /// The frame-type label for the switch that is on in

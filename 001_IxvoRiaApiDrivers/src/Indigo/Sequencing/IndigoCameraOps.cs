@@ -86,7 +86,7 @@ public sealed class IndigoCameraOps : ICameraOps
 
         await client.SetAsync(device, "CCD_FRAME_TYPE",
             new Dictionary<string, object?>(StringComparer.Ordinal) { [wanted] = true },
-            timeout: TimeSpan.FromSeconds(20), cancellationToken: ct);
+            timeout: TimeSpan.FromSeconds(20), ct: ct);
 
         // Confirm rather than trust the request: a device can accept the property change
         // and still not adopt the value.
@@ -120,7 +120,7 @@ public sealed class IndigoCameraOps : ICameraOps
 
         await client.SetAsync(device, "CCD_GAIN",
             new Dictionary<string, object?>(StringComparer.Ordinal) { ["GAIN"] = (double)gain },
-            timeout: TimeSpan.FromSeconds(20), cancellationToken: ct);
+            timeout: TimeSpan.FromSeconds(20), ct: ct);
     }
 
     private async Task CaptureViaAgentAsync(
@@ -142,7 +142,7 @@ public sealed class IndigoCameraOps : ICameraOps
                 ["EXPOSURE"] = spec.ExposureSeconds,
                 ["DELAY"] = 0.0
             },
-            timeout: TimeSpan.FromSeconds(20), cancellationToken: ct);
+            timeout: TimeSpan.FromSeconds(20), ct: ct);
 
         // Kept outside the handler so the top-up after the batch can see how far the stats got.
         var reported = 0;   // touched only from the client's single read pump
@@ -170,7 +170,7 @@ public sealed class IndigoCameraOps : ICameraOps
             var batchLength = TimeSpan.FromSeconds(spec.ExposureSeconds * spec.Count) + TimeSpan.FromMinutes(5);
             await client.SetAsync(agent, "AGENT_START_PROCESS",
                 new Dictionary<string, object?>(StringComparer.Ordinal) { ["EXPOSURE"] = true },
-                timeout: batchLength, cancellationToken: ct);
+                timeout: batchLength, ct: ct);
         }
         catch (OperationCanceledException)
         {
@@ -220,7 +220,7 @@ public sealed class IndigoCameraOps : ICameraOps
                 await client.SetAsync(camera, "CCD_EXPOSURE",
                     new Dictionary<string, object?>(StringComparer.Ordinal) { ["EXPOSURE"] = spec.ExposureSeconds },
                     timeout: TimeSpan.FromSeconds(spec.ExposureSeconds) + TimeSpan.FromMinutes(5),
-                    cancellationToken: ct);
+                    ct: ct);
             }
             catch (OperationCanceledException)
             {
@@ -279,7 +279,7 @@ public sealed class IndigoCameraOps : ICameraOps
         {
             await client.SetAsync(camera, "CCD_TEMPERATURE",
                 new Dictionary<string, object?>(StringComparer.Ordinal) { ["TEMPERATURE"] = targetC },
-                timeout: timeout, cancellationToken: ct);
+                timeout: timeout, ct: ct);
         }
         catch (TimeoutException)
         {
@@ -347,7 +347,7 @@ public sealed class IndigoCameraOps : ICameraOps
 
         return client.SetAsync(camera, "CCD_COOLER",
             new Dictionary<string, object?>(StringComparer.Ordinal) { [on ? "ON" : "OFF"] = true },
-            timeout: TimeSpan.FromSeconds(20), cancellationToken: ct);
+            timeout: TimeSpan.FromSeconds(20), ct: ct);
     }
 
     /// <summary>

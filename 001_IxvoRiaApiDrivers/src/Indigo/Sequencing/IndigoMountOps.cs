@@ -76,10 +76,10 @@ public sealed class IndigoMountOps(IndigoRigSession session, ILogger log) : IMou
         return new MountState(
             Connected: true,
             Tracking: tracking,
-            AtPark: parked,
+            Parked: parked,
             Slewing: coordinates.State == IndigoState.Busy,
             Coordinates: new ObjectCoordinates(ra, dec),
-            Side: side);
+            PierSide: side);
     }
 
     /// <summary>

@@ -58,10 +58,10 @@ public sealed class NinaMountOps : IMountOps, IAsyncDisposable
         };
         return new MountState(
             info.Connected,
-            TrackingEnabled: info.TrackingEnabled,
-            AtPark: info.AtPark,
+            Tracking: info.TrackingEnabled,
+            Parked: info.AtPark,
             Slewing: info.Slewing,
-            Position: new ObjectCoordinates(info.RightAscension, info.Declination, "J2000"),
+            Coordinates: new ObjectCoordinates(info.RightAscension, info.Declination, "J2000"),
             PierSide: pierSide);
     }
 

@@ -1,4 +1,5 @@
 using IxvoRia.Api.Drivers.Sequencing;
+using OperationIds = IxvoRia.Api.Drivers.Sequencing.SequencerOperations;
 using IxvoRia.Api.Drivers.StellaVita.Wire;
 using Microsoft.Extensions.Logging;
 

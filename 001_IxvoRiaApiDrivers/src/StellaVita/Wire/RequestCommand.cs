@@ -173,10 +173,10 @@ namespace IxvoRia.Api.Drivers.StellaVita.Wire {
     /// <summary>Field number for the "command_type" field.</summary>
     public const int CommandTypeFieldNumber = 2;
     /// <summary>
-    /// CommandUnknown is the default and plays the same part as 0 does for Id: it is skipped when
+    /// CmdUndefined is the default and plays the same part as 0 does for Id: it is skipped when
     /// writing, hashing and merging.
     /// </summary>
-    private global::IxvoRia.Api.Drivers.StellaVita.Wire.CommandType commandType_ = global::IxvoRia.Api.Drivers.StellaVita.Wire.CommandType.CommandUnknown;
+    private global::IxvoRia.Api.Drivers.StellaVita.Wire.CommandType commandType_ = global::IxvoRia.Api.Drivers.StellaVita.Wire.CommandType.CmdUndefined;
 
     /// <summary>Field number for the "GlobalGetLocation" field.</summary>
     public const int GlobalGetLocationFieldNumber = 24;
@@ -707,7 +707,7 @@ namespace IxvoRia.Api.Drivers.StellaVita.Wire {
       // matches how Equals treats a default value and an unset one as the same.
       int hash = 1;
       if (Id != 0) hash ^= Id.GetHashCode();
-      if (CommandType != global::IxvoRia.Api.Drivers.StellaVita.Wire.CommandType.CommandUnknown) hash ^= CommandType.GetHashCode();
+      if (CommandType != global::IxvoRia.Api.Drivers.StellaVita.Wire.CommandType.CmdUndefined) hash ^= CommandType.GetHashCode();
       // Only the active case is hashed, so the getter here is never null and GetHashCode does not
       // throw.
       if (commandPayloadCase_ == CommandPayloadOneofCase.GlobalGetLocation) hash ^= GlobalGetLocation.GetHashCode();
@@ -773,7 +773,7 @@ namespace IxvoRia.Api.Drivers.StellaVita.Wire {
         output.WriteRawTag(8);
         output.WriteUInt32(Id);
       }
-      if (CommandType != global::IxvoRia.Api.Drivers.StellaVita.Wire.CommandType.CommandUnknown) {
+      if (CommandType != global::IxvoRia.Api.Drivers.StellaVita.Wire.CommandType.CmdUndefined) {
         // Tag 16 is field 2, varint: 2*8+0 = 16.
         output.WriteRawTag(16);
         // An enum is written as its int value. A negative value takes 10 bytes as a varint.
@@ -917,7 +917,7 @@ namespace IxvoRia.Api.Drivers.StellaVita.Wire {
         // 1 byte for tag 8, plus the varint length of Id: 1 to 5 bytes for a uint.
         size += 1 + pb::CodedOutputStream.ComputeUInt32Size(Id);
       }
-      if (CommandType != global::IxvoRia.Api.Drivers.StellaVita.Wire.CommandType.CommandUnknown) {
+      if (CommandType != global::IxvoRia.Api.Drivers.StellaVita.Wire.CommandType.CmdUndefined) {
         size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) CommandType);
       }
       // Every payload tag takes 2 bytes, because all these field numbers fall between 16 and 2047.
@@ -1025,9 +1025,9 @@ namespace IxvoRia.Api.Drivers.StellaVita.Wire {
       if (other.Id != 0) {
         Id = other.Id;
       }
-      // The same rule applies here: a source value of CommandUnknown never overwrites the current
+      // The same rule applies here: a source value of CmdUndefined never overwrites the current
       // type.
-      if (other.CommandType != global::IxvoRia.Api.Drivers.StellaVita.Wire.CommandType.CommandUnknown) {
+      if (other.CommandType != global::IxvoRia.Api.Drivers.StellaVita.Wire.CommandType.CmdUndefined) {
         CommandType = other.CommandType;
       }
       // Oneof merge: if the source has no payload, nothing changes. If the source is in the same

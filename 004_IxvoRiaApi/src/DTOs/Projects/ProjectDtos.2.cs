@@ -1,5 +1,4 @@
 using System.Text.Json;
-using IxvoRia.Api.Contracts;
 using IxvoRia.Api.Models.Projects;
 
 namespace IxvoRia.Api.DTOs.Projects;

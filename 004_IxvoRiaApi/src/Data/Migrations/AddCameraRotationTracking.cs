@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace IxvoRia.Api.Data.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(IxvoRiaDbContext))]
-    [Migration("20260901210734_AddCameraRotationTracking")]
     public partial class AddCameraRotationTracking : Migration
     {
         /// <inheritdoc />

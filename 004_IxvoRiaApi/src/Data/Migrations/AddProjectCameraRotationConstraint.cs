@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace IxvoRia.Api.Data.Migrations
 {
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContextAttribute(typeof(IxvoRiaDbContext))]
-    [Migration("20260902062230_AddProjectCameraRotationConstraint")]
     public partial class AddProjectCameraRotationConstraint : Migration
     {
         /// <inheritdoc />

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace IxvoRia.Api.Data.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(IxvoRiaDbContext))]
-    [Migration("20260901213449_AddProjectMosaics")]
     public partial class AddProjectMosaics : Migration
     {
         /// <inheritdoc />

@@ -9,8 +9,15 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace IxvoRia.Api.Data.Migrations;
 
 /// <inheritdoc />
+[DbContext(typeof(IxvoRiaDbContext))]
+[Migration("20260804120000_AddSequenceRuntime")]
 public partial class AddSequenceRuntime : Migration
 {
+    /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+    }
+
     /// <inheritdoc />
     protected override void Down(MigrationBuilder migrationBuilder)
     {

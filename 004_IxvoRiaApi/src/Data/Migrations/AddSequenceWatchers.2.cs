@@ -11,4 +11,8 @@ namespace IxvoRia.Api.Data.Migrations;
 [Migration("20260828112739_AddSequenceWatchers")]
 public partial class AddSequenceWatchers : Migration
 {
+    /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+    }
 }

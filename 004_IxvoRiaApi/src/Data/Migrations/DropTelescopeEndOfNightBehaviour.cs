@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace IxvoRia.Api.Data.Migrations;
 
 /// <inheritdoc />
-[DbContext(typeof(IxvoRiaDbContext))]
-[Migration("20261004025107_DropTelescopeEndOfNightBehaviour")]
 public partial class DropTelescopeEndOfNightBehaviour : Migration
 {
     /// <inheritdoc />

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace IxvoRia.Api.Data.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(IxvoRiaDbContext))]
-    [Migration("20260909135504_RelaxLegacyProjectChildIndexes")]
     public partial class RelaxLegacyProjectChildIndexes : Migration
     {
         /// <inheritdoc />

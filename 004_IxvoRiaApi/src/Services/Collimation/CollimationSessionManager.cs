@@ -102,7 +102,7 @@ public sealed class CollimationSessionManager
     public async Task<CollimationStartOutcome> StartAsync(Guid telescopeId, int? defocusSteps, int? exposureMs,
         bool measureOnly, CancellationToken ct, string? method = null,
         double? focalLengthMm = null, double? apertureMm = null, double? secondaryDistMm = null,
-        bool autoCenter = false, DefocusDirection defocusDirection = DefocusDirection.TowardShadow)
+        bool autoCenter = false, DefocusDirection defocusDirection = DefocusDirection.Inward)
     {
         // Defocus is clamped to 100..20000 steps and exposure to 500..30000 ms, so out-of-range or
         // missing values from the caller never reach the device; null falls back to 1200 steps and
@@ -159,7 +159,7 @@ public sealed class CollimationSessionManager
         // The new run replaces any earlier entry before the background task starts, so GetState
         // and the preview getters see it immediately.
         _active[telescopeId] = active;
-        SetPhase(active, measureOnly ? CollimationPhase.Measuring : CollimationPhase.Autofocusing,
+        SetPhase(active, measureOnly ? CollimationPhase.Measuring : CollimationPhase.Focusing,
             measureOnly ? "Star analysis…" : "Engaging mount tracking…");
 
         // The run gets CancellationToken.None because the request token ends with the HTTP call;
@@ -178,7 +178,7 @@ public sealed class CollimationSessionManager
             // Recheck is only honoured while the run is waiting on an instruction; checking Phase
             // and the signal under the same lock the run uses to set and clear it avoids releasing
             // a signal that is being torn down.
-            if (active.Phase != CollimationPhase.Instructing || active.RecheckSignal is null) return false;
+            if (active.Phase != CollimationPhase.AwaitingAdjustment || active.RecheckSignal is null) return false;
             active.RecheckSignal.TrySetResult();
             return true;
         }
@@ -212,14 +212,14 @@ public sealed class CollimationSessionManager
             {
                 // Defocus direction is the user's chosen initial defocus — "Toward shadow" (racking in) or
                 // "Outward star" (racking out).
-                var outward = a.DefocusDirection == DefocusDirection.OutsideFocusStar;
+                var outward = a.DefocusDirection == DefocusDirection.Outward;
                 var sign = outward ? +1 : -1;
                 await a.Session.EnsureTrackingAsync(ct);
 
-                SetPhase(a, CollimationPhase.Autofocusing, "Auto-focusing…");
+                SetPhase(a, CollimationPhase.Focusing, "Auto-focusing…");
                 var af = await a.Session.AutofocusAsync(s => OnSample(a, s), ct);
                 lock (a.Gate) { a.BestFocusPosition = af.BestFocusPosition; a.BestHfr = af.BestHfr; }
-                SetPhase(a, CollimationPhase.Autofocusing, $"Best focus {af.BestFocusPosition} · HFR {af.BestHfr:0.00}px");
+                SetPhase(a, CollimationPhase.Focusing, $"Best focus {af.BestFocusPosition} · HFR {af.BestHfr:0.00}px");
 
                 // Settle vibration before the defocus move so the first donut reading isn't smeared.
                 await Task.Delay(700, ct);
@@ -230,14 +230,14 @@ public sealed class CollimationSessionManager
 
                 // Defocus the focuser, then iteratively check the donut ring size and adjust the defocus steps to
                 // bring it inside the target band (out = more defocused, in = closer).
-                SetPhase(a, CollimationPhase.Arming, $"Racking {(outward ? "out" : "in")} {a.DefocusSteps} steps to defocus…");
+                SetPhase(a, CollimationPhase.Defocusing, $"Racking {(outward ? "out" : "in")} {a.DefocusSteps} steps to defocus…");
                 await a.Session.DefocusAsync(a.DefocusSteps, ct);
                 var applied = a.DefocusSteps;
                 // At most three check-and-adjust passes; the loop exits early when the ring lands
                 // in the band, the correction is too small, or a measurement fails.
                 for (int dattempt = 0; dattempt < 3; dattempt++)
                 {
-                    SetPhase(a, CollimationPhase.Arming, "Checking the donut size…");
+                    SetPhase(a, CollimationPhase.Defocusing, "Checking the donut size…");
                     CollimationMeasurement dm;
                     try { dm = await a.Session.MeasureAsync(0, p => OnPreview(a, p), ct); }
                     catch (OperationCanceledException) { throw; }
@@ -253,7 +253,7 @@ public sealed class CollimationSessionManager
                     // Corrections under 50 steps are skipped so the loop stops instead of chasing
                     // small measurement noise with tiny focuser moves.
                     if (Math.Abs(delta) < 50) break;
-                    SetPhase(a, CollimationPhase.Arming, $"Donut R≈{r:0}px — adjusting defocus by {delta:+#;-#} steps toward a {TargetRingIdeal:0}px ring…");
+                    SetPhase(a, CollimationPhase.Defocusing, $"Donut R≈{r:0}px — adjusting defocus by {delta:+#;-#} steps toward a {TargetRingIdeal:0}px ring…");
                     // DefocusAsync is given the relative delta, not the new total, because the
                     // focuser is already sitting at the previously applied defocus.
                     await a.Session.DefocusAsync(delta, ct);
@@ -304,7 +304,7 @@ public sealed class CollimationSessionManager
                 // Pause for the human to make the adjustment and re-check.
                 var signal = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 lock (a.Gate) { a.RecheckSignal = signal; }
-                SetPhase(a, CollimationPhase.Instructing, "Make the adjustment, keep the star centred, then re-check.");
+                SetPhase(a, CollimationPhase.AwaitingAdjustment, "Make the adjustment, keep the star centred, then re-check.");
                 // Cancelling the run faults the pending recheck wait with a cancellation, so a run
                 // paused in Instructing still unwinds through the OperationCanceledException
                 // handler. Disposing the registration each round stops stale callbacks from piling

@@ -9,6 +9,6 @@ public sealed record AutomaticGetReadyResult(
     /// Refusal still lets work start once it has been authorized.
     /// </summary>
     public bool MayStartProjectWork =>
-        Outcome is AutomaticGetReadyOutcome.Ready
-            or AutomaticGetReadyOutcome.RefusedAndAuthorized;
+        Outcome is AutomaticGetReadyOutcome.NotNeeded
+            or AutomaticGetReadyOutcome.AuthorizedAnyway;
 }

@@ -87,7 +87,7 @@ public sealed class TelescopeProcedureLauncher : ITelescopeProcedureLauncher
         }
 
         var summary = TelescopeProcedureSummary.Describe(procedure);
-        // OriginFor throws for an event other than Roll or StandDown, so such an event fails here
+        // OriginFor throws for an event other than GetReady or StandDown, so such an event fails here
         // in both modes rather than coming back as a refusal.
         var origin  = OriginFor(@event);
 
@@ -265,7 +265,7 @@ public sealed class TelescopeProcedureLauncher : ITelescopeProcedureLauncher
     private static string RoleFor(TelescopeProcedureEvent @event)
         => @event switch
         {
-            TelescopeProcedureEvent.Roll      => "telescope-get-ready",
+            TelescopeProcedureEvent.GetReady  => "telescope-get-ready",
             TelescopeProcedureEvent.StandDown => "project-safe-idle",
             _ => throw new ArgumentOutOfRangeException(nameof(@event), @event, null),
         };
@@ -277,7 +277,7 @@ public sealed class TelescopeProcedureLauncher : ITelescopeProcedureLauncher
     public static SequenceInstanceOrigin OriginFor(TelescopeProcedureEvent @event)
         => @event switch
         {
-            TelescopeProcedureEvent.Roll      => SequenceInstanceOrigin.TelescopeGetReady,
+            TelescopeProcedureEvent.GetReady  => SequenceInstanceOrigin.TelescopeGetReady,
             TelescopeProcedureEvent.StandDown => SequenceInstanceOrigin.ProjectSafeIdle,
             _ => throw new ArgumentOutOfRangeException(nameof(@event), @event, null),
         };
@@ -288,7 +288,7 @@ public sealed class TelescopeProcedureLauncher : ITelescopeProcedureLauncher
         TelescopeProcedureEvent @event, IReadOnlyList<string> steps, bool warmAfterwards)
         => @event switch
         {
-            TelescopeProcedureEvent.Roll =>
+            TelescopeProcedureEvent.GetReady =>
                 ProjectSequenceValueCodecs.EncodeGetReadySettings(TelescopeGetReadySettings.For(steps)),
             TelescopeProcedureEvent.StandDown =>
                 ProjectSequenceValueCodecs.EncodeSafeIdleSettings(

@@ -22,7 +22,7 @@ public sealed record ResolvedTelescopeProcedure(
     /// steps of its own.
     public static ResolvedTelescopeProcedure Default(TelescopeProcedureEvent @event) => new(
         @event,
-        TelescopeProcedureMode.Inline,
+        TelescopeProcedureMode.Steps,
         @event == TelescopeProcedureEvent.StandDown
             ? ["StayInPlace"]
             : Array.Empty<string>(),

@@ -1,3 +1,5 @@
+using IxvoRia.Api.Models.Procedures;
+
 namespace IxvoRia.Api.Services.Procedures;
 
 /// <summary>

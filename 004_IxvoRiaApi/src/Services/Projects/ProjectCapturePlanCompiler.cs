@@ -25,8 +25,8 @@ public sealed class ProjectCapturePlanCompiler
             .ThenBy(x => x.GoalId)
             .Select(x =>
             {
-                if (x.SelectionMode is not (ProjectChannelSelectionMode.ExactFilter
-                    or ProjectChannelSelectionMode.EquivalenceClass))
+                if (x.SelectionMode is not (ProjectChannelSelectionMode.SelectNamedFilter
+                    or ProjectChannelSelectionMode.KeepCurrentFilter))
                 {
                     throw new InvalidOperationException(
                         $"Goal '{x.GoalId}' has no concrete filter selection.");

@@ -30,7 +30,7 @@ public sealed class ProjectSchedulerCoordinator(
         {
             telescopeIds = await db.ProjectTelescopeAssignments
                 .Where(x => x.IsEnabled)
-                .Join(db.Telescopes.Where(x => x.IsConnected),
+                .Join(db.Telescopes.Where(x => x.TelescopeController != null && x.TelescopeController.IsOnline),
                     assignment => assignment.TelescopeId,
                     telescope => telescope.Id,
                     (assignment, _) => assignment.TelescopeId)
@@ -44,10 +44,10 @@ public sealed class ProjectSchedulerCoordinator(
             var recoverableTelescopeIds = await db.ProjectExecutionGoals
                 .Where(x => x.PlannedFrames - x.CapturedFrames - x.ReleasedFrames > 0)
                 .Join(db.ProjectExecutions.Where(x => x.Status == ProjectExecutionStatus.Running
-                         || x.Status == ProjectExecutionStatus.Stopping),
+                         || x.Status == ProjectExecutionStatus.StopRequested),
                     goal => goal.ExecutionId,
                     execution => execution.Id,
-                    (_, execution) => execution.TelescopeId)
+                    (_, execution) => execution.Assignment.TelescopeId)
                 .Join(db.Telescopes,
                     telescopeId => telescopeId,
                     telescope => telescope.Id,
@@ -88,14 +88,12 @@ public sealed class ProjectSchedulerCoordinator(
             {
                 if (getReady is not null)
                 {
-                    var automaticGetReady = await getReady.EnsureAfterProjectEvaluationAsync(
+                    var automaticGetReady = await getReady.BeforeProjectWorkAsync(
                         telescopeId,
-                        now,
                         ct);
 
-                    // When Get Ready settings were just applied, reservation waits for a later
-                    // pass so it runs against the updated settings.
-                    if (automaticGetReady is not null)
+                    // While Get Ready runs or has just failed, reservation waits for a later pass.
+                    if (!automaticGetReady.MayStartProjectWork)
                     {
                         rig.Actions.Add("GetReadySettingsApplied");
                         rig.Owner = new ProjectRigOwnerSnapshot(
@@ -112,35 +110,22 @@ public sealed class ProjectSchedulerCoordinator(
                 // Reservation is made by the allocation service for the telescope, not for
                 // rig.Winner directly. The logged winner is the scheduler's view.
                 var reservation = await allocations.ReserveNextAsync(telescopeId, now, ct);
-                if (reservation is null)
+                if (!reservation.Succeeded)
                 {
                     rig.Actions.Add("NoReservationAvailable");
                     continue;
                 }
 
-                var launch = await launcher.LaunchAsync(
-                    reservation.Execution.Id,
-                    reservation.Execution.OperatorId,
-                    ct);
+                var launch = await launcher.LaunchAsync(reservation, ct);
 
-                // When the winner may not prepare devices, the reservation is held but not
-                // reported as launched. Otherwise the launch result picks Started, AlreadyActive
-                // or blocked, in that order.
-                rig.Actions.Add(
-                    rig.Winner!.Verdict.CanPrepareDevices
-                        ? launch.Started
-                            ? "DevicesPrepared"
-                            : launch.AlreadyActive
-                              ? "ReservationAlreadyActive"
-                              : "LaunchBlocked"
-                        : "ReservationWaiting");
+                rig.Actions.Add(launch.Started ? "DevicesPrepared" : "LaunchBlocked");
 
                 logger.LogInformation(
                     "Evaluated Projects rig {TelescopeId}: winner Project {ProjectId}, target {TargetId}, reservation {ReservationId}, {Action}",
                     telescopeId,
                     rig.Winner.ProjectId,
                     rig.Winner.TargetId,
-                    reservation.Reservation.Id,
+                    reservation.ExecutionId,
                     rig.Actions[^1]);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -172,9 +157,9 @@ public sealed class ProjectSchedulerCoordinator(
             // current owner.
             var currentExecutionId = await db.ProjectExecutions
                 .AsNoTracking()
-                .Where(x => x.TelescopeId == telescopeId
+                .Where(x => x.Assignment.TelescopeId == telescopeId
                     && (x.Status == ProjectExecutionStatus.Running
-                        || x.Status == ProjectExecutionStatus.Stopping))
+                        || x.Status == ProjectExecutionStatus.StopRequested))
                 .Select(x => (Guid?)x.Id)
                 .FirstOrDefaultAsync(ct);
 
@@ -189,27 +174,25 @@ public sealed class ProjectSchedulerCoordinator(
                 .Join(db.ImagingProjects.IgnoreQueryFilters().AsNoTracking(),
                     assignment => assignment.ProjectId,
                     project => project.Id,
-                    (assignment, project) => new AssignmentRow(
-                        assignment.Id,
-                        project.Id,
-                        project.Name,
-                        project.Priority,
-                        project.Status,
-                        project.ActivatedAt,
-                        project.IsDeleted,
-                        assignment.IsEnabled,
-                        assignment.RetryNotBefore,
-                        assignment.FailurePausedAt,
-                        assignment.ConsecutiveFailures,
-                        assignment.TargetId,
-                        db.ImagingTargets.IgnoreQueryFilters().AsNoTracking()
-                            .Where(target => target.Id == assignment.TargetId)
-                            .Select(target => target.Label)
-                            .Single(),
-                        db.ImagingTargets.IgnoreQueryFilters().AsNoTracking()
-                            .Where(target => target.Id == assignment.TargetId)
-                            .Select(target => target.SortOrder)
-                            .Single()))
+                    (assignment, project) => new { assignment, project })
+                // Each of the project's targets on this telescope is a candidate of the assignment.
+                .SelectMany(x => db.ProjectTargets.IgnoreQueryFilters().AsNoTracking()
+                        .Where(target => target.ProjectId == x.project.Id && target.TelescopeId == telescopeId),
+                    (x, target) => new AssignmentRow(
+                        x.assignment.Id,
+                        x.project.Id,
+                        x.project.Name,
+                        x.project.Priority,
+                        x.project.Status,
+                        x.project.ActivatedAt,
+                        x.project.IsDeleted,
+                        x.assignment.IsEnabled,
+                        x.assignment.RetryNotBefore,
+                        x.assignment.FailurePausedAt,
+                        x.assignment.ConsecutiveFailures,
+                        target.Id,
+                        target.Label ?? target.SpaceObject.Name,
+                        target.SortOrder))
                 .ToListAsync(ct);
 
             var candidates = new List<EvaluatedCandidate>();
@@ -266,45 +249,46 @@ public sealed class ProjectSchedulerCoordinator(
                     telescopeId,
                     null, null, null,
                     "The telescope is available for Projects automation.")
-                : current.ExecutionStatus == ProjectExecutionStatus.Stopping
+                : current.ExecutionStatus == ProjectExecutionStatus.StopRequested
                     ? new ProjectRigOwnerSnapshot(
                         ProjectRigOwnerKind.Stopping,
                         telescopeId,
+                        null,
                         current.ExecutionId,
                         current.ProjectId,
-                        current.TargetId,
                         "The owner's current exposure is stopping.")
                     : new ProjectRigOwnerSnapshot(
                         ProjectRigOwnerKind.Owned,
                         telescopeId,
+                        null,
                         current.ExecutionId,
                         current.ProjectId,
-                        current.TargetId,
                         $"Project '{current.ProjectName}' owns this telescope.");
 
             var rig = new RigWork(telescopeId, telescopeId.ToString(), owner, ranked, winner);
 
             // A rig already Stopping gets no second stop request.
             if (current is not null
-                && current.ExecutionStatus != ProjectExecutionStatus.Stopping
+                && current.ExecutionStatus != ProjectExecutionStatus.StopRequested
                 && StopDecision(current, winner, ranked) is { } decision)
             {
-                var stop = await stops.RequestStopAsync(
+                var stop = await stops.RequestAsync(
                     current.ExecutionId,
-                    new ProjectExecutionStopRequest(null, decision.Summary, findAlternate: false),
+                    decision.Code ?? "ReadinessLost",
+                    decision.Summary ?? "The current target lost eligibility.",
                     ct);
 
-                // Any stop result other than Requested is labelled ScheduledLaunchBlocked. The
+                // A stop that recorded nothing new is labelled ScheduledLaunchBlocked. The
                 // owner is still shown as Stopping.
-                rig.Actions.Add(stop == ProjectStopRequestResult.Requested
+                rig.Actions.Add(stop.Changed
                     ? "RigStopRequested"
                     : "ScheduledLaunchBlocked");
                 rig.Owner = new ProjectRigOwnerSnapshot(
                     ProjectRigOwnerKind.Stopping,
                     telescopeId,
+                    null,
                     current.ExecutionId,
                     current.ProjectId,
-                    current.TargetId,
                     "Waiting for the active Project to stop.");
             }
 

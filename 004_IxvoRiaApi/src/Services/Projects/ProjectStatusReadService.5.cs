@@ -14,21 +14,6 @@ namespace IxvoRia.Api.Services.Projects;
 public sealed partial class ProjectStatusReadService
 {
     /// <summary>
-    /// Any unlisted code falls back to the generic reason, so a newer or unknown stored code still
-    /// shows readable text.
-    /// </summary>
-    private static string DescribeReason(string code) => code switch
-    {
-        "not_calibrated" => LocalizeText.Get(LocalizedText.ProjectReasonNotCalibrated),
-        "unsolved" => LocalizeText.Get(LocalizedText.ProjectReasonUnsolved),
-        "missing_coordinates" => LocalizeText.Get(LocalizedText.ProjectReasonMissingCoordinates),
-        "fwhm_exceeded" => LocalizeText.Get(LocalizedText.ProjectReasonFwhmExceeded),
-        "star_count_low" => LocalizeText.Get(LocalizedText.ProjectReasonStarCountLow),
-        "eccentricity_exceeded" => LocalizeText.Get(LocalizedText.ProjectReasonEccentricityExceeded),
-        _ => LocalizeText.Get(LocalizedText.ProjectReasonGeneric),
-    };
-
-    /// <summary>
     /// Reads a stored JSON string array of rejection codes and never returns null.
     /// </summary>
     private static IReadOnlyList<string> ParseCodes(string? json)

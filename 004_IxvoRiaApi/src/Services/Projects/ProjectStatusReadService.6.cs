@@ -9,49 +9,30 @@ namespace IxvoRia.Api.Services.Projects;
 
 public sealed partial class ProjectStatusReadService
 {
-    private sealed record TargetBase(Guid Id, string Label, string? DisplayName, int SortOrder, long SpaceObjectId, double RaHours, double DecDegrees, ProjectTargetMode Mode, Guid? TelescopeId, string? TelescopeName, int PanelCount, int GridRows, int GridColumns, DarknessRequirement? DarknessRequirement, int? SunsetOffsetMinutes, int? SunriseOffsetMinutes, IReadOnlyList<GoalBase> Goals, IReadOnlyList<ConstraintBase> Constraints);
-    private sealed record GoalBase(Guid Id, Guid ChannelId, string ChannelCode, int TargetFrames, int SortOrder, bool IsEnabled);
-    private sealed record ConstraintBase(string TypeId, string ConfigJson);
-    private sealed record AssignmentBase(Guid Id, Guid TelescopeId, string TelescopeName, bool IsEnabled, double? SiteLatitude, double? SiteLongitude, int ConsecutiveFailures, DateTimeOffset? RetryNotBefore, DateTimeOffset? FailurePausedAt);
-    private sealed record ProjectBase(Guid Id, string Name, double Priority, ImagingProjectStatus Status, DateTimeOffset UpdatedAt, SchedulingPolicy Policy, IReadOnlyList<TargetBase> Targets, IReadOnlyList<AssignmentBase> Assignments, DateTimeOffset CreatedAt);
-    private sealed record SchedulerCandidate(Guid TelescopeId, string TelescopeName, ProjectCandidateVerdict Candidate);
+    private sealed partial record TargetBase(Guid Id, string Label, string DisplayName, int SortOrder, Guid SpaceObjectId, double RaHours, double DecDegrees, ProjectTargetMode Mode, Guid? TelescopeId, string? TelescopeName, int PanelCount, int GridRows, int GridColumns, ProjectDarknessRequirement DarknessRequirement, int SunsetOffsetMinutes, int SunriseOffsetMinutes, IReadOnlyList<GoalBase> Goals, IReadOnlyList<ConstraintBase> Constraints);
+    private sealed record ProjectBase(Guid Id, string Name, int Priority, ImagingProjectStatus Status, DateTimeOffset UpdatedAt, IReadOnlyList<TargetBase> Targets, IReadOnlyList<AssignmentBase> Assignments, DateTimeOffset CreatedAt);
 
     /// <summary>
     /// This reuses the batch path with a single-element list.
     /// </summary>
-    private ProjectStatusSummaryDto Project(ProjectBase project)
-        => Projects([project]).Single();
+    private ProjectStatusSummaryDto Project(ProjectBase project, StatusFacts facts)
+        => Projects([project], facts).Single();
 
-    private IReadOnlyList<ProjectStatusSummaryDto> Projects(IReadOnlyList<ProjectBase> projects, ProjectSchedulerRuntimeState? runtime = null)
+    private IReadOnlyList<ProjectStatusSummaryDto> Projects(IReadOnlyList<ProjectBase> projects, StatusFacts facts, ProjectSchedulerRuntimeState? runtime = null)
     {
         // An empty input returns at once, so runtime is never built for nothing.
         if (projects.Count == 0) return Array.Empty<ProjectStatusSummaryDto>();
-        // Without a scheduler snapshot, every frame and intent lookup below is empty, so counts
-        // read zero.
+        // Without a scheduler snapshot, no scheduler candidate is known, so targets read blocked.
         runtime ??= new ProjectSchedulerRuntimeState { GeneratedAt = DateTimeOffset.UtcNow, Scheduler = null };
         var ownedIds = projects.Select(x => x.Id).ToHashSet();
-        // ToDictionary throws if the same key appears twice, so each key must be unique within the
-        // owned projects.
-        var frameMap = runtime.Scheduler?.Frames
-            .Where(x => ownedIds.Contains(x.ProjectId))
-            .ToDictionary(x => (x.TargetId, x.GoalId), x => (Accepted: x.Accepted, Rejected: x.Rejected, Cells: x.Cells))
-            ?? new();
-        var intentMap = runtime.Scheduler?.Intents
-            .Where(x => ownedIds.Contains(x.ProjectId))
-            .ToDictionary(x => (x.ProjectId, x.GoalId))
-            ?? new();
-        var allocationMap = runtime.Scheduler?.ActiveAllocations?
-            .Where(x => ownedIds.Contains(x.ProjectId))
-            .ToDictionary(x => (x.ProjectId, x.GoalId), x => x.Count)
-            ?? new Dictionary<(Guid, Guid), int>();
-        var activeArmedMap = runtime.Scheduler?.ActiveArmed?
-            .Where(x => ownedIds.Contains(x.ProjectId))
-            .ToDictionary(x => (x.ProjectId, x.GoalId), x => x.Count)
-            ?? new Dictionary<(Guid, Guid), int>();
+        var frameMap = facts.Frames;
+        var intentMap = facts.Intents;
+        var allocationMap = facts.Allocations;
+        var activeArmedMap = facts.ActiveArmed;
         // This throws if one target has two current executions.
-        var currentByTarget = runtime.CurrentExecutions.Where(x => ownedIds.Contains(x.ProjectId)).ToDictionary(x => x.TargetId);
-        var currentByProject = runtime.CurrentExecutions.Where(x => ownedIds.Contains(x.ProjectId))
-            .GroupBy(x => x.ProjectId).ToDictionary(x => x.Key, x => x.ToArray());
+        var currentByTarget = facts.CurrentExecutions.Where(x => ownedIds.Contains(x.ProjectId)).ToDictionary(x => x.TargetId, x => x.Execution);
+        var currentByProject = facts.CurrentExecutions.Where(x => ownedIds.Contains(x.ProjectId))
+            .GroupBy(x => x.ProjectId).ToDictionary(x => x.Key, x => x.Select(row => row.Execution).ToArray());
         return projects.Select(project =>
         {
             // Sorting on Eligible puts false first, so ineligible candidates lead. Ties are

@@ -1,19 +1,11 @@
 using IxvoRia.Api.Data;
 using IxvoRia.Api.DTOs.Projects;
-using IxvoRia.Api.Extensions;
-using IxvoRia.Api.Models.Gallery;
 using IxvoRia.Api.Models.Projects;
 using Microsoft.EntityFrameworkCore;
 
 namespace IxvoRia.Api.Services.Projects;
 
-public sealed partial class ProjectStatusReadService(
-    IxvoRiaDbContext db,
-    IImagingProjectService projects,
-    IProjectProgressService progress,
-    IProjectSchedulerService scheduler,
-    IProjectAssignmentReadinessService readiness,
-    TimeProvider clock)
+public sealed partial class ProjectStatusReadService
 {
     private sealed record ProjectStatusFrameCell(
         Guid TargetId,
@@ -28,11 +20,11 @@ public sealed partial class ProjectStatusReadService(
         int Armed,
         int Awaiting);
 
-    public async Task<ProjectDetailDto?> GetDetailAsync(
+    public async Task<ProjectDetailDto?> DetailAsync(
         Guid projectId,
         CancellationToken ct = default)
     {
-        var project = await projects.LoadDtoAsync(projectId, ct);
+        var project = await definitions.LoadDtoAsync(projectId, ct);
         if (project is null) return null;
         // The project loaded a moment earlier, so missing progress here is treated as an
         // inconsistency, not as not-found.
@@ -41,13 +33,13 @@ public sealed partial class ProjectStatusReadService(
         // A missing scheduler snapshot gives an empty rig list rather than failing the detail
         // view.
         var rigFacts = scheduler.Snapshot.Scheduler?.Rigs
-            .Where(x => x.ProjectId == projectId)
+            .Where(x => x.Candidates.Any(candidate => candidate.ProjectId == projectId))
             .OrderBy(x => x.TelescopeId)
             .ToArray() ?? [];
         return new ProjectDetailDto(project, projectProgress, rigFacts);
     }
 
-    public async Task<ProjectEligibilityDto?> GetAssignmentEligibilityAsync(
+    public async Task<ProjectEligibilityDto?> EligibilityAsync(
         Guid projectId,
         CancellationToken ct = default)
     {
@@ -84,7 +76,7 @@ public sealed partial class ProjectStatusReadService(
                 ProjectReadinessMode.DefinitionReview,
                 targetSurplus.GetValueOrDefault(x.TargetId),
                 ct));
-        return new ProjectEligibilityDto(projectId, clock.GetUtcNow(), rows);
+        return new ProjectEligibilityDto(projectId, timeProvider.GetUtcNow(), rows);
     }
 
     private static SchedulerCandidate ToSchedulerCandidate(

@@ -33,5 +33,4 @@ public sealed partial class ProjectStatusReadService
     Guid TargetId,
     ProjectCurrentExecutionDto Execution);
 
-  private sealed partial record SchedulerCandidate(Guid TelescopeId, string TelescopeName, ProjectCandidateVerdict Candidate);
 }

@@ -2,6 +2,7 @@ using System.Linq.Expressions;
 using System.Text.Json;
 using IxvoRia.Api.Data;
 using IxvoRia.Api.DTOs.Projects;
+using IxvoRia.Api.Models;
 using IxvoRia.Api.Models.Projects;
 using IxvoRia.Api.Services.Projects.Constraints;
 using Microsoft.EntityFrameworkCore;
@@ -23,11 +24,11 @@ public sealed partial class ProjectStatusReadService(
     /// </summary>
     private static readonly ProjectExecutionStatus[] ActiveExecutionStatuses =
     [
-        ProjectExecutionStatus.Preparing,
-        ProjectExecutionStatus.Requested,
+        ProjectExecutionStatus.Reserved,
+        ProjectExecutionStatus.Launching,
         ProjectExecutionStatus.Starting,
         ProjectExecutionStatus.Running,
-        ProjectExecutionStatus.Stopping
+        ProjectExecutionStatus.StopRequested
     ];
 
     /// <summary>
@@ -39,17 +40,18 @@ public sealed partial class ProjectStatusReadService(
             item.Id,
             item.ProjectId,
             item.AssignmentId,
-            item.TelescopeId,
-            item.TelescopeName,
+            item.Assignment.TelescopeId,
+            item.Assignment.Telescope.Name,
             item.TargetId,
-            item.TargetVersion == null ? null : new TargetLabel(item.TargetVersion.DisplayName, item.TargetVersion.RightAscensionHours, item.TargetVersion.DeclinationDegrees),
+            item.Target.Label ?? item.Target.SpaceObject.Name,
             item.MosaicPanelId,
-            item.MosaicPanel == null ? null : new PanelLabel(item.MosaicPanel.GridX, item.MosaicPanel.GridY),
+            item.MosaicPanel == null ? null : item.MosaicPanel.Label,
             item.Status,
             item.PlannedRequestJson,
-            item.Goals,
-            item.SequenceInstanceId,
-            item.SequenceInstance == null ? null : item.SequenceInstance.Status.ToString(),
+            item.Goals.Select(goal => new ProjectExecutionGoalDto(goal.GoalId, goal.Goal.ChannelId, goal.Goal.Channel.Code ?? goal.Goal.Channel.Name,
+                goal.PlannedFrames, goal.CapturedFrames, goal.ReleasedFrames)).ToList(),
+            item.SequenceInstance == null ? null : item.SequenceInstance.Id,
+            item.SequenceInstance == null ? null : item.SequenceInstance.Status,
             item.CreatedAt,
             item.StartedAt,
             item.EndedAt,
@@ -75,211 +77,122 @@ public sealed partial class ProjectStatusReadService(
         var rows = await query
             .OrderByDescending(item => item.UpdatedAt)
             .ThenBy(item => item.Name)
-            .Select(item => new ProjectStatusSummaryDto(
-                item.Id,
-                item.Name,
-                item.RowVersion,
-                item.Status,
-                item.PreferredTelescopeId,
-                item.Assignments.Select(assignment => assignment.TelescopeName).ToArray(),
-                new ProjectStatusCompletionDto(item.Goals.Sum(goal => goal.RequiredCount), item.Goals.Sum(goal => goal.CompletedCount)),
-                item.Executions.Count(execution => ActiveExecutionStatuses.Contains(execution.Status)),
-                item.Executions.SelectMany(execution => execution.FrameAssessments).Count(assessment => assessment.Decision == ExecutionFrameAssessmentDecision.Rejected),
-                item.Executions.SelectMany(execution => execution.FrameAssessments).Count(assessment => assessment.Decision == ExecutionFrameAssessmentDecision.Accepted),
-                item.Executions.OrderByDescending(execution => execution.CreatedAt).ThenByDescending(execution => execution.Id)
-                    .Select(execution => (Guid?)execution.Id)
-                    .FirstOrDefault(),
-                item.CreatedAt,
-                item.UpdatedAt))
-            .ToArrayAsync(ct);
-        return rows;
+            .Select(ProjectSelector)
+            .ToListAsync(ct);
+        rows = rows.Select(project => project with
+        {
+            Targets = project.Targets.Select(target => target with
+            {
+                Constraints = [.. target.Constraints, ImplicitDarkness(target.DarknessRequirement, target.SunsetOffsetMinutes, target.SunriseOffsetMinutes)],
+            }).ToList(),
+        }).ToList();
+        var facts = await LoadFactsAsync(rows.Select(item => item.Id).ToArray(), ct);
+        return Projects(rows, facts, scheduler.Snapshot);
     }
 
-    public async Task<ProjectDetailDto?> DetailAsync(Guid projectId, CancellationToken ct = default)
+    /// <summary>
+    /// The status shape of a project, read in one query; the implicit darkness constraint is added
+    /// to each target afterwards, as readiness evaluates it.
+    /// </summary>
+    private static readonly Expression<Func<ImagingProject, ProjectBase>> ProjectSelector = x => new ProjectBase(
+        x.Id,
+        x.Name,
+        x.Priority,
+        x.Status,
+        x.UpdatedAt,
+        x.Targets.OrderBy(target => target.SortOrder).Select(target => new TargetBase(
+            target.Id,
+            target.Label ?? target.SpaceObject.Name,
+            target.SpaceObject.CommonName ?? target.SpaceObject.Name,
+            target.SortOrder,
+            target.SpaceObjectId,
+            target.RaHours,
+            target.DecDegrees,
+            target.Mode,
+            target.TelescopeId,
+            target.Telescope == null ? null : target.Telescope.Name,
+            target.Panels.Count(),
+            (target.Panels.Max(panel => panel.Row) ?? 0) + 1,
+            (target.Panels.Max(panel => panel.Column) ?? 0) + 1,
+            target.DarknessRequirement,
+            target.SunsetOffsetMinutes,
+            target.SunriseOffsetMinutes,
+            target.Goals.OrderBy(goal => goal.SortOrder).Select(goal => new GoalBase(
+                goal.Id, goal.ChannelId, goal.Channel.Code ?? goal.Channel.Name, goal.TargetFrames, goal.IsEnabled)).ToList(),
+            target.Constraints.Where(constraint => constraint.IsEnabled).OrderBy(constraint => constraint.SortOrder)
+                .Select(constraint => new ConstraintBase(constraint.Id, constraint.TypeId, constraint.ConfigJson, constraint.SortOrder)).ToList()))
+            .ToList(),
+        x.Assignments.Select(assignment => new AssignmentBase(
+            assignment.Id,
+            assignment.TelescopeId,
+            assignment.Telescope.Name,
+            assignment.IsEnabled,
+            assignment.Telescope.SiteLatitude,
+            assignment.Telescope.SiteLongitude,
+            assignment.ConsecutiveFailures,
+            assignment.RetryNotBefore,
+            assignment.FailurePausedAt)).ToList(),
+        x.CreatedAt);
+
+    /// <summary>
+    /// Frame, intent and allocation counts of the listed projects, keyed the way
+    /// <see cref="Projects"/> reads them.
+    /// </summary>
+    private sealed record StatusFacts(
+        IReadOnlyDictionary<(Guid TargetId, Guid GoalId), (int Accepted, int Rejected, ProjectStatusFrameCell[] Cells)> Frames,
+        IReadOnlyDictionary<(Guid ProjectId, Guid GoalId), ProjectStatusIntentCount> Intents,
+        IReadOnlyDictionary<(Guid ProjectId, Guid GoalId), int> Allocations,
+        IReadOnlyDictionary<(Guid ProjectId, Guid GoalId), int> ActiveArmed,
+        IReadOnlyList<CurrentExecutionRow> CurrentExecutions);
+
+    private async Task<StatusFacts> LoadFactsAsync(IReadOnlyCollection<Guid> projectIds, CancellationToken ct)
     {
-        // Detail returns null if the project, its definition or its progress summary is missing.
-        // No partial detail is ever built.
-        var project = await db.ImagingProjects.AsNoTracking().SingleOrDefaultAsync(item => item.Id == projectId, ct);
-        if (project is null) return null;
-        var definition = await definitions.GetAsync(projectId, ct);
-        if (definition is null) return null;
-        var progressSummary = await progress.GetAsync(projectId, ct);
-        if (progressSummary is null) return null;
-        // The scheduler snapshot is read once, so all scheduler fields in this detail come from
-        // the same pass.
-        var snapshot = scheduler.Snapshot;
-        var schedulerFacts = snapshot.Scheduler?.Evaluations
-            .Where(candidate => candidate.ProjectId == projectId)
-            .Select(candidate => new SchedulerCandidate(
-                candidate.TelescopeId,
-                snapshot.ObservationInstants.TryGetValue(candidate.TelescopeId, out var instant) ? instant.TelescopeName : candidate.TelescopeId.ToString(),
-                candidate))
-            .ToArray() ?? [];
-        var statusReasons = StatusReasons(definition.Project, schedulerFacts);
-        // All counts come from one aggregate query instead of loading executions and frame
-        // assessments.
-        var counts = await db.ImagingProjects.AsNoTracking()
-            .Where(item => item.Id == projectId)
-            .Select(item => new
-            {
-                ActiveExecutions = item.Executions.Count(execution => ActiveExecutionStatuses.Contains(execution.Status)),
-                LinkedSessions = item.Sessions.Count(),
-                RejectedFrames = item.Executions.SelectMany(execution => execution.FrameAssessments).Count(assessment => assessment.Decision == ExecutionFrameAssessmentDecision.Rejected),
-                AcceptedFrames = item.Executions.SelectMany(execution => execution.FrameAssessments).Count(assessment => assessment.Decision == ExecutionFrameAssessmentDecision.Accepted),
-                LatestExecutionId = item.Executions.OrderByDescending(execution => execution.CreatedAt).ThenByDescending(execution => execution.Id)
-                    .Select(execution => (Guid?)execution.Id).FirstOrDefault(),
-            })
-            .SingleAsync(ct);
-
-        // Zip pairs the two assignment lists by position and stops at the shorter one. This relies
-        // on both lists coming back in the same order and with the same length. Any extra item on
-        // either side is silently dropped.
-        var assignments = definition.Project.Assignments.Zip(definition.Assignments, (model, row) => new ProjectAssignmentOverviewDto(
-            model.Id,
-            model.TelescopeId,
-            model.TelescopeName,
-            model.Enabled,
-            model.SafetyMonitorId,
-            row.SoftwareUpdatedAt,
-            model.SoftwareEffectiveFrom,
-            model.SoftwareEffectiveUntil,
-            row.Software?.Focuser,
-            row.Software?.Guider,
-            row.Software?.PlateSolver,
-            row.SoftwareIssues.Count > 0,
-            row.SoftwareIssues,
-            row.UnavailableAt,
-            row.UnavailableReason,
-            readiness.EvaluateSoftware(row.Software, model.SoftwareEffectiveFrom, model.SoftwareEffectiveUntil)
-                .Select(result => new ProjectSoftwareReadinessDto(result.Issue, result.Reason))
-                .ToArray())).ToArray();
-        // Goals are paired by position in the same way as assignments, so both goal lists must
-        // share order and length.
-        var goals = definition.Project.Goals.Zip(definition.Goals, (model, row) =>
-        {
-            // A goal whose request JSON cannot be parsed still produces a row. The fallback object
-            // has none of the read keys, so type and filter become null and the numbers become 0.
-            var request = ParseJson(row.LiveRequestJson);
-            return new ProjectGoalDetailDto(
-            model.Id,
-            model.DisplayOrder,
-            model.Name,
-            model.Enabled,
-            model.RequiredCount,
-            model.CompletedCount,
-            model.RemainingCount,
-            model.Percent,
-            request.TryGetProperty("type", out var type) ? type.GetString() : null,
-            request.TryGetProperty("filterName", out var filter) ? filter.GetString() : null,
-            request.TryGetProperty("exposureDurationSeconds", out var exposure) ? exposure.GetDouble() : 0,
-            request.TryGetProperty("gain", out var gain) && gain.TryGetInt32(out var parsedGain) ? parsedGain : 0,
-            request.TryGetProperty("offset", out var offset) && offset.TryGetInt32(out var parsedOffset) ? parsedOffset : 0,
-            request.TryGetProperty("binningX", out var binningX) && binningX.TryGetInt32(out var parsedX) ? parsedX : 0,
-            request.TryGetProperty("binningY", out var binningY) && binningY.TryGetInt32(out var parsedY) ? parsedY : 0,
-            row.SequenceStatus);
-        }).ToArray();
-        var windows = definition.Project.ObservationWindows
-            .Select(item => new ProjectObservationWindowDto(item.Id, item.LocalStartTime, item.Duration, item.TimeZoneId))
-            .ToArray();
-        var targets = progressSummary.Targets.Select(model =>
-        {
-            // Targets are matched by id, not position. A progress target without a definition row
-            // gets no channels, and its panels get no sequence status.
-            var row = definition.Targets.FirstOrDefault(item => item.Id == model.Id);
-            var channels = row?.ChannelPlans.Select(plan => new ProjectTargetChannelPlanDto(
-                plan.Id,
-                plan.StableOrdinal,
-                plan.Name,
-                plan.Enabled,
-                plan.FilterName,
-                plan.ExposureDurationSeconds,
-                plan.Gain,
-                plan.Offset,
-                plan.BinningX,
-                plan.BinningY,
-                plan.RequiredCount,
-                plan.CompletedCount,
-                plan.RemainingCount,
-                plan.Percent,
-                plan.SequenceStatus)).ToArray() ?? [];
-            var panels = model.Panels.Select(panel =>
-            {
-                var panelRow = row?.Panels.FirstOrDefault(item => item.Id == panel.Id);
-                var panelChannels = panelRow?.ChannelProgress.Select(item => new ProjectMosaicPanelSequenceProgressDto(
-                    item.ProjectGoalId,
-                    item.Name,
-                    item.RequiredCount,
-                    item.CompletedCount,
-                    item.RemainingCount,
-                    item.LiveSequenceStatus));
-                return new ProjectMosaicPanelDetailDto(
-                    panel.Id,
-                    panel.GridX,
-                    panel.GridY,
-                    panel.Enabled,
-                    panel.RequiredCount,
-                    panel.CompletedCount,
-                    panel.RemainingCount,
-                    panel.Percent,
-                    panelRow?.SequenceStatus,
-                    panelChannels ?? []);
-            }).ToArray();
-            var geometry = row?.MosaicGeometry;
-            return new ProjectTargetDetailDto(
-                model.Id,
-                model.StableOrdinal,
-                model.DisplayName,
-                model.Mode,
-                model.RightAscensionHours,
-                model.DeclinationDegrees,
-                model.RequiredCount,
-                model.CompletedCount,
-                model.RemainingCount,
-                model.Percent,
-                GridSize(model.Mode, geometry?.PanelCountX, geometry?.MosaicPanelCountX ?? 0),
-                GridSize(model.Mode, geometry?.PanelCountY, geometry?.MosaicPanelCountY ?? 0),
-                geometry?.MosaicPanelSpacingX ?? 0,
-                geometry?.MosaicPanelSpacingY ?? 0,
-                geometry?.MosaicRotationDegrees ?? 0,
-                geometry?.MosaicRotationDirection,
-                progressSummary.Rigs.FirstOrDefault(rig => rig.TelescopeId == model.TelescopeId)?.FirstActiveAt,
-                channels,
-                panels);
-        }).ToArray();
-
-        return new ProjectDetailDto(
-            project.Id,
-            project.Name,
-            project.Description,
-            project.RowVersion,
-            project.Status,
-            project.PreferredTelescopeId,
-            project.CreatedAt,
-            project.UpdatedAt,
-            progressSummary.Executions.Count,
-            counts.LatestExecutionId,
-            counts.ActiveExecutions,
-            progressSummary.Executions.Count(execution => execution.Imaging == ProjectImagingSignal.Failed),
-            counts.LinkedSessions,
-            counts.RejectedFrames,
-            counts.AcceptedFrames,
-            project.EligibilityMode,
-            ReadMinimumAltitude(project.EligibilityConfigJson),
-            project.TrackingSafetyState,
-            project.Blocker,
-            project.LastError,
-            snapshot.SafeIdle,
-            project.LastScheduledAt,
-            progressSummary.Scheduler.EvaluatedAt,
-            progressSummary.Scheduler.Rigs,
-            project.RecurrenceJson,
-            assignments,
-            windows,
-            statusReasons,
-            goals,
-            targets,
-            snapshot.LastSuccessfulPassAt,
-            snapshot.LastError);
+        var cells = await db.ProjectFrameAssessments.AsNoTracking()
+            .Where(item => projectIds.Contains(item.ProjectId))
+            .GroupBy(item => new { item.TargetId, item.GoalId, item.MosaicPanelId })
+            .Select(group => new ProjectStatusFrameCell(group.Key.TargetId, group.Key.GoalId, group.Key.MosaicPanelId,
+                group.Count(item => item.EffectiveDecision == ProjectEffectiveDecision.Accepted),
+                group.Count(item => item.EffectiveDecision == ProjectEffectiveDecision.Rejected)))
+            .ToListAsync(ct);
+        var frames = cells.GroupBy(cell => (cell.TargetId, cell.GoalId))
+            .ToDictionary(group => group.Key, group => (group.Sum(x => x.Accepted), group.Sum(x => x.Rejected), group.ToArray()));
+        // Live intents are armed or exposing; an exposed frame awaits its file.
+        var intents = await db.ProjectCaptureIntents.AsNoTracking()
+            .Where(item => projectIds.Contains(item.Execution.ProjectId))
+            .GroupBy(item => new { item.Execution.ProjectId, item.GoalId })
+            .Select(group => new ProjectStatusIntentCount(group.Key.ProjectId, group.Key.GoalId,
+                group.Count(item => item.State == ProjectCaptureIntentState.Armed
+                    || item.State == ProjectCaptureIntentState.WaitingForSafety
+                    || item.State == ProjectCaptureIntentState.ExposureInProgress),
+                group.Count(item => item.State == ProjectCaptureIntentState.ExposureCompleted)))
+            .ToListAsync(ct);
+        var allocations = await db.ProjectExecutionGoals.AsNoTracking()
+            .Where(item => projectIds.Contains(item.Execution.ProjectId) && ActiveExecutionStatuses.Contains(item.Execution.Status))
+            .GroupBy(item => new { item.Execution.ProjectId, item.GoalId })
+            .Select(group => new { group.Key.ProjectId, group.Key.GoalId,
+                Open = group.Sum(item => item.PlannedFrames - item.CapturedFrames - item.ReleasedFrames) })
+            .ToListAsync(ct);
+        var activeArmed = await db.ProjectCaptureIntents.AsNoTracking()
+            .Where(item => projectIds.Contains(item.Execution.ProjectId) && ActiveExecutionStatuses.Contains(item.Execution.Status)
+                && item.State == ProjectCaptureIntentState.Armed)
+            .GroupBy(item => new { item.Execution.ProjectId, item.GoalId })
+            .Select(group => new { group.Key.ProjectId, group.Key.GoalId, Count = group.Count() })
+            .ToListAsync(ct);
+        var current = await db.ProjectExecutions.AsNoTracking()
+            .Where(item => projectIds.Contains(item.ProjectId) && ActiveExecutionStatuses.Contains(item.Status))
+            .Select(item => new CurrentExecutionRow(item.ProjectId, item.TargetId, new ProjectCurrentExecutionDto(
+                item.Id, item.AssignmentId, item.Assignment.TelescopeId, item.TargetId,
+                item.Target.Label ?? item.Target.SpaceObject.Name, item.MosaicPanelId,
+                item.MosaicPanel == null ? null : item.MosaicPanel.Label, item.Status,
+                item.SequenceInstance == null ? null : item.SequenceInstance.Id,
+                item.CreatedAt, item.StartedAt, item.StopRequestedAt, item.StopReason)))
+            .ToListAsync(ct);
+        return new StatusFacts(
+            frames,
+            intents.ToDictionary(item => (item.ProjectId, item.GoalId)),
+            allocations.ToDictionary(item => (item.ProjectId, item.GoalId), item => Math.Max(0, item.Open)),
+            activeArmed.ToDictionary(item => (item.ProjectId, item.GoalId), item => item.Count),
+            current);
     }
 
     public Task<ProjectProgressDto?> ProgressAsync(Guid projectId, CancellationToken ct = default)
@@ -342,140 +255,55 @@ public sealed partial class ProjectStatusReadService(
         // Only the exact, case-sensitive enum names are accepted. Any other value returns null,
         // the same result as an unknown project, so callers cannot tell the two cases apart.
         if (decision is not null &&
-            decision is not (nameof(ExecutionFrameAssessmentDecision.Accepted) or nameof(ExecutionFrameAssessmentDecision.Rejected)))
+            decision is not (nameof(ProjectEffectiveDecision.Accepted) or nameof(ProjectEffectiveDecision.Rejected)))
         {
             return null;
         }
 
         if (!await ExistsAsync(projectId, ct)) return null;
-        // This is null when the singleton quality profile row does not exist.
-        var globalMetricsCompletedAt = await db.GlobalSequenceQualityProfiles
-            .Where(item => item.Id == GlobalSequenceQualityProfile.SingletonId)
-            .Select(item => (DateTimeOffset?)item.MetricsBackfillCompletedAt)
-            .FirstOrDefaultAsync(ct);
         var (boundedPage, boundedSize) = Page(page, pageSize);
-        var query = db.PhotoQualityAssessments.AsNoTracking()
+        var query = db.ProjectFrameAssessments.AsNoTracking()
             .Where(item => item.ProjectId == projectId);
         // The decision is compared through its enum name, which matches the names checked above.
-        if (decision is not null) query = query.Where(item => item.Decision.ToString() == decision);
-        if (goalId is not null) query = query.Where(item => item.ProjectGoalId == goalId);
+        if (decision is not null)
+        {
+            var wanted = Enum.Parse<ProjectEffectiveDecision>(decision);
+            query = query.Where(item => item.EffectiveDecision == wanted);
+        }
+        if (goalId is not null) query = query.Where(item => item.GoalId == goalId);
         if (targetId is not null) query = query.Where(item => item.TargetId == targetId);
         if (panelId is not null) query = query.Where(item => item.MosaicPanelId == panelId);
         var total = await query.CountAsync(ct);
-        var rows = await query.OrderByDescending(item => item.EvaluatedAt).ThenByDescending(item => item.PhotoId)
+        var rows = await query.OrderByDescending(item => item.EvaluatedAt ?? item.CreatedAt).ThenByDescending(item => item.PhotoId)
             .Skip((boundedPage - 1) * boundedSize).Take(boundedSize)
-            .Select(item => new ProjectFrameDecisionDto(
-                item.PhotoId,
-                item.SessionId,
-                item.Photo.BucketId,
-                item.ExecutionId,
-                item.ProjectGoalId,
-                item.TargetId,
+            .Join(db.Photos.AsNoTracking(), item => item.PhotoId, photo => photo.Id, (item, photo) => new
+            {
+                item.Id, item.PhotoId, item.ExecutionId, item.GoalId, item.TargetId,
+                TargetLabel = item.Target.Label ?? item.Target.SpaceObject.Name,
                 item.MosaicPanelId,
-                item.Metrics != null ? (DateTimeOffset?)item.Metrics.UpdatedAt : null,
-                item.Decision,
-                item.EvaluatedAt,
-                item.MetricSchemaVersion,
-                item.ReasonsJson,
-                item.TargetVersionId,
-                item.PanelVersionId,
-                item.Photo.ThumbnailPath.Value))
+                PanelLabel = item.MosaicPanel == null ? null : item.MosaicPanel.Label,
+                item.Goal.ChannelId,
+                ChannelCode = item.Goal.Channel.Code ?? item.Goal.Channel.Name,
+                item.AutomaticDecision, item.ManualOverride, item.EffectiveDecision, item.ReasonCodesJson,
+                item.StarCount, item.FwhmPixels, item.FwhmArcseconds, item.Eccentricity,
+                SessionId = photo.PhotoBucket == null ? (Guid?)null : photo.PhotoBucket.SessionId,
+                photo.PhotoBucketId, photo.FileName, photo.CapturedAt, photo.DiscoveredAt,
+                photo.DownloadStatus, photo.ThumbnailStatus, photo.ThumbnailPath, photo.IsApproved,
+            })
             .ToListAsync(ct);
         IReadOnlyList<ProjectFrameDecisionDto> materialized = rows
-            .Select(item => Project.Services.ProjectQualityAssessmentService.CurrentOutcome(
-                item.Decision,
-                item.FileName,
-                item.MetricsUpdatedAt,
-                item.MetricSchemaVersion,
-                globalMetricsCompletedAt))
+            .Select(item =>
+            {
+                var codes = ParseCodes(item.ReasonCodesJson);
+                return new ProjectFrameDecisionDto(item.Id, item.PhotoId, item.ExecutionId, item.GoalId, item.TargetId,
+                    item.TargetLabel, item.MosaicPanelId, item.PanelLabel ?? string.Empty, item.ChannelId, item.ChannelCode,
+                    item.AutomaticDecision, item.ManualOverride, item.EffectiveDecision, codes, codes.Select(DescribeReason).ToArray(),
+                    item.StarCount, item.FwhmPixels, item.FwhmArcseconds, item.Eccentricity, item.SessionId, item.PhotoBucketId,
+                    item.FileName, item.CapturedAt, item.DiscoveredAt, item.DownloadStatus, item.ThumbnailStatus,
+                    item.ThumbnailStatus == ThumbnailStatus.Generated && item.ThumbnailPath != null, item.IsApproved);
+            })
             .ToArray();
         return new ProjectPageDto<ProjectFrameDecisionDto>(materialized, boundedPage, boundedSize, total);
-    }
-
-    public async Task<ProjectEligibilityDto?> EligibilityAsync(Guid projectId, CancellationToken ct = default)
-    {
-        var project = await db.ImagingProjects.AsNoTracking()
-            .Where(item => item.Id == projectId)
-            .Select(item => new { item.Id, item.Status, item.EligibilityMode, item.EligibilityConfigJson })
-            .SingleOrDefaultAsync(ct);
-        if (project is null) return null;
-        var targets = await db.ProjectTargets.AsNoTracking().Where(item => item.ProjectId == projectId)
-            .Select(item => new
-            {
-                item.Id,
-                item.DisplayName,
-                item.TelescopeId,
-                constraints = item.Constraints.Select(constraint => new { constraint.Id, constraint.TypeId }).ToArray(),
-            })
-            .ToArrayAsync(ct);
-        var schedulerFacts = scheduler.Snapshot.Scheduler?.Evaluations
-            .Where(candidate => candidate.ProjectId == projectId)
-            .Select(candidate => new SchedulerCandidate(
-                candidate.TelescopeId,
-                scheduler.Snapshot.ObservationInstants.TryGetValue(candidate.TelescopeId, out var instant)
-                    ? instant.TelescopeName
-                    : candidate.TelescopeId.ToString(),
-                candidate))
-            .ToArray() ?? [];
-        var assignments = await db.ProjectAssignments.AsNoTracking().Where(item => item.ProjectId == projectId)
-            .Select(item => new { item.Enabled, item.SoftwareAssessment })
-            .ToArrayAsync(ct);
-        // Targets missing mosaic geometry are counted as one issue, not one issue per target.
-        var missingGeometry = await db.ProjectTargets.AsNoTracking().Where(item => item.ProjectId == projectId && item.MosaicGeometry == null).CountAsync(ct);
-        var missingMetadata = await db.ProjectTargetChannelPlans.AsNoTracking().Where(item => item.Target.ProjectId == projectId && item.MetadataJson == null).CountAsync(ct);
-        var telescopeFacts = await db.ProjectAssignments.AsNoTracking().Where(item => item.ProjectId == projectId)
-            .Join(db.Telescopes.AsNoTracking(), item => item.TelescopeId, item => item.Id, (item, telescope) => (Guid?)telescope.Id)
-            .ToArrayAsync(ct);
-        var issues = new List<ProjectConfigurationIssueDto>();
-        if (project.Status != ImagingProjectStatus.Active) issues.Add(new(ProjectConfigurationIssueCode.ProjectInactive, "Project status", $"Project status is {project.Status}"));
-        if (targets.Length == 0) issues.Add(new(ProjectConfigurationIssueCode.NoTargets, "Project", "No target is enabled for scheduling"));
-        if (missingGeometry > 0) issues.Add(new(ProjectConfigurationIssueCode.MissingGeometry, "Mosaic target", "Mosaic target geometry is missing"));
-        if (missingMetadata > 0) issues.Add(new(ProjectConfigurationIssueCode.MissingMetadata, "Channel metadata", "Channel metadata requires refresh"));
-        foreach (var target in targets)
-        {
-            // An empty string means the target's telescope has a matching assignment and telescope
-            // row. Any non-empty value both triggers the issue and becomes its message prefix.
-            var telescopeName = telescopeFacts.Contains(target.TelescopeId) ? "" : "Assigned telescope, ";
-            if (telescopeName.Length > 0) issues.Add(new(ProjectConfigurationIssueCode.MissingImagingTelescope, target.DisplayName, $"{telescopeName}Disabled at target"));
-            var schedulerCandidate = schedulerFacts.FirstOrDefault(candidate => candidate.TelescopeId == target.TelescopeId);
-            foreach (var constraint in target.constraints)
-            {
-                // A null result means the scheduler has no verdict for this constraint. Either
-                // there is no candidate for the telescope, or evaluation stopped before reaching
-                // it.
-                ProjectConstraintEvaluationResult? result = schedulerCandidate?.Candidate.Constraints?.FirstOrDefault(item => item.ConstraintId == constraint.Id);
-                if (result is null)
-                {
-                    issues.Add(new ProjectConfigurationIssueDto(
-                        ProjectConfigurationIssueCode.SchedulerConstraintUnknown,
-                        "Constraint evaluation",
-                        $"{target.DisplayName}: constraint was not reached because {schedulerCandidate?.Candidate.Summary ?? "no current scheduler pass exists"}."));
-                    continue;
-                }
-                // Satisfied constraints add nothing. Unsatisfied ones and any other verdict are
-                // reported under different codes.
-                if (result.Verdict == ProjectConstraintVerdict.Satisfied) continue;
-                if (result.Verdict == ProjectConstraintVerdict.Unsatisfied)
-                {
-                    issues.Add(new(ProjectConfigurationIssueCode.SchedulerConstraintUnsatisfied, "Constraint", $"{target.DisplayName}: {result.Summary}"));
-                }
-                else
-                {
-                    issues.Add(new(ProjectConfigurationIssueCode.SchedulerConstraintUnknown, "Constraint", $"{target.DisplayName}: {result.Summary}"));
-                }
-            }
-        }
-        for (var index = 0; index < assignments.Length; index++)
-        {
-            // Assignments are numbered from 1 in messages, in the order the query returned them.
-            if (!assignments[index].Enabled) issues.Add(new(ProjectConfigurationIssueCode.MissingImagingTelescope, "Assignment", $"Assignment {index + 1} is disabled"));
-            foreach (var reason in readiness.EvaluateSoftware(assignments[index].SoftwareAssessment))
-            {
-                issues.Add(new(ProjectConfigurationIssueCode.MissingSoftware, $"Assignment {index + 1}", reason.Reason));
-            }
-        }
-        // The project counts as eligible only when no issue of any kind was collected.
-        return new ProjectEligibilityDto(projectId, issues, issues.Count == 0);
     }
 
     public ProjectSchedulerStatusDto Scheduler() => new(
@@ -521,20 +349,6 @@ public sealed partial class ProjectStatusReadService(
             // TryGetProperty on the result. A malformed planned request or goal request therefore
             // shows as an object with only "version".
             return JsonDocument.Parse("{\"version\":1}").RootElement.Clone();
-        }
-    }
-
-    private static IReadOnlyList<string> ParseCodes(string json)
-    {
-        try
-        {
-            // A JSON null literal deserializes to null and becomes an empty list. Malformed JSON
-            // becomes a single placeholder code.
-            return JsonSerializer.Deserialize<string[]>(json) ?? [];
-        }
-        catch (JsonException)
-        {
-            return ["AssessmentReasonUnreadable"];
         }
     }
 

@@ -150,7 +150,7 @@ public sealed class ProjectTelescopeAuthorizationReader
                 Render(SequenceInstanceOrigin.TelescopeGetReady),
                 Render(SequenceInstanceOrigin.ProjectSafeIdle),
                 telescope.GetReadyError,
-                procedures?.GetReady is { Mode: TelescopeProcedureMode.Native } getReady
+                procedures?.GetReady is { Mode: TelescopeProcedureMode.Steps } getReady
                     && getReady.Steps.Contains("CheckPolarAlignment")
                     ? PolarAlignmentCheckState.Of(telescope).ToDto()
                     : null);

@@ -58,13 +58,17 @@ public sealed class GaiaCatalogProvisioner
 
     private readonly IHubContext<IxvoRiaHub> _hub;
     private readonly ILogger<GaiaCatalogProvisioner> _logger;
+    /// <summary>IxvoRia:StarCatalogUrl, else <see cref="ArchiveUrl"/>; the SHA-256 pin applies either way.</summary>
+    private readonly string _archiveUrl;
     private readonly object _gate = new();
     private GaiaCatalogState _state;
 
-    public GaiaCatalogProvisioner(IHubContext<IxvoRiaHub> hub, ILogger<GaiaCatalogProvisioner> logger)
+    public GaiaCatalogProvisioner(IHubContext<IxvoRiaHub> hub, ILogger<GaiaCatalogProvisioner> logger,
+        Microsoft.Extensions.Options.IOptions<AppSettings> settings)
     {
         _hub = hub;
         _logger = logger;
+        _archiveUrl = string.IsNullOrWhiteSpace(settings.Value.StarCatalogUrl) ? ArchiveUrl : settings.Value.StarCatalogUrl;
         Directory.CreateDirectory(CatalogDirectory);
         _state = Installed
             ? new GaiaCatalogState("Ready", 100, null, CatalogPath, FileLength(CatalogPath))
@@ -161,7 +165,7 @@ public sealed class GaiaCatalogProvisioner
         // A complete archive skips the network and goes straight to verification.
         if (existing >= ArchiveBytes) return;
 
-        using var request = new HttpRequestMessage(HttpMethod.Get, ArchiveUrl);
+        using var request = new HttpRequestMessage(HttpMethod.Get, _archiveUrl);
         if (existing > 0)
         {
             request.Headers.Range = new RangeHeaderValue(existing, null);

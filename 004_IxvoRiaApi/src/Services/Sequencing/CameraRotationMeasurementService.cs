@@ -5,7 +5,6 @@ using IxvoRia.Api.Drivers.Sequencing;
 using IxvoRia.Api.Models;
 using IxvoRia.Api.Services.Projects;
 using IxvoRia.Api.Services.Provisioning;
-using FitsReader;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 
@@ -106,7 +105,7 @@ public sealed class CameraRotationMeasurementService(
         var captured = paths.ToAbsolute(photo.LocalPath)
             ?? throw new InvalidOperationException("The rotation-check frame has no local file.");
 
-        var headers = FitsReader.FitsReader.ReadHeadersOnly(captured);
+        var headers = FitsReader.ReadHeadersOnly(captured);
         // A frame whose headers already carry an orientation is used as is, skipping the solver
         // and the workspace.
         if (MetadataIndexingService.ExtractCameraRotationDegrees(headers) is { } existing)
@@ -144,7 +143,7 @@ public sealed class CameraRotationMeasurementService(
             if (!File.Exists(solved))
                 throw new InvalidOperationException(DescribeSolveFailure(sirilOutput, catalog));
 
-            var solvedHeaders = FitsReader.FitsReader.ReadHeadersOnly(solved);
+            var solvedHeaders = FitsReader.ReadHeadersOnly(solved);
             return MetadataIndexingService.ExtractCameraRotationDegrees(solvedHeaders)
                 ?? throw new InvalidOperationException("The plate solve completed, but no usable camera orientation was written to the result.");
         }

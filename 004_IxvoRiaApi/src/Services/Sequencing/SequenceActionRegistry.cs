@@ -123,7 +123,7 @@ public sealed class SequenceActionRegistry
         // that input.
         var enabled = descriptor.CapabilityEnabledParameter;
         if (enabled is not null && !descriptor.Parameters.Any(parameter =>
-                parameter.Direction == ParameterDirection.Input
+                parameter.Direction == ParameterDirection.In
                 && parameter.Name == enabled
                 && parameter.Type == "Bool"))
         {

@@ -9,12 +9,12 @@ public sealed record SequenceActionDescriptor(
     string DisplayName,
     string IconHint,
     string Description,
-    IReadOnlyList<SequenceParameterDescriptor> Parameters,
-    IReadOnlyList<string> OutPorts,
-    RestartPolicy RestartPolicy,
-    bool RequiresRig,
-    bool AllowsDynamicParameters,
-    string ConfigSchemaJson,
+    IReadOnlyList<SequenceParameterDescriptor>? Parameters = null,
+    IReadOnlyList<string>? OutPorts = null,
+    RestartPolicy RestartPolicy = RestartPolicy.Rerun,
+    bool RequiresRig = false,
+    bool AllowsDynamicParameters = false,
+    string? ConfigSchemaJson = null,
     // The rig operation this action performs; null when the action has none.
     string? RequiredOperation = null,
     // Distinguishes "run once then move on" (Action) from "wait for an ongoing
@@ -23,7 +23,17 @@ public sealed record SequenceActionDescriptor(
     WatcherInterruptionPolicy WatcherInterruption = WatcherInterruptionPolicy.DeferUntilComplete,
     // The boolean config parameter that enables this action's rig operation;
     // null when there is no such toggle.
-    string? CapabilityEnabledParameter = null);
+    string? CapabilityEnabledParameter = null)
+{
+    /// <summary>No parameters when none are declared.</summary>
+    public IReadOnlyList<SequenceParameterDescriptor> Parameters { get; init; } = Parameters ?? [];
+
+    /// <summary>The single <c>Out</c> port when none are declared.</summary>
+    public IReadOnlyList<string> OutPorts { get; init; } = OutPorts ?? SequencePorts.Single;
+
+    /// <summary>An action that names a device operation drives the rig.</summary>
+    public bool RequiresRig { get; init; } = RequiresRig || RequiredOperation is not null;
+}
 
 /// <summary>Output of a successful action step. The runner advances along the child step whose parentPort == OutPort.</summary>
 public sealed record SequenceActionResult(

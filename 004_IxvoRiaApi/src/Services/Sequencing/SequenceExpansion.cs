@@ -342,7 +342,8 @@ public static class SequenceExpansion
                 caller.Id,
                 SequenceBindingDirection.Out,
                 slot.Name,
-                variableIds[v.Id]));
+                variableIds[v.Id],
+                null));
         }
 
         // Out of it: the exit reads each output from the nested sequence's output variable.
@@ -354,7 +355,8 @@ public static class SequenceExpansion
                 exit.Id,
                 SequenceBindingDirection.In,
                 slot.Name,
-                variableIds[v.Id]));
+                variableIds[v.Id],
+                null));
         }
 
         // Calls inside the nested sequence are spliced in turn, one level deeper.

@@ -13,6 +13,6 @@ public sealed record SequenceParameterDescriptor(
     string Name,
     ParameterDirection Direction,
     string Type,
-    bool Required,
+    bool Required = false,
     string? DefaultValueJson = null,
     string? Description = null);

@@ -2,7 +2,6 @@ using System.Text.Json;
 using IxvoRia.Api.Data;
 using IxvoRia.Api.Models;
 using IxvoRia.Api.Models.Sequencing;
-using IxvoRia.Api.Tasks;
 using Microsoft.EntityFrameworkCore;
 
 namespace IxvoRia.Api.Services.Sequencing;

@@ -1,4 +1,5 @@
 using IxvoRia.Api.DTOs;
+using IxvoRia.Api.Models.Sequencing;
 
 namespace IxvoRia.Api.Services.Sequencing;
 
@@ -11,7 +12,7 @@ public static class SequenceStartInputs
     /// The ids of the variables a definition reads as inputs.
     /// </summary>
     /// <remarks>
-    /// Only <see cref="SequenceBindingDirection.Read"/> bindings that name a
+    /// Only <see cref="SequenceBindingDirection.In"/> bindings that name a
     /// variable are counted.
     /// </remarks>
     public static HashSet<Guid> ReadVariableIds(SequenceDefinitionDto definition)
@@ -21,7 +22,7 @@ public static class SequenceStartInputs
         // Null bindings count as none, giving an empty set; duplicate variable ids collapse into
         // one entry.
         return (definition.Bindings ?? [])
-            .Where(binding => binding.Direction == SequenceBindingDirection.Read
+            .Where(binding => binding.Direction == SequenceBindingDirection.In
                               && binding.VariableId is not null)
             .Select(binding => (Guid)binding.VariableId!)
             .ToHashSet();
@@ -40,7 +41,7 @@ public static class SequenceStartInputs
 
         // Only all three together refuse a start: inline scope, no default, and read by a binding.
         // Variables in any other scope, or with a default, never block it.
-        return variable.Scope == SequenceScope.Inline
+        return variable.Scope == SequenceVariableScope.Local
                && variable.DefaultValueJson is null
                && read.Contains(variable.Id)
             ? $"This sequence needs a value for '{variable.Name}' before it can start."

@@ -11,6 +11,10 @@ public static class SequenceValueTypes
     public const string String = "String";
     public const string DateTime = "DateTime";
 
+    /// <summary>Complex types the built-in actions declare (registered by the value-type registry).</summary>
+    public const string ObjectCoordinates = SequenceValueTypeRegistry.ObjectCoordinatesType;
+    public const string CenteringSettings = SequenceValueTypeRegistry.CenteringSettingsType;
+
     /// <summary>
     /// Lists the same five names that IsPrimitive accepts; keep the two in step.
     /// </summary>

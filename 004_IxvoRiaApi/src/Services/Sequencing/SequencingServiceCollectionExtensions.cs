@@ -1,5 +1,3 @@
-using IxvoRia.Api.Catalogs;
-using IxvoRia.Api.Core.Taskboard;
 using IxvoRia.Api.Data;
 using IxvoRia.Api.Drivers.AsiAir.Sequencing;
 using IxvoRia.Api.Drivers.Indigo;

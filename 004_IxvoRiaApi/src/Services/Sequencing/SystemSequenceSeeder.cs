@@ -140,24 +140,24 @@ public sealed class SystemSequenceSeeder
 
         // Every reference below is minted under the same scope, so link and binding item ids match
         // the item ids minted here.
-        sequence.Items = [.. authored.Items.Select(i => i with { Id = Mint(scope, i.Id) })];
+        sequence = sequence with { Items = [.. authored.Items.Select(i => i with { Id = Mint(scope, i.Id) })] };
         // A link's id is hashed from its minted source item and its port name, with a null port
         // treated as "". The link's own authored id plays no part.
-        sequence.Links = [.. authored.Links.Select(
+        sequence = sequence with { Links = [.. authored.Links.Select(
             l => l with
             {
                 Id = Derive(scope, [.. Mint(scope, l.FromItemId).ToByteArray(), .. Encoding.UTF8.GetBytes(l.FromPort ?? "")]),
                 FromItemId = Mint(scope, l.FromItemId),
                 ToItemId = Mint(scope, l.ToItemId)
-            })];
-        sequence.Variables = [.. authored.Variables.Select(v => v with { Id = Mint(scope, v.Id) })];
+            })] };
+        sequence = sequence with { Variables = [.. authored.Variables.Select(v => v with { Id = Mint(scope, v.Id) })] };
         // A binding with no variable keeps a null VariableId.
-        sequence.Bindings = [.. authored.Bindings.Select(b => b with
+        sequence = sequence with { Bindings = [.. authored.Bindings.Select(b => b with
         {
             Id = Mint(scope, b.Id),
             SequenceItemId = Mint(scope, b.SequenceItemId),
             VariableId = b.VariableId is { } vId ? Mint(scope, vId) : null
-        })];
+        })] };
         return sequence;
     }
 

@@ -255,10 +255,10 @@ public sealed class AsiAirEventDispatcher
 
         _guidingSink.Submit(telescopeId, new GuideSample(
             Frame:         step.Frame,
-            TimeSec:       step.Time,
-            RaDistanceRaw: step.RaDistanceRaw,
-            DecDistanceRaw: step.DecDistanceRaw,
-            AvgDist:       step.AvgDist,
+            Time:          step.Time,
+            RaErrorArcsec: step.RaDistanceRaw,
+            DecErrorArcsec: step.DecDistanceRaw,
+            AvgDistArcsec: step.AvgDist,
             Snr:           step.Snr,
             IsSettle:      step.IsSettle,
             IsDither:      step.IsDither));

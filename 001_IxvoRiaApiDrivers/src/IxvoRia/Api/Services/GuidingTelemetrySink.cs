@@ -44,8 +44,8 @@ internal sealed class GuidingTelemetrySink : IGuidingTelemetrySink
     /// Overwrites any earlier value; it stays in force until Reset, so stale controller figures
     /// outlive later samples.
     /// </summary>
-    public void SubmitRms(Guid telescopeId, double raArcsec, double decArcsec, double totalArcsec) =>
-        _controllerRms[telescopeId] = new ControllerRms(raArcsec, decArcsec, totalArcsec);
+    public void SubmitRms(Guid telescopeId, double rmsRa, double rmsDec, double rmsTotal) =>
+        _controllerRms[telescopeId] = new ControllerRms(rmsRa, rmsDec, rmsTotal);
 
     /// <summary>
     /// Clears both sources so a fresh session falls back to buffered RMS.
@@ -106,8 +106,8 @@ internal sealed class GuidingTelemetrySink : IGuidingTelemetrySink
         var snap = GetSnapshot(telescopeId);
         _events.Publish("GuidingUpdate", new GuidingUpdateEvent(
             TelescopeId:    telescopeId,
-            GuideFrame:     s.Frame,
-            GuideTimeSec:   s.Time,
+            Frame:          s.Frame,
+            Time:           s.Time,
             RaErrorArcsec:  s.RaErrorArcsec,
             DecErrorArcsec: s.DecErrorArcsec,
             RaRmsArcsec:    snap.RaRmsArcsec,

@@ -15,7 +15,7 @@ public interface IGuidingTelemetrySink
     /// by the receiver.
     /// </summary>
     void Submit(Guid telescopeId, GuideSample sample);
-    void SubmitRms(Guid telescopeId, double raArcsec, double decArcsec, double totalArcsec);
+    void SubmitRms(Guid telescopeId, double rmsRa, double rmsDec, double rmsTotal);
     /// <summary>
     /// Clears that telescope's state, for example between guiding sessions.
     /// </summary>

@@ -71,7 +71,7 @@ public sealed class AltitudeWindowConstraintEvaluator(TimeProvider timeProvider)
             // Only the first validation issue is reported, and its code becomes the evaluation's
             // issue code.
             var issue = design.Errors[0];
-            return Result(ProjectConstraintVerdict.Error, ProjectConstraintJson.EmptyFacts, issue.Message, default, default, issue.Code);
+            return Result(ProjectConstraintVerdict.Unknown, ProjectConstraintJson.EmptyFacts, issue.Message, default, default, issue.Code);
         }
 
         // Validate has returned no errors, so config is a JSON object holding both required
@@ -96,7 +96,7 @@ public sealed class AltitudeWindowConstraintEvaluator(TimeProvider timeProvider)
                 timelineAware = false,
                 calculatedAt = now
             }, SequenceValueTypeRegistry.JsonOptions);
-            return Result(ProjectConstraintVerdict.Error, inputs, $"Set the observing-site latitude and longitude for '{context.TelescopeName}' before this altitude constraint can be evaluated.", default, default, "ObservingSiteMissing");
+            return Result(ProjectConstraintVerdict.Unknown, inputs, $"Set the observing-site latitude and longitude for '{context.TelescopeName}' before this altitude constraint can be evaluated.", default, default, "ObservingSiteMissing");
         }
 
         var currentAltitude = AltitudeSolver.AltitudeDegrees(context.Target, site, now);

@@ -238,7 +238,7 @@ public sealed class DarknessConstraintEvaluator(TimeProvider timeProvider) : IPr
                 : $"Inside the configured window for {requirement.DisplayName()}" +
                     (active.End is not null ? $" until {active.End:O}." : ".");
             return Result(
-                active is null ? ProjectConstraintVerdict.NotSatisfied : ProjectConstraintVerdict.Satisfied,
+                active is null ? ProjectConstraintVerdict.Unsatisfied : ProjectConstraintVerdict.Satisfied,
                 facts,
                 summary,
                 nextSatisfiedAt: active is null ? upcoming?.Start : now,
@@ -290,7 +290,7 @@ public sealed class DarknessConstraintEvaluator(TimeProvider timeProvider) : IPr
             ? " It does not get dark enough in the next 24 hours."
             : $" It is next dark enough at {nextSatisfiedAt.Value:O}.";
         return Result(
-            ProjectConstraintVerdict.NotSatisfied,
+            ProjectConstraintVerdict.Unsatisfied,
             facts2,
             $"The Sun is {FormatDegrees(-sunAltitudeDegrees)} " +
                 $"{(sunAltitudeDegrees >= 0 ? "above" : "below")} the horizon; this Project captures only " +

@@ -412,7 +412,7 @@ public static class ProjectSequenceValueCodecs
         var dither = DecodeDither(ditherJson);
         // Dither enabled together with guidingPolicy Off is rejected. WhenAvailable and Required
         // both pass.
-        if (dither.Enabled && guiding == ProjectSubsystemPolicy.Off)
+        if (dither.Enabled && guiding == ProjectSubsystemPolicy.Disabled)
             Fail($"{SequenceValueTypeRegistry.ProjectAcquisitionSettingsCustomType} cannot enable dithering while guidingPolicy is Off.");
 
         var autofocus = ReadPolicy(

@@ -16,16 +16,14 @@ public sealed class AnnotationAction : ISequenceAction
     public const string ActionTypeId = "Annotation";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionType: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Utility",
         DisplayName: "Note",
-        Icon: "sticky-note",
+        IconHint: "sticky-note",
         Description: "A note on the canvas. Does nothing when the sequence runs.",
         Parameters: [],
-        OutputPorts: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        MutatesEquipment: false,
-        UsesResources: false,
         ConfigSchemaJson: new SequenceConfigSchema(
             [
                 new SequenceFieldSchema(

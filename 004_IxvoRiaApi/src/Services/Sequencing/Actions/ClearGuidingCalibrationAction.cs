@@ -21,10 +21,10 @@ public sealed class ClearGuidingCalibrationAction : ISequenceAction
     /// run needs it.
     /// </summary>
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionType: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Guiding",
         DisplayName: "Guiding: Clear Calibration",
-        Icon: "eraser",
+        IconHint: "eraser",
         Description:
             "Discards the guider's stored calibration, so that guiding calibrates from scratch " +
             "the next time it starts. A guider that is still guiding is stopped first; guiding is " +
@@ -33,13 +33,11 @@ public sealed class ClearGuidingCalibrationAction : ISequenceAction
         [
             ConditionalEquipmentAction.Enabled("Skip clearing the calibration when false.")
         ],
-        OutputPorts: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        MutatesEquipment: true,
-        UsesResources: false,
-        RequiredCapability: "Guiding.ClearCalibration",
-        WatcherInterruptionPolicy: WatcherInterruptionPolicy.DeferUntilComplete,
-        EnableParameter: ConditionalEquipmentAction.EnabledParameter);
+        RequiredOperation: "Guiding.ClearCalibration",
+        WatcherInterruption: WatcherInterruptionPolicy.DeferUntilComplete,
+        CapabilityEnabledParameter: ConditionalEquipmentAction.EnabledParameter);
 
     public async Task<SequenceActionResult> ExecuteAsync(SequenceActionContext ctx, CancellationToken ct)
     {

@@ -23,10 +23,10 @@ public sealed class CoolCameraAction : ISequenceAction
     public const int DefaultTimeoutMinutes = CameraTemperatureParameters.DefaultTimeoutMinutes;
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionType: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Camera",
         DisplayName: "Camera: Set Temperature",
-        Icon: "snowflake",
+        IconHint: "snowflake",
         Description:
             "Sets the cooling set-point and carries straight on — the sequence does not wait. Use " +
             "'Wait For Temperature' later, before the first light frame.",
@@ -35,11 +35,9 @@ public sealed class CoolCameraAction : ISequenceAction
             CameraTemperatureParameters.Target(
                 "The sensor temperature to cool to, in degrees Celsius.")
         ],
-        OutputPorts: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        MutatesEquipment: true,
-        UsesResources: false,
-        RequiredCapability: "Camera.SetTemperature");
+        RequiredOperation: "Camera.SetTemperature");
 
     public async Task<SequenceActionResult> ExecuteAsync(SequenceActionContext ctx, CancellationToken ct)
     {

@@ -12,10 +12,10 @@ public sealed class DitherAction : ISequenceAction
     public const string ActionTypeId = "GuidingDither";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionType: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Guiding",
         DisplayName: "Guiding: Dither",
-        Icon: "shuffle",
+        IconHint: "shuffle",
         Description:
             "Moves the guider's lock position a little and waits until guiding has settled again. "
           + "On a NINA rig this goes through PHD2, which must be running.",
@@ -25,13 +25,11 @@ public sealed class DitherAction : ISequenceAction
                 "Skip this dither when false."),
             DitherParameters.Descriptor(enabledByDefault: true)
         ],
-        OutputPorts: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Fail,
-        MutatesEquipment: true,
-        UsesResources: false,
-        RequiredCapability: "Guiding.Dither",
-        WatcherInterruptionPolicy: WatcherInterruptionPolicy.DeferUntilComplete,
-        EnableParameter: ConditionalEquipmentAction.EnabledParameter);
+        RequiredOperation: "Guiding.Dither",
+        WatcherInterruption: WatcherInterruptionPolicy.DeferUntilComplete,
+        CapabilityEnabledParameter: ConditionalEquipmentAction.EnabledParameter);
 
     public async Task<SequenceActionResult> ExecuteAsync(SequenceActionContext ctx, CancellationToken ct)
     {

@@ -9,13 +9,13 @@ namespace IxvoRia.Api.Services.Sequencing.Actions;
 public sealed class EndAction : ISequenceAction
 {
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionType: "End",
+        TypeId: "End",
         Category: "Control Flow",
         DisplayName: "End",
-        Icon: "flag",
+        IconHint: "flag",
         Description: "Where the sequence finishes. Reaching it completes the run and publishes its outputs.",
         Parameters: [],
-        OutputPorts: SequencePorts.Terminal);
+        OutPorts: SequencePorts.Terminal);
 
     /// <summary>
     /// The engine completes the run when it reaches End, so this method is not meant to run; if it

@@ -12,17 +12,15 @@ public sealed class FlatPanelCloseAction : ISequenceAction
     public const string ActionTypeId = "FlatPanelClose";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionType: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Flat Panel",
         DisplayName: "Flat Panel: Close",
-        Icon: "panel-top-close",
+        IconHint: "panel-top-close",
         Description: "Closes the flat panel's cover and waits until the panel reports it closed.",
         Parameters: [],
-        OutputPorts: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        MutatesEquipment: true,
-        UsesResources: false,
-        RequiredCapability: "FlatPanel.CloseCover");
+        RequiredOperation: "FlatPanel.CloseCover");
 
     public async Task<SequenceActionResult> ExecuteAsync(SequenceActionContext ctx, CancellationToken ct)
     {

@@ -12,17 +12,15 @@ public sealed class FlatPanelLightOffAction : ISequenceAction
     public const string ActionTypeId = "FlatPanelLightOff";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionType: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Flat Panel",
         DisplayName: "Flat Panel: Turn Light Off",
-        Icon: "lightbulb-off",
+        IconHint: "lightbulb-off",
         Description: "Switches the flat panel's light off and waits until the panel reports it off.",
         Parameters: [],
-        OutputPorts: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        MutatesEquipment: true,
-        UsesResources: false,
-        RequiredCapability: "FlatPanel.LightOff");
+        RequiredOperation: "FlatPanel.LightOff");
 
     public async Task<SequenceActionResult> ExecuteAsync(SequenceActionContext ctx, CancellationToken ct)
     {

@@ -14,31 +14,29 @@ public sealed class FlatPanelLightOnAction : ISequenceAction
     public const string BrightnessParameter = "Brightness";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionType: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Flat Panel",
         DisplayName: "Flat Panel: Turn Light On",
-        Icon: "lightbulb",
+        IconHint: "lightbulb",
         Description: "Switches the flat panel's light on at a brightness and waits until the panel confirms it.",
         Parameters:
         [
             new SequenceParameterDescriptor(
-                BrightnessParameter, ParameterDirection.In, "Int", IsRequired: true,
+                BrightnessParameter, ParameterDirection.In, "Int", Required: true,
                 DefaultValueJson: null,
                 Description: "Brightness in the flat panel's own units — for example up to 255 on "
                              + "many panels. Any whole number of 1 or more; a value above what the "
                              + "panel can do is applied as its maximum."),
 
             new SequenceParameterDescriptor(
-                BrightnessParameter, ParameterDirection.Out, "Int", IsRequired: false,
+                BrightnessParameter, ParameterDirection.Out, "Int", Required: false,
                 DefaultValueJson: null,
                 Description: "The brightness the panel reports once the light is on, which differs "
                              + "from the value asked for when the panel applied its own limit.")
         ],
-        OutputPorts: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        MutatesEquipment: true,
-        UsesResources: false,
-        RequiredCapability: "FlatPanel.LightOn");
+        RequiredOperation: "FlatPanel.LightOn");
 
     public async Task<SequenceActionResult> ExecuteAsync(SequenceActionContext ctx, CancellationToken ct)
     {

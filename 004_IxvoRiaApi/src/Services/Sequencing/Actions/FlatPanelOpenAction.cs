@@ -12,17 +12,15 @@ public sealed class FlatPanelOpenAction : ISequenceAction
     public const string ActionTypeId = "FlatPanelOpen";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionType: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Flat Panel",
         DisplayName: "Flat Panel: Open",
-        Icon: "panel-top-open",
+        IconHint: "panel-top-open",
         Description: "Opens the flat panel's cover and waits until the panel reports it open.",
         Parameters: [],
-        OutputPorts: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        MutatesEquipment: true,
-        UsesResources: false,
-        RequiredCapability: "FlatPanel.OpenCover");
+        RequiredOperation: "FlatPanel.OpenCover");
 
     public async Task<SequenceActionResult> ExecuteAsync(SequenceActionContext ctx, CancellationToken ct)
     {

@@ -12,17 +12,15 @@ public sealed class GoHomeAction : ISequenceAction
     public const string ActionTypeId = "MountGoHome";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionType: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Mount",
         DisplayName: "Mount: Go Home",
-        Icon: "house",
+        IconHint: "house",
         Description: "Sends the mount to its home position and waits until it arrives.",
         Parameters: [],
-        OutputPorts: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        MutatesEquipment: true,
-        UsesResources: false,
-        RequiredCapability: "Mount.GoHome");
+        RequiredOperation: "Mount.GoHome");
 
     public async Task<SequenceActionResult> ExecuteAsync(SequenceActionContext ctx, CancellationToken ct)
     {

@@ -17,19 +17,19 @@ public sealed class IfAction : ISequenceAction
     public const string ConditionParameter = "Condition";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionType: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Control Flow",
         DisplayName: "If",
-        Icon: "git-branch",
+        IconHint: "git-branch",
         Description: "Takes the True branch when its condition holds, otherwise the False branch.",
         Parameters:
         [
             new SequenceParameterDescriptor(
-                ConditionParameter, ParameterDirection.In, "Bool", IsRequired: true,
+                ConditionParameter, ParameterDirection.In, "Bool", Required: true,
                 DefaultValueJson: null,
                 Description: "The value to test.")
         ],
-        OutputPorts: ["True", "False"]);
+        OutPorts: ["True", "False"]);
 
     public Task<SequenceActionResult> ExecuteAsync(SequenceActionContext ctx, CancellationToken ct)
     {

@@ -14,29 +14,27 @@ internal sealed class LegacyPerformMeridianFlipAction : ISequenceAction
     public const string CenteringParameter = "Centering";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionType: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Watchers",
         DisplayName: "Legacy Meridian Flip",
-        Icon: "refresh-cw",
+        IconHint: "refresh-cw",
         Description: "Compatibility action for an already-running sequence snapshot.",
         Parameters:
         [
             new SequenceParameterDescriptor(
                 TargetParameter, ParameterDirection.In,
-                "ObjectCoordinates", IsRequired: true,
+                "ObjectCoordinates", Required: true,
                 DefaultValueJson: null, Description: null),
             new SequenceParameterDescriptor(
                 CenteringParameter, ParameterDirection.In, "CenteringSettings",
-                IsRequired: false,
+                Required: false,
                 DefaultValueJson:
                     "{\"enabled\":false,\"toleranceArcmin\":3,\"maxAttempts\":3,\"exposureSeconds\":0}",
                 Description: null)
         ],
-        OutputPorts: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        MutatesEquipment: true,
-        UsesResources: false,
-        RequiredCapability: "Mount.Slew");
+        RequiredOperation: "Mount.Slew");
 
     public async Task<SequenceActionResult> ExecuteAsync(SequenceActionContext ctx, CancellationToken ct)
     {

@@ -66,26 +66,26 @@ public sealed class LoopAction : ISequenceAction
             "Runs the items on its Body branch over and over. Wire the last item of the body back to the loop's "
             + "Continue port; the Done branch runs once the loop finishes.",
             ParametersFor(RepeatN, configuredCount: null, configuredUntilTime: null),
-            Ports: ["Body", "Done"],
+            OutPorts: ["Body", "Done"],
             ConfigSchemaJson: new SequenceConfigSchema(
             [
                 new SequenceFieldSchema(
                     Name: "kind",
-                    TypeName: "String",
+                    Type: "String",
                     Required: true,
-                    Options: Kinds,
-                    Help: "What ends the loop: a count, a condition, or a clock time."),
+                    AllowedValues: Kinds,
+                    Description: "What ends the loop: a count, a condition, or a clock time."),
                 new SequenceFieldSchema(
                     Name: "count",
-                    TypeName: "Int",
+                    Type: "Int",
                     Required: false,
-                    Minimum: 0,
-                    Help: "How many times to repeat (RepeatN). The Count input overrides it."),
+                    Min: 0,
+                    Description: "How many times to repeat (RepeatN). The Count input overrides it."),
                 new SequenceFieldSchema(
                     Name: "untilTime",
-                    TypeName: "String",
+                    Type: "String",
                     Required: false,
-                    Help: "Local clock time to stop at, as HH:mm (UntilTime). The Until Time input overrides it."),
+                    Description: "Local clock time to stop at, as HH:mm (UntilTime). The Until Time input overrides it."),
             ]).ToJson());
         _now = now;
     }
@@ -276,30 +276,30 @@ public sealed class LoopAction : ISequenceAction
             new SequenceParameterDescriptor(
                 Name: CountParameter,
                 Direction: ParameterDirection.In,
-                TypeName: "Int",
+                Type: "Int",
                 Required: kind == RepeatN,
-                DefaultValue: configuredCount?.ToString(CultureInfo.InvariantCulture),
-                Help: "How many times to repeat. Overrides the count in the settings."),
+                DefaultValueJson: configuredCount?.ToString(CultureInfo.InvariantCulture),
+                Description: "How many times to repeat. Overrides the count in the settings."),
             new SequenceParameterDescriptor(
                 Name: ConditionParameter,
                 Direction: ParameterDirection.In,
-                TypeName: "Bool",
+                Type: "Bool",
                 Required: kind == While,
-                Help: "While this stays true the loop keeps going."),
+                Description: "While this stays true the loop keeps going."),
             new SequenceParameterDescriptor(
                 Name: UntilTimeParameter,
                 Direction: ParameterDirection.In,
-                TypeName: "String",
+                Type: "String",
                 Required: kind == UntilTime,
-                DefaultValue: string.IsNullOrWhiteSpace(configuredUntilTime)
+                DefaultValueJson: string.IsNullOrWhiteSpace(configuredUntilTime)
                     ? null
                     : JsonSerializer.Serialize(configuredUntilTime),
-                Help: "Local clock time to stop at, as HH:mm. Overrides the settings."),
+                Description: "Local clock time to stop at, as HH:mm. Overrides the settings."),
             new SequenceParameterDescriptor(
                 Name: IterationParameter,
                 Direction: ParameterDirection.Out,
-                TypeName: "Int",
-                Help: "The iteration about to run, counting from 0."),
+                Type: "Int",
+                Description: "The iteration about to run, counting from 0."),
         ];
 
     /// <summary>

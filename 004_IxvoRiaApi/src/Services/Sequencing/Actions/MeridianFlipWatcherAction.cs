@@ -22,21 +22,21 @@ public sealed class MeridianFlipWatcherAction : ISequenceAction
         "Interrupts imaging near transit and starts a customizable meridian-flip handler. "
             + "Custom roof, panel, filter, or rotator actions must restore their own state before Resume.",
         [
-            new SequenceParameterDescriptor(EnabledParameter, ParameterDirection.In, "Bool", DefaultValue: "true",
-                Help: "Whether this watcher is active for the current sequence run."),
+            new SequenceParameterDescriptor(EnabledParameter, ParameterDirection.In, "Bool", DefaultValueJson: "true",
+                Description: "Whether this watcher is active for the current sequence run."),
             new SequenceParameterDescriptor(TargetParameter, ParameterDirection.In, "ObjectCoordinates",
-                Required: true, Help: "The J2000 target whose hour angle is monitored."),
+                Required: true, Description: "The J2000 target whose hour angle is monitored."),
             new SequenceParameterDescriptor(BeforeParameter, ParameterDirection.In, "Double",
-                DefaultValue: "8", Help: "How many minutes before target transit to trigger."),
+                DefaultValueJson: "8", Description: "How many minutes before target transit to trigger."),
             new SequenceParameterDescriptor(AfterParameter, ParameterDirection.In, "Double",
-                DefaultValue: "8", Help: "How many minutes after target transit the trigger window remains open."),
+                DefaultValueJson: "8", Description: "How many minutes after target transit the trigger window remains open."),
         ],
         [TriggeredPort],
         RestartPolicy.Rerun, true, false,
         new SequenceConfigSchema(
         [
-            new SequenceFieldSchema("pollSeconds", "Int", Required: true, Minimum: 1, Maximum: 30),
-            new SequenceFieldSchema("maximumWaitMinutes", "Int", Required: true, Minimum: 1, Maximum: 180),
+            new SequenceFieldSchema("pollSeconds", "Int", Required: true, Min: 1, Max: 30),
+            new SequenceFieldSchema("maximumWaitMinutes", "Int", Required: true, Min: 1, Max: 180),
         ]).ToJson(),
         "Mount.ReadState",
         SequenceActionRole.WatcherRoot,

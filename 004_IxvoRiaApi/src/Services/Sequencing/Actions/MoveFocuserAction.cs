@@ -24,28 +24,27 @@ public sealed class MoveFocuserAction : ISequenceAction
     public SequenceActionDescriptor Descriptor { get; } = new(
         ActionTypeId,
         Category: "Focuser",
-        Name: "Focuser: Move To Position",
-        Icon: "move-vertical",
+        DisplayName: "Focuser: Move To Position",
+        IconHint: "move-vertical",
         Description: "Moves the focuser to an absolute position and waits until it has settled.",
         Parameters:
         [
             new SequenceParameterDescriptor(
                 PositionParameter,
                 ParameterDirection.In,
-                ParameterType: "Int",
+                Type: "Int",
                 Required: true,
                 Description: "The absolute position to move to, in the focuser's own steps."),
             new SequenceParameterDescriptor(
                 PositionParameter,
                 ParameterDirection.Out,
-                ParameterType: "Int",
+                Type: "Int",
                 Required: false,
                 Description: "Where the focuser actually ended up, which may differ from the target by the focuser's step size."),
         ],
-        Ports: SequencePorts.Single,
-        OnFailure: RestartPolicy.Rerun,
-        CanTrigger: true,
-        RequiredCapability: "Focuser.Move");
+        OutPorts: SequencePorts.Single,
+        RestartPolicy: RestartPolicy.Rerun,
+        RequiredOperation: "Focuser.Move");
 
     public async Task<SequenceActionResult> ExecuteAsync(
         SequenceActionContext ctx, CancellationToken ct)

@@ -16,14 +16,13 @@ public sealed class ParkMountAction : ISequenceAction
     public SequenceActionDescriptor Descriptor { get; } = new(
         ActionTypeId,
         Category: "Mount",
-        Name: "Mount: Park",
-        Icon: "circle-parking",
+        DisplayName: "Mount: Park",
+        IconHint: "circle-parking",
         Description: "Sends the mount to its park position and waits until it is parked.",
         Parameters: [],
-        Ports: SequencePorts.Single,
-        OnFailure: RestartPolicy.Rerun,
-        CanTrigger: true,
-        RequiredCapability: "Mount.Park");
+        OutPorts: SequencePorts.Single,
+        RestartPolicy: RestartPolicy.Rerun,
+        RequiredOperation: "Mount.Park");
 
     public async Task<SequenceActionResult> ExecuteAsync(
         SequenceActionContext ctx, CancellationToken ct)

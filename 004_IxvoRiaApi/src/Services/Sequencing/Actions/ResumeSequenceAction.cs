@@ -25,10 +25,9 @@ public sealed class ResumeSequenceAction : ISequenceAction
         [],
         SequencePorts.Terminal,
         RestartPolicy.Rerun,
-        CanTrigger: false,
-        RequiredCapability: null,
+        RequiredOperation: null,
         Role: SequenceActionRole.WatcherTerminal,
-        InterruptionPolicy: WatcherInterruptionPolicy.DeferUntilComplete);
+        WatcherInterruption: WatcherInterruptionPolicy.DeferUntilComplete);
 
     public Task<SequenceActionResult> ExecuteAsync(
         SequenceActionContext ctx, CancellationToken ct)

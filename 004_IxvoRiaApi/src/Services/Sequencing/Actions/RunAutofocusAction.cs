@@ -21,8 +21,8 @@ public sealed class RunAutofocusAction : ISequenceAction
     public SequenceActionDescriptor Descriptor { get; } = new(
         ActionTypeId,
         Category: "Focuser",
-        Name: "Focuser: Run Autofocus",
-        Icon: "focus",
+        DisplayName: "Focuser: Run Autofocus",
+        IconHint: "focus",
         Description: "Runs the controller's own autofocus routine and reports the position it settled on.",
         Parameters:
         [
@@ -30,21 +30,19 @@ public sealed class RunAutofocusAction : ISequenceAction
             new SequenceParameterDescriptor(
                 PositionParameter,
                 ParameterDirection.Out,
-                ParameterType: "Int",
+                Type: "Int",
                 Required: false,
                 Description: "The focuser position autofocus settled on, in the focuser's own steps."),
             new SequenceParameterDescriptor(
                 CompletedAtParameter,
                 ParameterDirection.Out,
-                ParameterType: "DateTime",
+                Type: "DateTime",
                 Required: false,
                 Description: "When autofocus completed, for cadence decisions later in the sequence."),
         ],
-        Ports: SequencePorts.Single,
-        OnFailure: RestartPolicy.Rerun,
-        CanTrigger: true,
-        RequiredCapability: "Focuser.Autofocus",
-        SkipWhenFalse: "Enabled");
+        OutPorts: SequencePorts.Single,
+        RestartPolicy: RestartPolicy.Rerun,
+        RequiredOperation: "Focuser.Autofocus");
 
     public async Task<SequenceActionResult> ExecuteAsync(
         SequenceActionContext ctx, CancellationToken ct)

@@ -24,15 +24,13 @@ public sealed class RunSequenceAction : ISequenceAction
     public SequenceActionDescriptor Descriptor { get; } = new(
         ActionTypeId,
         Category: "Control Flow",
-        Name: "Sequence",
-        Icon: "workflow",
+        DisplayName: "Sequence",
+        IconHint: "workflow",
         Description:
             "Runs another sequence here. Its inputs and outputs become this item's, and its steps run as part of this run.",
         Parameters: [],
-        Ports: SequencePorts.Single,
-        OnFailure: RestartPolicy.Rerun,
-        CanTrigger: false,
-        SettlesIntoSequences: true);
+        OutPorts: SequencePorts.Single,
+        RestartPolicy: RestartPolicy.Rerun);
 
     /// <summary>
     /// The parameters this item exposes. Pass-through slots, when present, each become an input

@@ -80,35 +80,30 @@ public sealed class ScriptAction : ISequenceAction
             ActionTypeId,
             DisplayName: "Scripting",
             Category: ActionTypeId,
-            Icon: "code",
+            IconHint: "code",
             Description: "Runs a piece of JavaScript or Python. Declare the inputs it reads and the outputs it writes, then wire those to variables like any other node.",
             Parameters: NoParameters,
-            Ports: SequencePorts.Single,
-            DefaultRestartPolicy: RestartPolicy.Rerun,
-            Implemented: true,
-            ConfigSchema: new SequenceConfigSchema([
+            OutPorts: SequencePorts.Single,
+            RestartPolicy: RestartPolicy.Rerun,
+            ConfigSchemaJson: new SequenceConfigSchema([
                 new SequenceFieldSchema(
                     Name: "language",
                     Type: SequenceValueTypes.String,
-                    OutputSafe: false,
-                    Options: [JavaScript, Python],
+                    AllowedValues: [JavaScript, Python],
                     Description: "The scripting language. JavaScript runs inside IxvoRia; Python runs in a python3 process, which this machine must already have."),
                 new SequenceFieldSchema(
                     Name: "source",
                     Type: SequenceValueTypes.String,
-                    OutputSafe: true,
                     Description: "The code. Read the declared inputs, assign the declared outputs, and call log(...) to record a line: 'inputs.name' and 'outputs.name' in JavaScript, inputs['name'] and outputs['name'] in Python."),
                 new SequenceFieldSchema(
                     Name: "timeoutSeconds",
                     Type: SequenceValueTypes.Int,
-                    OutputSafe: false,
-                    Minimum: MinTimeoutSeconds,
-                    Maximum: MaxTimeoutSeconds,
+                    Min: MinTimeoutSeconds,
+                    Max: MaxTimeoutSeconds,
                     Description: "How long the script may run before it is stopped."),
                 new SequenceFieldSchema(
                     Name: "idempotent",
                     Type: SequenceValueTypes.Bool,
-                    OutputSafe: false,
                     Description: "Tick only if running this script twice is harmless. IxvoRia then re-runs it after a restart interrupted it, instead of failing the step.")
             ]).ToJson());
     }

@@ -22,10 +22,10 @@ public sealed class SelectFilterAction : ISequenceAction
     public const string ChangedParameter = "Changed";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionTypeId: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Filter Wheel",
         DisplayName: "Filter Wheel: Select Filter",
-        Icon: "filter",
+        IconHint: "filter",
         Description: "Moves the filter wheel to a named filter and waits until it " +
             "has settled.",
         Parameters:
@@ -34,23 +34,21 @@ public sealed class SelectFilterAction : ISequenceAction
             new SequenceParameterDescriptor(
                 Name: FilterNameParameter,
                 Direction: ParameterDirection.In,
-                ValueType: SequenceValueTypes.String,
-                IsRequired: true,
+                Type: SequenceValueTypes.String,
+                Required: true,
                 Description: "The filter's name as the controller reports it, for " +
                     "example Ha. Names are matched without regard to case."),
             new SequenceParameterDescriptor(
                 Name: ChangedParameter,
                 Direction: ParameterDirection.Out,
-                ValueType: SequenceValueTypes.Bool,
-                IsRequired: false,
+                Type: SequenceValueTypes.Bool,
+                Required: false,
                 Description: "True when the wheel actually moved; false when it was " +
                     "already on the filter or selection was skipped. Bind it to decide " +
                     "whether to refocus.")
         ],
-        EmitsProgress: true,
-        IsCancellable: false,
-        EquipmentCall: "FilterWheel.Select",
-        EnableParameter: ConditionalEquipmentAction.EnableParameter);
+        RequiredOperation: "FilterWheel.Select",
+        CapabilityEnabledParameter: ConditionalEquipmentAction.EnableParameter);
 
     public async Task<SequenceActionResult> ExecuteAsync(
         SequenceActionContext ctx,

@@ -16,10 +16,10 @@ public sealed class SetAndWaitCameraTemperatureAction : ISequenceAction
     public const string ActionTypeId = "SetAndWaitCameraTemperature";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionTypeId: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Camera",
         DisplayName: "Camera: Set & Wait For Temperature",
-        Icon: "snowflake",
+        IconHint: "snowflake",
         Description: "Sets the cooling set-point and waits until the sensor reaches " +
             "it before carrying on.",
         Parameters:
@@ -30,9 +30,8 @@ public sealed class SetAndWaitCameraTemperatureAction : ISequenceAction
             CameraTemperatureParameters.ToleranceParameter(),
             CameraTemperatureParameters.TimeoutParameter()
         ],
-        EmitsProgress: true,
-        EquipmentCall: "Camera.CoolTo",
-        EnableParameter: ConditionalEquipmentAction.EnableParameter);
+        RequiredOperation: "Camera.CoolTo",
+        CapabilityEnabledParameter: ConditionalEquipmentAction.EnableParameter);
 
     /// <summary>
     /// Returns only after the camera reports the set-point reached within tolerance, so later

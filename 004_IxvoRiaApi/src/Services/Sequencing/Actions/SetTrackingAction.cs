@@ -18,22 +18,21 @@ public sealed class SetTrackingAction : ISequenceAction
     public const string EnabledParameter = "Enabled";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionTypeId: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Mount",
         DisplayName: "Mount: Set Tracking",
-        Icon: "orbit",
+        IconHint: "orbit",
         Description: "Starts or stops sidereal tracking.",
         Parameters:
         [
             new SequenceParameterDescriptor(
                 Name: EnabledParameter,
                 Direction: ParameterDirection.In,
-                ValueType: SequenceValueTypes.Bool,
-                IsRequired: true,
+                Type: SequenceValueTypes.Bool,
+                Required: true,
                 Description: "True to track at the sidereal rate, false to stop tracking.")
         ],
-        EmitsProgress: true,
-        EquipmentCall: "Mount.SetTracking");
+        RequiredOperation: "Mount.SetTracking");
 
     /// <summary>
     /// Required input, so there is no default: every item says explicitly whether tracking should

@@ -43,10 +43,10 @@ public sealed class SetVariableAction : ISequenceAction
         _knownTypes = [.. known];
 
         Descriptor = new SequenceActionDescriptor(
-            ActionTypeId: ActionTypeId,
+            TypeId: ActionTypeId,
             Category: "Utility",
             DisplayName: "Set Variable",
-            Icon: "variable",
+            IconHint: "variable",
             Description: "Stores a value so later items can read it. Choose the type " +
                 "the node carries.",
             Parameters: ParametersFor(DefaultType),
@@ -54,7 +54,7 @@ public sealed class SetVariableAction : ISequenceAction
             [
                 new SequenceFieldSchema(
                     Name: "type",
-                    ValueType: SequenceValueTypes.String,
+                    Type: SequenceValueTypes.String,
                     AllowedValues: _knownTypes,
                     Description: "The type of value this node carries.")
             ]).ToJson());
@@ -129,14 +129,14 @@ public sealed class SetVariableAction : ISequenceAction
         new SequenceParameterDescriptor(
             Name: ValueParameter,
             Direction: ParameterDirection.In,
-            ValueType: type,
-            IsRequired: true,
+            Type: type,
+            Required: true,
             Description: "The value to store."),
         new SequenceParameterDescriptor(
             Name: ResultParameter,
             Direction: ParameterDirection.Out,
-            ValueType: type,
-            IsRequired: false,
+            Type: type,
+            Required: false,
             Description: "The stored value — bind it to the variable you want written.")
     ];
 

@@ -32,39 +32,38 @@ public sealed class SlewToCoordinatesAction : ISequenceAction
     /// without centring.
     /// </summary>
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionTypeId: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Mount",
         DisplayName: "Mount: Slew to Coordinates",
-        Icon: "compass",
+        IconHint: "compass",
         Description: "Points the mount at a target and waits until it has settled.",
         Parameters:
         [
             new SequenceParameterDescriptor(
                 Name: TargetParameter,
                 Direction: ParameterDirection.In,
-                ValueType: SequenceValueTypes.ObjectCoordinates,
-                IsRequired: true,
+                Type: SequenceValueTypes.ObjectCoordinates,
+                Required: true,
                 Description: "Where to point: J2000 right ascension in hours and " +
                     "declination in degrees."),
             new SequenceParameterDescriptor(
                 Name: CenteringParameter,
                 Direction: ParameterDirection.In,
-                ValueType: SequenceValueTypes.CenteringSettings,
-                IsRequired: false,
+                Type: SequenceValueTypes.CenteringSettings,
+                Required: false,
                 Description: "Plate-solve after the slew and correct until the " +
                     "target is really centred. Off by default; needs a controller " +
                     "that can plate-solve on request.",
-                DefaultJson: DisabledCenteringJson),
+                DefaultValueJson: DisabledCenteringJson),
             new SequenceParameterDescriptor(
                 Name: TargetParameter,
                 Direction: ParameterDirection.Out,
-                ValueType: SequenceValueTypes.ObjectCoordinates,
-                IsRequired: false,
+                Type: SequenceValueTypes.ObjectCoordinates,
+                Required: false,
                 Description: "The target that was slewed to, so later items can " +
                     "use it without being wired back to the sequence input.")
         ],
-        EmitsProgress: true,
-        EquipmentCall: "Mount.Slew");
+        RequiredOperation: "Mount.Slew");
 
     public async Task<SequenceActionResult> ExecuteAsync(
         SequenceActionContext ctx,

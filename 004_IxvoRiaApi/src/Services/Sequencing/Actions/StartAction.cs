@@ -14,10 +14,10 @@ public sealed class StartAction : ISequenceAction
     /// no-op, which costs nothing.
     /// </summary>
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionTypeId: "Start",
+        TypeId: "Start",
         Category: "Control Flow",
         DisplayName: "Start",
-        Icon: "play",
+        IconHint: "play",
         Description: "Where the sequence begins. Every sequence has exactly one, and " +
             "it cannot be removed.",
         Parameters: [],

@@ -15,16 +15,15 @@ public sealed class StartGuidingAction : ISequenceAction
     public const string ActionTypeId = "GuidingStart";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionTypeId: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Guiding",
         DisplayName: "Guiding: Start",
-        Icon: "crosshair",
+        IconHint: "crosshair",
         Description: "Starts autoguiding and waits until it has settled, so the next " +
             "step can expose.",
         Parameters: [ConditionalEquipmentAction.Enabled("Skip starting guiding when false.")],
-        EmitsProgress: true,
-        EquipmentCall: "Guiding.Start",
-        EnableParameter: ConditionalEquipmentAction.EnableParameter);
+        RequiredOperation: "Guiding.Start",
+        CapabilityEnabledParameter: ConditionalEquipmentAction.EnableParameter);
 
     /// <summary>
     /// Returns only once guiding has settled, so an exposure that follows is not spoiled by the

@@ -15,15 +15,14 @@ public sealed class StopGuidingAction : ISequenceAction
     public const string ActionTypeId = "GuidingStop";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionTypeId: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Guiding",
         DisplayName: "Guiding: Stop",
-        Icon: "circle-stop",
+        IconHint: "circle-stop",
         Description: "Stops autoguiding and leaves the mount tracking on its own.",
         Parameters: [ConditionalEquipmentAction.Enabled("Skip stopping guiding when false.")],
-        EmitsProgress: true,
-        EquipmentCall: "Guiding.Stop",
-        EnableParameter: ConditionalEquipmentAction.EnableParameter);
+        RequiredOperation: "Guiding.Stop",
+        CapabilityEnabledParameter: ConditionalEquipmentAction.EnableParameter);
 
     /// <summary>
     /// Only guiding is stopped; tracking stays as it was, so the mount keeps following the sky

@@ -15,15 +15,14 @@ public sealed class StopSlewAction : ISequenceAction
     public const string ActionTypeId = "MountStop";
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        ActionTypeId: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Mount",
         DisplayName: "Mount: Stop",
-        Icon: "circle-stop",
+        IconHint: "circle-stop",
         Description: "Aborts any slew or motion in progress and leaves the mount " +
             "where it is.",
         Parameters: [],
-        EmitsProgress: true,
-        EquipmentCall: "Mount.Stop");
+        RequiredOperation: "Mount.Stop");
 
     /// <summary>
     /// Has no enable flag and no inputs, so the stop is always sent when the item runs.

@@ -35,10 +35,10 @@ public sealed class TakeExposureAction : ISequenceAction
         _captures = captures;
 
         Descriptor = new SequenceActionDescriptor(
-            Key: ActionTypeId,
+            TypeId: ActionTypeId,
             Category: "Camera",
             DisplayName: "Camera: Take Exposure",
-            Icon: "camera",
+            IconHint: "camera",
             Description:
                 "Exposes one or more frames and leaves them on the controller, where " +
                 "IxvoRia's normal download picks them up.",
@@ -56,7 +56,7 @@ public sealed class TakeExposureAction : ISequenceAction
                     CountParameter,
                     ParameterDirection.In,
                     "Int",
-                    DefaultValue: "1",
+                    DefaultValueJson: "1",
                     Description: "How many frames to take in this step."),
                 new SequenceParameterDescriptor(
                     GainParameter,
@@ -79,21 +79,18 @@ public sealed class TakeExposureAction : ISequenceAction
                     Description:
                         "How many frames this step saved — bind it to keep a running total.")
             ],
-            Ports: SequencePorts.Single,
+            OutPorts: SequencePorts.Single,
             RestartPolicy: RestartPolicy.ToStepStart,
-            IsIdempotent: true,
-            RequiresDeviceConnected: false,
             ConfigSchemaJson: new SequenceConfigSchema(
             [
                 new SequenceFieldSchema(
                     Name: "imageType",
                     Type: "String",
-                    Options: ImageTypes,
+                    AllowedValues: ImageTypes,
                     Description: "What kind of frame this is. The controller files it accordingly.")
             ]).ToJson(),
-            RequiredControlChildrenIdentity: CameraControlChildren.CaptureAndSave,
             Role: SequenceActionRole.Action,
-            WatcherInterruptionPolicy: WatcherInterruptionPolicy.CancelAndRecover);
+            WatcherInterruption: WatcherInterruptionPolicy.CancelAndRecover);
     }
 
     /// <summary>

@@ -32,16 +32,13 @@ public sealed class UnparkMountAction : ISequenceAction
     }
 
     public SequenceActionDescriptor Descriptor { get; } = new(
-        Key: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Mount",
         DisplayName: "Mount: Unpark",
-        Icon: "circle-parking-off",
+        IconHint: "circle-parking-off",
         Description: "Releases the mount from its park position so the sequence can move it.",
         Parameters: Array.Empty<SequenceParameterDescriptor>(),
-        Ports: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        IsIdempotent: true,
-        RequiresDeviceConnected: false,
-        ConfigSchemaJson: null,
-        RequiredControlChildrenIdentity: MountControlChildren.Unpark);
+        ConfigSchemaJson: null);
 }

@@ -31,23 +31,21 @@ public sealed class WaitAction : WaitActionBase
     public WaitAction(Func<DateTimeOffset> now) : base(now) { }
 
     public override SequenceActionDescriptor Descriptor { get; } = new(
-        Key: ActionTypeId,
+        TypeId: ActionTypeId,
         Category: "Control Flow",
         DisplayName: "Wait: For a Duration",
-        Icon: "hourglass",
+        IconHint: "hourglass",
         Description: "Pauses the sequence for a fixed length of time.",
         Parameters: new[] { DurationPort(null) },
-        Ports: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        IsIdempotent: false,
-        RequiresDeviceConnected: false,
         ConfigSchemaJson: new SequenceConfigSchema(
         [
             new SequenceFieldSchema(
                 Name: "durationSeconds",
                 Type: "Int",
                 Required: true,
-                Minimum: 0,
+                Min: 0,
                 Description: "How long to wait, in seconds. The Duration input overrides it.")
         ]).ToJson());
 
@@ -66,7 +64,7 @@ public sealed class WaitAction : WaitActionBase
         Direction: ParameterDirection.In,
         Type: "Int",
         Required: true,
-        DefaultValue: configured?.ToString(CultureInfo.InvariantCulture),
+        DefaultValueJson: configured?.ToString(CultureInfo.InvariantCulture),
         Description: "How long to wait, in seconds. Overrides the duration in the settings.");
 
     public Task<ActionValidationResult> ValidateAsync(SequenceActionDesignContext ctx)

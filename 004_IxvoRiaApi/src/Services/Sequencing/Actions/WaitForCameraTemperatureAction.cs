@@ -32,11 +32,8 @@ public sealed class WaitForCameraTemperatureAction : ISequenceAction
             CameraTemperatureParameters.ToleranceParameter(),
             CameraTemperatureParameters.TimeoutParameter(),
         },
-        Ports: SequencePorts.Single,
-        RestartPolicy: RestartPolicy.Rerun,
-        AllowExternalStart: true,
-        DefaultOnleyIfEnabled: false,
-        ConcurrencyResource: "Camera.ReadTemperature");
+        OutPorts: SequencePorts.Single,
+        RestartPolicy: RestartPolicy.Rerun);
 
     /// <summary>
     /// Returns when the sensor is within tolerance of the target, and fails with a timeout if it

@@ -38,20 +38,19 @@ public sealed class WaitToPassMeridianAction : ISequenceAction
                     AfterParameter,
                     ParameterDirection.In,
                     "Double",
-                    DefaultLiteral: "8",
+                    DefaultValueJson: "8",
                     Description: "How many minutes after target transit to wait before continuing."),
                 new SequenceParameterDescriptor(
                     TimeoutParameter,
                     ParameterDirection.In,
                     "Int",
-                    DefaultLiteral: "30"),
+                    DefaultValueJson: "30"),
             ],
             SequencePorts.Single,
             RestartPolicy.Rerun,
-            CanTrigger: true,
-            RequiredCapability: "Mount.ReadState",
+            RequiredOperation: "Mount.ReadState",
             Role: SequenceActionRole.Action,
-            InterruptionPolicy: WatcherInterruptionPolicy.DeferUntilComplete);
+            WatcherInterruption: WatcherInterruptionPolicy.DeferUntilComplete);
     }
 
     public SequenceActionDescriptor Descriptor { get; }

@@ -18,7 +18,7 @@ public sealed class WaitUntilAltitudeAction : WaitActionBase
     public const string MinAltitudeParameter = "MinAltitudeDeg";
 
     private static readonly SequenceParameterDescriptor TargetPort = new(
-        TargetParameter, ParameterDirection.In, "ObjectCoordinates", IsRequired: true,
+        TargetParameter, ParameterDirection.In, "ObjectCoordinates", Required: true,
         Description: "The target whose altitude is being waited for.");
 
     private readonly ISiteLocationProvider _site;
@@ -47,15 +47,13 @@ public sealed class WaitUntilAltitudeAction : WaitActionBase
             TargetPort,
             MinAltitudePort(configured: null),
         },
-        Ports: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        AllowExternalStart: false,
-        DefaultOnleyIfEnabled: false,
         ConfigSchemaJson: new SequenceConfigSchema(new[]
         {
             new SequenceFieldSchema("minAltitudeDeg", SequenceValueKinds.Double, Required: true,
                 Min: -90, Max: 90,
-                Help: "Altitude above the horizon to wait for, in degrees. The Min Altitude input overrides it."),
+                Description: "Altitude above the horizon to wait for, in degrees. The Min Altitude input overrides it."),
         }).ToJson());
 
     /// <summary>
@@ -75,8 +73,8 @@ public sealed class WaitUntilAltitudeAction : WaitActionBase
             MinAltitudeParameter,
             ParameterDirection.In,
             SequenceValueKinds.Double,
-            IsRequired: true,
-            DefaultValue: configured?.ToString(CultureInfo.InvariantCulture),
+            Required: true,
+            DefaultValueJson: configured?.ToString(CultureInfo.InvariantCulture),
             Description: "Altitude above the horizon to wait for, in degrees. Overrides the settings.");
     }
 

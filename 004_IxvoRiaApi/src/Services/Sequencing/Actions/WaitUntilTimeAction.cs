@@ -28,14 +28,12 @@ public sealed class WaitUntilTimeAction : WaitActionBase
         "clock",
         "Pauses the sequence until the local clock next reads a given time of day.",
         Parameters: new[] { ClockTimePort(clockTime: null) },
-        Ports: SequencePorts.Single,
+        OutPorts: SequencePorts.Single,
         RestartPolicy: RestartPolicy.Rerun,
-        AllowExternalStart: false,
-        DefaultOnleyIfEnabled: false,
         ConfigSchemaJson: new SequenceConfigSchema(new[]
         {
             new SequenceFieldSchema("clockTime", SequenceValueKinds.String, Required: true,
-                Help: "Local time of day to wait for, as HH:mm — for example 22:30. The Clock Time input overrides it."),
+                Description: "Local time of day to wait for, as HH:mm — for example 22:30. The Clock Time input overrides it."),
         }).ToJson());
 
     /// <summary>
@@ -53,8 +51,8 @@ public sealed class WaitUntilTimeAction : WaitActionBase
             ClockTimeParameter,
             ParameterDirection.In,
             SequenceValueKinds.String,
-            IsRequired: true,
-            DefaultValue: string.IsNullOrWhiteSpace(clockTime)
+            Required: true,
+            DefaultValueJson: string.IsNullOrWhiteSpace(clockTime)
                 ? null
                 : JsonSerializer.Serialize(clockTime),
             Description: "Local time of day to wait for, as HH:mm. Overrides the settings.");

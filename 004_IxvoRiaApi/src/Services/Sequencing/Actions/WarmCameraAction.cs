@@ -18,11 +18,8 @@ public sealed class WarmCameraAction : ISequenceAction
         "sun",
         "Warms the sensor back to ambient at the camera's configured ramp.",
         Parameters: Array.Empty<SequenceParameterDescriptor>(),
-        Ports: SequencePorts.Single,
-        RestartPolicy: RestartPolicy.Rerun,
-        AllowExternalStart: true,
-        DefaultOnleyIfEnabled: false,
-        ConcurrencyResource: "Camera.Warm");
+        OutPorts: SequencePorts.Single,
+        RestartPolicy: RestartPolicy.Rerun);
 
     public async Task<SequenceActionResult> ExecuteAsync(SequenceActionContext ctx, CancellationToken ct)
     {

@@ -42,6 +42,9 @@ public enum DebugCommandKind
 
     /// <summary>Apply an edited plain expression to a scope passed by value. Does not resume.</summary>
     SetVariable,
+
+    /// <summary>Evaluate an expression in the paused frame and answer it. Does not resume.</summary>
+    Evaluate,
 }
 
 /// <summary>

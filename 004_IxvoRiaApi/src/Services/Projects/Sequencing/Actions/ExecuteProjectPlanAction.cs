@@ -105,7 +105,7 @@ public sealed class ExecuteProjectPlanAction
         checkpoint = await FinishPhaseAsync(ctx, checkpoint, PreparationPhase.Slewed, snapshot.CompletedFrames, ct);
         snapshot = await _executions.SnapshotAsync(executionId, ct); if (snapshot.StopRequested) return Result(ctx, snapshot.Report());
 
-        var autofocusAvailable = settings.AutofocusPolicy != ProjectSubsystemPolicy.DoNotUse
+        var autofocusAvailable = settings.AutofocusPolicy != ProjectSubsystemPolicy.Disabled
             && ctx.Devices.RunSupports("Focuser.Autofocus");
         if (autofocusAvailable)
         {
@@ -122,7 +122,7 @@ public sealed class ExecuteProjectPlanAction
         checkpoint = await FinishPhaseAsync(ctx, checkpoint, PreparationPhase.Autofocused, snapshot.CompletedFrames, ct);
         snapshot = await _executions.SnapshotAsync(executionId, ct); if (snapshot.StopRequested) return Result(ctx, snapshot.Report());
 
-        var guidingAvailable = settings.GuidingPolicy != ProjectSubsystemPolicy.DoNotUse
+        var guidingAvailable = settings.GuidingPolicy != ProjectSubsystemPolicy.Disabled
             && ctx.Devices.RunSupports("Guiding.Start");
         if (guidingAvailable)
         {

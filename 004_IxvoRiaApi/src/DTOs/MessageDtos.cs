@@ -1,0 +1,7 @@
+namespace IxvoRia.Api.DTOs;
+
+/// <summary>A plain confirmation sent back to the client.</summary>
+public record MessageResponse(string Message);
+
+/// <summary>An error sentence for the client, as the public share routes answer it.</summary>
+public record ApiError(string Error);

@@ -1,0 +1,37 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using IxvoRia.Api;
+using Microsoft.AspNetCore.Builder;
+
+namespace IxvoRia.Desktop;
+
+public partial class App : Application
+{
+    private Task<WebApplication>? _server;
+
+    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            var args = desktop.Args ?? [];
+            // The server is built (database migrations included) and started off the UI thread.
+            _server = Task.Run(async () =>
+            {
+                var app = HostBootstrap.Build(args);
+                await app.StartAsync();
+                return app;
+            });
+            desktop.MainWindow = new AboutWindow();
+            // Closing the window ends the program and stops the server with it.
+            desktop.Exit += (_, _) =>
+            {
+                if (_server.IsCompletedSuccessfully)
+                    _server.Result.StopAsync().Wait(TimeSpan.FromSeconds(10));
+            };
+        }
+        base.OnFrameworkInitializationCompleted();
+    }
+}
