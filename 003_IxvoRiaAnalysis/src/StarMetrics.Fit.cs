@@ -3,21 +3,6 @@ namespace IxvoRia.Analysis;
 public static partial class StarMetrics
 {
     /// <summary>
-    /// Measures a log-stretched copy of the frame: <c>log(1 + v − min)</c> flattens the bright
-    /// background and the mosaic pattern so only real point sources stand above the noise. This is
-    /// the path of an uncalibrated Bayer mosaic after <see cref="Bin2x2"/>, so the FWHM is reported
-    /// in full-resolution pixels unless <paramref name="binned2x2"/> is false.
-    /// </summary>
-    public static Result Measure(double[] img, int w, int h, bool logTransform, bool binned2x2 = true)
-    {
-        if (!logTransform || img.Length == 0) return Measure(img, w, h, binned2x2: binned2x2);
-        double min = img.Min();
-        var t = new double[img.Length];
-        for (long i = 0; i < t.Length; i++) t[i] = Math.Log(1.0 + img[i] - min);
-        return Measure(t, w, h, binned2x2: binned2x2);
-    }
-
-    /// <summary>
     /// Fits an axis-aligned elliptical Gaussian <c>A·exp(−(dx²/2σx² + dy²/2σy²))</c> over the fixed
     /// background <paramref name="bg"/> to the (2·box+1)² cube around <c>(x, y)</c>. Seeded by flux
     /// moments, refined first as a round Gaussian (4 parameters, <see cref="Solve4"/>) and then with

@@ -1,5 +1,6 @@
 using IxvoRia.Api.DTOs;
 using IxvoRia.Api.Services;
+using IxvoRia.Api.Drivers.Indigo.Sequencing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 

@@ -42,7 +42,7 @@ public sealed class NinaBackfocusCheckService : IBackfocusCheckService, ITelesco
         // run.
         return _engine.Start(
             ctx,
-            focuserOps: () => new NinaFocuserOps(ctx, _log),
+            createFocuser: () => new NinaFocuserOps(ctx, _log),
             capture: _capture,
             onUpdate,
             captureDir);

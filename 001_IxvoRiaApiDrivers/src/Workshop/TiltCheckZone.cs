@@ -7,5 +7,5 @@ namespace IxvoRia.Api.Drivers.Workshop;
 /// best FWHM, an optional JPEG preview (base64) and the stars measured in the zone.
 /// </summary>
 public record TiltCheckZone(
-    string Name, double? CurrentFwhm, double? BestFwhm, int? BestPosition,
+    string Name, double? CurrentFwhm = null, double? BestFwhm = null, int? BestPosition = null,
     string? PreviewJpegB64 = null, List<ZoneFocusMeasure.ZoneStar>? Stars = null);

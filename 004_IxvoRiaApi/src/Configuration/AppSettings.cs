@@ -118,6 +118,10 @@ public class AppSettings
     public string? TailscaleCliPath { get; set; }
     public string? TailscaledPath { get; set; }
 
+    /// <summary>Where the desktop downloads the NetBird and Tailscale clients from (release folders).</summary>
+    public string? NetBirdDownloadUrl { get; set; }
+    public string? TailscaleDownloadUrl { get; set; }
+
     /// <summary>Archives the optional tools are installed from; empty means install by hand.</summary>
     public string? GraxpertDownloadUrl { get; set; }
     public string? RcAstroDownloadUrl { get; set; }

@@ -47,7 +47,7 @@ namespace IxvoRia.Api.Controllers;
         {
             // Reusing the cleanup handler with dryRun keeps the preview and the real cleanup on
             // the same selection rules.
-            DuplicateCleanupReport report = await _duplicateCleanup.RunAsync(dryRun: true, log: null, ct: ct);
+            DuplicateCleanupReport report = await _duplicateCleanup.RunAsync(dryRun: true, context: null, ct: ct);
             return Ok(report);
         }
 

@@ -241,7 +241,7 @@ public partial class PhotosController : ControllerBase
             // Sets ReindexRequestedAt on the session so the indexer reads these files again.
             // Nothing is requested when the bucket or its session is missing.
             var bucketSessionId = await _db.PhotoBuckets.Where(b => b.Id == bucketId)
-                .Select(b => b.SessionId).FirstOrDefaultAsync(ct);
+                .Select(b => (Guid?)b.SessionId).FirstOrDefaultAsync(ct);
             if (bucketSessionId.HasValue)
             {
                 await _db.Sessions.Where(s => s.Id == bucketSessionId.Value)

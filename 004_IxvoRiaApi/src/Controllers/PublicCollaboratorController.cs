@@ -89,7 +89,7 @@ public class PublicCollaboratorController : ControllerBase
     /// collaborator may contribute to its own link's project iff the project is Visible
     /// or the collaborator has been Approved. Pending → 403.</summary>
     private static bool ContributionAllowed(Collaborator c) =>
-        c.CollaborationProject.AccessMode == CollaborationAccessMode.Visible
+        c.CollaborationProject.AccessMode == CollaborationAccessMode.Public
         || c.ApplicationStatus == ApplicationStatus.Approved;
 
     [HttpGet("sessions/{sessionId:guid}/buckets")]

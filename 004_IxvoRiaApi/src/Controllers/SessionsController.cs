@@ -406,10 +406,10 @@ public class SessionsController : ControllerBase
             .Select(p => p.Id)
             .ToListAsync();
 
-        var photoBuckets = await db.PhotoBuckets
-            .Select(b => new { b.Id, b.Name })
-            .Where(b => b.Id == id)
-            .Join(db.Stacks, b => b.Name, s => s.Name, (_, s) => new { s.StackId, s.Name })
+        // Stacks that read one of this session's buckets.
+        var photoBuckets = await db.Stacks
+            .Where(s => s.LightEntries.Any(e => e.LightBucket.SessionId == id))
+            .Select(s => new { StackId = s.Id, s.Name })
             .ToListAsync();
 
         var now = DateTimeOffset.UtcNow;
@@ -434,11 +434,15 @@ public class SessionsController : ControllerBase
                 .SetProperty(x => x.IsDeleted, true)
                 .SetProperty(x => x.DeletedAt, now));
 
-        await db.Stacks
-            .Where(s => photoBuckets.Select(p => p.StackId).Contains(s.Id))
-            .ExecuteUpdateAsync(s => s
-                .SetProperty(x => x.IsDeleted, true)
-                .SetProperty(x => x.DeletedAt, now));
+        // Only "cascade" deletes those stacks; any other mode leaves them for the cleanup job,
+        // which detaches this session's entries and keeps stacks that still have others.
+        var stackIds = photoBuckets.Select(p => p.StackId).ToList();
+        if (string.Equals(stackMode, "cascade", StringComparison.OrdinalIgnoreCase))
+            await db.Stacks
+                .Where(s => stackIds.Contains(s.Id))
+                .ExecuteUpdateAsync(s => s
+                    .SetProperty(x => x.IsDeleted, true)
+                    .SetProperty(x => x.DeletedAt, now));
 
         // Project holds pinned to this session fall back to target-level — the
         // session no longer contributes, so its executions belong unpinned
@@ -452,38 +456,21 @@ public class SessionsController : ControllerBase
             .Where(x => x.SessionId == id)
             .ExecuteUpdateAsync(s => s.SetProperty(x => x.SessionId, (Guid?)null));
 
-        var sessionJobIds = await db.BackgroundJobs
-            .Where(j => j.EntityId == id && !j.IsDeleted)
-            .Select(j => j.Id)
-            .ToListAsync();
-        // The bulk update is skipped when the session has no live background jobs.
-        if (sessionJobIds.Count > 0)
-            await db.BackgroundJobs
-                .Where(j => sessionJobIds.Contains(j.Id))
-                .ExecuteUpdateAsync(s => s
-                    .SetProperty(j => j.IsDeleted, true)
-                    .SetProperty(j => j.DeletedAt, now));
-
         await db.SaveChangesAsync();
 
         await hubContext.Clients.Group("all")
             .SendAsync("SessionDeleted", new SessionDeletedEvent(id));
 
-        // Progress is invalidated once per distinct project and once per distinct target, even
-        // when several links share one.
+        // Progress is invalidated once per distinct project, even when several links share one.
         if (projectProgress is not null)
         {
             foreach (var channel in penalty.Select(x => x.ProjectId).Distinct())
                 await projectProgress.InvalidateAsync(channel, HttpContext.RequestAborted);
-            foreach (var channel in penalty.Select(x => x.TargetId).Distinct())
-                await projectProgress.InvalidateTargetAsync(channel, HttpContext.RequestAborted);
         }
 
-        await taskQueue.EnqueueAsync(new DeleteSessionFilesJob(
-            id,
-            photoBuckets.Select(c => c.Name).Distinct().ToList(),
-            photoIds,
-            Enum.TryParse<StackDeleteMode>(stackMode, ignoreCase: true, out var result) ? result : StackDeleteMode.Keep));
+        // The files go in the EntityCleanup task, keyed "Session:<id>" as its recovery pass expects.
+        await taskQueue.EnqueueAsync("EntityCleanup", "Deleting session",
+            new CleanupJob("Session", id, stackMode), $"Session:{id}");
 
         // 202 tells the client that the rows are hidden now and the files are removed later by the
         // queued job.
@@ -613,11 +600,12 @@ public class SessionsController : ControllerBase
             $"Unpacking {files.Count} uploaded file(s)",
             new ManualUploadJob(
                 UploadId: uploadId,
-                TempDir: tempDir,
-                TargetTelescopeId: telescopeId,
-                TargetSpaceObjectId: explicitObject?.Id),
-            entityId: uploadId.ToString(),
-            telescopeId: null, ct);
+                TempDirAbs: tempDir,
+                TelescopeId: telescopeId,
+                SpaceObjectId: explicitObject?.Id,
+                SpaceObjectName: null),
+            correlationId: uploadId.ToString(),
+            lane: null, ct: ct);
 
         logger.LogInformation("Manual upload {UploadId}: spooled {FileCount} file(s); queued for unpack",
             uploadId, files.Count);

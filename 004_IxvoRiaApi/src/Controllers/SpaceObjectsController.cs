@@ -65,24 +65,25 @@ public class SpaceObjectsController : ControllerBase
     public async Task<IActionResult> GetCover(Guid id, [FromServices] IStoragePathResolver pathResolver)
     {
         // The oldest downloaded photo wins, ordered by CapturedAt. Rows with a null or blank
-        // FilePath are skipped in the query.
+        // LocalPath are skipped in the query.
         var photo = await _db.SpaceObjects
             .Where(o => o.Id == id)
             .SelectMany(o => o.Sessions)
             .SelectMany(s => s.PhotoBuckets)
             .SelectMany(b => b.Photos)
-            .Where(p => p.DownloadStatus == DownloadStatus.Downloaded && !string.IsNullOrWhiteSpace(p.FilePath))
+            .Where(p => p.DownloadStatus == DownloadStatus.Downloaded && !string.IsNullOrWhiteSpace(p.LocalPath))
             .OrderBy(p => p.CapturedAt)
             .FirstOrDefaultAsync();
 
         if (photo is null) return NotFound();
+        var filePath = pathResolver.ToAbsolute(photo.LocalPath);
         // If the chosen file is gone from disk, the result is 404; the endpoint does not fall back
         // to the next-oldest photo.
-        if (!System.IO.File.Exists(photo.FilePath)) return NotFound();
+        if (!System.IO.File.Exists(filePath)) return NotFound();
 
         // The FileStreamResult owns this stream and disposes it after the response is written.
-        var stream = System.IO.File.OpenRead(photo.FilePath!);
-        var ext = System.IO.Path.GetExtension(photo.FilePath!).ToLowerInvariant();
+        var stream = System.IO.File.OpenRead(filePath!);
+        var ext = System.IO.Path.GetExtension(filePath!).ToLowerInvariant();
         // The extension is lowercased first, so ".FITS" and ".fits" map to the same type. Unknown
         // extensions are served as a generic binary.
         var contentType = ext switch
@@ -241,7 +242,7 @@ public class SpaceObjectsController : ControllerBase
         var now = DateTimeOffset.UtcNow;
         // Only this target's buckets + photos go; entry rows belonging to other targets
         // (cross-target copies) stay because their source buckets are still alive.
-        await _db.Photos.Where(p => p.Bucket.Session.SpaceObjectId == id)
+        await _db.Photos.Where(p => p.PhotoBucket!.Session.SpaceObjectId == id)
             .ExecuteUpdateAsync(s => s
                 .SetProperty(p => p.IsDeleted, true)
                 .SetProperty(p => p.DeletedAt, now));
@@ -346,7 +347,7 @@ public class SpaceObjectsController : ControllerBase
         var result = sessions.Select(s => new SessionResponse(
             s.Id, s.SpaceObjectId, obj.Name, s.TelescopeId, s.Telescope?.Name,
             s.TelescopeControllerId,
-            TelescopeInUse: !s.TelescopeId.HasValue,
+            IsUnknownTelescope: !s.TelescopeId.HasValue,
             s.Status, s.StartedAt, s.CompletedAt, s.Notes,
             s.PhotoBuckets.SelectMany(b => b.Photos).Count(),
             s.PhotoBuckets.SelectMany(b => b.Photos).Count(p => p.DownloadStatus == DownloadStatus.Downloaded),
@@ -392,14 +393,14 @@ public class SpaceObjectsController : ControllerBase
         var result = stacks.Select(s => new StackListItem(
             s.Id, s.Name, s.CreatedAt,
             s.LightEntries.Count,
-            hasMissingDark: s.LightEntries.Any(e => e.DarkBucketId == null),
-            hasMissingBias: s.BiasAssignments.Count == 0 || s.BiasAssignments.Any(a => a.BiasBucketId == null),
-            hasMissingFlat: s.LightEntries.Any(e => e.FlatBucketId == null),
+            MissingDarks: s.LightEntries.Any(e => e.DarkBucketId == null),
+            MissingBias: s.BiasAssignments.Count == 0 || s.BiasAssignments.Any(a => a.BiasBucketId == null),
+            MissingFlats: s.LightEntries.Any(e => e.FlatBucketId == null),
             // Telescope for the stat column: first entry's session, which is "the
             // session that fed this stack" in the typical case. Cross-target copies may
             // disagree but the column is purely informational.
-            telescopeName: s.LightEntries.FirstOrDefault()?.LightBucket?.Session?.Telescope?.Name,
-            processingStatus: s.ProcessingStatus
+            TelescopeName: s.LightEntries.FirstOrDefault()?.LightBucket?.Session?.Telescope?.Name,
+            ProcessingStatus: s.ProcessingStatus
         ));
 
         return Ok(result);

@@ -395,12 +395,11 @@ public class TelescopeControllersController(
         // reason, when the resolver gives one.
         var currentByRole = new Dictionary<string, string?>(StringComparer.Ordinal);
         var unusable = new Dictionary<string, string?>(StringComparer.Ordinal);
-        // These are declared once and passed by ref. Each TryResolve call therefore starts with
-        // whatever the previous role left in them.
+        // These are declared once and passed as out, so each TryResolve call overwrites them.
         string? device = null, reason = null;
         foreach (var role in Enum.GetValues<Drivers.Indigo.IndigoRole>())
         {
-            if (resolver.TryResolve(role, ref device, ref reason))
+            if (resolver.TryResolve(role, out device, out reason))
                 currentByRole[role.ToString()] = device;
             else
             {

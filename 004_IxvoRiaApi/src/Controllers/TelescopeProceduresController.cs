@@ -293,7 +293,7 @@ public sealed class TelescopeProceduresController : ControllerBase
             stored[@event] = new StoredProcedure(
                 new ResolvedTelescopeProcedure(
                     @event, row.Row.Mode, steps, row.Row.SequenceId, row.SequenceName,
-                    row.Row.FailurePolicy)
+                    row.Row.FailurePolicy, IsDefault: false)
                 {
                     WarmsAfterwards = TelescopeProcedureResolver.WarmsAfterwards(
                         _driverRegistry, telescope.TelescopeController?.Type, @event),

@@ -435,9 +435,9 @@ public class TelescopesController(
             "CameraRotationValidation",
             $"Validating rotation for {telescope.Name}",
             new CameraRotationValidationPayload(id, request.RaHours, request.DecDegrees, "J2000"),
-            entityId: id.ToString(),
-            taskLane: lane,
-            cancellationToken: ct);
+            correlationId: id.ToString(),
+            lane: lane,
+            ct: ct);
 
         return Accepted(new { taskId });
     }

@@ -152,7 +152,7 @@ public sealed class AsiAirGuideStreamService : BackgroundService
             // The telescope lookup is a subquery within a single database query. Controllers with
             // no telescope yield a null TelescopeId and are filtered out below.
             online = await db.TelescopeControllers
-                .Where(c => c.Type == ControllerType.AsiAir && c.IsOnline)
+                .Where(c => c.Type == IxvoRia.Api.Drivers.TelescopeType.AsiAir && c.IsOnline)
                 .Select(c => new ControllerRow(
                     c.Id,
                     c.Name,
@@ -570,20 +570,20 @@ public sealed class AsiAirGuideStreamService : BackgroundService
                 "GuideStarUpdate",
                 new GuideStarUpdateEvent(
                     TelescopeId: _telescopeId,
-                    FrameCount: frameCount,
-                    ImageBase64: pngB64,
-                    ImageWidth: AsiAirGuideStreamService.CropSize * AsiAirGuideStreamService.DisplayScale,
-                    ImageHeight: AsiAirGuideStreamService.CropSize * AsiAirGuideStreamService.DisplayScale,
-                    Hfd: hfd,
+                    Frame: frameCount,
+                    PngBase64: pngB64,
+                    Width: AsiAirGuideStreamService.CropSize * AsiAirGuideStreamService.DisplayScale,
+                    Height: AsiAirGuideStreamService.CropSize * AsiAirGuideStreamService.DisplayScale,
+                    HfdPx: hfd,
                     HfdArcsec: hfdArcsec,
-                    Peak: peak,
-                    PeakFraction: peak / 255.0,
+                    PeakAdu: peak,
+                    PeakPercent: peak / 255.0,
                     LockX: lockX,
                     LockY: lockY,
                     CropOriginX: cropOriginX,
                     CropOriginY: cropOriginY,
-                    StdDev: null,
-                    Peaks: peaks),
+                    FwhmPx: null,
+                    Profile: peaks),
                 ct);
         }
 

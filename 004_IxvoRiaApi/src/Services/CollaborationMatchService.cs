@@ -220,7 +220,7 @@ public sealed class CollaborationMatchService : BackgroundService
 		// changes later. Take(500) with that check processes the backlog in batches of 500 per
 		// tick.
 		var candidates = await db.Photos
-			.Where(p => p.DownloadStatus == DownloadStatus.Complete
+			.Where(p => p.DownloadStatus == DownloadStatus.Downloaded
 				&& p.LocalPath != null
 				&& p.Metadata != null && p.Metadata.RaDegrees != null && p.Metadata.DecDegrees != null
 				&& p.PhotoBucket != null
@@ -376,7 +376,7 @@ public sealed class CollaborationMatchService : BackgroundService
 		var calibration = await db.Photos
 			.Where(p => p.PhotoBucketId != null
 				&& bucketIds.Contains(p.PhotoBucketId!.Value)
-				&& p.DownloadStatus == DownloadStatus.Complete
+				&& p.DownloadStatus == DownloadStatus.Downloaded
 				&& p.LocalPath != null
 				&& !db.CollaborationAutoUploadLogs.Any(l =>
 					l.JoinedCollaborationId == j.Id && l.PhotoId == p.Id))

@@ -248,7 +248,7 @@ public sealed partial class HierarchicalDeletionService
         _db.PhotoBuckets.Remove(bucket);
         await _db.SaveChangesAsync();
 
-        await EmitAsync("PhotoBucketDeleted", new PhotoBucketDeletedEvent(id, sessionId, IsMaster: false));
+        await EmitAsync("PhotoBucketDeleted", new PhotoBucketDeletedEvent(id, sessionId, SessionDeleted: false));
 
         // Session cleanup passes false here so that it can remove the session itself once all its
         // buckets are gone.

@@ -222,7 +222,7 @@ public sealed class ManualUploadProcessor
                         explicitObject.Id, explicitObject.Name,
                         null, null,
                         explicitObject.CreatedAt,
-                        CatalogEntryCount: 0, DataPhotoCount: 0),
+                        TotalSessions: 0, TotalPhotos: 0),
                     ct);
             }
         }
@@ -684,7 +684,7 @@ public sealed class ManualUploadProcessor
             remoteInstallationId: job.RemoteInstallationId,
             logger:              logger,
             ct:                  ct,
-            webContributorType:  ContributorType.Web);
+            contributorType:     ContributorType.Web);
     }
 
     // ───────────────────────────── helpers ─────────────────────────────

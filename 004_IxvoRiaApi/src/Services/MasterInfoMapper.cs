@@ -66,7 +66,7 @@ public static class MasterInfoMapper
         }
 
         return new MasterInfo(
-            Count: bucket.MasterPhotoCount.Value,
+            PhotoCount: bucket.MasterPhotoCount.Value,
             IsBiasCalibrated: bucket.IsMasterBiasCalibrated,
             BiasBucketId: bucket.MasterBiasBucketId,
             IsStale: isStale

@@ -228,15 +228,15 @@ public partial class MetadataIndexingService : BackgroundService
     }
 
     /// <summary>
-    /// Measures the star metrics of an uncalibrated single channel, log-transforming
-    /// it and superpixel-binning by 2 first so not one alternating red/blue column
+    /// Measures the star metrics of an uncalibrated single channel,
+    /// superpixel-binning it by 2 first so not one alternating red/blue column
     /// of the OSC Bayer mosaic is ever taken as a star.
     /// </summary>
     private static StarMetrics.Result MeasureBinned(double[] img, int w, int h)
     {
         // Binning halves both dimensions. For example, 4000×3000 becomes 2000×1500.
         var (binned, binnedW, binnedH) = StarMetrics.Bin2x2(img, w, h);
-        return StarMetrics.Measure(binned, binnedW, binnedH, logTransform: true);
+        return StarMetrics.Measure(binned, binnedW, binnedH, binned2x2: true);
     }
 
     /// <summary>

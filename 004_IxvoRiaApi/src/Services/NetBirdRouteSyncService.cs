@@ -243,7 +243,7 @@ public class NetBirdRouteSyncService : BackgroundService
                         Network: network,
                         NetworkId: $"ixvoria-{Slugify(c.Name)}",
                         PeerId: selfPeer.Id,
-                        PeerGroups: groupIds
+                        GroupIds: groupIds
                     ), ct);
                     _log.LogInformation("Created NetBird route for controller {Name} → {Net}", c.Name, network);
                     // ok reflects whether the create call returned, and it feeds RouteConfigured
@@ -353,7 +353,7 @@ public class NetBirdRouteSyncService : BackgroundService
                 Network: ExitNodeNetwork,
                 NetworkId: ExitNodeNetworkId,
                 PeerId: selfPeerId,
-                PeerGroups: groupIds), ct);
+                GroupIds: groupIds), ct);
             _log.LogInformation(
                 "Created NetBird exit-node route ({Net}) via self-peer for AsiAir auto-discovery",
                 ExitNodeNetwork);

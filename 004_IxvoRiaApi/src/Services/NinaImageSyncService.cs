@@ -13,6 +13,7 @@ using Microsoft.Extensions.Options;
 using PhotoBucket = IxvoRia.Api.Models.PhotoBucket;
 using Session = IxvoRia.Api.Models.Session;
 using Telescope = IxvoRia.Api.Models.Telescope;
+using Channel = System.Threading.Channels.Channel;
 
 namespace IxvoRia.Api.Services;
 

@@ -38,3 +38,39 @@ public static class FileLinker
         }
     }
 }
+
+/// <summary>
+/// Runs <c>siril-cli -s script</c> and returns its combined output.
+/// </summary>
+public static class SirilCli
+{
+    /// <summary>Runs the script; exit codes 0 and 1 are success for siril-cli, anything higher throws.</summary>
+    public static async Task<string> RunAsync(string scriptPath, string executable, CancellationToken ct)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo
+        {
+            FileName = executable,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            CreateNoWindow = true,
+        };
+        psi.ArgumentList.Add("-s");
+        psi.ArgumentList.Add(scriptPath);
+        using var process = new System.Diagnostics.Process { StartInfo = psi };
+        process.Start();
+        // Both streams are drained while waiting, so a full pipe cannot stall siril-cli.
+        var stdout = process.StandardOutput.ReadToEndAsync(ct);
+        var stderr = process.StandardError.ReadToEndAsync(ct);
+        try { await process.WaitForExitAsync(ct); }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            throw;
+        }
+        var output = await stdout + await stderr;
+        if (process.ExitCode > 1)
+            throw new InvalidOperationException($"siril-cli exited with code {process.ExitCode}.\n{output}");
+        return output;
+    }
+}

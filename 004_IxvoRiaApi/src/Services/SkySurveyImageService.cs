@@ -105,11 +105,11 @@ public sealed class SkySurveyImageService : BackgroundService
     /// <summary>Downloads a cutout for every catalogue object not cached yet; false when any failed.</summary>
     private async Task<bool> CacheObjectsAsync(CancellationToken ct)
     {
-        var catalogue = ReadCatalogue();
+        var (catalogue, catalogueError) = ReadCatalogue();
         Volatile.Write(ref _objectsTotal, catalogue.Count);
         Directory.CreateDirectory(ObjectDirectory);
         var hips = System.Web.HttpUtility.ParseQueryString(_options.SourceUri.Query)["hips"] ?? "CDS/P/DSS2/color";
-        string? lastError = null;
+        var lastError = catalogueError;
         _objectsDownloading = true;
         try
         {
@@ -133,7 +133,9 @@ public sealed class SkySurveyImageService : BackgroundService
         }
         finally { _objectsDownloading = false; }
 
-        _objectsError = lastError is null ? null : "Some object images could not be downloaded (" + lastError + ")";
+        _objectsError = lastError is null ? null
+            : catalogueError is not null ? catalogueError
+            : "Some object images could not be downloaded (" + lastError + ")";
         return lastError is null;
     }
 
@@ -141,16 +143,16 @@ public sealed class SkySurveyImageService : BackgroundService
     /// The deep-sky catalogue: a JSON array of objects with id, name, ra and dec in degrees and an
     /// optional field of view (fov, degrees, default 1). A missing file is an empty catalogue.
     /// </summary>
-    private List<(string Id, string Name, double Ra, double Dec, double Fov)> ReadCatalogue()
+    private (List<(string Id, string Name, double Ra, double Dec, double Fov)> Objects, string? Error) ReadCatalogue()
     {
         var result = new List<(string, string, double, double, double)>();
-        if (string.IsNullOrEmpty(_options.CataloguePath) || !File.Exists(_options.CataloguePath)) return result;
+        if (string.IsNullOrEmpty(_options.CataloguePath) || !File.Exists(_options.CataloguePath)) return (result, null);
         try
         {
             using var document = JsonDocument.Parse(File.ReadAllText(_options.CataloguePath));
             var items = document.RootElement.ValueKind == JsonValueKind.Array ? document.RootElement
                 : document.RootElement.TryGetProperty("objects", out var list) ? list : default;
-            if (items.ValueKind != JsonValueKind.Array) return result;
+            if (items.ValueKind != JsonValueKind.Array) return (result, null);
             foreach (var item in items.EnumerateArray())
             {
                 var id = Text(item, "id");
@@ -162,9 +164,9 @@ public sealed class SkySurveyImageService : BackgroundService
         }
         catch (JsonException ex)
         {
-            _objectsError = "The deep-sky catalogue could not be read: " + ex.Message;
+            return (result, "The deep-sky catalogue could not be read: " + ex.Message);
         }
-        return result;
+        return (result, null);
     }
 
     private async Task DownloadAsync(Uri source, string destination, CancellationToken ct)

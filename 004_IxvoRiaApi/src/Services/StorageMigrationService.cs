@@ -56,11 +56,11 @@ public class StorageMigrationService(
         // Always include SD card
         string sdCard = AppSettings.DefaultDataPath;
         devices.Add(new StorageDeviceInfo(
-            Path: "sd-card",
+            DevicePath: "sd-card",
             Label: "SD Card",
             Size: string.Empty,
             MountPoint: null,
-            FsType: null,
+            FileSystem: null,
             IsCurrent: string.Equals(_settings.Value.DownloadBasePath, sdCard, StringComparison.OrdinalIgnoreCase),
             IsRemovable: false));
 
@@ -162,11 +162,11 @@ public class StorageMigrationService(
                     string label = string.IsNullOrWhiteSpace(drive.VolumeLabel) ? root : drive.VolumeLabel;
 
                     devices.Add(new StorageDeviceInfo(
-                        Path: root,
+                        DevicePath: root,
                         Label: label,
                         Size: FormatBytes(drive.TotalSize),
                         MountPoint: root,
-                        FsType: drive.DriveFormat,
+                        FileSystem: drive.DriveFormat,
                         IsCurrent: currentBase.StartsWith(diskPath, StringComparison.OrdinalIgnoreCase),
                         IsRemovable: true));
                 }

@@ -1,4 +1,5 @@
 using System.Threading.Channels; using Microsoft.AspNetCore.SignalR; using Microsoft.EntityFrameworkCore; using Microsoft.Extensions.DependencyInjection; using IxvoRia.Api.Data; using IxvoRia.Api.DTOs; using IxvoRia.Api.Hubs; using IxvoRia.Api.Models; using System.Text.Json;
+using Channel = System.Threading.Channels.Channel;
 namespace IxvoRia.Api.Services;
 public sealed class TaskRunnerService(IServiceScopeFactory scopeFactory, IHubContext<IxvoRiaHub> hubContext, ILogger<TaskRunnerService> logger) : BackgroundService, ITaskQueue, ITaskRunnerStartupReadiness {
 	/// <summary>
@@ -52,6 +53,32 @@ public sealed class TaskRunnerService(IServiceScopeFactory scopeFactory, IHubCon
 		var task = await db.WorkTasks.AsNoTracking().FirstOrDefaultAsync(t => t.Id == taskId, ct);
 		if (task is null) { logger.LogWarning("Asked to queue task {TaskId}, which no longer exists", taskId); return; }
 		await AnnounceAsync(task, ct);
+	}
+	public IReadOnlyList<ActiveTaskSnapshot> SnapshotActive()
+	{
+		using var scope = scopeFactory.CreateScope();
+		var db = scope.ServiceProvider.GetRequiredService<IxvoRiaDbContext>();
+		return db.WorkTasks.AsNoTracking()
+			.Where(t => t.Status == WorkTaskStatus.Queued || t.Status == WorkTaskStatus.Running)
+			.Select(t => new { t.Id, t.Type, t.Status, t.PayloadJson })
+			.ToList()
+			.Select(t => new ActiveTaskSnapshot(t.Id, t.Type, t.Status, SpaceObjectOf(t.PayloadJson)))
+			.ToList();
+	}
+	/// <summary>The space object a payload names: its SpaceObjectId, or the Id of a "SpaceObject" cleanup job.</summary>
+	private static Guid? SpaceObjectOf(string? payloadJson)
+	{
+		if (string.IsNullOrEmpty(payloadJson)) return null;
+		try
+		{
+			using var doc = JsonDocument.Parse(payloadJson);
+			if (doc.RootElement.ValueKind != JsonValueKind.Object) return null;
+			if (doc.RootElement.TryGetProperty("SpaceObjectId", out var so) && so.ValueKind == JsonValueKind.String && so.TryGetGuid(out var id)) return id;
+			if (doc.RootElement.TryGetProperty("EntityType", out var kind) && kind.ValueKind == JsonValueKind.String && kind.GetString() == "SpaceObject"
+				&& doc.RootElement.TryGetProperty("Id", out var entity) && entity.ValueKind == JsonValueKind.String && entity.TryGetGuid(out var entityId)) return entityId;
+		}
+		catch (JsonException) { }
+		return null;
 	}
 	/// <summary>Tells every connected client the task was created — before a worker has picked it up — so the UI can show it as queued, then hands the id to the dispatcher.</summary>
 	private async Task AnnounceAsync(WorkTask task, CancellationToken ct)

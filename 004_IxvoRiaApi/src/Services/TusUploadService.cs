@@ -70,7 +70,7 @@ public sealed class TusUploadService
 
             Expiration = new SlidingExpiration(TimeSpan.FromHours(ExpiryHours)),
 
-            Events = new Events
+            Events = new tusdotnet.Models.Configuration.Events
             {
                 OnBeforeCreateAsync = ctx => OnBeforeCreateAsync(ctx, collaborationOnly),
                 OnCreateCompleteAsync = OnCreateCompleteAsync,

@@ -79,7 +79,7 @@ public sealed class UnpackArchiveTaskHandler : ITaskHandler, ITaskRecoveryPartic
             // after their id under BasePath/uploads.
             var job = new ManualUploadJob(
                 UploadId: batch.Id,
-                StagingDir: Path.Combine(pathResolver.BasePath, "uploads", correlationId),
+                TempDirAbs: Path.Combine(pathResolver.BasePath, "uploads", correlationId),
                 TelescopeId: batch.TelescopeId,
                 SpaceObjectId: batch.SpaceObjectId,
                 SpaceObjectName: null,
@@ -87,10 +87,7 @@ public sealed class UnpackArchiveTaskHandler : ITaskHandler, ITaskRecoveryPartic
                 CollaboratorDisplayName: batch.CollaboratorDisplayName,
                 CollaboratorTelescopeName: batch.CollaboratorTelescopeName,
                 CollaboratorKind: batch.CollaboratorKind,
-                RemoteInstallationId: batch.RemoteInstallationId,
-                ResponseRemoteBaseUrl: null,
-                PackageArc: false,
-                OffersProjectId: null);
+                RemoteInstallationId: batch.RemoteInstallationId);
 
             await CreateRecoveredTaskAsync(db, job, ct);
             // Keeps the set current, so anything checked against it later in this pass sees the
@@ -160,7 +157,7 @@ public sealed class UnpackArchiveTaskHandler : ITaskHandler, ITaskRecoveryPartic
             // Legacy manifests carry no collaboration data, so those fields stay null.
             var job = new ManualUploadJob(
                 UploadId: manifest.UploadId,
-                StagingDir: dir,
+                TempDirAbs: dir,
                 TelescopeId: manifest.TelescopeId,
                 SpaceObjectId: manifest.SpaceObjectId,
                 SpaceObjectName: manifest.SpaceObjectName,
@@ -168,10 +165,7 @@ public sealed class UnpackArchiveTaskHandler : ITaskHandler, ITaskRecoveryPartic
                 CollaboratorDisplayName: null,
                 CollaboratorTelescopeName: null,
                 CollaboratorKind: null,
-                RemoteInstallationId: null,
-                ResponseRemoteBaseUrl: null,
-                PackageArc: false,
-                OffersProjectId: null);
+                RemoteInstallationId: null);
 
             await CreateRecoveredTaskAsync(db, job, ct);
             _logger.LogInformation("Recovered legacy manifest upload {UploadId} as an UnpackArchive task",

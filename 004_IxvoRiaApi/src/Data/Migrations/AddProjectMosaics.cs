@@ -113,7 +113,7 @@ namespace IxvoRia.Api.Data.Migrations
                     Column = table.Column<int>(type: "INTEGER", nullable: false),
                     RaHours = table.Column<double>(type: "REAL", nullable: false),
                     DecDegrees = table.Column<double>(type: "REAL", nullable: false),
-                    Status = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false)
+                    Epoch = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false)
                 },
                 constraints: table =>
                 {

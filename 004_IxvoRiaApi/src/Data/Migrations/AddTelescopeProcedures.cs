@@ -32,8 +32,8 @@ namespace IxvoRia.Api.Data.Migrations
                 type: "TEXT",
                 nullable: true);
 
-            // The seconds and CreatedAt values are stored as TEXT, so SQLite compares and sorts
-            // them as strings, not numbers or times.
+            // Mode, FailurePolicy and UpdatedAt are stored as TEXT, so SQLite compares and sorts
+            // them as strings.
             migrationBuilder.CreateTable(
                 name: "TelescopeProcedures",
                 columns: table => new
@@ -41,11 +41,11 @@ namespace IxvoRia.Api.Data.Migrations
                     Id = table.Column<Guid>(type: "TEXT", nullable: false),
                     TelescopeId = table.Column<Guid>(type: "TEXT", nullable: false),
                     Event = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
-                    DelaySeconds = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
-                    Conditions = table.Column<string>(type: "TEXT", nullable: false),
+                    Mode = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                    StepsJson = table.Column<string>(type: "TEXT", nullable: false),
                     SequenceId = table.Column<Guid>(type: "TEXT", nullable: true),
-                    TimeoutSeconds = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
-                    CreatedAt = table.Column<string>(type: "TEXT", nullable: false)
+                    FailurePolicy = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                    UpdatedAt = table.Column<string>(type: "TEXT", nullable: false)
                 },
                 constraints: table =>
                 {

@@ -107,10 +107,8 @@ public sealed class TelescopeProcedureLauncher : ITelescopeProcedureLauncher
             // The sequence runs as configured. Nothing is handed to it.
             return await StartAsync(new SequenceLaunchRequest(
                 chosenSequence,
-                PinnedTelescopeId: telescopeId,
-                InputBindings: null,
-                EnableAlerts: false,
-                VariableOverrides: null,
+                TelescopeId: telescopeId,
+                Inputs: new Dictionary<string, System.Text.Json.JsonElement>(StringComparer.Ordinal),
                 Origin: origin,
                 InstanceId: instanceId), @event, summary, ct);
         }
@@ -187,10 +185,8 @@ public sealed class TelescopeProcedureLauncher : ITelescopeProcedureLauncher
 
         return await StartAsync(new SequenceLaunchRequest(
             sequenceId.Value,
-            PinnedTelescopeId: telescopeId,
-            InputBindings: inputs,
-            EnableAlerts: false,
-            VariableOverrides: null,
+            TelescopeId: telescopeId,
+            Inputs: inputs,
             Origin: origin,
             InstanceId: instanceId), @event, summary, ct);
     }
@@ -213,7 +209,7 @@ public sealed class TelescopeProcedureLauncher : ITelescopeProcedureLauncher
         if (launched.Succeeded)
         {
             return new TelescopeProcedureLaunchResult(
-                true, launched.Instance.Id, Code: null, Message: null, Summary: summary);
+                true, launched.Instance.Id, FailureCode: null, Message: null, Summary: summary);
         }
 
         var refusal = launched.Refusal;

@@ -60,7 +60,7 @@ public sealed class TelescopeProcedureResolver(IxvoRiaDbContext db, ITelescopeDr
         // Get Ready never does.
         return @event == TelescopeProcedureEvent.StandDown
             && !(controllerType is { } type
-                && type != TelescopeType.None
+                && type != TelescopeType.Unknown
                 && drivers.GetDriver(type).TelescopeProceduresAvailable);
     }
 
@@ -90,8 +90,8 @@ public sealed class TelescopeProcedureResolver(IxvoRiaDbContext db, ITelescopeDr
         // null or points nowhere, leaving SequenceName null.
         var stored = await db.TelescopeProcedures
             .Where(p => ids.Contains(p.TelescopeId))
-            .Join(db.Telescopes, p => p.TelescopeId, t => t.Id, (p, t) => new { p, t.Name, t.ControllerType })
-            .LeftJoin(db.ImagingSequences, r => r.p.SequenceId, s => s.Id,
+            .Join(db.Telescopes, p => p.TelescopeId, t => t.Id, (p, t) => new { p, t.Name, ControllerType = t.TelescopeController == null ? (TelescopeType?)null : t.TelescopeController.Type })
+            .LeftJoin(db.Sequences, r => r.p.SequenceId, s => s.Id,
                 (r, s) => new
                 {
                     r.p.TelescopeId,
@@ -101,6 +101,10 @@ public sealed class TelescopeProcedureResolver(IxvoRiaDbContext db, ITelescopeDr
                     SequenceName = s.Name,
                 })
             .ToListAsync(ct);
+        var controllerTypes = await db.Telescopes
+            .Where(t => ids.Contains(t.Id))
+            .Select(t => new { t.Id, Type = t.TelescopeController == null ? (TelescopeType?)null : t.TelescopeController.Type })
+            .ToDictionaryAsync(t => t.Id, t => t.Type, ct);
 
         // Keyed by the requested ids, not the stored rows, so a telescope with no rows still gets
         // an entry with both defaults.
@@ -117,10 +121,10 @@ public sealed class TelescopeProcedureResolver(IxvoRiaDbContext db, ITelescopeDr
             // Only the first matching row is used if a telescope has more than one for the same
             // event.
             var row = stored.FirstOrDefault(p => p.TelescopeId == telescopeId && p.Procedure.Event == @event);
-            // With no stored row the controller type comes from the driver registry rather than
-            // the query, since no Telescopes row was joined for it.
+            // With no stored row the controller type comes from the telescope's own row, since no
+            // Telescopes row was joined for it.
             return row is null
-                ? DefaultFor(@event, drivers.GetStoredTelescopeType(telescopeId))
+                ? DefaultFor(@event, controllerTypes.GetValueOrDefault(telescopeId))
                 : new ResolvedTelescopeProcedure(
                     @event,
                     row.Procedure.Mode,

@@ -8,9 +8,9 @@ public sealed record TelescopeProcedureStep(
     string Description,
     IReadOnlySet<TelescopeProcedureEvent> Events,
     string? Operation,
-    string? Group,
-    bool Legacy,
     Func<TelescopeProcedureStepContext, CancellationToken, Task> ExecuteAsync,
+    string? Group = null,
+    bool Legacy = false,
     IReadOnlyList<string>? After = null,
     string? Parameter = null);
 

@@ -33,7 +33,7 @@ public sealed class PhotoApprovalService(
 		var assessment = await db.ProjectFrameAssessments.SingleOrDefaultAsync(x => x.PhotoId == photo.Id, ct);
 		if (assessment is not null)
 		{
-			assessment.ManualOverride = isApproved ? ProjectManualOverride.Approve : ProjectManualOverride.Reject;
+			assessment.ManualOverride = isApproved ? ProjectManualOverride.ForceAccept : ProjectManualOverride.ForceReject;
 			assessment.EffectiveDecision = isApproved ? ProjectEffectiveDecision.Accepted : ProjectEffectiveDecision.Rejected;
 			assessment.UpdatedAt = timeProvider.GetUtcNow();
 		}

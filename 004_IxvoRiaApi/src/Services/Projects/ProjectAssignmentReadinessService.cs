@@ -81,7 +81,7 @@ public sealed class ProjectAssignmentReadinessService : IProjectAssignmentReadin
         if (target.Mode == ProjectTargetMode.Mosaic && target.Panels.Count > 0)
         {
             var accepted = await _db.ProjectFrameAssessments.AsNoTracking()
-                .Where(x => x.TargetId == target.Id && x.MosaicPanelId != null && x.EffectiveDecision == ProjectFrameDecision.Accept)
+                .Where(x => x.TargetId == target.Id && x.MosaicPanelId != null && x.EffectiveDecision == ProjectEffectiveDecision.Accepted)
                 .GroupBy(x => new { PanelId = x.MosaicPanelId!.Value, x.GoalId }).Select(x => new { x.Key.PanelId, x.Key.GoalId, Count = x.Count() })
                 .ToDictionaryAsync(x => (x.PanelId, x.GoalId), x => x.Count, ct);
             // Id breaks ties in SortOrder, so the same data always picks the same next panel.

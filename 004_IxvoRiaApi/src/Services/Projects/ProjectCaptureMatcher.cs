@@ -176,8 +176,8 @@ public sealed class ProjectCaptureMatcher
     // yields no candidates.
     var candidates = _db.ProjectCaptureIntents
       .Include(x => x.Execution)
-      .Where(x => (x.State == ProjectCaptureIntentState.Expected
-          || x.State == ProjectCaptureIntentState.ScriptHandoff)
+      .Where(x => (x.State == ProjectCaptureIntentState.ExposureCompleted
+          || x.State == ProjectCaptureIntentState.Expired)
         && x.ExposureCompletedAt != null
         && x.MatchedPhotoId == null
         && x.ArmedAt != null

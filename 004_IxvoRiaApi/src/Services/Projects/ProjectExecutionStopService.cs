@@ -46,10 +46,10 @@ public sealed class ProjectExecutionStopService : IProjectExecutionStopService
         var updated = await _db.ProjectExecutions
             .Where(x => x.Id == executionId &&
                         x.StopRequestedAt == null &&
-                        x.Status != ProjectExecutionStatus.Completed &&
+                        x.Status != ProjectExecutionStatus.Succeeded &&
                         x.Status != ProjectExecutionStatus.Failed &&
-                        x.Status != ProjectExecutionStatus.Cancelled &&
-                        x.Status != ProjectExecutionStatus.Stopped)
+                        x.Status != ProjectExecutionStatus.Canceled &&
+                        x.Status != ProjectExecutionStatus.Preempted)
             .ExecuteUpdateAsync(setters => setters
                 .SetProperty(x => x.StopRequestedAt, now)
                 .SetProperty(x => x.StopReason, persisted)

@@ -62,7 +62,7 @@ public sealed record ProjectPlanExecutionSnapshot(
     /// </summary>
     public ProjectCaptureReport Report() => new(
         Version: 1,
-        CapturedByGoalId: new Dictionary<Guid, int>(CapturedByGoalId),
+        CompletedByGoalId: new Dictionary<Guid, int>(CapturedByGoalId),
         StopRequested: StopRequested,
         StopReason: StopReason);
 }

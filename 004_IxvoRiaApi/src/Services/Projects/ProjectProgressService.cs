@@ -30,17 +30,16 @@ public sealed class ProjectProgressService(IxvoRiaDbContext db, TimeProvider tim
                     .OrderBy(t => t.SortOrder)
                     .Select(t => new
                     {
-                        t.Id, t.Description, t.SortOrder, Mode = t.TelescopeId.HasValue
-                            ? ProjectTargetMode.SingleField : ProjectTargetMode.Mosaic,
-                        Panels = db.MosaicPanels.Where(mp => mp.ProjectTargetId == t.Id)
+                        t.Id, Description = t.Label ?? t.SpaceObject.Name, t.SortOrder, t.Mode,
+                        Panels = db.ProjectMosaicPanels.Where(mp => mp.TargetId == t.Id)
                             .OrderBy(mp => mp.SortOrder).Select(mp => new
                             {
                                 mp.Id, mp.Label, mp.SortOrder, mp.Row, mp.Column, mp.RaHours, mp.DecDegrees,
                             }).ToList(),
-                        Goals = db.ProjectGoals.Where(g => g.ProjectTargetId == t.Id)
+                        Goals = db.ProjectChannelGoals.Where(g => g.TargetId == t.Id)
                             .Select(g => new
                             {
-                                g.Id, g.ChannelId, ChannelCode = g.Channel.Code,
+                                g.Id, g.ChannelId, ChannelCode = g.Channel.Code ?? g.Channel.Name,
                                 g.SortOrder, g.IsEnabled, g.TargetFrames,
                             }).ToList(),
                     }).ToList(),
@@ -48,13 +47,13 @@ public sealed class ProjectProgressService(IxvoRiaDbContext db, TimeProvider tim
             .FirstAsync(ct);
         var goalIds = project.Targets.SelectMany(t => t.Goals).Select(g => g.Id).ToArray();
 
-        var frameRows = await db.ProjectFrames.AsNoTracking().Where(f => goalIds.Contains(f.GoalId))
+        var frameRows = await db.ProjectFrameAssessments.AsNoTracking().Where(f => goalIds.Contains(f.GoalId))
             .GroupBy(f => new { f.GoalId, f.MosaicPanelId }).Select(g => new
             {
                 g.Key.GoalId, g.Key.MosaicPanelId,
-                Accepted = g.Sum(x => x.State == ProjectFrameState.Accepted ? 1 : 0),
-                Rejected = g.Sum(x => x.State == ProjectFrameState.Rejected ? 1 : 0),
-                Pending = g.Sum(x => x.State == ProjectFrameState.Pending ? 1 : 0),
+                Accepted = g.Sum(x => x.EffectiveDecision == ProjectEffectiveDecision.Accepted ? 1 : 0),
+                Rejected = g.Sum(x => x.EffectiveDecision == ProjectEffectiveDecision.Rejected ? 1 : 0),
+                Pending = g.Sum(x => x.EffectiveDecision == ProjectEffectiveDecision.Pending ? 1 : 0),
             }).ToListAsync(ct);
         // Per-goal totals add every panel cell for that goal, including frames with no panel, so
         // the goal's accepted count covers the whole mosaic.
@@ -66,20 +65,24 @@ public sealed class ProjectProgressService(IxvoRiaDbContext db, TimeProvider tim
         var cells = frameRows.Where(x => x.MosaicPanelId.HasValue)
             .ToDictionary(x => (x.MosaicPanelId!.Value, x.GoalId));
 
-        var intents = await db.ProjectIntents.AsNoTracking().Where(i => i.ProjectId == projectId)
+        // An exposed frame awaits its file; an armed, waiting or exposing intent is armed.
+        var intents = await db.ProjectCaptureIntents.AsNoTracking().Where(i => i.Execution.ProjectId == projectId)
             .GroupBy(i => i.GoalId).Select(g => new
             {
                 GoalId = g.Key,
-                Awaiting = g.Sum(x => x.State == ProjectIntentState.AwaitingCapture ? x.Quantity : 0),
-                Armed = g.Sum(x => x.State == ProjectIntentState.Armed ? x.Quantity : 0),
+                Awaiting = g.Sum(x => x.State == ProjectCaptureIntentState.ExposureCompleted ? 1 : 0),
+                Armed = g.Sum(x => x.State == ProjectCaptureIntentState.Armed
+                    || x.State == ProjectCaptureIntentState.WaitingForSafety
+                    || x.State == ProjectCaptureIntentState.ExposureInProgress ? 1 : 0),
             }).ToDictionaryAsync(x => x.GoalId, ct);
-        var activeAllocations = await db.ProjectIntentAllocations.AsNoTracking()
+        var activeAllocations = await db.ProjectExecutionGoals.AsNoTracking()
             .Where(a => goalIds.Contains(a.GoalId) && ActiveExecutionStatuses.Contains(a.Execution.Status))
             .GroupBy(a => a.GoalId)
-            .Select(g => new { GoalId = g.Key, Unconsumed = g.Sum(a => a.Quantity - a.ConsumedQuantity) })
+            .Select(g => new { GoalId = g.Key, Unconsumed = g.Sum(a => a.PlannedFrames - a.CapturedFrames - a.ReleasedFrames) })
             .ToDictionaryAsync(x => x.GoalId, ct);
-        var activeArmed = await db.ProjectArmedIntents.AsNoTracking()
-            .Where(a => goalIds.Contains(a.GoalId) && ActiveExecutionStatuses.Contains(a.Execution.Status))
+        var activeArmed = await db.ProjectCaptureIntents.AsNoTracking()
+            .Where(a => goalIds.Contains(a.GoalId) && ActiveExecutionStatuses.Contains(a.Execution.Status)
+                && a.State == ProjectCaptureIntentState.Armed)
             .GroupBy(a => a.GoalId).Select(g => new { GoalId = g.Key, Count = g.Count() })
             .ToDictionaryAsync(x => x.GoalId, ct);
 
@@ -101,7 +104,7 @@ public sealed class ProjectProgressService(IxvoRiaDbContext db, TimeProvider tim
                     goal.Id, target.Id, goal.ChannelId, goal.ChannelCode, goal.SortOrder,
                     goal.IsEnabled, goal.TargetFrames * panelCount,
                     f.Accepted, f.Rejected, f.Pending,
-                    i?.Awaiting ?? 0, i?.Armed ?? 0, x?.Count ?? 0, a?.Unconsumed ?? 0));
+                    i?.Awaiting ?? 0, i?.Armed ?? 0, x?.Count ?? 0, Math.Max(0, a?.Unconsumed ?? 0)));
             }).OrderBy(g => g.SortOrder).ThenBy(g => g.GoalId).ToArray();
             var enabledGoals = target.Goals.Where(goal => goal.IsEnabled)
                 .OrderBy(goal => goal.SortOrder).ThenBy(goal => goal.Id).ToArray();
@@ -121,22 +124,20 @@ public sealed class ProjectProgressService(IxvoRiaDbContext db, TimeProvider tim
                     panel.Row, panel.Column, panel.RaHours, panel.DecDegrees,
                     panelGoals);
             }).ToArray();
+            var enabled = goals.Where(g => g.IsEnabled).ToArray();
+            var accepted = enabled.Sum(g => Math.Min(g.Accepted, g.TargetFrames));
+            var required = enabled.Sum(g => g.TargetFrames);
             return new ProjectTargetProgressDto(target.Id, target.Description, target.SortOrder,
-                target.Mode, panelProgress, goals,
-                goals.Where(g => g.IsEnabled).All(g => g.Accepted >= g.TargetFrames)
+                target.Mode, goals, panelProgress, accepted, required,
+                required == 0 ? 100 : Math.Min(100, accepted * 100d / required),
+                enabled.All(g => g.Accepted >= g.TargetFrames)
                 && panelProgress.All(panel => panel.Goals.All(goal => goal.Accepted >= goal.TargetFrames)));
         }).ToArray();
 
-        return new ProjectProgressDto(projectId,
-            projectedTargets.SelectMany(t => t.Goals).Sum(g => g.TargetFrames),
-            projectedTargets.SelectMany(t => t.Goals).Sum(g => g.Accepted),
-            projectedTargets.SelectMany(t => t.Goals).Sum(g => g.Rejected),
-            projectedTargets.SelectMany(t => t.Goals).Sum(g => g.Pending),
-            projectedTargets.SelectMany(t => t.Goals)
-                .Sum(g => Math.Max(0, g.TargetFrames - g.Committed)),
-            projectedTargets.SelectMany(t => t.Goals).Sum(g => g.Armed),
-            projectedTargets.SelectMany(t => t.Goals).Sum(g => g.DownloadedStaged),
-            projectedTargets, now);
+        return new ProjectProgressDto(projectId, project.Status,
+            projectedTargets.SelectMany(t => t.Goals).ToArray(),
+            projectedTargets.All(t => t.IsComplete),
+            projectedTargets);
     }
 
     public async Task<IReadOnlyList<Guid>> GetLinkedProjectIdsAsync(Guid sessionId, CancellationToken ct = default)
@@ -151,41 +152,17 @@ public sealed class ProjectProgressService(IxvoRiaDbContext db, TimeProvider tim
         var progress = await GetAsync(projectId, ct);
         var project = await db.ImagingProjects.FirstAsync(p => p.Id == projectId, ct);
         var previous = project.Status;
-        if (progress.IsProjectComplete)
+        // Completion always saves, even when the project was already Completed.
+        if (progress.IsComplete)
         {
-            // Completion always bumps the revision and saves, even when the project was already
-            // Completed.
             project.Status = ImagingProjectStatus.Completed;
-            project.RevisionNumber++;
-            project.UpdatedAt = timeProvider.GetUtcNow();
+            project.CompletedAt = project.UpdatedAt = timeProvider.GetUtcNow();
             await db.SaveChangesAsync(ct);
-        }
-        else if (project.Status is not (ImagingProjectStatus.Blocked or ImagingProjectStatus.Paused or ImagingProjectStatus.Archived))
-        {
-            var executions = await db.ProjectExecutions.AsNoTracking()
-                .Where(x => x.ProjectId == projectId && ActiveExecutionStatuses.Contains(x.Status))
-                .ToListAsync(ct);
-            // Running or StopRequested executions mean Running; only Reserved or Starting ones
-            // mean Scheduled; none means Ready.
-            var status = executions.Any(x => x.Status is ProjectExecutionStatus.Running or ProjectExecutionStatus.StopRequested)
-                ? ImagingProjectStatus.Running
-                : executions.Any()
-                    ? ImagingProjectStatus.Scheduled
-                    : ImagingProjectStatus.Ready;
-            // The save and revision bump happen only on a real change, so repeat reconciles do not
-            // churn the revision.
-            if (status != project.Status)
-            {
-                project.Status = status;
-                project.RevisionNumber++;
-                project.UpdatedAt = timeProvider.GetUtcNow();
-                await db.SaveChangesAsync(ct);
-            }
         }
 
         // Completion reports its reason even when the status did not change; other cases report a
         // reason only on a change.
-        var reason = progress.IsProjectComplete
+        var reason = progress.IsComplete
             ? "all-filters-complete"
             : previous != project.Status ? "status-reconciled" : null;
         return new(progress, previous, project.Status, reason);

@@ -92,7 +92,7 @@ public sealed class ProjectRigCapabilityProbe(
             // here without touching the rig.
             var operation = await ProbeOperationAsync(rig, "FilterWheel.GetFilterNames", ct);
             ProjectFilterListVerdict verdict;
-            if (operation.Support == RigOperationSupport.Unavailable)
+            if (operation.Support == RigOperationSupport.Unsupported)
                 verdict = ProjectFilterListVerdict.Unsupported(operation.Reason!);
             else if (operation.Support == RigOperationSupport.Unknown)
                 verdict = ProjectFilterListVerdict.Unknown(operation.Reason ?? $"Could not read the filter list from '{rig.TelescopeName}'.");

@@ -89,7 +89,7 @@ public sealed class ProjectSafeIdleService(
 
         // Any active owner, a chosen winner, or a Started:/GetReadyStarted: action this tick means
         // the rig is about to be busy, so safe idle stays out entirely.
-        if (rig.Owner.Kind != ProjectActiveOwnerKind.None || rig.WinnerProjectId is not null
+        if (rig.Owner.Kind != ProjectRigOwnerKind.Free || rig.WinnerProjectId is not null
             || rig.Actions.Any(x => x.StartsWith("Started:", StringComparison.Ordinal)
                 || x.StartsWith("GetReadyStarted:", StringComparison.Ordinal)))
             return Skip(ProjectSafeIdleDecisionKind.Skipped, null, null, "The rig is owned or has Project work ready.");
@@ -135,9 +135,9 @@ public sealed class ProjectSafeIdleService(
             .AsNoTracking()
             .Where(x => x.Assignment.TelescopeId == rig.TelescopeId
                 && x.Assignment.AutomationTouchedRig
-                && (x.Status == ProjectExecutionStatus.Completed || x.Status == ProjectExecutionStatus.Failed
-                    || x.Status == ProjectExecutionStatus.Cancelled
-                    || x.Status == ProjectExecutionStatus.Interrupted))
+                && (x.Status == ProjectExecutionStatus.Succeeded || x.Status == ProjectExecutionStatus.Failed
+                    || x.Status == ProjectExecutionStatus.Canceled
+                    || x.Status == ProjectExecutionStatus.Preempted))
             .OrderByDescending(x => x.EndedAt ?? x.CreatedAt)
             .ThenByDescending(x => x.Id)
             .Select(x => new { x.AssignmentId, FinishedAt = x.EndedAt ?? x.CreatedAt })

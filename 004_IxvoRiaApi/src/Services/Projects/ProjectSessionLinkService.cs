@@ -36,4 +36,22 @@ public sealed class ProjectSessionLinkService(TimeProvider timeProvider)
             });
         }
     }
+
+    /// <summary>
+    /// Makes sure the session of an already attributed photo is linked to the target its capture
+    /// intent belongs to. Like EnsureCurrentLinkAsync it leaves saving to the caller.
+    /// </summary>
+    public async Task ReconcilePhotoAsync(IxvoRiaDbContext db, Guid photoId, CancellationToken ct = default)
+    {
+        var intent = await db.ProjectCaptureIntents.AsNoTracking()
+            .Where(x => x.MatchedPhotoId == photoId)
+            .Select(x => new { x.Execution.ProjectId, x.Execution.TargetId, x.ExecutionId })
+            .FirstOrDefaultAsync(ct);
+        var sessionId = await db.Photos.AsNoTracking()
+            .Where(x => x.Id == photoId)
+            .Select(x => x.PhotoBucket == null ? (Guid?)null : x.PhotoBucket.SessionId)
+            .FirstOrDefaultAsync(ct);
+        if (intent is null || sessionId is null) return;
+        await EnsureCurrentLinkAsync(db, intent.ProjectId, intent.TargetId, intent.ExecutionId, sessionId.Value, ct);
+    }
 }

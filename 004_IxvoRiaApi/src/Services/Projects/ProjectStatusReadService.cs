@@ -68,7 +68,7 @@ public sealed partial class ProjectStatusReadService(
     private IxvoRia.Api.Services.Projects.Constraints.ProjectConstraintRegistry constraintRegistry = constraintRegistry;
 
     public async Task<IReadOnlyList<ProjectStatusSummaryDto>> ListAsync(
-        ImagingProjectStatus? status,
+        ImagingProjectStatus? status = null,
         CancellationToken ct = default)
     {
         var query = db.ImagingProjects.AsNoTracking();

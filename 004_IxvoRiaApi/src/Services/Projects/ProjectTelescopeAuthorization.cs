@@ -1,6 +1,8 @@
 using IxvoRia.Api.Data;
 using IxvoRia.Api.DTOs.Projects;
 using IxvoRia.Api.Models;
+using IxvoRia.Api.Models.Procedures;
+using IxvoRia.Api.Models.Projects;
 using IxvoRia.Api.Models.Sequencing;
 using IxvoRia.Api.Services.Procedures;
 using Microsoft.EntityFrameworkCore;
@@ -94,17 +96,26 @@ public sealed class ProjectTelescopeAuthorizationReader
         var live = await (
             from run in _db.SequenceInstances
             where nullableIds.Contains((Guid?)run.TelescopeId)
-                && run.Status == SequenceInstanceStatus.Waiting
+                && (run.Status == SequenceInstanceStatus.Pending || run.Status == SequenceInstanceStatus.Running)
                 && ProcedureOrigins.Contains(run.Origin)
             select new { run.Id, run.SequenceId, run.TelescopeId, run.Origin, run.CreatedAt, run.StartedAt })
             .ToListAsync(ct);
 
         // The project assignment counts of every telescope at once.
         Dictionary<Guid, (Guid TelescopeId, int ProjectCount, int ActiveProjectCount)> counts =
-            await _db.TelescopeAssignmentCountsAsync(ids, ct);
+            await _db.ProjectTelescopeAssignments
+                .Where(x => ids.Contains(x.TelescopeId))
+                .GroupBy(x => x.TelescopeId)
+                .Select(g => new
+                {
+                    TelescopeId = g.Key,
+                    ProjectCount = g.Select(x => x.ProjectId).Distinct().Count(),
+                    ActiveProjectCount = g.Where(x => x.Project.Status == ImagingProjectStatus.Active).Select(x => x.ProjectId).Distinct().Count(),
+                })
+                .ToDictionaryAsync(x => x.TelescopeId, x => (x.TelescopeId, x.ProjectCount, x.ActiveProjectCount), ct);
 
-        IReadOnlyDictionary<Guid, ResolvedTelescopeProcedures> resolved = await _procedures.ResolveAsync(
-            telescopes,
+        IReadOnlyDictionary<Guid, ResolvedTelescopeProcedures?> resolved = await _procedures.ResolveReadableAsync(
+            ids,
             (telescopeId, ex) => _logger.LogWarning(ex,
                 "The procedures of telescope {TelescopeId} cannot be read",
                 telescopeId),
@@ -120,7 +131,7 @@ public sealed class ProjectTelescopeAuthorizationReader
             TelescopeController? controller = telescope.TelescopeController;
             // The indexer assumes the resolver returns an entry for every telescope passed in; a
             // missing id would throw and fail the whole batch.
-            ResolvedTelescopeProcedures procedures = resolved[telescope.Id];
+            ResolvedTelescopeProcedures? procedures = resolved[telescope.Id];
 
             ProjectTelescopeRunDto? Render(SequenceInstanceOrigin origin)
             {

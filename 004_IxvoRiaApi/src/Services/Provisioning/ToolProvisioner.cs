@@ -64,6 +64,9 @@ public class ToolProvisioner
     private readonly IHubContext<IxvoRiaHub> _hub;
     private readonly ILogger<ToolProvisioner> _logger;
     private readonly object _gate = new();
+    /// <summary>IxvoRia:NetBirdDownloadUrl and IxvoRia:TailscaleDownloadUrl replace the release hosts; the SHA-256 pins still apply.</summary>
+    private readonly string _netBirdReleases;
+    private readonly string _tailscaleBaseUrl;
 
     private ToolState _siril;
     private string? _sirilCliPath;
@@ -74,10 +77,13 @@ public class ToolProvisioner
     /// <summary>The managed python's bin dir.</summary>
     private static string PythonBinPath => Path.Combine(ToolsRoot, "python", "bin");
 
-    public ToolProvisioner(IHubContext<IxvoRiaHub> hub, ILogger<ToolProvisioner> logger)
+    public ToolProvisioner(IHubContext<IxvoRiaHub> hub, ILogger<ToolProvisioner> logger,
+        Microsoft.Extensions.Options.IOptions<AppSettings> settings)
     {
         _hub = hub;
         _logger = logger;
+        _netBirdReleases = (settings.Value.NetBirdDownloadUrl ?? "https://github.com/netbirdio/netbird/releases/download").TrimEnd('/');
+        _tailscaleBaseUrl = (settings.Value.TailscaleDownloadUrl ?? TailscaleBaseUrl).TrimEnd('/');
         // The initial state comes from disk only; nothing is downloaded until EnsureInstalledAsync
         // runs.
         _siril = InitialSirilState();
@@ -457,7 +463,7 @@ public class ToolProvisioner
         {
             _logger.LogInformation("Provisioning NetBird {Version} ({Rid})…", NetBirdVersion, rid);
 
-            var url = $"https://github.com/netbirdio/netbird/releases/download/v{NetBirdVersion}/{asset.File}";
+            var url = $"{_netBirdReleases}/v{NetBirdVersion}/{asset.File}";
             var tarball = Path.Combine(Path.GetTempPath(), $"ixvoria-{asset.File}");
             // NetBird and Tailscale report no progress and do not touch the Siril status.
             await DownloadAsync(url, tarball, _ => { }, ct);
@@ -570,7 +576,7 @@ public class ToolProvisioner
 
             // The URL and the hash key share the same rid, so a new platform needs both a hosted
             // archive and an entry in TailscaleSha256.
-            var url = $"{TailscaleBaseUrl}/{TailscaleVersion}/tailscale_{TailscaleVersion}_{rid}.tar.gz";
+            var url = $"{_tailscaleBaseUrl}/{TailscaleVersion}/tailscale_{TailscaleVersion}_{rid}.tar.gz";
             var tarball = Path.Combine(Path.GetTempPath(), $"ixvoria-tailscale-{TailscaleVersion}-{rid}.tar.gz");
             await DownloadAsync(url, tarball, _ => { }, ct);
 

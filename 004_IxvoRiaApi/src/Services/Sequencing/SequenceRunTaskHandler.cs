@@ -128,9 +128,9 @@ public sealed class SequenceRunTaskHandler : ITaskHandler, ICancellableTaskHandl
                 throw new TaskCanceledByUserException("The sequence run was cancelled.");
             default:
                 // Paused, NotFound and any other outcome end the task normally, with the outcome
-                // text appended to the progress history.
+                // text written as the final progress, past the throttle.
                 await context.ReportProgressAsync(
-                    null, null, Describe(outcome), ct, appendHistory: true);
+                    null, null, Describe(outcome), ct, force: true);
                 return result;
         }
     }

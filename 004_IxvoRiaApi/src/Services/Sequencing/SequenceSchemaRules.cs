@@ -7,7 +7,7 @@ namespace IxvoRia.Api.Services.Sequencing;
 public sealed record SequenceFieldSchema(
     string Name,
     string Type,
-    bool Required,
+    bool Required = false,
     double? Min = null,
     double? Max = null,
     IReadOnlyList<string>? AllowedValues = null,

@@ -11,6 +11,7 @@ using IxvoRia.Api.Models.Sequencing;
 using IxvoRia.Api.Services.Projects;
 using IxvoRia.Api.Services.Procedures;
 using IxvoRia.Api.Services.Procedures.Actions;
+using IxvoRia.Api.Services.Projects.Sequencing;
 using IxvoRia.Api.Services.Projects.Sequencing.Actions;
 using IxvoRia.Api.Services.Sequencing.Actions;
 using IxvoRia.Api.Services.Sequencing.Scripting;
@@ -95,7 +96,12 @@ public static class SequencingServiceCollectionExtensions
 
     private static void AddActions(IServiceCollection services)
     {
-        services.AddSingleton<SequenceValueTypeRegistry>();
+        services.AddSingleton(_ =>
+        {
+            var registry = new SequenceValueTypeRegistry();
+            ProjectSequenceValueCodecs.Register(registry);
+            return registry;
+        });
         // Every ISequenceAction singleton is collected by SequenceActionRegistry. Adding a step
         // type takes only one more line like this.
         services.AddSingleton<ISequenceAction, StartAction>();

@@ -12,7 +12,7 @@ namespace IxvoRia.Api.Services;
 /// <c>PreAction: Phd2GuideStarLockPreaction</c> snoops the events as
 /// they flow through and buffers them here.
 ///
-/// Detached from <see cref="IxvoRia.Devices.Guider.Phd2Client"/> so
+/// Detached from <see cref="IxvoRia.Api.Drivers.Nina.Phd2.Phd2Client"/> so
 /// the buffers outlive any single guide session — operators benchmark
 /// the lock all morning and we want the running total.
 /// </summary>

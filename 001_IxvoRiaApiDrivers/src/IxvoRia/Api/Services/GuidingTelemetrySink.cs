@@ -117,6 +117,6 @@ internal sealed class GuidingTelemetrySink : IGuidingTelemetrySink
             Snr:            s.Snr,
             IsSettle:       s.IsSettle,
             IsDither:       s.IsDither,
-            WindowSize:     snap.SampleCount > 0 ? snap.SampleCount : s.Frame));
+            SampleCount:    snap.SampleCount > 0 ? snap.SampleCount : s.Frame));
     }
 }

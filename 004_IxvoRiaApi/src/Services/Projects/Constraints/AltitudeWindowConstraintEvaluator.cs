@@ -16,15 +16,15 @@ public sealed class AltitudeWindowConstraintEvaluator(TimeProvider timeProvider)
         true,
         new SequenceConfigSchema([
             new("version", "Int", true, 1, 1,
-                Help: "Configuration version. Version 1 is supported."),
+                Description: "Configuration version. Version 1 is supported."),
             new("minimumAltitudeDegrees", "Double", true, 0, 90,
-                Help: "Minimum target altitude in degrees; 90 itself is not allowed."),
+                Description: "Minimum target altitude in degrees; 90 itself is not allowed."),
             new("minimumContinuousMinutes", "Int", true, 0, 720,
-                Help: "How long the capture window must remain available."),
+                Description: "How long the capture window must remain available."),
             new("riseOffsetMinutes", "Int", false, -720, 720,
-                Help: "Minutes after the rising altitude crossing to start; negative means before. Default 0."),
+                Description: "Minutes after the rising altitude crossing to start; negative means before. Default 0."),
             new("setOffsetMinutes", "Int", false, -720, 720,
-                Help: "Minutes after the falling altitude crossing to stop; negative means before. Default 0.")
+                Description: "Minutes after the falling altitude crossing to stop; negative means before. Default 0.")
         ]).ToJson());
 
     public ProjectConstraintDesignResult Validate(JsonElement? config)

@@ -42,8 +42,8 @@ public sealed class DarknessConstraintEvaluator(TimeProvider timeProvider) : IPr
                 "version",
                 "Int",
                 Required: true,
-                Minimum: 1,
-                Maximum: 1,
+                Min: 1,
+                Max: 1,
                 Description: "Configuration version. Version 1 is supported."),
             new SequenceFieldSchema(
                 RequirementProperty,
@@ -54,15 +54,15 @@ public sealed class DarknessConstraintEvaluator(TimeProvider timeProvider) : IPr
                 "sunsetOffsetMinutes",
                 "Int",
                 Required: false,
-                Minimum: -720,
-                Maximum: 720,
+                Min: -720,
+                Max: 720,
                 Description: "Minutes after sunset to start; negative means before. Default 0."),
             new SequenceFieldSchema(
                 "sunriseOffsetMinutes",
                 "Int",
                 Required: false,
-                Minimum: -720,
-                Maximum: 720,
+                Min: -720,
+                Max: 720,
                 Description: "Minutes after sunrise to stop; negative means before. Default 0."),
         ]).ToJson());
 
@@ -74,17 +74,17 @@ public sealed class DarknessConstraintEvaluator(TimeProvider timeProvider) : IPr
         int sunsetOffsetMinutes = 0,
         int sunriseOffsetMinutes = 0) =>
         new(
-            id: ImplicitConstraintId,
-            typeId: TypeId,
-            configJson: JsonSerializer.Serialize(new
+            Id: ImplicitConstraintId,
+            TypeId: TypeId,
+            ConfigJson: JsonSerializer.Serialize(new
             {
                 version = 1,
                 requirement = requirement.ToString(),
                 sunsetOffsetMinutes,
                 sunriseOffsetMinutes,
             }),
-            isEnabled: true,
-            sequenceNumber: int.MinValue);
+            IsEnabled: true,
+            SortOrder: int.MinValue);
 
     /// <summary>
     /// Collects every problem rather than stopping at the first, so the design view can flag each
@@ -204,9 +204,9 @@ public sealed class DarknessConstraintEvaluator(TimeProvider timeProvider) : IPr
                 now,
                 sunsetOffset,
                 sunriseOffset,
-                anchorUsable: at => SunAltitudeSolver.AltitudeDegrees(site, at) <= threshold,
-                nextUsableTransition: at => SunAltitudeSolver.NextTimeBelow(site, threshold, at),
-                nextUnusableTransition: at => SunAltitudeSolver.NextTimeAbove(site, threshold, at));
+                inside: at => SunAltitudeSolver.AltitudeDegrees(site, at) <= threshold,
+                nextOpening: at => SunAltitudeSolver.NextTimeBelow(site, threshold, at),
+                nextClosing: at => SunAltitudeSolver.NextTimeAbove(site, threshold, at));
             // Open-ended windows (null Start or End) count as covering now on that side, so a
             // window already running or never ending still matches.
             var active = windows.FirstOrDefault(window =>

@@ -34,7 +34,7 @@ public static class ProjectSequenceValueCodecs
                 new SequenceFieldSchema("acceptedFramesAtAllocation", "Int", true, Min: 0, Max: 100_000, Description: "Accepted Project frames when this execution was allocated."),
                 new SequenceFieldSchema("exposureSeconds", "Double", true, Min: 0.001, Max: 86_400, Description: "Exposure time for each frame."),
                 new SequenceFieldSchema("gain", "Int", false, Description: "Camera gain, or blank to keep the controller default."),
-                new SequenceFieldSchema("filterSelectionMode", "String", true, EnumValues: ["SelectNamedFilter", "KeepCurrentFilter"], Description: "Whether the sequence selects a named filter."),
+                new SequenceFieldSchema("filterSelectionMode", "String", true, AllowedValues: ["SelectNamedFilter", "KeepCurrentFilter"], Description: "Whether the sequence selects a named filter."),
                 new SequenceFieldSchema("deviceFilter", "String", false, Description: "Resolved controller filter name, if a wheel is used."),
                 new SequenceFieldSchema("goalId", "String", true, Description: "Internal Project goal identity."),
                 new SequenceFieldSchema("channelId", "String", true, Description: "Internal channel identity.")

@@ -182,7 +182,7 @@ public sealed class LoopAction : ISequenceAction
             : 0;
         // A wired Until Time input wins over the configured value, mirroring how Count is
         // resolved.
-        string? untilTime = ctx.TryGetInput(UntilTimeParameter, out SequenceValue? suppliedTime)
+        string? untilTime = ctx.TryGetInput(UntilTimeParameter, out SequenceValue suppliedTime)
             ? suppliedTime.AsString()
             : config?.UntilTime;
 
@@ -242,7 +242,7 @@ public sealed class LoopAction : ISequenceAction
     /// nor configured count the limit is 0 and the body never runs.
     /// </summary>
     private static long ResolveCount(SequenceActionContext ctx, Config? config)
-        => ctx.TryGetInput(CountParameter, out SequenceValue? supplied)
+        => ctx.TryGetInput(CountParameter, out SequenceValue supplied)
             ? supplied.AsInt()
             : config?.Count ?? 0;
 

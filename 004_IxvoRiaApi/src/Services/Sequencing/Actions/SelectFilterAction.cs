@@ -48,7 +48,7 @@ public sealed class SelectFilterAction : ISequenceAction
                     "whether to refocus.")
         ],
         RequiredOperation: "FilterWheel.Select",
-        CapabilityEnabledParameter: ConditionalEquipmentAction.EnableParameter);
+        CapabilityEnabledParameter: ConditionalEquipmentAction.EnabledParameter);
 
     public async Task<SequenceActionResult> ExecuteAsync(
         SequenceActionContext ctx,

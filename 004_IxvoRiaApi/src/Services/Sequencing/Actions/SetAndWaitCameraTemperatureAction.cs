@@ -31,7 +31,7 @@ public sealed class SetAndWaitCameraTemperatureAction : ISequenceAction
             CameraTemperatureParameters.TimeoutParameter()
         ],
         RequiredOperation: "Camera.CoolTo",
-        CapabilityEnabledParameter: ConditionalEquipmentAction.EnableParameter);
+        CapabilityEnabledParameter: ConditionalEquipmentAction.EnabledParameter);
 
     /// <summary>
     /// Returns only after the camera reports the set-point reached within tolerance, so later

@@ -23,7 +23,7 @@ public sealed class StartGuidingAction : ISequenceAction
             "step can expose.",
         Parameters: [ConditionalEquipmentAction.Enabled("Skip starting guiding when false.")],
         RequiredOperation: "Guiding.Start",
-        CapabilityEnabledParameter: ConditionalEquipmentAction.EnableParameter);
+        CapabilityEnabledParameter: ConditionalEquipmentAction.EnabledParameter);
 
     /// <summary>
     /// Returns only once guiding has settled, so an exposure that follows is not spoiled by the

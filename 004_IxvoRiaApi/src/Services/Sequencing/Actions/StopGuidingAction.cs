@@ -22,7 +22,7 @@ public sealed class StopGuidingAction : ISequenceAction
         Description: "Stops autoguiding and leaves the mount tracking on its own.",
         Parameters: [ConditionalEquipmentAction.Enabled("Skip stopping guiding when false.")],
         RequiredOperation: "Guiding.Stop",
-        CapabilityEnabledParameter: ConditionalEquipmentAction.EnableParameter);
+        CapabilityEnabledParameter: ConditionalEquipmentAction.EnabledParameter);
 
     /// <summary>
     /// Only guiding is stopped; tracking stays as it was, so the mount keeps following the sky

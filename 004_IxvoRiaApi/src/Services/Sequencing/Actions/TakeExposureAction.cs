@@ -71,7 +71,7 @@ public sealed class TakeExposureAction : ISequenceAction
                     Description:
                         "The object name recorded with each frame, which is what decides the " +
                         "session IxvoRia files them into."),
-                DitherParameters.Descriptor(fromConfig: false),
+                DitherParameters.Descriptor(enabledByDefault: false),
                 new SequenceParameterDescriptor(
                     FramesCompletedParameter,
                     ParameterDirection.Out,
@@ -187,7 +187,7 @@ public sealed class TakeExposureAction : ISequenceAction
             stepRunId: ctx.StepRunId,
             telescopeId: ctx.TelescopeId,
             controllerId: ctx.ControllerId,
-            flowItemInstanceId: ctx.InstanceId);
+            instanceId: ctx.InstanceId);
 
         try
         {
@@ -206,7 +206,7 @@ public sealed class TakeExposureAction : ISequenceAction
             {
                 // This is checked before any frame is taken, so a step that cannot dither fails at
                 // once rather than part-way through its frames.
-                if (!ctx.Devices.RunSupports(GuidingControlChildren.Dither))
+                if (!ctx.Devices.RunSupports(SequencerOperations.Guiding.Dither))
                 {
                     throw new InvalidOperationException(
                         "This step is set to dither between frames, but the telescope it " +
@@ -268,8 +268,8 @@ public sealed class TakeExposureAction : ISequenceAction
             Gain: ReadGain(ctx.Inputs),
             ImageType: imageType,
             TargetName: ReadTargetName(ctx.Inputs),
-            FrameCount: batch,
-            OnFrameSaved: frame => frames.Writer.TryWrite(offset + frame));
+            Count: batch,
+            OnFrameCompleted: frame => frames.Writer.TryWrite(offset + frame));
     }
 
     public Task<RecoveryOutcome> TryRecoverAsync(

@@ -51,7 +51,7 @@ public sealed class WaitUntilAltitudeAction : WaitActionBase
         RestartPolicy: RestartPolicy.Rerun,
         ConfigSchemaJson: new SequenceConfigSchema(new[]
         {
-            new SequenceFieldSchema("minAltitudeDeg", SequenceValueKinds.Double, Required: true,
+            new SequenceFieldSchema("minAltitudeDeg", SequenceValueTypes.Double, Required: true,
                 Min: -90, Max: 90,
                 Description: "Altitude above the horizon to wait for, in degrees. The Min Altitude input overrides it."),
         }).ToJson());
@@ -72,7 +72,7 @@ public sealed class WaitUntilAltitudeAction : WaitActionBase
         return new SequenceParameterDescriptor(
             MinAltitudeParameter,
             ParameterDirection.In,
-            SequenceValueKinds.Double,
+            SequenceValueTypes.Double,
             Required: true,
             DefaultValueJson: configured?.ToString(CultureInfo.InvariantCulture),
             Description: "Altitude above the horizon to wait for, in degrees. Overrides the settings.");

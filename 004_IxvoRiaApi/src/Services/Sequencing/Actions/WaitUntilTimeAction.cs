@@ -32,7 +32,7 @@ public sealed class WaitUntilTimeAction : WaitActionBase
         RestartPolicy: RestartPolicy.Rerun,
         ConfigSchemaJson: new SequenceConfigSchema(new[]
         {
-            new SequenceFieldSchema("clockTime", SequenceValueKinds.String, Required: true,
+            new SequenceFieldSchema("clockTime", SequenceValueTypes.String, Required: true,
                 Description: "Local time of day to wait for, as HH:mm — for example 22:30. The Clock Time input overrides it."),
         }).ToJson());
 
@@ -50,7 +50,7 @@ public sealed class WaitUntilTimeAction : WaitActionBase
         return new SequenceParameterDescriptor(
             ClockTimeParameter,
             ParameterDirection.In,
-            SequenceValueKinds.String,
+            SequenceValueTypes.String,
             Required: true,
             DefaultValueJson: string.IsNullOrWhiteSpace(clockTime)
                 ? null

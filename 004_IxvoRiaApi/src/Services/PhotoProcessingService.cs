@@ -1,0 +1,251 @@
+using System.Globalization;
+using System.Text;
+using IxvoRia.Api.Configuration;
+using IxvoRia.Api.Data;
+using IxvoRia.Api.DTOs;
+using IxvoRia.Api.Hubs;
+using IxvoRia.Api.Models;
+using IxvoRia.Api.Services.Provisioning;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Processing;
+
+namespace IxvoRia.Api.Services;
+
+/// <summary>
+/// Turns a finished stack's per-filter results into a processed photo: the palette's channels are
+/// composed with Siril (<c>rgbcomp</c>), the linear image gets the selected corrections
+/// (background extraction, GraXpert, colour calibration, SCNR, rotation), is stretched and
+/// saturated, and is saved as FITS, full-resolution PNG, HD PNG and thumbnail under
+/// <c>processed/{processingId}</c>. Each run is a <see cref="ProcessedPhotoRun"/> row.
+/// </summary>
+public sealed class PhotoProcessingService
+{
+    private const int HdMaxSide = 1920;
+    private const int ThumbnailMaxSide = 400;
+
+    /// <summary>Channel roles (luminance, red, green, blue) of each palette, by filter code.</summary>
+    private static readonly Dictionary<string, (string? L, string R, string G, string B)> Palettes = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["RGB"] = (null, "R", "G", "B"),
+        ["LRGB"] = ("L", "R", "G", "B"),
+        ["SHO"] = (null, "SII", "Ha", "OIII"),
+        ["HOO"] = (null, "Ha", "OIII", "OIII"),
+        ["SHO_LRGB"] = ("L", "SII", "Ha", "OIII"),
+        ["HOO_LRGB"] = ("L", "Ha", "OIII", "OIII"),
+    };
+
+    private readonly IServiceScopeFactory _scopeFactory;
+    private readonly IStoragePathResolver _paths;
+    private readonly ToolProvisioner _provisioner;
+    private readonly AppSettings _settings;
+    private readonly IHubContext<IxvoRiaHub> _hub;
+    private readonly ILogger<PhotoProcessingService> _logger;
+    private readonly IGraxpertBackgroundExtractor? _graxpert;
+
+    public PhotoProcessingService(
+        IServiceScopeFactory scopeFactory,
+        IStoragePathResolver paths,
+        ToolProvisioner provisioner,
+        IOptions<AppSettings> settings,
+        IHubContext<IxvoRiaHub> hub,
+        ILogger<PhotoProcessingService> logger,
+        IGraxpertBackgroundExtractor? graxpert = null)
+    {
+        _scopeFactory = scopeFactory;
+        _paths = paths;
+        _provisioner = provisioner;
+        _settings = settings.Value;
+        _hub = hub;
+        _logger = logger;
+        _graxpert = graxpert;
+    }
+
+    /// <summary>Where a run's processing log is kept.</summary>
+    public static string ProcessingLogFilePath(string basePath, Guid processingId) =>
+        Path.Combine(basePath, "processed", processingId.ToString(), "processing.log");
+
+    /// <summary>Records a new run and starts it in the background; returns its id.</summary>
+    public Guid StartProcessing(Guid stackId, ProcessPhotoFromStackRequest request)
+    {
+        var run = new ProcessedPhotoRun { StackId = stackId, Palette = request.Palette, Status = "Running" };
+        using (var scope = _scopeFactory.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<IxvoRiaDbContext>();
+            db.ProcessedPhotoRuns.Add(run);
+            db.SaveChanges();
+        }
+        _ = Task.Run(() => RunAsync(run.Id, stackId, request));
+        return run.Id;
+    }
+
+    private async Task RunAsync(Guid processingId, Guid stackId, ProcessPhotoFromStackRequest request)
+    {
+        var workDir = Path.Combine(_paths.BasePath, "processed", processingId.ToString());
+        Directory.CreateDirectory(workDir);
+        var log = new StringBuilder();
+        Guid? processedPhotoId = null;
+        string status = "Completed";
+        string? error = null;
+        await _hub.Clients.Group("all").SendAsync("PhotoProcessingUpdated", new PhotoProcessingUpdatedEvent(processingId, "Running", null));
+        try
+        {
+            processedPhotoId = await ProcessAsync(processingId, stackId, request, workDir, log);
+        }
+        catch (Exception ex)
+        {
+            status = "Failed";
+            error = ex.Message;
+            log.AppendLine("ERROR: " + ex.Message);
+            _logger.LogError(ex, "Photo processing {Id} of stack {StackId} failed", processingId, stackId);
+        }
+
+        try { await File.WriteAllTextAsync(ProcessingLogFilePath(_paths.BasePath, processingId), log.ToString()); }
+        catch (IOException ex) { _logger.LogWarning(ex, "Could not write processing log for {Id}", processingId); }
+
+        using var scope = _scopeFactory.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<IxvoRiaDbContext>();
+        var run = await db.ProcessedPhotoRuns.FindAsync(processingId);
+        if (run is not null)
+        {
+            run.Status = status;
+            run.Error = error;
+            run.CompletedAt = DateTimeOffset.UtcNow;
+            run.ProcessedPhotoId = processedPhotoId;
+            await db.SaveChangesAsync();
+        }
+        await _hub.Clients.Group("all").SendAsync("PhotoProcessingUpdated", new PhotoProcessingUpdatedEvent(processingId, status, processedPhotoId, error));
+    }
+
+    private async Task<Guid> ProcessAsync(Guid processingId, Guid stackId, ProcessPhotoFromStackRequest request, string workDir, StringBuilder log)
+    {
+        using var scope = _scopeFactory.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<IxvoRiaDbContext>();
+        var stack = await db.Stacks
+            .Include(s => s.ResultPhotos)
+            .Include(s => s.LightEntries).ThenInclude(e => e.LightBucket).ThenInclude(b => b.Session)
+            .FirstOrDefaultAsync(s => s.Id == stackId)
+            ?? throw new InvalidOperationException("The stack no longer exists.");
+        var spaceObjectId = stack.LightEntries.Select(e => e.LightBucket?.Session?.SpaceObjectId).FirstOrDefault(id => id is not null)
+            ?? throw new InvalidOperationException("The stack's sessions have no target object.");
+
+        // Stack results by channel code ("results/Ha.fit" carries filter "Ha").
+        var results = stack.ResultPhotos
+            .Where(p => !p.IsDeleted && p.LocalPath is not null)
+            .Select(p => (Code: FilterAliases.Normalize(p.Filter ?? Path.GetFileNameWithoutExtension(p.FileName)), Path: _paths.ToAbsolute(p.LocalPath)!))
+            .Where(r => File.Exists(r.Path))
+            .GroupBy(r => r.Code, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First().Path, StringComparer.OrdinalIgnoreCase);
+        if (results.Count == 0) throw new InvalidOperationException("The stack has no results to process; stack it first.");
+
+        var options = request.Options;
+        var linear = Path.Combine(workDir, "linear");
+        var script = new StringBuilder("requires 0.99.8\nsetext fit\n");
+        script.AppendLine($"cd {SirilScript.Quote(workDir)}");
+        script.AppendLine(ComposeCommands(request.Palette, results, linear));
+        if (options?.BackgroundExtraction is { } bg)
+            script.AppendLine(string.Create(CultureInfo.InvariantCulture, $"subsky {(bg.UseRbf ? "-rbf" : bg.Degree.ToString(CultureInfo.InvariantCulture))}"));
+        script.AppendLine($"save {SirilScript.Quote(linear)}");
+        await RunSirilAsync(Path.Combine(workDir, "compose.ssf"), script.ToString(), log);
+
+        if (options?.GraxpertBackgroundExtraction is not null)
+        {
+            if (_graxpert?.IsReady != true) throw new InvalidOperationException("GraXpert is not installed.");
+            await _graxpert.ExtractAsync(linear + ".fit", line => { log.AppendLine(line); return Task.CompletedTask; }, CancellationToken.None);
+        }
+
+        var final = Path.Combine(workDir, "final");
+        var fullPng = Path.Combine(workDir, "full");
+        var finish = new StringBuilder("requires 0.99.8\nsetext fit\n");
+        finish.AppendLine($"load {SirilScript.Quote(linear)}");
+        if (options?.ColorCalibration is not null) finish.AppendLine("pcc");
+        if (options?.Scnr is { } scnr)
+            finish.AppendLine(string.Create(CultureInfo.InvariantCulture, $"rmgreen -type={scnr.Type} {scnr.Amount}"));
+        if (options?.Rotate180 is not null) finish.AppendLine("rotate 180");
+        finish.AppendLine(StretchCommand(options?.Stretch));
+        if (options?.Saturation is { } sat)
+            finish.AppendLine(string.Create(CultureInfo.InvariantCulture, $"satu {sat.Amount}"));
+        finish.AppendLine($"save {SirilScript.Quote(final)}");
+        finish.AppendLine($"savepng {SirilScript.Quote(fullPng)}");
+        await RunSirilAsync(Path.Combine(workDir, "finish.ssf"), finish.ToString(), log);
+
+        var fits = final + ".fit";
+        var png = fullPng + ".png";
+        if (!File.Exists(fits) || !File.Exists(png)) throw new InvalidOperationException("Siril did not produce the processed image; see the log.");
+
+        var hd = Path.Combine(workDir, "hd.png");
+        var thumb = Path.Combine(workDir, "thumbnail.jpg");
+        int width, height;
+        using (var image = await Image.LoadAsync(png))
+        {
+            width = image.Width;
+            height = image.Height;
+            using (var copy = image.Clone(c => c.Resize(new ResizeOptions { Mode = ResizeMode.Max, Size = new Size(HdMaxSide, HdMaxSide) })))
+                await copy.SaveAsPngAsync(hd);
+            using (var copy = image.Clone(c => c.Resize(new ResizeOptions { Mode = ResizeMode.Max, Size = new Size(ThumbnailMaxSide, ThumbnailMaxSide) })))
+                await copy.SaveAsJpegAsync(thumb);
+        }
+
+        var photo = new ProcessedPhoto
+        {
+            SpaceObjectId = spaceObjectId,
+            StackId = stackId,
+            FileName = $"{stack.Name} {request.Palette}.fit",
+            FitsPath = _paths.ToRelative(fits)!,
+            FullResPngPath = _paths.ToRelative(png)!,
+            HdPngPath = _paths.ToRelative(hd)!,
+            ThumbnailPath = _paths.ToRelative(thumb),
+            FileSizeBytes = new FileInfo(fits).Length,
+            Width = width,
+            Height = height,
+        };
+        db.ProcessedPhotos.Add(photo);
+        await db.SaveChangesAsync();
+        log.AppendLine($"Processed photo {photo.Id} saved ({width}×{height}).");
+        return photo.Id;
+    }
+
+    /// <summary>
+    /// Siril commands that leave the palette's image loaded: a single result for OSC or a single
+    /// filter, else <c>rgbcomp</c> of the palette's channels (with luminance when it has one).
+    /// </summary>
+    internal static string ComposeCommands(string palette, IReadOnlyDictionary<string, string> results, string outputStem)
+    {
+        if (results.TryGetValue(palette, out var single))
+            return $"load {SirilScript.Quote(single)}";
+        if (palette.Equals("OSC", StringComparison.OrdinalIgnoreCase))
+        {
+            var osc = results.FirstOrDefault(r => SeededChannels.IsOscCode(r.Key) || results.Count == 1).Value
+                      ?? throw new InvalidOperationException("The stack has no one-shot-colour result.");
+            return $"load {SirilScript.Quote(osc)}";
+        }
+        if (!Palettes.TryGetValue(palette, out var roles))
+            throw new InvalidOperationException($"Palette '{palette}' is not supported.");
+        string Need(string code) => results.TryGetValue(code, out var path)
+            ? SirilScript.Quote(path)
+            : throw new InvalidOperationException($"Palette {palette} needs a {code} result, which the stack does not have.");
+        var rgb = $"{Need(roles.R)} {Need(roles.G)} {Need(roles.B)}";
+        var compose = roles.L is null
+            ? $"rgbcomp {rgb} {SirilScript.QuoteOption("-out=", outputStem)}"
+            : $"rgbcomp {SirilScript.QuoteOption("-lum=", results.TryGetValue(roles.L, out var l) ? l : throw new InvalidOperationException($"Palette {palette} needs an L result."))} {rgb} {SirilScript.QuoteOption("-out=", outputStem)}";
+        return compose + "\nload " + SirilScript.Quote(outputStem);
+    }
+
+    /// <summary>The stretch line: asinh with its strength and black point, otherwise autostretch (linked on request).</summary>
+    internal static string StretchCommand(StretchOptions? stretch)
+    {
+        stretch ??= new StretchOptions();
+        return stretch.Method.Equals("asinh", StringComparison.OrdinalIgnoreCase)
+            ? string.Create(CultureInfo.InvariantCulture, $"asinh {stretch.AsinhStretch} {stretch.AsinhBlackPoint}")
+            : stretch.Linked ? "autostretch -linked" : "autostretch";
+    }
+
+    private async Task RunSirilAsync(string scriptPath, string script, StringBuilder log)
+    {
+        await File.WriteAllTextAsync(scriptPath, script);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(Math.Max(1, _settings.SirilTimeoutMinutes)));
+        log.Append(await SirilCli.RunAsync(scriptPath, _provisioner.SirilCliPath ?? _settings.SirilPath, timeout.Token));
+    }
+}
