@@ -8,6 +8,7 @@ using IxvoRia.Api.Drivers.Collimation.AsiAir;
 using IxvoRia.Api.Drivers.Collimation.Indigo;
 using IxvoRia.Api.Drivers.Collimation.Nina;
 using IxvoRia.Api.Drivers.Indigo;
+using IxvoRia.Api.Drivers.Indigo.Autofocus;
 using IxvoRia.Api.Drivers.Nina;
 using IxvoRia.Api.Drivers.Workshop;
 using IxvoRia.Api.Drivers.StellaVita;

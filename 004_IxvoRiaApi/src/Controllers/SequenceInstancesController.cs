@@ -168,8 +168,8 @@ public class SequenceInstancesController : ControllerBase
             // enum's default.
             switch (paused?.Reason)
             {
-                case DebugPauseReason.BreakpointHit:
-                case DebugPauseReason.StepCompleted:
+                case DebugPauseReason.Breakpoint:
+                case DebugPauseReason.Step:
                     stepping = true;
                     break;
                 default:

@@ -390,7 +390,7 @@ public class SequencesController(
         // A missing body is allowed; it leaves the telescope, inputs and breakpoints null and
         // debug off, and the launch service decides what that means.
         var launched = await launcher.LaunchAsync(new SequenceLaunchRequest(
-            SequenceId: id,
+            DefinitionId: id,
             TelescopeId: request?.TelescopeId,
             Inputs: request?.Inputs,
             Debug: request?.Debug ?? false,

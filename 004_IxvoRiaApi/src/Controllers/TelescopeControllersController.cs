@@ -135,9 +135,9 @@ public class TelescopeControllersController(
             {
                 var message = type switch
                 {
-                    TelescopeType.NINA =>
+                    TelescopeType.Nina =>
                         $"Nothing is listening on {hostname}:{port} — is the machine awake and NINA running?",
-                    TelescopeType.IndigoServer =>
+                    TelescopeType.Indigo =>
                         $"Nothing is listening on {hostname}:{port} — is indigo_server running, and is " +
                         "this the port it was started with?",
                     _ => $"Nothing is listening on {hostname}:{port}."
@@ -158,13 +158,13 @@ public class TelescopeControllersController(
 
             var ident = type switch
             {
-                TelescopeType.NINA =>
+                TelescopeType.Nina =>
                     $"Something is listening on {hostname}:{port}, but it did not answer as the NINA " +
                     "Advanced API — is the plugin installed and enabled, and is this the port it uses?",
-                TelescopeType.IndigoServer =>
+                TelescopeType.Indigo =>
                     $"Something is listening on {hostname}:{port}, but it did not answer as an INDIGO " +
                     "server. A plain INDI server uses this port too; check that indigo_server is what is running.",
-                _ => $"Something is listening on {hostname}:{port}, but it did not answer as {type.WithArticle()}."
+                _ => $"Something is listening on {hostname}:{port}, but it did not answer as {TelescopeTypeNames.WithArticle(type)}."
             };
             return Ok(new TestControllerConnectionResponse(false, null, null, ident));
         }
@@ -181,8 +181,8 @@ public class TelescopeControllersController(
     // The conventional default port for each type — used when the operator states a type but no port.
     private static int DefaultPortFor(TelescopeType? type) => type switch
     {
-        TelescopeType.NINA => 1888,
-        TelescopeType.IndigoServer => 7624,
+        TelescopeType.Nina => 1888,
+        TelescopeType.Indigo => 7624,
         _ => 4400
     };
 
@@ -352,7 +352,7 @@ public class TelescopeControllersController(
         if (controller is null)
             return NotFound();
 
-        if (controller.Type != TelescopeType.IndigoServer)
+        if (controller.Type != TelescopeType.Indigo)
             return Conflict(new { error = $"'{controller.Name}' is not an INDIGO server." });
 
         // The controller's address, falling back to its hostname when no IP is known.

@@ -234,7 +234,7 @@ public class WorkshopController : ControllerBase
         // Here support comes from the driver's AutofocusInspectionAvailable flag and not from the
         // registry. A driver that claims support but has no registered service gets 204 further
         // down, not 400.
-        if (controller == null || controller.Type == TelescopeType.None
+        if (controller == null || controller.Type == TelescopeType.Unknown
             || !_driverRegistry.GetDriver(controller.Type).AutofocusInspectionAvailable)
             return BadRequest(new { message = "This controller doesn't expose its autofocus runs." });
 

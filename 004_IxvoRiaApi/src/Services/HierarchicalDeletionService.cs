@@ -359,8 +359,8 @@ public sealed partial class HierarchicalDeletionService
                    x.ProjectId == id &&
                    x.Status != ProjectExecutionStatus.Succeeded &&
                    x.Status != ProjectExecutionStatus.Failed &&
-                   x.Status != ProjectExecutionStatus.Cancelled &&
-                   x.Status != ProjectExecutionStatus.CompensationFailed, ct))
+                   x.Status != ProjectExecutionStatus.Canceled &&
+                   x.Status != ProjectExecutionStatus.Preempted, ct))
         {
             await Task.Delay(TimeSpan.FromSeconds(5), ct);
             // Clears tracked entities between polls so each check and the deletes that follow work

@@ -17,8 +17,8 @@ namespace IxvoRia.Api.Services;
 /// <summary>
 /// Turns a finished stack's per-filter results into a processed photo: the palette's channels are
 /// composed with Siril (<c>rgbcomp</c>), the linear image gets the selected corrections
-/// (background extraction, GraXpert, colour calibration, SCNR, rotation), is stretched and
-/// saturated, and is saved as FITS, full-resolution PNG, HD PNG and thumbnail under
+/// (background extraction, GraXpert, colour calibration, SCNR, rotation), is stretched,
+/// saturated, black-pointed and dust-laned, and is saved as FITS, full-resolution PNG, HD PNG and thumbnail under
 /// <c>processed/{processingId}</c>. Each run is a <see cref="ProcessedPhotoRun"/> row.
 /// </summary>
 public sealed class PhotoProcessingService
@@ -168,10 +168,17 @@ public sealed class PhotoProcessingService
         if (options?.Saturation is { } sat)
             finish.AppendLine(string.Create(CultureInfo.InvariantCulture, $"satu {sat.Amount}"));
         finish.AppendLine($"save {SirilScript.Quote(final)}");
-        finish.AppendLine($"savepng {SirilScript.Quote(fullPng)}");
         await RunSirilAsync(Path.Combine(workDir, "finish.ssf"), finish.ToString(), log);
 
         var fits = final + ".fit";
+        // The black point and dust-lane steps work on the stretched FITS in place.
+        if (File.Exists(fits) && BlackPoint.AmountOf(options) is { } blackPoint)
+            log.AppendLine(BlackPoint.Describe(BlackPoint.Apply(fits, blackPoint, BlackPoint.KeepsColours(options)), blackPoint));
+        if (File.Exists(fits) && options is not null && DustLanes.LevelOf(options) is { } dustLevel)
+            log.AppendLine(DustLanes.Describe(DustLanes.Apply(fits, dustLevel), dustLevel));
+        await RunSirilAsync(Path.Combine(workDir, "export.ssf"),
+            $"requires 0.99.8\nsetext fit\nload {SirilScript.Quote(final)}\nsavepng {SirilScript.Quote(fullPng)}\n", log);
+
         var png = fullPng + ".png";
         if (!File.Exists(fits) || !File.Exists(png)) throw new InvalidOperationException("Siril did not produce the processed image; see the log.");
 

@@ -71,6 +71,13 @@ public partial class SirilProcessingService
         return string.IsNullOrWhiteSpace(line) ? null : line;
     }
 
+    /// <summary>
+    /// The extraction plan (Ha/OIII split) of a light bucket's one-shot-colour channel; null for mono
+    /// channels and plain OSC, which yield no separate channels.
+    /// </summary>
+    public static SeededChannels.OscExtractionPlan? ExtractionForBucket(Guid? channelId) =>
+        SeededChannels.ExtractionFor(SeededChannels.OscCodeFor(channelId));
+
     /// <summary>The stack's filter spelling for a result file named after a filter group.</summary>
     private static string ResolveDisplayFilter(string rawFilter, List<string> filters) =>
         filters.FirstOrDefault(f => string.Equals(FilterGroupName(f), rawFilter, StringComparison.OrdinalIgnoreCase))
@@ -209,11 +216,12 @@ public partial class SirilProcessingService
             int n = 0;
             foreach (var (_, dir, _) in group)
                 foreach (var frame in Directory.EnumerateFiles(dir, "pp_light_*.fit").Order())
-                    FileLinker.LinkOrCopy(Path.Combine(groupDir, $"frame_{++n:D5}.fit"), frame);
+                    FileLinker.LinkOrCopy(Path.Combine(groupDir, $"in_{++n:D5}.fit"), frame);
             if (n == 0) continue;
 
             var output = SirilScript.QuoteOption("-out=", Path.Combine(resultsDir, group.Key));
             stackScript.AppendLine($"cd {SirilScript.Quote(groupDir)}");
+            // The inputs are named in_*, so the converted frame_ sequence never overwrites them.
             stackScript.AppendLine("convert frame");
             if (n == 1)
             {
@@ -222,6 +230,7 @@ public partial class SirilProcessingService
                 continue;
             }
             stackScript.AppendLine(RegisterCommand(request));
+            stackScript.AppendLine($"seqapplyreg frame_ -framing={FramingOf(request)}{(request.RegisterNoClamp ? " -noclamp" : "")}");
             stackScript.AppendLine($"stack r_frame_ {StackArguments(request)} {output}");
         }
         var stackText = stackScript.ToString();
@@ -247,15 +256,38 @@ public partial class SirilProcessingService
         return zip;
     }
 
+    /// <summary>The framings Siril's <c>seqapplyreg -framing=</c> accepts for the edge cropping.</summary>
+    private static readonly string[] Framings = ["current", "min", "max", "cog"];
+
+    /// <summary>
+    /// Checks the mosaic options of a stack request: the edge cropping must be a Siril framing, the
+    /// feather width not negative, and feathering and overlap normalisation need the "max" framing
+    /// that keeps the whole mosaic. Returns the problem, or null when the options are usable.
+    /// </summary>
+    public static string? ValidateMosaicOptions(ProcessStackRequest request)
+    {
+        var framing = (request.EdgeCropping ?? "").Trim().ToLowerInvariant();
+        if (!Framings.Contains(framing))
+            return $"Unknown edge cropping '{request.EdgeCropping}'; use current, min, max or cog.";
+        if (request.FeatherPixels < 0)
+            return "The feather width cannot be negative.";
+        if ((request.FeatherPixels > 0 || request.OverlapNormalization) && framing != "max")
+            return "Feathering and overlap normalisation only apply to a mosaic kept whole (edge cropping 'max').";
+        return null;
+    }
+
     private static string RegisterCommand(ProcessStackRequest request)
     {
-        var sb = new StringBuilder("register frame_");
+        // Two passes: the transforms are computed first and applied by seqapplyreg with the framing.
+        var sb = new StringBuilder("register frame_ -2pass");
         if (request.RegisterMinPairs is { } pairs) sb.Append(" -minpairs=").Append(pairs.ToString(CultureInfo.InvariantCulture));
         if (request.RegisterMaxStars is { } stars) sb.Append(" -maxstars=").Append(stars.ToString(CultureInfo.InvariantCulture));
         if (!string.IsNullOrWhiteSpace(request.RegisterTransform)) sb.Append(" -transf=").Append(request.RegisterTransform.Trim());
-        if (request.RegisterNoClamp) sb.Append(" -noclamp");
         return sb.ToString();
     }
+
+    private static string FramingOf(ProcessStackRequest request) =>
+        Framings.Contains((request.EdgeCropping ?? "").Trim().ToLowerInvariant()) ? request.EdgeCropping!.Trim().ToLowerInvariant() : "cog";
 
     /// <summary>Siril <c>stack</c> arguments: sum/min/max plain, median with normalisation, otherwise sigma rejection.</summary>
     internal static string StackArguments(ProcessStackRequest request)

@@ -102,7 +102,7 @@ public sealed class SkySurveyImageService : BackgroundService
         }
     }
 
-    /// <summary>Downloads a cutout for every catalogue object not cached yet; false when any failed.</summary>
+    /// <summary>Downloads a cutout for every catalogue object not cached yet; stops at the first failure and returns false.</summary>
     private async Task<bool> CacheObjectsAsync(CancellationToken ct)
     {
         var (catalogue, catalogueError) = ReadCatalogue();
@@ -123,8 +123,9 @@ public sealed class SkySurveyImageService : BackgroundService
                     try { await DownloadAsync(new Uri(_serviceUrl + query), path, ct); }
                     catch (Exception ex) when (ex is HttpRequestException or IOException or TaskCanceledException && !ct.IsCancellationRequested)
                     {
+                        // The service is not answering: the rest waits for the next attempt.
                         lastError = $"{name}: {ex.Message}";
-                        continue;
+                        break;
                     }
                 }
                 _objects[id] = new SkySurveyObjectImage(id, name, ra, dec, fov,

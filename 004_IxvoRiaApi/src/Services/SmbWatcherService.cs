@@ -152,7 +152,7 @@ public class SmbWatcherService : BackgroundService
 
             // Only scan controllers that are online and have an IP address
             var controllers = await db.TelescopeControllers
-                .Where(c => c.IsOnline && c.IpAddress != null && c.Type != TelescopeType.Mock)
+                .Where(c => c.IsOnline && c.IpAddress != null && c.Type != TelescopeType.Unknown)
                 .ToListAsync(ct);
 
             // Skip controllers whose driver doesn't support SMB at all, and

@@ -34,7 +34,8 @@ public sealed class SpccCatalogService : ISpccCatalogService
     public SpccCatalogService(IHttpClientFactory http, IConfiguration configuration, ILogger<SpccCatalogService> logger)
         : this(http, configuration, logger, Path.Combine(AppSettings.DefaultSystemPath, "spcc-database")) { }
 
-    internal SpccCatalogService(IHttpClientFactory http, IConfiguration configuration, ILogger<SpccCatalogService> logger, string databaseDir)
+    /// <summary>Keeps the database in <paramref name="databaseDir"/> instead of the system folder.</summary>
+    public SpccCatalogService(IHttpClientFactory http, IConfiguration configuration, ILogger<SpccCatalogService> logger, string databaseDir)
     {
         _http = http;
         _logger = logger;

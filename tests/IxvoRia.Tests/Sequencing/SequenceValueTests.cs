@@ -53,4 +53,13 @@ public class SequenceValueTests
         Assert.Throws<InvalidOperationException>(() => SequenceValue.FromDouble(3).AsInt());
         Assert.Equal(JsonValueKind.String, SequenceValue.FromDateTime(DateTimeOffset.UnixEpoch).Json.ValueKind);
     }
+
+    [Theory]
+    [InlineData("TargetName", true)]
+    [InlineData("_count2", true)]
+    [InlineData("2nd", false)]
+    [InlineData("Target Name", false)]
+    [InlineData("", false)]
+    public void Variable_names_are_plain_identifiers(string name, bool valid)
+        => Assert.Equal(valid, SequenceVariableNames.Explain(name) is null);
 }

@@ -3,6 +3,7 @@ using IxvoRia.Api.Data;
 using IxvoRia.Api.DTOs;
 using IxvoRia.Api.Drivers.Sequencing;
 using IxvoRia.Api.Models.Projects;
+using IxvoRia.Api.Models.Sequencing;
 using IxvoRia.Api.Services.Projects.Sequencing;
 using IxvoRia.Api.Services.Sequencing;
 using Microsoft.EntityFrameworkCore;
@@ -51,73 +52,64 @@ public sealed class ProjectAcquisitionLauncher : IProjectAcquisitionLauncher
                 reservation.RejectionCode ?? "project_launch_rejected",
                 reservation.RejectionReason ?? "The project allocation was not reserved.");
 
-        var inputs = new Dictionary<string, object?>
-        {
-            [ProjectSequenceInputs.PrimaryExposureSeconds] = reservation.Instructions.PrimaryExposureSeconds,
-            [ProjectSequenceInputs.ReferenceExposureSeconds] = reservation.Instructions.ReferenceExposureSeconds,
-            [ProjectSequenceInputs.ReferenceFilterName] = reservation.Instructions.ReferenceFilterName,
-            [ProjectSequenceInputs.ProjectExecutionId] = executionId,
-            [ProjectSequenceInputs.ProjectId] = reservation.ProjectId,
-            [ProjectSequenceInputs.ProjectAssignmentId] = reservation.Instructions.AssignmentId,
-            [ProjectSequenceInputs.TargetId] = reservation.Instructions.TargetId,
-            [ProjectSequenceInputs.TelescopeId] = reservation.Instructions.TelescopeId,
-            [ProjectSequenceInputs.TelescopeType] = reservation.Instructions.TelescopeType,
-            [ProjectSequenceInputs.CameraDeviceId] = reservation.Instructions.CameraDeviceId,
-            [ProjectSequenceInputs.SequenceDefinitionId] = reservation.Instructions.SequenceDefinitionId,
-            [ProjectSequenceInputs.Channels] = reservation.Instructions.Channels
-        };
+        var execution = await _db.ProjectExecutions.AsNoTracking()
+            .Include(x => x.Project)
+            .Include(x => x.Target)
+            .Include(x => x.Assignment)
+            .Include(x => x.MosaicPanel)
+            .SingleOrDefaultAsync(x => x.Id == executionId, ct);
+        if (execution is null)
+            return new ProjectAcquisitionLaunchResult(executionId, false, null, "project_execution_missing",
+                "The reserved project execution no longer exists.");
 
-        var roles = await _roles.GetRolesAsync(IxvoRiaSequenceBindings.ProjectAcquisitionDomain, ct);
-        // Single throws if the domain does not define exactly one project-acquisition role, so a
-        // missing or duplicated role surfaces as an exception rather than a finalized failure.
-        var role = roles.Single(x => x.RoleKey == "project-acquisition");
-        var semantic = _semantics.ValidateSemantics(role, IxvoRiaSequenceBindings.ProjectAcquisitionDomain, false);
-        if (!semantic.IsValid)
-            return await FailAsync(executionId, "invalid_sequence_role", semantic.Message, ct);
-
-        SequenceContractResult contract;
+        // The planned request holds the immutable target, channels and settings of this run.
+        ProjectAcquisitionSettings settings;
+        JsonElement request;
         try
         {
-            contract = _valueTypes.GetInputContract(role, inputs, IxvoRiaSequenceBindings.ProjectAcquisitionDomain,
-                ProjectSequenceInputs.ReferenceContractVersion, _db);
+            using var document = JsonDocument.Parse(execution.PlannedRequestJson);
+            request = document.RootElement.Clone();
+            settings = ProjectSequenceValueCodecs.DecodeAcquisitionSettings(request.GetProperty("settings"));
         }
-        catch (SequenceContractException ex)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or KeyNotFoundException)
         {
-            return await FailAsync(executionId, ex.Code, ex.Message, ct);
+            return await FailAsync(executionId, "invalid_planned_request", ex.Message, ct);
         }
-        if (!contract.IsValid)
-            return await FailAsync(executionId, contract.Code!, contract.Message!, ct);
+        var plan = ProjectSequenceValueCodecs.DecodeCapturePlan(request.GetProperty("capturePlan"));
 
-        // Case-insensitive set so the same capability required by several channels is reported
-        // once; the joined message is sorted to stay stable.
-        var unsupported = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var channel in reservation.Instructions.Channels.Where(x =>
-                     x.FilterSelectionMode == ProjectChannelSelectionMode.SelectNamedFilter))
-            foreach (var capability in SequencerCapabilityContract.RequiredKeysForFilterRole(
-                         channel.Parameters.FilterWheelRole))
-                if (!_capabilities.Supports(capability)) unsupported.Add(capability);
-        if (unsupported.Count != 0)
-            return await FailAsync(executionId, "unsupported_sequencer_capability",
-                string.Join(", ", unsupported.Order()), ct);
+        var sequenceId = await _roles.ResolveAsync(SequenceRoleKeys.ProjectAcquisition, ct);
+        if (sequenceId is null)
+            return await FailAsync(executionId, "invalid_sequence_role",
+                "No sequence currently fills the project-acquisition role.", ct);
 
-        var active = await _db.AppImageProfiles.AsNoTracking()
-            .FirstOrDefaultAsync(x => x.AppImageProfileGroupId ==
-                                      IxvoRiaSequenceBindings.ProjectAcquisitionDomain && x.IsActive, ct);
-        if (active is null)
-            return await FailAsync(executionId, "dispatch_failed",
-                "The project sequence role has no active sequence definition.", ct);
+        var inputs = new Dictionary<string, JsonElement>(StringComparer.Ordinal)
+        {
+            [ProjectSequenceInputs.ProjectName] = Json(execution.Project.Name),
+            [ProjectSequenceInputs.TargetName] = request.GetProperty("target").Clone(),
+            [ProjectSequenceInputs.Target] = request.GetProperty("coordinates").Clone(),
+            [ProjectSequenceInputs.Channels] = request.GetProperty("channels").Clone(),
+            [ProjectSequenceInputs.CoolingEnabled] = Json(settings.CameraTemperatureC is not null),
+            [ProjectSequenceInputs.CameraTemperatureC] = Json(settings.CameraTemperatureC ?? 0),
+            [ProjectSequenceInputs.Centering] = Json(settings.Centering),
+            [ProjectSequenceInputs.GuidingPolicy] = Json(settings.GuidingPolicy.ToString()),
+            [ProjectSequenceInputs.GuidingEnabled] = Json(settings.GuidingPolicy != ProjectSubsystemPolicy.Disabled),
+            [ProjectSequenceInputs.Dither] = Json(settings.Dither),
+            [ProjectSequenceInputs.DitherEnabled] = Json(settings.Dither.Enabled),
+            [ProjectSequenceInputs.AutofocusPolicy] = Json(settings.AutofocusPolicy.ToString()),
+            [ProjectSequenceInputs.AutofocusEnabled] = Json(settings.AutofocusPolicy != ProjectSubsystemPolicy.Disabled),
+            [ProjectSequenceInputs.AutofocusEveryMinutes] = Json(settings.AutofocusEveryMinutes ?? 0),
+            [ProjectSequenceInputs.UsesFilterWheel] = Json(plan.Entries.Any(x => x.SelectionMode == ProjectChannelSelectionMode.SelectNamedFilter)),
+            [ProjectSequenceInputs.MeridianFlipEnabled] = Json(settings.MeridianFlip.Enabled),
+            [ProjectSequenceInputs.MinutesBeforeMeridian] = Json(settings.MeridianFlip.MinutesBeforeMeridian),
+            [ProjectSequenceInputs.MinutesAfterMeridian] = Json(settings.MeridianFlip.MinutesAfterMeridian),
+            [ProjectSequenceInputs.MosaicEnabled] = Json(execution.MosaicPanel is not null),
+        };
 
-        // The definition may be null if the active profile points at a deleted sequence; it is
-        // passed on to the launch service as is.
-        var definition = await LoadDefinitionAsync(active.AppImageProfile, ct);
-        // The conditional update is the claim: only a Reserved row, or a Launching row that never
-        // got a run id, moves to Running, so two concurrent launches cannot both dispatch the same
-        // execution.
+        // The conditional update is the claim: only a Reserved row moves to Launching, so two
+        // concurrent launches cannot both dispatch the same execution.
         var claimed = await _db.ProjectExecutions
-            .Where(x => x.Id == executionId
-                        && (x.Status == ProjectExecutionStatus.Reserved
-                            || (x.Status == ProjectExecutionStatus.Launching && x.SequenceRunId == null)))
-            .ExecuteUpdateAsync(setters => setters.SetProperty(x => x.Status, ProjectExecutionStatus.Running), ct);
+            .Where(x => x.Id == executionId && x.Status == ProjectExecutionStatus.Reserved)
+            .ExecuteUpdateAsync(setters => setters.SetProperty(x => x.Status, ProjectExecutionStatus.Launching), ct);
         // A lost claim returns without FailAsync, because the row now belongs to whichever caller
         // claimed it and must not be finalized here.
         if (claimed != 1)
@@ -128,45 +120,32 @@ public sealed class ProjectAcquisitionLauncher : IProjectAcquisitionLauncher
         SequenceLaunchResult launch;
         try
         {
-            launch = await _launches.LaunchPreparedAsync(new SequenceLaunchRequest
-            {
-                Definition = definition,
-                Role = role,
-                Inputs = reservation.Instructions.ToSequenceInputs(),
-                Trigger = "project-execution:" + executionId,
-                TriggeredByUserId = reservation.TriggeredByUserId,
-                TargetId = reservation.Instructions.TargetId,
-                OverrideActiveSequencerDevice = false,
-                RegisterWithSupervisor = true,
-                MetadataJson = JsonSerializer.Serialize(new { kind = "project_acquisition", executionId })
-            }, ct);
+            launch = await _launches.LaunchAsync(new SequenceLaunchRequest(
+                sequenceId.Value,
+                execution.Assignment.TelescopeId,
+                inputs,
+                Origin: SequenceInstanceOrigin.Project,
+                ProjectExecutionId: executionId), ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Only exceptions thrown by the dispatch count as runtime failures and may be recorded
             // for retry; cancellation is not caught and propagates unchanged.
-            var failed = await FailAsync(executionId, "dispatch_failed", ex.Message, ct, true);
-            // The validated inputs are stored after finalizing so the failed execution keeps the
-            // values that were attempted.
-            await _db.ProjectExecutions.Where(x => x.Id == executionId)
-                .ExecuteUpdateAsync(x =>
-                    x.SetProperty(y => y.SequenceInputsJson, JsonSerializer.Serialize(inputs,
-                        SequenceValueTypeRegistry.JsonOptions)),
-                    ct);
-            return failed;
+            return await FailAsync(executionId, "dispatch_failed", ex.Message, ct, true);
         }
 
         // A launch that returns unsuccessfully is finalized as failed but not recorded as a
         // runtime failure, so no retry is scheduled.
         if (!launch.Succeeded)
-            return await FailAsync(executionId, "dispatch_failed", launch.Error ?? "The project sequence could "
+            return await FailAsync(executionId, "dispatch_failed", launch.Refusal?.Message ?? "The project sequence could "
                 + "not be dispatched.", ct);
-        // The run id is written only after a successful dispatch; until then a Running row has a
-        // null SequenceRunId.
-        await _db.ProjectExecutions.Where(x => x.Id == executionId)
-            .ExecuteUpdateAsync(x => x.SetProperty(y => y.SequenceRunId, launch.Run!.Id), ct);
-        _events?.Changed();
-        return new ProjectAcquisitionLaunchResult(executionId, true, launch.Run!.Id);
+        var tracked = await _db.ProjectExecutions.SingleAsync(x => x.Id == executionId, ct);
+        tracked.SequenceInstance = launch.Instance;
+        tracked.Status = ProjectExecutionStatus.Starting;
+        tracked.StartedAt = DateTimeOffset.UtcNow;
+        await _db.SaveChangesAsync(ct);
+        if (_events is not null) await _events.EmitExecutionChangedAsync(executionId, ct);
+        return new ProjectAcquisitionLaunchResult(executionId, true, launch.Instance!.Id, null, null);
     }
 
     private static System.Text.Json.JsonElement Json<T>(T value)

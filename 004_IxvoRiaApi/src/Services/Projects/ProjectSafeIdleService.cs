@@ -18,6 +18,12 @@ public sealed class ProjectSafeIdleService(
     public static readonly TimeSpan RefusedLaunchRetryDelay = TimeSpan.FromMinutes(5);
 
     /// <summary>
+    /// Runs the telescope's Stand down procedure now, for an operator's explicit stand-down.
+    /// </summary>
+    public Task<TelescopeProcedureLaunchResult> StandDownAsync(Guid telescopeId, CancellationToken ct = default)
+        => launcher.LaunchAsync(telescopeId, TelescopeProcedureEvent.StandDown, null, ct);
+
+    /// <summary>
     /// Evaluates the frozen Project scheduler snapshot in ascending rig order. The caller owns the
     /// snapshot and locks; this method may create safe-idle rows but never changes Project statuses.
     /// </summary>

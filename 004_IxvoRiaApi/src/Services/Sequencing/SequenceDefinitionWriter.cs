@@ -118,6 +118,9 @@ public static class SequenceDefinitionWriter
             {
                 row = create(dto);
                 rows.Add(row);
+                // Tracked as Added: a new row with a preset key would otherwise be taken for an
+                // existing one and updated.
+                db.Add(row);
             }
             copy(row, dto);
         }

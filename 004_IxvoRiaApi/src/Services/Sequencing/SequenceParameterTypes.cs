@@ -1,10 +1,9 @@
 namespace IxvoRia.Api.Services.Sequencing;
 
 /// <summary>
-/// The value-type names action parameters declare, for <c>using static</c> imports.
+/// Imported with <c>using static</c> by action files that declare parameter types; the type names
+/// themselves are <see cref="SequenceValueTypes"/> and the registry's complex types.
 /// </summary>
 public static class SequenceParameterTypes
 {
-    /// <summary>The names of every primitive parameter type.</summary>
-    public static IReadOnlyList<string> PrimitiveParameterTypes => SequenceValueTypes.All;
 }

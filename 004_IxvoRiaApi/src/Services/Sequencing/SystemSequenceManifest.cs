@@ -11,10 +11,12 @@ namespace IxvoRia.Api.Services.Sequencing;
 /// <param name="Summary">The sequence's description.</param>
 /// <param name="Role">The role key this sequence is the default for, if any.</param>
 /// <param name="Definition">The authored graph, with authored ids.</param>
+/// <param name="Category">The Marketplace group the sequence is listed under; null when it has none.</param>
 public sealed record SystemSequenceManifest(
     string SystemKey,
     int Version,
     string Title,
     string Summary,
     string? Role,
-    SequenceDefinitionDto Definition);
+    SequenceDefinitionDto Definition,
+    string? Category = null);

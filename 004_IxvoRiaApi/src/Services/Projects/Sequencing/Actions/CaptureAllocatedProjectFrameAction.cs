@@ -32,7 +32,7 @@ public sealed class CaptureAllocatedProjectFrameAction : ISequenceAction
             ActionTypeId,
             Category: "Camera",
             DisplayName: "Take Allocated Project Exposure",
-            Icon: "camera",
+            IconHint: "camera",
             Description: "Opens the shutter once for a loop-issued frame with durable Project intent and attribution.",
             Parameters: new[]
             {
@@ -47,13 +47,12 @@ public sealed class CaptureAllocatedProjectFrameAction : ISequenceAction
                 new SequenceParameterDescriptor(DitherDueParameter,
                     ParameterDirection.Out, "Bool")
             },
-            Ports: SequencePorts.Single,
+            OutPorts: SequencePorts.Single,
             RestartPolicy: RestartPolicy.Verify,
-            PerformsImagingWork: true,
-            Singleton: false,
-            ExclusiveDeviceRole: "Camera.CaptureAndSave",
-            SectionRole: SequenceActionRole.Action,
-            WatcherInterruptionPolicy: WatcherInterruptionPolicy.CancelAndRecover);
+            RequiresRig: true,
+            RequiredOperation: "Camera.CaptureAndSave",
+            Role: SequenceActionRole.Action,
+            WatcherInterruption: WatcherInterruptionPolicy.CancelAndRecover);
     }
 
     public SequenceActionDescriptor Descriptor { get; }
@@ -185,7 +184,7 @@ public sealed class CaptureAllocatedProjectFrameAction : ISequenceAction
             using var _ = _captures.Begin(ctx.TelescopeId, ctx.ControllerId,
                 ctx.InstanceId, ctx.StepRunId,
                 projectExecutionId: intent.ExecutionId, projectGoalId: intent.GoalId,
-                captureIntentId: intent.Id);
+                projectIntentId: intent.Id);
             await camera.CaptureAndSaveAsync(new CaptureSpec(
                 frame.ExposureSeconds, frame.Gain, "Light", targetName, 1,
                 _ => completed.TrySetResult()), ct);

@@ -32,7 +32,7 @@ public sealed class CheckProjectCameraRotationAction : ISequenceAction
             ActionTypeId,
             Category: "Camera",
             DisplayName: "Check camera rotation",
-            Icon: "scan-search",
+            IconHint: "scan-search",
             Description: "Takes a 10-second Light, measures camera rotation, and stops the current Project when it is outside the allowed angle.",
             Parameters: new[]
             {
@@ -49,13 +49,12 @@ public sealed class CheckProjectCameraRotationAction : ISequenceAction
                     ParameterDirection.Out, "Bool",
                     Description: "Whether the measured angle is within ±0.2°.")
             },
-            Ports: SequencePorts.Single,
+            OutPorts: SequencePorts.Single,
             RestartPolicy: RestartPolicy.Fail,
-            PerformsImagingWork: true,
-            Singleton: false,
-            ExclusiveDeviceRole: "Camera.CaptureAndSave",
-            SectionRole: SequenceActionRole.Action,
-            WatcherInterruptionPolicy: WatcherInterruptionPolicy.DeferUntilComplete);
+            RequiresRig: true,
+            RequiredOperation: "Camera.CaptureAndSave",
+            Role: SequenceActionRole.Action,
+            WatcherInterruption: WatcherInterruptionPolicy.DeferUntilComplete);
     }
 
     public SequenceActionDescriptor Descriptor { get; }

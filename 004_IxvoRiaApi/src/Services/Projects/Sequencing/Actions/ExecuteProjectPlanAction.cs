@@ -34,9 +34,9 @@ public sealed class ExecuteProjectPlanAction
                 new(AcquisitionSettingsParameter, ParameterDirection.In, "ProjectAcquisitionSettings"),
                 new(CaptureReportParameter, ParameterDirection.Out, "ProjectCaptureReport", false)
             ],
-            SequencePorts.Single, RestartPolicy.Verify, supportsArbitrarySelection: true,
-            capability: "Camera.CaptureAndSave", role: SequenceActionRole.Action,
-            watcherInterruptionPolicy: WatcherInterruptionPolicy.DeferUntilComplete);
+            SequencePorts.Single, RestartPolicy.Verify, RequiresRig: true,
+            RequiredOperation: "Camera.CaptureAndSave", Role: SequenceActionRole.Action,
+            WatcherInterruption: WatcherInterruptionPolicy.DeferUntilComplete);
     }
 
     public SequenceActionDescriptor Descriptor { get; }
@@ -245,7 +245,7 @@ public sealed class ExecuteProjectPlanAction
                 intent.ExecutionId, intent.GoalId, intent.Id);
             await camera.CaptureAndSaveAsync(new CaptureSpec(
                 entry.ExposureSeconds, entry.Gain, "Light", targetName, 1,
-                Progress: _ => completed.TrySetResult()), ct);
+                OnFrameCompleted: _ => completed.TrySetResult()), ct);
             // A camera that returns without ever reporting progress is treated as failure, because
             // only a confirmed frame may be counted.
             if (!completed.Task.IsCompleted)

@@ -44,7 +44,7 @@ public sealed class ProjectAllocationLoopAction(
         ],
         ["Body", "Done"],
         RestartPolicy.Rerun,
-        WatcherInterruptionPolicy: WatcherInterruptionPolicy.DeferUntilComplete);
+        WatcherInterruption: WatcherInterruptionPolicy.DeferUntilComplete);
 
     public async Task<SequenceActionResult> ExecuteAsync(
         SequenceActionContext ctx,
