@@ -116,7 +116,10 @@ public static class HostBootstrap
                 w.Ignore(CoreEventId.PossibleIncorrectRequiredNavigationWithQueryFilterInteractionWarning));
         });
 
-        var controllersBuilder = builder.Services.AddControllers()
+        // Only [Required] makes a body field required: the request records were written without a
+        // nullable context (one file opts in with #nullable enable), so a non-nullable string such
+        // as an alias the action defaults is optional, as their comments say.
+        var controllersBuilder = builder.Services.AddControllers(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
             .AddJsonOptions(opts => opts.JsonSerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 
         if (RuntimeEnvironment.IsDesktop)

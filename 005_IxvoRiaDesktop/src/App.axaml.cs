@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using IxvoRia.Api;
+using IxvoRia.Api.Services;
 using Microsoft.AspNetCore.Builder;
 
 namespace IxvoRia.Desktop;
@@ -17,6 +18,10 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             var args = desktop.Args ?? [];
+            // HostBootstrap adds the API's controllers itself only on the macOS and Windows desktop;
+            // elsewhere the application is named after the API assembly so they are found.
+            if (!RuntimeEnvironment.IsDesktop)
+                args = [.. args, "--applicationName", typeof(HostBootstrap).Assembly.GetName().Name!];
             // The server is built (database migrations included) and started off the UI thread.
             _server = Task.Run(async () =>
             {

@@ -1,4 +1,5 @@
 using IxvoRia.Api.Data;
+using IxvoRia.Api.Drivers.Sequencing;
 using IxvoRia.Api.Models;
 using IxvoRia.Api.Models.Projects;
 using IxvoRia.Api.Services.Projects;
@@ -31,7 +32,13 @@ public sealed class ProjectSchedulerTests
         ImagingProject Project(string name, int priority)
         {
             var project = new ImagingProject { Name = name, Priority = priority, Status = ImagingProjectStatus.Active, ActivatedAt = Now.AddDays(-1) };
-            var target = new ProjectTarget { Project = project, SpaceObject = new SpaceObject { Name = name }, TelescopeId = telescope.Id, Label = name, RaHours = 5.5, DecDegrees = -5 };
+            var target = new ProjectTarget
+            {
+                Project = project, SpaceObject = new SpaceObject { Name = name }, TelescopeId = telescope.Id, Label = name, RaHours = 5.5, DecDegrees = -5,
+                RequiredCameraRotationDegrees = 90, AcquisitionSettingsJson = ProjectSequenceValueCodecs.EncodeAcquisitionSettings(new(1, -10,
+                    CenteringSettings.Default, ProjectSubsystemPolicy.Required, DitherSettings.Default, ProjectSubsystemPolicy.Disabled, null,
+                    ProjectMeridianFlipSettings.Default)).GetRawText(),
+            };
             target.Goals.Add(new ProjectChannelGoal { Target = target, Channel = channel, TargetFrames = 20, ExposureSeconds = 300, IsEnabled = true, SelectionMode = ProjectChannelSelectionMode.Auto });
             project.Targets.Add(target);
             project.Assignments.Add(new ProjectTelescopeAssignment { Project = project, TelescopeId = telescope.Id, IsEnabled = true });
@@ -85,6 +92,27 @@ public sealed class ProjectSchedulerTests
         var stopped = await host.InScopeAsync(sp => sp.GetRequiredService<IxvoRiaDbContext>().ProjectExecutions.AsNoTracking().SingleAsync());
         Assert.Equal(ProjectExecutionStatus.StopRequested, stopped.Status);
         Assert.StartsWith("HigherPriorityProject:", stopped.StopReason);
+    }
+
+    [Fact]
+    public async Task AllocationReservesTheHigherPriorityProjectsOpenFrames()
+    {
+        var (host, telescopeId, _, high) = await SeedAsync(lowIsRunning: false);
+        using var _ = host;
+        var reservation = await host.InScopeAsync(sp => sp.GetRequiredService<ProjectAllocationService>().ReserveNextAsync(telescopeId, Now));
+
+        Assert.True(reservation.Succeeded);
+        Assert.Equal(high.Id, reservation.ProjectId);
+        var execution = await host.InScopeAsync(sp => sp.GetRequiredService<IxvoRiaDbContext>().ProjectExecutions.AsNoTracking()
+            .Include(x => x.Goals).SingleAsync());
+        Assert.Equal(ProjectExecutionStatus.Reserved, execution.Status);
+        Assert.Equal(20, execution.Goals.Single().PlannedFrames);
+        // The planned request carries settings the sequence inputs decode again.
+        using var request = System.Text.Json.JsonDocument.Parse(execution.PlannedRequestJson);
+        Assert.Equal(ProjectSubsystemPolicy.Required,
+            ProjectSequenceValueCodecs.DecodeAcquisitionSettings(request.RootElement.GetProperty("settings")).GuidingPolicy);
+        // With the rig held by that reservation, nothing more is reserved.
+        Assert.Equal("RigBusy", (await host.InScopeAsync(sp => sp.GetRequiredService<ProjectAllocationService>().ReserveNextAsync(telescopeId, Now))).RejectionCode);
     }
 
     /// <summary>A rig on which every requested goal is feasible and no constraint applies.</summary>

@@ -62,7 +62,7 @@ public sealed class ProjectAllocationService(
             .Where(x => x.TelescopeId == telescopeId && x.IsEnabled && x.FailurePausedAt == null
                 && (x.RetryNotBefore == null || x.RetryNotBefore <= now)
                 && x.Project.Status == ImagingProjectStatus.Active && !x.Project.IsDeleted)
-            .SelectMany(x => x.Project.Targets.Where(target => target.TelescopeId == telescopeId),
+            .Join(db.ProjectTargets.Where(target => target.TelescopeId == telescopeId), x => x.ProjectId, target => target.ProjectId,
                 (x, target) => new { AssignmentId = x.Id, x.ProjectId, x.Project.Priority, x.Project.ActivatedAt, TargetId = target.Id, target.SortOrder })
             .ToListAsync(ct);
 

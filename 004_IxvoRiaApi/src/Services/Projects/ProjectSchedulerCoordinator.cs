@@ -176,8 +176,9 @@ public sealed class ProjectSchedulerCoordinator(
                     project => project.Id,
                     (assignment, project) => new { assignment, project })
                 // Each of the project's targets on this telescope is a candidate of the assignment.
-                .SelectMany(x => db.ProjectTargets.IgnoreQueryFilters().AsNoTracking()
-                        .Where(target => target.ProjectId == x.project.Id && target.TelescopeId == telescopeId),
+                .Join(db.ProjectTargets.IgnoreQueryFilters().AsNoTracking().Where(target => target.TelescopeId == telescopeId),
+                    x => x.project.Id,
+                    target => target.ProjectId,
                     (x, target) => new AssignmentRow(
                         x.assignment.Id,
                         x.project.Id,

@@ -56,15 +56,15 @@ public sealed partial class ProjectStatusReadService
         // with no such target yields no rows.
         var assignmentTargets = await db.ProjectTelescopeAssignments.AsNoTracking()
             .Where(x => x.ProjectId == projectId)
-            .SelectMany(x => x.Project.Targets
-                .Where(t => t.TelescopeId == x.TelescopeId)
-                .Select(t => new
+            .Join(db.ProjectTargets.AsNoTracking().Where(t => t.ProjectId == projectId),
+                x => (Guid?)x.TelescopeId, t => t.TelescopeId,
+                (x, t) => new
                 {
                     AssignmentId = x.Id,
                     x.TelescopeId,
                     TargetId = t.Id,
                     t.SortOrder
-                }))
+                })
             .ToListAsync(ct);
         var rows = new List<ProjectAssignmentReadiness>(assignmentTargets.Count);
         // Ordering fixes row order across calls. The readiness checks run one at a time, each

@@ -446,9 +446,9 @@ public static class ProjectSequenceValueCodecs
 
     /// <summary>
     /// The nested objects are written in full, including defaults, so the optional centering and
-    /// dither fields are always present on re-decode. Dither.Amount is written under its own member
-    /// name, while DecodeDither reads "pixels". Keep the encoder and decoder field names in step
-    /// when changing either.
+    /// dither fields are always present on re-decode. Dither.Amount is written as "pixels" and
+    /// SettleTimeoutSeconds as "timeoutSeconds", the names DecodeDither reads. Keep the encoder and
+    /// decoder field names in step when changing either.
     /// </summary>
     public static JsonElement EncodeAcquisitionSettings(ProjectAcquisitionSettings value)
         => JsonSerializer.SerializeToElement(
@@ -468,10 +468,10 @@ public static class ProjectSequenceValueCodecs
                 {
                     value.Dither.Enabled,
                     value.Dither.EveryFrames,
-                    value.Dither.Amount,
+                    pixels = value.Dither.Amount,
                     value.Dither.SettlePixels,
                     value.Dither.SettleSeconds,
-                    value.Dither.SettleTimeoutSeconds,
+                    timeoutSeconds = value.Dither.SettleTimeoutSeconds,
                     value.Dither.RaOnly
                 },
                 autofocusPolicy = value.AutofocusPolicy.ToString(),
