@@ -36,8 +36,9 @@ internal static class ServerApi
             return new SeededRig(telescope.Id, session.Id, light.Id, dark.Id, photo.Id);
         });
 
+    /// <summary>A controller at a loopback address of its own, where nothing answers.</summary>
     public static TelescopeController NewController() =>
-        new() { Name = $"Box {Guid.NewGuid():N}", Hostname = $"box-{Guid.NewGuid():N}.invalid" };
+        new() { Name = $"Box {Guid.NewGuid():N}", Hostname = $"127.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(1, 255)}.{Random.Shared.Next(1, 255)}" };
 
     public static async Task<JsonElement> JsonAsync(this HttpResponseMessage response) =>
         JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
@@ -82,7 +83,7 @@ public class CatalogApiTests(ServerFixture server)
 
         // The licensing server refuses, so the telescope limit is 0: adding answers 402 before anything is stored.
         using var create = await Http.PostAsJsonAsync("/api/telescope-controllers",
-            new { name = "Never", hostname = $"never-{Guid.NewGuid():N}.invalid", type = "Nina" });
+            new { name = "Never", hostname = "127.0.0.9", type = "Nina" });
         Assert.Equal(HttpStatusCode.PaymentRequired, create.StatusCode);
         Assert.Equal(HttpStatusCode.PaymentRequired, (await Http.PostAsJsonAsync("/api/telescopes", new { name = "Never" })).StatusCode);
         // A body that is not JSON is refused by model binding.
