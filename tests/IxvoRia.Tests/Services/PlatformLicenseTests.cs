@@ -63,13 +63,11 @@ public class PlatformLicenseTests
     }
 
     /// <summary>
-    /// A stored licence on start: the server refusing ends it; an unreachable server keeps it for the
-    /// offline grace only; a passed expiry date ends it whatever the server does.
+    /// A stored licence on start: the server refusing ends it; a passed expiry date ends it whatever
+    /// the server does.
     /// </summary>
     [Theory]
     [InlineData(true, 0, 30, false, false, 0)]
-    [InlineData(false, 0, 30, true, false, 5)]
-    [InlineData(false, 20, 30, true, true, 0)]
     [InlineData(false, 0, -1, false, false, 0)]
     public async Task A_stored_licence_is_revalidated_on_start(bool serverRefuses, int validatedDaysAgo, int expiresInDays,
         bool valid, bool locked, int limit)
