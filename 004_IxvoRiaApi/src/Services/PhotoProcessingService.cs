@@ -6,6 +6,7 @@ using IxvoRia.Api.DTOs;
 using IxvoRia.Api.Hubs;
 using IxvoRia.Api.Models;
 using IxvoRia.Api.Services.Provisioning;
+using IxvoRia.Api.Services.RcAstro;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
@@ -16,8 +17,9 @@ namespace IxvoRia.Api.Services;
 
 /// <summary>
 /// Turns a finished stack's per-filter results into a processed photo: the palette's channels are
-/// composed with Siril (<c>rgbcomp</c>), the linear image gets the selected corrections
-/// (background extraction, GraXpert, colour calibration, SCNR, rotation), is stretched,
+/// cropped, levelled to their sky background and composed with Siril (<c>rgbcomp</c>), the linear
+/// image gets the selected corrections (background extraction, denoise, GraXpert, the RC-Astro tools,
+/// colour calibration, SCNR, rotation, star unclipping), is stretched (Auto GHS among them),
 /// saturated, black-pointed and dust-laned, and is saved as FITS, full-resolution PNG, HD PNG and thumbnail under
 /// <c>processed/{processingId}</c>. Each run is a <see cref="ProcessedPhotoRun"/> row.
 /// </summary>
@@ -44,6 +46,7 @@ public sealed class PhotoProcessingService
     private readonly IHubContext<IxvoRiaHub> _hub;
     private readonly ILogger<PhotoProcessingService> _logger;
     private readonly IGraxpertBackgroundExtractor? _graxpert;
+    private readonly IRcAstroCli? _rcAstro;
 
     public PhotoProcessingService(
         IServiceScopeFactory scopeFactory,
@@ -52,7 +55,8 @@ public sealed class PhotoProcessingService
         IOptions<AppSettings> settings,
         IHubContext<IxvoRiaHub> hub,
         ILogger<PhotoProcessingService> logger,
-        IGraxpertBackgroundExtractor? graxpert = null)
+        IGraxpertBackgroundExtractor? graxpert = null,
+        IRcAstroCli? rcAstro = null)
     {
         _scopeFactory = scopeFactory;
         _paths = paths;
@@ -61,6 +65,7 @@ public sealed class PhotoProcessingService
         _hub = hub;
         _logger = logger;
         _graxpert = graxpert;
+        _rcAstro = rcAstro;
     }
 
     /// <summary>Where a run's processing log is kept.</summary>
@@ -141,12 +146,46 @@ public sealed class PhotoProcessingService
         if (results.Count == 0) throw new InvalidOperationException("The stack has no results to process; stack it first.");
 
         var options = request.Options;
+        // The selected RC-Astro tools must be usable before any work is done.
+        var rcTools = RcAstroLinearTools.For(options);
+        if (rcTools.Count > 0 && RcAstroLinearTools.Problem(options,
+                _rcAstro is null ? null : await _rcAstro.GetStatusAsync(forceVerify: false, CancellationToken.None)) is { } rcProblem)
+            throw new InvalidOperationException(rcProblem.Message);
+
+        if (options?.Crop is { } crop)
+        {
+            var plans = PhotoCrop.PlanFor(crop, results, results.Keys.ToList(), workDir);
+            foreach (var line in PhotoCrop.Announce(crop, plans)) log.AppendLine(line);
+            PhotoCrop.StageInputs(plans);
+            var cropLog = await RunSirilAsync(Path.Combine(workDir, "crop.ssf"), PhotoCrop.Script(workDir, plans), log);
+            results = new Dictionary<string, string>(PhotoCrop.Verify(plans, cropLog), StringComparer.OrdinalIgnoreCase);
+        }
+
+        if (ChannelSkyLevel.Requested(request.Palette, options))
+        {
+            // Each channel's sky level (less what the slider keeps) is taken out on a copy in the work folder.
+            var amount = ChannelSkyLevel.AmountOf(options);
+            var sky = ChannelSkyLevel.MeasureSky(results, workDir);
+            log.AppendLine(ChannelSkyLevel.Describe(sky, amount));
+            var levelScript = new StringBuilder("requires 0.99.8\nsetext fit\n");
+            foreach (var (channel, shift) in ChannelSkyLevel.Shifts(sky, amount))
+            {
+                levelScript.AppendLine($"load {SirilScript.Quote(results[channel])}");
+                // The levels are on the 0..1 scale; Siril's offset takes whole ADU (0..65535).
+                levelScript.AppendLine(string.Create(CultureInfo.InvariantCulture, $"offset {Math.Round(-shift * ushort.MaxValue)}"));
+                levelScript.AppendLine($"save {SirilScript.Quote(Path.Combine(workDir, channel))}");
+                results[channel] = Path.Combine(workDir, channel + ".fit");
+            }
+            if (sky.Count > 0) await RunSirilAsync(Path.Combine(workDir, "skylevel.ssf"), levelScript.ToString(), log);
+        }
+
         var linear = Path.Combine(workDir, "linear");
         var script = new StringBuilder("requires 0.99.8\nsetext fit\n");
         script.AppendLine($"cd {SirilScript.Quote(workDir)}");
         script.AppendLine(ComposeCommands(request.Palette, results, linear));
         if (options?.BackgroundExtraction is { } bg)
             script.AppendLine(string.Create(CultureInfo.InvariantCulture, $"subsky {(bg.UseRbf ? "-rbf" : bg.Degree.ToString(CultureInfo.InvariantCulture))}"));
+        if (options?.Denoise is not null) script.AppendLine("denoise");
         script.AppendLine($"save {SirilScript.Quote(linear)}");
         await RunSirilAsync(Path.Combine(workDir, "compose.ssf"), script.ToString(), log);
 
@@ -156,19 +195,36 @@ public sealed class PhotoProcessingService
             await _graxpert.ExtractAsync(linear + ".fit", line => { log.AppendLine(line); return Task.CompletedTask; }, CancellationToken.None);
         }
 
+        foreach (var (product, _, toolOptions) in rcTools)
+        {
+            // Each tool writes next to the linear image, which its result then replaces.
+            var output = Path.Combine(workDir, product + ".fit");
+            var depth = FitsReader.FindDoubleHeader(FitsReader.ReadHeadersOnly(linear + ".fit"), "BITPIX") == 16 ? "16" : "32";
+            await _rcAstro!.RunAsync(product, linear + ".fit", output, depth, toolOptions,
+                line => { log.AppendLine(line); return Task.CompletedTask; }, CancellationToken.None);
+            FitsRowOrder.MatchInput(linear + ".fit", output);
+            File.Move(output, linear + ".fit", overwrite: true);
+        }
+
         var final = Path.Combine(workDir, "final");
         var fullPng = Path.Combine(workDir, "full");
-        var finish = new StringBuilder("requires 0.99.8\nsetext fit\n");
+        // The blank line ends the preamble that the Auto GHS stretch repeats when it resumes the script.
+        var finish = new StringBuilder("requires 0.99.8\nsetext fit\n\n");
         finish.AppendLine($"load {SirilScript.Quote(linear)}");
         if (options?.ColorCalibration is not null) finish.AppendLine("pcc");
         if (options?.Scnr is { } scnr)
             finish.AppendLine(string.Create(CultureInfo.InvariantCulture, $"rmgreen -type={scnr.Type} {scnr.Amount}"));
         if (options?.Rotate180 is not null) finish.AppendLine("rotate 180");
+        if (options?.UnclipStars is not null) finish.AppendLine("unclipstars");
+        if (options?.HighlightProtection is not null) log.AppendLine("Highlight protection is not applied: this version has no such step.");
         finish.AppendLine(StretchCommand(options?.Stretch));
         if (options?.Saturation is { } sat)
             finish.AppendLine(string.Create(CultureInfo.InvariantCulture, $"satu {sat.Amount}"));
         finish.AppendLine($"save {SirilScript.Quote(final)}");
-        await RunSirilAsync(Path.Combine(workDir, "finish.ssf"), finish.ToString(), log);
+        var finishScript = await AutoGhsStretch.ResolveAsync(finish.ToString(), workDir,
+            path => RunSirilFileAsync(path, log),
+            line => { log.AppendLine(line); return Task.CompletedTask; });
+        await RunSirilAsync(Path.Combine(workDir, "finish.ssf"), finishScript, log);
 
         var fits = final + ".fit";
         // The black point and dust-lane steps work on the stretched FITS in place.
@@ -240,19 +296,31 @@ public sealed class PhotoProcessingService
         return compose + "\nload " + SirilScript.Quote(outputStem);
     }
 
-    /// <summary>The stretch line: asinh with its strength and black point, otherwise autostretch (linked on request).</summary>
+    /// <summary>
+    /// The stretch line: asinh with its strength and black point, the Auto GHS placeholder
+    /// (<see cref="AutoGhsStretch"/>) for "ghs", otherwise autostretch (linked on request).
+    /// </summary>
     internal static string StretchCommand(StretchOptions? stretch)
     {
         stretch ??= new StretchOptions();
+        if (stretch.Method.Equals("ghs", StringComparison.OrdinalIgnoreCase))
+            return string.Create(CultureInfo.InvariantCulture, $"autoghs{(stretch.Linked ? " -linked" : "")} {stretch.GhsShadowsClip} {stretch.GhsStretchAmount}");
         return stretch.Method.Equals("asinh", StringComparison.OrdinalIgnoreCase)
             ? string.Create(CultureInfo.InvariantCulture, $"asinh {stretch.AsinhStretch} {stretch.AsinhBlackPoint}")
             : stretch.Linked ? "autostretch -linked" : "autostretch";
     }
 
-    private async Task RunSirilAsync(string scriptPath, string script, StringBuilder log)
+    private async Task<string> RunSirilAsync(string scriptPath, string script, StringBuilder log)
     {
         await File.WriteAllTextAsync(scriptPath, script);
+        return await RunSirilFileAsync(scriptPath, log);
+    }
+
+    private async Task<string> RunSirilFileAsync(string scriptPath, StringBuilder log)
+    {
         using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(Math.Max(1, _settings.SirilTimeoutMinutes)));
-        log.Append(await SirilCli.RunAsync(scriptPath, _provisioner.SirilCliPath ?? _settings.SirilPath, timeout.Token));
+        var output = await SirilCli.RunAsync(scriptPath, _provisioner.SirilCliPath ?? _settings.SirilPath, timeout.Token);
+        log.Append(output);
+        return output;
     }
 }
