@@ -28,7 +28,7 @@ public sealed class ServerFixture : IAsyncLifetime
         Client = new HttpClient { BaseAddress = new Uri(url) };
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
