@@ -3,7 +3,11 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using IxvoRia.Api.Configuration;
 using IxvoRia.Api.Models;
+using IxvoRia.Stubs.LicensingServer;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace IxvoRia.Tests.Server;
 
@@ -48,6 +52,21 @@ public class PlatformApiTests(ServerFixture server)
         Assert.False(update.GetProperty("updateAvailable").GetBoolean());
         Assert.Equal(update.GetProperty("currentVersion").GetString(), update.GetProperty("latestVersion").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, (await Http.PostAsync("/api/updates/apply", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Activation_refused_by_the_licensing_server_answers_its_reason()
+    {
+        await using var stub = LicensingServerStandIn.Start("http://127.0.0.1:0");
+        var settings = server.App.Services.GetRequiredService<IOptions<AppSettings>>().Value;
+        var before = settings.LicensingServerUrl;
+        settings.LicensingServerUrl = stub.Urls.First();
+        try
+        {
+            using var refused = await Http.PostAsJsonAsync("/api/license/activate", new { key = "ABCD-EFGH" });
+            Assert.Equal(LicensingServerStandIn.Reason, (await refused.JsonAsync()).GetProperty("error").GetString());
+        }
+        finally { settings.LicensingServerUrl = before; }
     }
 
     [Fact]

@@ -17,7 +17,7 @@ public class PlatformLicenseTests
         ServeAsync(app => app.MapPost("/api/{**rest}", () =>
         {
             Interlocked.Increment(ref hits[0]);
-            return Results.Json(new { error = "This licence key is not known." }, statusCode: 403);
+            return Results.Json(new { isValid = false, reason = "This licence key is not known." }, statusCode: 403);
         }));
 
     [Fact]
