@@ -32,14 +32,16 @@ public class TailscaleApiService
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     };
 
+    private readonly Microsoft.Extensions.Options.IOptions<IxvoRia.Api.Configuration.AppSettings> _settings;
+
     /// <summary>IxvoRia:TailscaleApiUrl, else <see cref="DefaultApiBaseUrl"/>.</summary>
-    private readonly string _apiBaseUrl;
+    private string _apiBaseUrl => string.IsNullOrWhiteSpace(_settings.Value.TailscaleApiUrl) ? DefaultApiBaseUrl : _settings.Value.TailscaleApiUrl;
 
     public TailscaleApiService(IHttpClientFactory httpFactory,
         Microsoft.Extensions.Options.IOptions<IxvoRia.Api.Configuration.AppSettings> settings)
     {
         _httpFactory = httpFactory;
-        _apiBaseUrl = string.IsNullOrWhiteSpace(settings.Value.TailscaleApiUrl) ? DefaultApiBaseUrl : settings.Value.TailscaleApiUrl;
+        _settings = settings;
     }
 
     private async Task<HttpClient> BuildAsync(string apiToken, CancellationToken ct)
