@@ -21,6 +21,30 @@ public class CalibrationController(
     private static readonly PhotoType[] CalibrationTypes =
         [PhotoType.Dark, PhotoType.Flat, PhotoType.Bias];
 
+    /// <summary>Lists the sessions holding calibration frames, once per frame type with that type's buckets.</summary>
+    [HttpGet]
+    public async Task<IActionResult> GetAll()
+    {
+        var sessions = await db.Sessions
+            .Include(s => s.Telescope)
+            .Include(s => s.SpaceObject)
+            .Include(s => s.PhotoBuckets).ThenInclude(b => b.Photos)
+            .Where(s => s.PhotoBuckets.Any(b => CalibrationTypes.Contains(b.PhotoType)))
+            .OrderByDescending(s => s.StartedAt)
+            .ToListAsync();
+        var channels = await db.LoadChannelInfoMapAsync();
+        var buckets = sessions.SelectMany(s => s.PhotoBuckets).ToDictionary(b => b.Id);
+        ChannelInfo Channel(PhotoBucket b) => channels.ChannelFor(b)!;
+        List<CalibrationSessionResponse> ListOf(PhotoType type) => sessions
+            .Select(s => (Session: s, Buckets: s.PhotoBuckets.Where(b => b.PhotoType == type).ToList()))
+            .Where(x => x.Buckets.Count > 0)
+            .Select(x => MapSession(x.Session, x.Buckets,
+                x.Session.DefaultBiasBucketId is Guid id && buckets.TryGetValue(id, out var bias) ? MapBookmark(bias, Channel(bias)) : null,
+                Channel))
+            .ToList();
+        return Ok(new CalibrationResponse(ListOf(PhotoType.Dark), ListOf(PhotoType.Flat), ListOf(PhotoType.Bias)));
+    }
+
     /// <summary>Queues all Pending/Failed photos in a session's calibration buckets for download.</summary>
     [HttpPost("sessions/{sessionId:guid}/queue-download")]
     public async Task<IActionResult> QueueDownload(Guid sessionId, [FromQuery] string photoType)

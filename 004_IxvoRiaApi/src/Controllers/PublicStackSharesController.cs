@@ -5,6 +5,7 @@ using IxvoRia.Api.DTOs;
 using IxvoRia.Api.Models;
 using IxvoRia.Api.Services;
 using BCrypt.Net;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
@@ -145,10 +146,11 @@ public class PublicStackSharesController : ControllerBase
         // once bytes are flushed.
         Response.Headers.ContentDisposition = $"attachment; filename=\"{zipFileName}\"";
         Response.ContentType = "application/zip";
+        HttpContext.Features.Get<IHttpBodyControlFeature>()!.AllowSynchronousIO = true;
 
         // The archive streams straight into the response body. leaveOpen lets the framework finish
         // the response after the archive writes its central directory on dispose.
-        using var archive = new ZipArchive(Response.Body, ZipArchiveMode.Create, leaveOpen: true);
+        await using var archive = new ZipArchive(Response.Body, ZipArchiveMode.Create, leaveOpen: true);
 
         foreach (var photo in resultPhotos)
         {

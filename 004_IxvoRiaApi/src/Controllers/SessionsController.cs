@@ -567,14 +567,7 @@ public class SessionsController : ControllerBase
 
             // Manifest travels alongside the data so out-of-band drag-and-drop
             // uploads can be found and recovered later.
-            var manifest = new
-            {
-                UploadId = uploadId,
-                TargetTelescopeId = telescopeId,
-                TargetSpaceObjectId = explicitObject?.Id,
-                TargetSpaceObjectName = (string?)null,
-                CapturedAt = DateTimeOffset.UtcNow,
-            };
+            var manifest = new UploadManifest(uploadId, telescopeId, explicitObject?.Id, null, DateTimeOffset.UtcNow);
             var manifestPath = Path.Combine(tempDir, "manifest.json");
             await System.IO.File.WriteAllTextAsync(
                 manifestPath,

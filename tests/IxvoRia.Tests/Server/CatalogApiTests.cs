@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -42,6 +43,17 @@ internal static class ServerApi
 
     public static async Task<JsonElement> JsonAsync(this HttpResponseMessage response) =>
         JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+
+    /// <summary>Asks every 200 ms, up to a minute, until the server's background work answers true.</summary>
+    public static async Task<bool> UntilAsync(Func<Task<bool>> done)
+    {
+        for (var i = 0; i < 300; i++)
+        {
+            if (await done()) return true;
+            await Task.Delay(200);
+        }
+        return false;
+    }
 }
 
 /// <summary>Telescopes and their controllers, sessions, photos and buckets, stacks, calibration masters and tasks.</summary>
@@ -129,6 +141,44 @@ public class CatalogApiTests(ServerFixture server)
 
         Assert.Equal(HttpStatusCode.NoContent, (await Http.DeleteAsync(share)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync($"/api/shares/{token}/info")).StatusCode);
+    }
+
+    [Fact]
+    public async Task The_share_page_carries_the_shared_photos_title()
+    {
+        var rig = await server.SeedRigAsync();
+        using var created = await Http.PostAsJsonAsync($"/api/photos/{rig.PhotoId}/share", new { });
+        var page = await Http.GetStringAsync($"/share/{(await created.JsonAsync()).GetProperty("token").GetString()}");
+        var name = await server.InDbAsync(db => db.Photos.Find(rig.PhotoId)!.FileName);
+        Assert.Contains($"<meta property=\"og:title\" content=\"{name}\">", page);
+    }
+
+    [Fact]
+    public async Task A_stack_share_downloads_all_its_results_in_one_zip()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"ixvoria-result-{Guid.NewGuid():N}.fits");
+        await File.WriteAllTextAsync(file, "stacked");
+        var stack = new Stack { Name = $"Stack {Guid.NewGuid():N}" };
+        await server.InDbAsync(db => db.Add(new Photo { Stack = stack, FileName = "result_L.fits", SourcePath = file, LocalPath = file, DownloadStatus = DownloadStatus.Downloaded }));
+
+        using var created = await Http.PostAsJsonAsync($"/api/stacks/{stack.Id}/share", new { });
+        var zip = await Http.GetByteArrayAsync($"/api/stack-shares/{(await created.JsonAsync()).GetProperty("token").GetString()}/download-all");
+        File.Delete(file);
+        var entry = Assert.Single(new ZipArchive(new MemoryStream(zip)).Entries);
+        Assert.Equal("result_L.fits", entry.FullName);
+        Assert.Equal("stacked", new StreamReader(entry.Open()).ReadToEnd());
+    }
+
+    [Fact]
+    public async Task The_calibration_listing_shows_a_bias_session_under_bias_only()
+    {
+        var bias = new PhotoBucket { Session = new Session(), PhotoType = PhotoType.Bias };
+        await server.InDbAsync(db => db.Add(bias));
+
+        var listing = await (await Http.GetAsync("/api/calibration")).JsonAsync();
+        var listed = Assert.Single(listing.GetProperty("bias").EnumerateArray(), s => s.GetProperty("id").GetGuid() == bias.SessionId);
+        Assert.Equal(bias.Id, Assert.Single(listed.GetProperty("buckets").EnumerateArray()).GetProperty("id").GetGuid());
+        Assert.DoesNotContain(listing.GetProperty("dark").EnumerateArray(), s => s.GetProperty("id").GetGuid() == bias.SessionId);
     }
 
     [Fact]

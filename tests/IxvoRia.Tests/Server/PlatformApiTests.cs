@@ -4,6 +4,12 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using IxvoRia.Api.Models;
+using IxvoRia.Api.Controllers;
+using IxvoRia.Api.Services;
+using IxvoRia.Tests.Web;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace IxvoRia.Tests.Server;
 
@@ -129,11 +135,11 @@ public class PlatformApiTests(ServerFixture server)
     }
 
     /// <summary>A 16-bit FITS frame: round Gaussian stars every 25 px on a noisy sky of 1000.</summary>
-    private static byte[] StarFieldFits(int w, int h)
+    private static byte[] StarFieldFits(int w, int h, params string[] cards)
     {
         var header = new StringBuilder();
         foreach (var card in new[] { "SIMPLE  =                    T", "BITPIX  =                   16", "NAXIS   =                    2",
-                     $"NAXIS1  = {w,20}", $"NAXIS2  = {h,20}", "EXPTIME =                   60", "END" })
+                     $"NAXIS1  = {w,20}", $"NAXIS2  = {h,20}", "EXPTIME =                   60" }.Concat(cards).Append("END"))
             header.Append(card.PadRight(80));
         var head = Encoding.ASCII.GetBytes(header.ToString().PadRight((header.Length + 2879) / 2880 * 2880));
         var data = new byte[(w * h * 2 + 2879) / 2880 * 2880];
@@ -167,19 +173,9 @@ public class PlatformApiTests(ServerFixture server)
             new { telescopeId = rig.TelescopeId, files = new[] { new { name = "m31.fits", size = 10 } } });
         var reserved = await init.JsonAsync();
         var batchId = reserved.GetProperty("batchId").GetGuid();
-        var fileId = reserved.GetProperty("files")[0].GetProperty("uploadFileId").GetGuid();
 
-        HttpRequestMessage Create(bool tus)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, "/api/uploads/tus") { Content = new ByteArrayContent([]) };
-            if (tus) request.Headers.Add("Tus-Resumable", "1.0.0");
-            request.Headers.Add("Upload-Length", "10");
-            string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
-            request.Headers.Add("Upload-Metadata", $"batchId {B64(batchId.ToString())},uploadFileId {B64(fileId.ToString())},filename {B64("m31.fits")}");
-            return request;
-        }
-        Assert.Equal(HttpStatusCode.PreconditionFailed, (await Http.SendAsync(Create(tus: false))).StatusCode);
-        using var created = await Http.SendAsync(Create(tus: true));
+        Assert.Equal(HttpStatusCode.PreconditionFailed, (await Http.SendAsync(TusCreate(reserved, 10, tus: false))).StatusCode);
+        using var created = await Http.SendAsync(TusCreate(reserved, 10));
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         var head = new HttpRequestMessage(HttpMethod.Head, created.Headers.Location);
         head.Headers.Add("Tus-Resumable", "1.0.0");
@@ -189,5 +185,68 @@ public class PlatformApiTests(ServerFixture server)
         Assert.Equal("Uploading", status.GetProperty("status").GetString());
         Assert.Equal(HttpStatusCode.NoContent, (await Http.DeleteAsync($"/api/sessions/manual-upload/{batchId}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync($"/api/sessions/manual-upload/{batchId}/status")).StatusCode);
+    }
+
+    /// <summary>The tus request that creates the first reserved file of an upload batch.</summary>
+    private static HttpRequestMessage TusCreate(JsonElement reserved, long length, bool tus = true)
+    {
+        var file = reserved.GetProperty("files")[0];
+        var request = new HttpRequestMessage(HttpMethod.Post, "/api/uploads/tus") { Content = new ByteArrayContent([]) };
+        if (tus) request.Headers.Add("Tus-Resumable", "1.0.0");
+        request.Headers.Add("Upload-Length", length.ToString());
+        string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
+        request.Headers.Add("Upload-Metadata", $"batchId {B64(reserved.GetProperty("batchId").ToString())}," +
+            $"uploadFileId {B64(file.GetProperty("uploadFileId").ToString())},filename {B64(file.GetProperty("fileName").ToString())}");
+        return request;
+    }
+
+    [Fact]
+    public async Task An_uploaded_frame_gets_its_metadata_and_thumbnail_and_a_reindex_of_its_session_ends()
+    {
+        var rig = await server.SeedRigAsync();
+        var name = $"m31-{Guid.NewGuid():N}.fits";
+        var fits = StarFieldFits(200, 150, "IMAGETYP= 'Light'", "GAIN    =                  120");
+        using var init = await Http.PostAsJsonAsync("/api/sessions/manual-upload/init",
+            new { telescopeId = rig.TelescopeId, spaceObjectName = "M 31", files = new[] { new { name, size = fits.Length } } });
+        using var created = await Http.SendAsync(TusCreate(await init.JsonAsync(), fits.Length));
+        using var patch = new HttpRequestMessage(HttpMethod.Patch, created.Headers.Location) { Content = new ByteArrayContent(fits) };
+        patch.Headers.Add("Tus-Resumable", "1.0.0");
+        patch.Headers.Add("Upload-Offset", "0");
+        patch.Content.Headers.ContentType = new("application/offset+octet-stream");
+        Assert.Equal(HttpStatusCode.NoContent, (await Http.SendAsync(patch)).StatusCode);
+
+        Photo? photo = null;
+        Assert.True(await ServerApi.UntilAsync(async () =>
+            (photo = await server.InDbAsync(db => db.Photos.Include(p => p.PhotoBucket).FirstOrDefault(p => p.FileName == name))) is not null));
+        Assert.True(await ServerApi.UntilAsync(async () => (await Http.GetAsync($"/api/photos/{photo!.Id}/thumbnail")).StatusCode == HttpStatusCode.OK));
+        var metadata = (await (await Http.GetAsync($"/api/photos/{photo!.Id}")).JsonAsync()).GetProperty("metadata");
+        Assert.Equal(120, metadata.GetProperty("gain").GetInt32());
+        Assert.Equal(60, metadata.GetProperty("minExposureSeconds").GetDouble());
+
+        var session = $"/api/sessions/{photo.PhotoBucket!.SessionId}";
+        Assert.True((await (await Http.PostAsync($"{session}/reindex", null)).JsonAsync()).GetProperty("isReindexing").GetBoolean());
+        Assert.True(await ServerApi.UntilAsync(async () => !(await (await Http.GetAsync(session)).JsonAsync()).GetProperty("isReindexing").GetBoolean()));
+    }
+
+    [Fact]
+    public async Task A_multipart_upload_whose_unpack_never_ran_is_recovered_from_its_manifest_and_ingested()
+    {
+        var rig = await server.SeedRigAsync();
+        var name = $"m31-{Guid.NewGuid():N}.fits";
+        var fits = StarFieldFits(200, 150, "IMAGETYP= 'Light'", "OBJECT  = 'M 31'");
+        using var scope = server.App.Services.CreateScope();
+        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        http.Request.Form = new FormCollection(null, new FormFileCollection { new FormFile(new MemoryStream(fits), 0, fits.Length, "files", name) });
+        var sessions = ActivatorUtilities.CreateInstance<SessionsController>(scope.ServiceProvider);
+        sessions.ControllerContext = new() { HttpContext = http };
+        // A queue that never runs the unpack stands for a server stopped right after the upload was spooled.
+        var lost = new TusUploadServiceTests.Queue();
+        await sessions.ManualUpload(rig.TelescopeId, null, null, lost, default);
+
+        await scope.ServiceProvider.GetServices<ITaskHandler>().OfType<UnpackArchiveTaskHandler>().Single().RecoverAsync(scope.ServiceProvider, default);
+        var uploadId = ((ManualUploadJob)lost.Queued.Single().Payload!).UploadId.ToString();
+        server.App.Services.GetRequiredService<ITaskQueue>().Enqueue(await server.InDbAsync(db => db.WorkTasks.Single(t => t.CorrelationId == uploadId).Id));
+        Assert.True(await ServerApi.UntilAsync(() => server.InDbAsync(db =>
+            db.Photos.Any(p => p.FileName == name && p.PhotoBucket!.Session.TelescopeId == rig.TelescopeId))));
     }
 }

@@ -18,7 +18,7 @@ namespace IxvoRia.Tests.Web;
 
 public class TusUploadServiceTests
 {
-    private sealed class Queue : ITaskQueue
+    internal sealed class Queue : ITaskQueue
     {
         public List<(string Type, object? Payload)> Queued { get; } = [];
         public void Enqueue(Guid taskId) { }
