@@ -1,8 +1,8 @@
 using System.Buffers.Binary;
-using System.Net.Http.Json;
 using System.Net;
-using System.Text.Json;
+using System.Net.Http.Json;
 using System.Text;
+using System.Text.Json;
 using IxvoRia.Api.Configuration;
 using IxvoRia.Api.Controllers;
 using IxvoRia.Api.Models;
