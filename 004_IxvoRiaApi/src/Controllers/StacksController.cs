@@ -395,14 +395,16 @@ public partial class StacksController : ControllerBase
     public async Task<IActionResult> GetProcessingLog(Guid id)
     {
         var stack = await _db.Stacks.FindAsync(id);
+        // The column while a run streams, the run's log file after it.
+        var log = stack is null ? null : SirilProcessingService.LoadProcessingLog(id, stack.ProcessingLog, _pathResolver.BasePath);
         // A stack that is missing and a stack that has no log both give 404.
-        if (stack is not { ProcessingLog: not null })
+        if (log is null)
         {
             return NotFound();
         }
 
         // Most recent log lines, newest first.
-        var entries = stack.ProcessingLog
+        var entries = log
             .Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Select(line => new { line })
             .Reverse()

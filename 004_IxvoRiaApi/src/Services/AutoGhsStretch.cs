@@ -117,8 +117,12 @@ internal static class AutoGhsStretch
     /// <c>Linked</c> takes one point for all three channels, from the mean of their medians and sigmas. Unlinked,
     /// each channel gets its own point.
     /// </para>
+    /// <para>
+    /// <c>Highlights</c>, from a trailing <c>-hp=amount</c> (0 to 1), draws <c>ght</c>'s highlight protection point
+    /// <c>-HP</c> from 1 (none) down to the symmetry point (all); without it the point is <c>HighlightProtection</c>.
+    /// </para>
     /// </remarks>
-    internal sealed record Request(bool Linked, double ShadowsClip, double Amount)
+    internal sealed record Request(bool Linked, double ShadowsClip, double Amount, double? Highlights = null)
     {
         /// <returns><c>null</c> when <paramref name="line"/> is not an <c>autoghs</c> command.</returns>
         public static Request? Parse(string line)
@@ -130,9 +134,13 @@ internal static class AutoGhsStretch
 
             var linked = tokens.Length > 1 && tokens[1] == "-linked";
             var at = linked ? 2 : 1;
-            // Exactly two numbers must follow the name and optional flag; any extra or missing
+            double? highlights = null;
+            if (tokens.Length == at + 3 && tokens[^1].StartsWith("-hp=", StringComparison.Ordinal)
+                && double.TryParse(tokens[^1][4..], NumberStyles.Float, CultureInfo.InvariantCulture, out var hp))
+                highlights = hp;
+            // Exactly two numbers must follow the name and optional flag (and -hp=); any extra or missing
             // token makes the line ordinary Siril.
-            if (tokens.Length != at + 2) return null;
+            if (tokens.Length != at + 2 + (highlights is null ? 0 : 1)) return null;
 
             // Invariant culture keeps "0.5" meaning one half on a machine whose culture uses a
             // decimal comma.
@@ -142,7 +150,7 @@ internal static class AutoGhsStretch
                 return null;
             }
 
-            return new Request(linked, shadowsClip, amount);
+            return new Request(linked, shadowsClip, amount, highlights);
         }
     }
 
@@ -208,11 +216,12 @@ internal static class AutoGhsStretch
             // Example: median 0.05, sigma 0.01 and shadows clip -2.8 give 0.022; a clip of -6
             // would give -0.01, clamped to 0.
             var clippedPoint = Math.Clamp(symmetryPoint, 0, HighlightProtection);
+            var highlightPoint = request.Highlights is { } protect ? 1 - Math.Clamp(protect, 0, 1) * (1 - clippedPoint) : HighlightProtection;
 
             // Both points print with at least one decimal and up to ten, in invariant culture, so
             // Siril reads a dot as the separator.
             commands.Add(
-                $"ght -D={logD.ToString("0.0#########", CultureInfo.InvariantCulture)} -B={LocalIntensity.ToString(CultureInfo.InvariantCulture)} -LP={0.ToString(CultureInfo.InvariantCulture)} -SP={clippedPoint.ToString("0.0#########", CultureInfo.InvariantCulture)} -HP={HighlightProtection.ToString(CultureInfo.InvariantCulture)} -independent{(suffix.Length > 0 ? $" {suffix}" : "")}");
+                $"ght -D={logD.ToString("0.0#########", CultureInfo.InvariantCulture)} -B={LocalIntensity.ToString(CultureInfo.InvariantCulture)} -LP={0.ToString(CultureInfo.InvariantCulture)} -SP={clippedPoint.ToString("0.0#########", CultureInfo.InvariantCulture)} -HP={highlightPoint.ToString("0.0#########", CultureInfo.InvariantCulture)} -independent{(suffix.Length > 0 ? $" {suffix}" : "")}");
 
             derived.Add(
                 $"{(suffix.Length > 0 ? $"{suffix} " : "")}{clippedPoint.ToString("0.000000", CultureInfo.InvariantCulture)}");

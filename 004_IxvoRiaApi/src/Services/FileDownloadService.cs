@@ -25,6 +25,7 @@ public class FileDownloadService : BackgroundService, IFileDownloadService
     private readonly IChannelCatalog _channelCatalog;
     private readonly ILogger<FileDownloadService> _logger;
     private readonly ProjectFrameAssessmentCoordinator? _projectAssessments;
+    private readonly ILiveStackNotifier? _liveStack;
     private readonly System.Threading.Channels.Channel<Guid> _queue;
 
     private const int MaxRetries = 3;
@@ -47,7 +48,8 @@ public class FileDownloadService : BackgroundService, IFileDownloadService
         IStoragePathResolver pathResolver,
         IChannelCatalog channelCatalog,
         ILogger<FileDownloadService> logger,
-        ProjectFrameAssessmentCoordinator? projectAssessments = null)
+        ProjectFrameAssessmentCoordinator? projectAssessments = null,
+        ILiveStackNotifier? liveStack = null)
     {
         _scopeFactory = scopeFactory;
         _smb = smbManager;
@@ -59,6 +61,7 @@ public class FileDownloadService : BackgroundService, IFileDownloadService
         _channelCatalog = channelCatalog;
         _logger = logger;
         _projectAssessments = projectAssessments;
+        _liveStack = liveStack;
 
         // Sequential: single reader processes one at a time
         _queue = System.Threading.Channels.Channel.CreateUnbounded<Guid>(new System.Threading.Channels.UnboundedChannelOptions { SingleReader = true });
@@ -352,7 +355,7 @@ public class FileDownloadService : BackgroundService, IFileDownloadService
 
     /// <summary>
     /// Records a finished download: stores the relative path and size, drops any metadata
-    /// extracted from an earlier copy and notifies clients.
+    /// extracted from an earlier copy and notifies clients, and the live stack of a light frame's bucket.
     /// </summary>
     public async Task MarkDownloadedAsync(IxvoRiaDbContext db, Photo photo, string localPath, string relativePath, long finalSize, CancellationToken ct)
     {
@@ -381,6 +384,8 @@ public class FileDownloadService : BackgroundService, IFileDownloadService
             photo.FileName, localPath, photo.FileSizeBytes);
         await _hubContext.Clients.Group("all").SendAsync("PhotoDownloaded",
             new PhotoDownloadedEvent(photo.Id, photo.PhotoBucket.SessionId, photo.PhotoBucketId!.Value, photo.FileName, localPath, photo.FileSizeBytes), ct);
+        if (photo.PhotoBucket.PhotoType == PhotoType.Light && _liveStack is not null)
+            await _liveStack.LightFrameDownloadedAsync(photo.PhotoBucketId!.Value, ct);
     }
 
     /// <summary>

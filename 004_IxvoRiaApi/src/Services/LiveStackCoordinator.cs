@@ -16,6 +16,8 @@ namespace IxvoRia.Api.Services;
 /// </summary>
 public interface ILiveStackNotifier
 {
+    /// <summary>A light frame of the bucket is on disk: queues one LiveStack task for the bucket, none while one is queued or runs.</summary>
+    Task LightFrameDownloadedAsync(Guid bucketId, CancellationToken ct = default);
 }
 
 /// <summary>
@@ -28,6 +30,7 @@ public sealed class LiveStackCoordinator : ILiveStackNotifier
     private sealed class BucketState
     {
         public int Running;
+        public int Queued;
         public int PhotoCount;
         public DateTimeOffset? UpdatedAt;
     }
@@ -39,6 +42,7 @@ public sealed class LiveStackCoordinator : ILiveStackNotifier
     private readonly IOptions<AppSettings> _settings;
     private readonly IHubContext<IxvoRiaHub> _hub;
     private readonly ILogger<LiveStackCoordinator> _logger;
+    private readonly ITaskQueue _tasks;
 
     public LiveStackCoordinator(
         IServiceScopeFactory scopeFactory,
@@ -46,7 +50,8 @@ public sealed class LiveStackCoordinator : ILiveStackNotifier
         ToolProvisioner provisioner,
         IOptions<AppSettings> settings,
         IHubContext<IxvoRiaHub> hub,
-        ILogger<LiveStackCoordinator> logger)
+        ILogger<LiveStackCoordinator> logger,
+        ITaskQueue tasks)
     {
         _scopeFactory = scopeFactory;
         _paths = paths;
@@ -54,6 +59,22 @@ public sealed class LiveStackCoordinator : ILiveStackNotifier
         _settings = settings;
         _hub = hub;
         _logger = logger;
+        _tasks = tasks;
+    }
+
+    public async Task LightFrameDownloadedAsync(Guid bucketId, CancellationToken ct = default)
+    {
+        var state = _states.GetOrAdd(bucketId, _ => new BucketState());
+        if (Interlocked.CompareExchange(ref state.Queued, 1, 0) != 0) return;
+        try
+        {
+            await _tasks.EnqueueAsync(LiveStackTaskHandler.TaskType, "Live stack", new LiveStackJob(bucketId), $"livestack:{bucketId}", ct: ct);
+        }
+        catch
+        {
+            Volatile.Write(ref state.Queued, 0);
+            throw;
+        }
     }
 
     /// <summary>True while a pass for the bucket is running.</summary>
@@ -105,6 +126,7 @@ public sealed class LiveStackCoordinator : ILiveStackNotifier
         finally
         {
             Volatile.Write(ref state.Running, 0);
+            Volatile.Write(ref state.Queued, 0);
         }
     }
 

@@ -211,19 +211,21 @@ public sealed class PhotoProcessingService
         // The blank line ends the preamble that the Auto GHS stretch repeats when it resumes the script.
         var finish = new StringBuilder("requires 0.99.8\nsetext fit\n\n");
         finish.AppendLine($"load {SirilScript.Quote(linear)}");
-        if (options?.ColorCalibration is not null) finish.AppendLine("pcc");
+        if (options?.ColorCalibration is { } colour) finish.AppendLine(ColorCalibrationCommand(colour));
         if (options?.Scnr is { } scnr)
             finish.AppendLine(string.Create(CultureInfo.InvariantCulture, $"rmgreen -type={scnr.Type} {scnr.Amount}"));
         if (options?.Rotate180 is not null) finish.AppendLine("rotate 180");
         if (options?.UnclipStars is not null) finish.AppendLine("unclipstars");
-        if (options?.HighlightProtection is not null) log.AppendLine("Highlight protection is not applied: this version has no such step.");
-        finish.AppendLine(StretchCommand(options?.Stretch));
+        if (options?.HighlightProtection is not null && options.Stretch?.Method.Equals("ghs", StringComparison.OrdinalIgnoreCase) != true)
+            log.AppendLine("Highlight protection is not applied: Siril has it only in the GHS stretch (ght -HP).");
+        finish.AppendLine(StretchCommand(options?.Stretch, options?.HighlightProtection));
         if (options?.Saturation is { } sat)
             finish.AppendLine(string.Create(CultureInfo.InvariantCulture, $"satu {sat.Amount}"));
         finish.AppendLine($"save {SirilScript.Quote(final)}");
         var finishScript = await AutoGhsStretch.ResolveAsync(finish.ToString(), workDir,
             path => RunSirilFileAsync(path, log),
-            line => { log.AppendLine(line); return Task.CompletedTask; });
+            line => { log.AppendLine(line); return Task.CompletedTask; },
+            () => SirilProcessingService.LastSirilProblem(log.ToString()));
         await RunSirilAsync(Path.Combine(workDir, "finish.ssf"), finishScript, log);
 
         var fits = final + ".fit";
@@ -236,7 +238,8 @@ public sealed class PhotoProcessingService
             $"requires 0.99.8\nsetext fit\nload {SirilScript.Quote(final)}\nsavepng {SirilScript.Quote(fullPng)}\n", log);
 
         var png = fullPng + ".png";
-        if (!File.Exists(fits) || !File.Exists(png)) throw new InvalidOperationException("Siril did not produce the processed image; see the log.");
+        if (!File.Exists(fits) || !File.Exists(png))
+            throw new InvalidOperationException($"Siril did not produce the processed image{(SirilProcessingService.LastSirilProblem(log.ToString()) is { } problem ? ": " + problem : "")}; see the log.");
 
         var hd = Path.Combine(workDir, "hd.png");
         var thumb = Path.Combine(workDir, "thumbnail.jpg");
@@ -245,9 +248,11 @@ public sealed class PhotoProcessingService
         {
             width = image.Width;
             height = image.Height;
-            using (var copy = image.Clone(c => c.Resize(new ResizeOptions { Mode = ResizeMode.Max, Size = new Size(HdMaxSide, HdMaxSide) })))
+            // Shrink only, as FitsImageService does for uploads: no box is larger than the image's longer side.
+            int hdSide = Math.Min(HdMaxSide, Math.Max(width, height)), thumbSide = Math.Min(ThumbnailMaxSide, Math.Max(width, height));
+            using (var copy = image.Clone(c => c.Resize(new ResizeOptions { Mode = ResizeMode.Max, Size = new Size(hdSide, hdSide) })))
                 await copy.SaveAsPngAsync(hd);
-            using (var copy = image.Clone(c => c.Resize(new ResizeOptions { Mode = ResizeMode.Max, Size = new Size(ThumbnailMaxSide, ThumbnailMaxSide) })))
+            using (var copy = image.Clone(c => c.Resize(new ResizeOptions { Mode = ResizeMode.Max, Size = new Size(thumbSide, thumbSide) })))
                 await copy.SaveAsJpegAsync(thumb);
         }
 
@@ -297,14 +302,29 @@ public sealed class PhotoProcessingService
     }
 
     /// <summary>
-    /// The stretch line: asinh with its strength and black point, the Auto GHS placeholder
-    /// (<see cref="AutoGhsStretch"/>) for "ghs", otherwise autostretch (linked on request).
+    /// Colour calibration: SPCC (<c>spcc</c>) with the OSC sensor, filter, light-pollution filter and
+    /// white reference the request names, else photometric (<c>pcc</c>); both with its catalogue.
     /// </summary>
-    internal static string StretchCommand(StretchOptions? stretch)
+    internal static string ColorCalibrationCommand(ColorCalibrationOptions colour)
+    {
+        var spcc = new[] { ("-oscsensor=", colour.OscSensor), ("-oscfilter=", colour.OscFilter), ("-osclpf=", colour.OscLpf), ("-whiteref=", colour.WhiteRef) }
+            .Where(o => !string.IsNullOrWhiteSpace(o.Item2))
+            .Select(o => $"\"{o.Item1}{o.Item2!.Trim()}\"")
+            .ToList();
+        var command = spcc.Count == 0 ? "pcc" : "spcc " + string.Join(' ', spcc);
+        return string.IsNullOrWhiteSpace(colour.Catalog) ? command : $"{command} -catalog={colour.Catalog.Trim().ToLowerInvariant()}";
+    }
+
+    /// <summary>
+    /// The stretch line: asinh with its strength and black point, the Auto GHS placeholder
+    /// (<see cref="AutoGhsStretch"/>) for "ghs" with its highlight protection, otherwise autostretch
+    /// (linked on request).
+    /// </summary>
+    internal static string StretchCommand(StretchOptions? stretch, HighlightProtectionOptions? highlights)
     {
         stretch ??= new StretchOptions();
         if (stretch.Method.Equals("ghs", StringComparison.OrdinalIgnoreCase))
-            return string.Create(CultureInfo.InvariantCulture, $"autoghs{(stretch.Linked ? " -linked" : "")} {stretch.GhsShadowsClip} {stretch.GhsStretchAmount}");
+            return string.Create(CultureInfo.InvariantCulture, $"autoghs{(stretch.Linked ? " -linked" : "")} {stretch.GhsShadowsClip} {stretch.GhsStretchAmount}{(highlights is null ? "" : " -hp=" + highlights.Amount.ToString(CultureInfo.InvariantCulture))}");
         return stretch.Method.Equals("asinh", StringComparison.OrdinalIgnoreCase)
             ? string.Create(CultureInfo.InvariantCulture, $"asinh {stretch.AsinhStretch} {stretch.AsinhBlackPoint}")
             : stretch.Linked ? "autostretch -linked" : "autostretch";

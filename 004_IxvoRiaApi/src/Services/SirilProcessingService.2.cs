@@ -336,8 +336,8 @@ public partial class SirilProcessingService
         sb.AppendLine("# ── Phase 2: register + stack each filter group ──────────────────────────");
         sb.Append(stackScript);
 
-        // The combined script is written to the work directory, which the cleanup at the end of
-        // ProcessAsync removes.
+        // The combined script is written to the work directory, whose files the cleanup at the end
+        // of ProcessAsync keeps (it removes the subfolders).
         await File.WriteAllTextAsync(Path.Combine(workDir, "stack.ssf"), sb.ToString());
     }
 

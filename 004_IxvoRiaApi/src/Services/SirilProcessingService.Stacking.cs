@@ -58,17 +58,24 @@ public partial class SirilProcessingService
     }
 
     /// <summary>
-    /// The last line of a Siril log that reports an error or failure, without Siril's "log:" and
-    /// timestamp prefixes; null when the log has none.
+    /// The last line of a Siril log that reports an error, failure or unknown command, without Siril's
+    /// "log:"/"progress:" and timestamp prefixes, and without its closing "Script execution failed";
+    /// Siril's "Error in line N" comes after the refused command's own reason, so both are told.
+    /// Null when the log has none.
     /// </summary>
     internal static string? LastSirilProblem(string? log)
     {
         if (string.IsNullOrEmpty(log)) return null;
-        var line = log.Split('\n')
-            .Select(l => Regex.Replace(l.Trim(), @"^(log:\s*)?(\[\d{2}:\d{2}:\d{2}\]\s*)?", ""))
-            .LastOrDefault(l => l.Contains("error", StringComparison.OrdinalIgnoreCase)
-                                || l.Contains("failed", StringComparison.OrdinalIgnoreCase));
-        return string.IsNullOrWhiteSpace(line) ? null : line;
+        var lines = log.Split('\n')
+            .Select(l => Regex.Replace(l.Trim(), @"^((log|progress):\s*)?(\[\d{2}:\d{2}:\d{2}\]\s*)?", ""))
+            .Where(l => !l.StartsWith("Script execution failed", StringComparison.OrdinalIgnoreCase))
+            .ToList();
+        bool IsProblem(string l) => Regex.IsMatch(l, "error|failed|unknown command", RegexOptions.IgnoreCase);
+        var at = lines.FindLastIndex(IsProblem);
+        if (at < 0) return null;
+        return at > 0 && lines[at].StartsWith("Error in line", StringComparison.OrdinalIgnoreCase) && IsProblem(lines[at - 1])
+            ? $"{lines[at - 1]} ({lines[at]})"
+            : lines[at];
     }
 
     /// <summary>
@@ -162,7 +169,7 @@ public partial class SirilProcessingService
         Directory.CreateDirectory(resultsDir);
 
         // Phase 1: calibrate each entry's lights with its masters.
-        await SendStage(stack.Id, "Calibrating");
+        await SendStage(stack.Id, stack, db, "Calibrating");
         var calib = new StringBuilder();
         calib.AppendLine("requires 0.99.8");
         calib.AppendLine("setext fit");
@@ -202,10 +209,11 @@ public partial class SirilProcessingService
             throw new InvalidOperationException("No included entry has downloaded light frames to stack.");
 
         var calibScript = calib.ToString();
+        await WriteCombinedScriptAsync(workDir, calibScript, "");
         await RunScriptAsync(Path.Combine(workDir, "calibrate.ssf"), calibScript, logWriter, ct);
 
         // Phase 2: one filter group per filter, registered and stacked.
-        await SendStage(stack.Id, "Stacking");
+        await SendStage(stack.Id, stack, db, "Stacking");
         var stackScript = new StringBuilder();
         stackScript.AppendLine("requires 0.99.8");
         stackScript.AppendLine("setext fit");
@@ -235,15 +243,16 @@ public partial class SirilProcessingService
         }
         var stackText = stackScript.ToString();
         await WriteCombinedScriptAsync(workDir, calibScript, stackText);
-        await RunScriptAsync(Path.Combine(workDir, "stack.ssf"), stackText, logWriter, ct);
+        // The combined stack.ssf is the script a user downloads; phase 2 runs from a file of its own.
+        await RunScriptAsync(Path.Combine(workDir, "register_stack.ssf"), stackText, logWriter, ct);
 
         var results = Directory.EnumerateFiles(resultsDir, "*.fit").Concat(Directory.EnumerateFiles(resultsDir, "*.fits")).ToList();
         if (results.Count == 0)
-            throw new InvalidOperationException("Siril produced no stacked result; see the processing log.");
+            throw new InvalidOperationException($"Siril produced no stacked result{(LastSirilProblem(logWriter.Snapshot()) is { } problem ? ": " + problem : "")}; see the processing log.");
 
         if (request.GraxpertBackgroundExtraction && _graxpert is not null)
         {
-            await SendStage(stack.Id, "Background extraction");
+            await SendStage(stack.Id, stack, db, "Background extraction");
             foreach (var result in results)
                 await _graxpert.ExtractAsync(result, logWriter.AppendAsync, ct);
         }
@@ -333,8 +342,8 @@ public partial class SirilProcessingService
             if (ct.IsCancellationRequested) throw;
             throw new InvalidOperationException($"Siril did not finish within {_settings.SirilTimeoutMinutes} minutes.");
         }
-        // Exit codes 0 and 1 are success for siril-cli, as for master generation.
-        if (process.ExitCode > 1)
-            throw new InvalidOperationException($"siril-cli exited with code {process.ExitCode}; see the processing log.");
+        // siril-cli exits 1 when the script fails: Siril's own reason is the run's error.
+        if (process.ExitCode != 0)
+            throw new InvalidOperationException($"Siril refused the script: {LastSirilProblem(logWriter.Snapshot()) ?? $"siril-cli exited with code {process.ExitCode}"}; see the processing log.");
     }
 }

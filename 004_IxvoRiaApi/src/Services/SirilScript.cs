@@ -44,7 +44,7 @@ public static class FileLinker
 /// </summary>
 public static class SirilCli
 {
-    /// <summary>Runs the script; exit codes 0 and 1 are success for siril-cli, anything higher throws.</summary>
+    /// <summary>Runs the script; any exit code but 0 (siril-cli exits 1 on a failed script) throws with Siril's reason.</summary>
     public static async Task<string> RunAsync(string scriptPath, string executable, CancellationToken ct)
     {
         var psi = new System.Diagnostics.ProcessStartInfo
@@ -69,8 +69,8 @@ public static class SirilCli
             throw;
         }
         var output = await stdout + await stderr;
-        if (process.ExitCode > 1)
-            throw new InvalidOperationException($"siril-cli exited with code {process.ExitCode}.\n{output}");
+        if (process.ExitCode != 0)
+            throw new InvalidOperationException($"Siril refused the script: {SirilProcessingService.LastSirilProblem(output) ?? $"siril-cli exited with code {process.ExitCode}"}.\n{output}");
         return output;
     }
 }

@@ -2,7 +2,11 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using IxvoRia.Api.Data;
+using IxvoRia.Api.DTOs;
 using IxvoRia.Api.Models;
+using IxvoRia.Api.Services;
+using IxvoRia.Tests.Services;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace IxvoRia.Tests.Server;
@@ -42,6 +46,29 @@ internal static class ServerApi
 
     public static async Task<JsonElement> JsonAsync(this HttpResponseMessage response) =>
         JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+
+    /// <summary>The task once the task runner has finished it (or after 30 s).</summary>
+    public static async Task<JsonElement> FinishedTaskAsync(this ServerFixture server, Guid taskId)
+    {
+        JsonElement task = default;
+        for (var i = 0; i < 150; i++)
+        {
+            task = await (await server.Client.GetAsync($"/api/tasks/{taskId}")).JsonAsync();
+            if (task.GetProperty("status").GetString() is "Failed" or "Succeeded") break;
+            await Task.Delay(200);
+        }
+        return task;
+    }
+
+    /// <summary>A star-field FITS for the rig's light frame in the server's library; returns its relative path.</summary>
+    public static string WriteLightFile(this ServerFixture server, SeededRig rig)
+    {
+        var relative = Path.Combine("test-lights", $"{rig.PhotoId}.fit");
+        var absolute = server.App.Services.GetRequiredService<IStoragePathResolver>().ToAbsolute(relative)!;
+        Directory.CreateDirectory(Path.GetDirectoryName(absolute)!);
+        File.WriteAllBytes(absolute, CoreStackingTests.StarField(0, 0, 1));
+        return relative;
+    }
 }
 
 /// <summary>Telescopes and their controllers, sessions, photos and buckets, stacks, calibration masters and tasks.</summary>
@@ -168,13 +195,7 @@ public class CatalogApiTests(ServerFixture server)
         var taskId = (await started.JsonAsync()).GetProperty("taskId").GetGuid();
 
         // The dark bucket holds no downloaded frame: the task runner runs the task and it fails, saying why.
-        JsonElement task = default;
-        for (var i = 0; i < 150; i++)
-        {
-            task = await (await Http.GetAsync($"/api/tasks/{taskId}")).JsonAsync();
-            if (task.GetProperty("status").GetString() is "Failed" or "Succeeded") break;
-            await Task.Delay(200);
-        }
+        var task = await server.FinishedTaskAsync(taskId);
         Assert.Equal("Failed", task.GetProperty("status").GetString());
         Assert.Contains("no approved, downloaded frames", task.GetProperty("errorMessage").GetString());
         Assert.Contains((await (await Http.GetAsync("/api/tasks?status=recent")).JsonAsync()).EnumerateArray(),
@@ -183,5 +204,56 @@ public class CatalogApiTests(ServerFixture server)
         Assert.Equal(HttpStatusCode.Conflict, (await Http.PostAsync($"/api/tasks/{taskId}/cancel", null)).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await Http.DeleteAsync($"/api/tasks/{taskId}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync($"/api/tasks/{taskId}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task After_a_stack_run_its_log_and_its_combined_script_are_served()
+    {
+        var rig = await server.SeedRigAsync();
+        var light = server.WriteLightFile(rig);
+        await server.InDbAsync(db => db.Photos.Where(p => p.Id == rig.PhotoId)
+            .ExecuteUpdate(u => u.SetProperty(p => p.LocalPath, light).SetProperty(p => p.DownloadStatus, DownloadStatus.Downloaded)));
+        using var created = await Http.PostAsJsonAsync("/api/stacks", new { name = $"Stack {Guid.NewGuid():N}", lightBucketIds = new[] { rig.LightBucketId } });
+        var id = (await created.JsonAsync()).GetProperty("id").GetGuid();
+        using var started = await Http.PostAsJsonAsync($"/api/stacks/{id}/process", new ProcessStackRequest("rej", 3, 3, "addscale"));
+        await server.FinishedTaskAsync((await started.JsonAsync()).GetProperty("taskId").GetGuid());
+
+        var log = await (await Http.GetAsync($"/api/stacks/{id}/log")).JsonAsync();
+        Assert.Contains(log.GetProperty("entries").EnumerateArray(), e => e.GetProperty("line").GetString()!.Contains("calibrate"));
+        var script = await Http.GetStringAsync($"/api/stacks/{id}/download-script");
+        Assert.Contains("combined phase 1 (calibration) + phase 2 (stack)", script);
+        Assert.Contains("calibrate light_", script);
+    }
+
+    [Fact]
+    public async Task A_downloaded_light_frame_queues_one_live_stack_of_its_bucket()
+    {
+        var rig = await server.SeedRigAsync();
+        var light = server.WriteLightFile(rig);
+        Assert.Equal(HttpStatusCode.NoContent, (await Http.GetAsync($"/api/telescopes/{rig.TelescopeId}/live-stack")).StatusCode);
+        Task<List<Guid>> LiveStackTasks() => server.InDbAsync(db => db.WorkTasks
+            .Where(t => t.Type == LiveStackTaskHandler.TaskType && t.CorrelationId == $"livestack:{rig.LightBucketId}").Select(t => t.Id).ToList());
+
+        using (var scope = server.App.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<IxvoRiaDbContext>();
+            var photo = await db.Photos.Include(p => p.PhotoBucket).SingleAsync(p => p.Id == rig.PhotoId);
+            var absolute = server.App.Services.GetRequiredService<IStoragePathResolver>().ToAbsolute(light)!;
+            await server.App.Services.GetRequiredService<FileDownloadService>().MarkDownloadedAsync(db, photo, absolute, light, new FileInfo(absolute).Length, default);
+        }
+        var task = await server.FinishedTaskAsync(Assert.Single(await LiveStackTasks()));
+
+        var status = await (await Http.GetAsync($"/api/telescopes/{rig.TelescopeId}/live-stack")).JsonAsync();
+        Assert.Equal(rig.LightBucketId, status.GetProperty("bucketId").GetGuid());
+        // Debian's Siril 1.0.6 has no autostretch; from 1.2 on the pass renders the bucket's preview.
+        if (task.GetProperty("status").GetString() == "Failed")
+            Assert.Contains("Unknown command: 'autostretch'", task.GetProperty("errorMessage").GetString());
+        else
+            Assert.Equal((1, true), (status.GetProperty("photoCount").GetInt32(), status.GetProperty("previewAvailable").GetBoolean()));
+
+        // Two frames at once once that pass has ended: one more task, none for the frame that finds it queued.
+        var notifier = server.App.Services.GetRequiredService<ILiveStackNotifier>();
+        await Task.WhenAll(notifier.LightFrameDownloadedAsync(rig.LightBucketId), notifier.LightFrameDownloadedAsync(rig.LightBucketId));
+        Assert.Equal(2, (await LiveStackTasks()).Count);
     }
 }

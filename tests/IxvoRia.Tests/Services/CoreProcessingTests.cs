@@ -48,13 +48,14 @@ public class CoreProcessingTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Crop_cuts_the_border_and_the_asinh_stretch_lifts_the_sky()
+    public async Task Crop_cuts_the_border_and_the_asinh_stretch_lifts_the_sky_and_no_image_is_enlarged()
     {
         var run = await ProcessAsync(new ProcessingOptions(Crop: new CropOptions("pixels", 4), Stretch: new StretchOptions("asinh")));
         Assert.True(run.Status == "Completed", run.Error);
 
         var photo = await _host.WithDbAsync(db => db.ProcessedPhotos.SingleAsync(p => p.Id == run.ProcessedPhotoId));
         Assert.Equal((32, 22), (photo.Width, photo.Height));
+        Assert.All(new[] { photo.HdPngPath, photo.ThumbnailPath! }, p => Assert.Equal(32, Image.Identify(Path.Combine(_base, p)).Width));
         using var png = Image.Load<L16>(Path.Combine(_base, photo.FullResPngPath));
         var values = new List<ushort>();
         png.ProcessPixelRows(rows => { for (var y = 0; y < rows.Height; y++) foreach (var p in rows.GetRowSpan(y)) values.Add(p.PackedValue); });
@@ -70,6 +71,22 @@ public class CoreProcessingTests : IAsyncLifetime
         Assert.Contains("Install the RC-Astro command-line tools", run.Error);
         Assert.Null(run.ProcessedPhotoId);
     }
+
+    [Fact]
+    public async Task Colour_calibration_and_highlight_protection_are_written_as_siril_commands_and_sirils_refusal_fails_the_run()
+    {
+        var spcc = await ProcessAsync(new ProcessingOptions(ColorCalibration: new ColorCalibrationOptions("Sony IMX571", WhiteRef: "Average Spiral Galaxy"), Stretch: new StretchOptions("asinh")));
+        Assert.Contains("spcc \"-oscsensor=Sony IMX571\" \"-whiteref=Average Spiral Galaxy\" -catalog=gaia\n", Script(spcc, "finish"));
+        var ghs = await ProcessAsync(new ProcessingOptions(HighlightProtection: new HighlightProtectionOptions(1), Stretch: new StretchOptions("ghs")));
+        // Full protection puts ght's highlight point on its symmetry point.
+        var points = System.Text.RegularExpressions.Regex.Match(Script(ghs, "finish"), @"-SP=(\S+) -HP=(\S+)");
+        Assert.Equal(points.Groups[1].Value, points.Groups[2].Value);
+        // Debian's Siril 1.0.6 knows neither command: its refusal is the run's error.
+        Assert.Contains("Unknown command: 'spcc'", spcc.Error);
+        Assert.Contains("Unknown command: 'ght'", ghs.Error);
+    }
+
+    private string Script(ProcessedPhotoRun run, string name) => File.ReadAllText(Path.Combine(_base, "processed", run.Id.ToString(), name + ".ssf"));
 
     private async Task<ProcessedPhotoRun> ProcessAsync(ProcessingOptions options)
     {

@@ -45,6 +45,8 @@ public sealed class CoreStackingTests : IDisposable
             Assert.Equal("Failed", stack.ProcessingStatus);
             Assert.Equal(stack.ProcessingError, run?.Message);
             Assert.Contains("Unknown command: 'calibrate'", log);
+            Assert.Contains("Unknown command: 'calibrate'", stack.ProcessingError);
+            Assert.Null(stack.ProcessingStage);
             return;
         }
         Assert.True(run is null, run?.Message + "\n" + log);
@@ -131,7 +133,7 @@ public sealed class CoreStackingTests : IDisposable
     }
 
     /// <summary>A 16-bit FITS frame of Gaussian stars on a noisy sky, shifted by (dx, dy).</summary>
-    private static byte[] StarField(double dx, double dy, int seed)
+    internal static byte[] StarField(double dx, double dy, int seed)
     {
         var stars = new Random(42);
         var noise = new Random(seed);
