@@ -15,7 +15,7 @@ namespace IxvoRia.Stubs.NetBirdManagement;
 public static class NetBirdManagement
 {
     public static void Main(string[] args) =>
-        StartAsync(args.FirstOrDefault() ?? "http://127.0.0.1:5032").GetAwaiter().GetResult().WaitForShutdown();
+        StartAsync($"http://127.0.0.1:{args.FirstOrDefault() ?? "5032"}").GetAwaiter().GetResult().WaitForShutdown();
 
     /// <summary>Serves on <paramref name="urls"/> until the returned app is stopped.</summary>
     public static async Task<WebApplication> StartAsync(string urls)

@@ -22,14 +22,13 @@ public static class ReleaseFeedStub
     }
 
     /// <summary>
-    /// <c>dotnet run --project stubs/ReleaseFeed -- [--port 5030] [--newer-than 1.0.0]</c>: the feed
+    /// <c>dotnet run --project stubs/ReleaseFeed -- [port, 5030] [running version, 1.0.0]</c>: the feed
     /// names the next minor version after the running server's (UpdateService.CurrentVersion).
     /// </summary>
     public static async Task Main(string[] args)
     {
-        string Arg(string name, string fallback) => Array.IndexOf(args, name) is >= 0 and var i ? args[i + 1] : fallback;
-        var running = Version.Parse(Arg("--newer-than", "1.0.0"));
-        var app = await StartAsync($"http://127.0.0.1:{Arg("--port", "5030")}", $"{running.Major}.{running.Minor + 1}.0");
+        var running = Version.Parse(args.ElementAtOrDefault(1) ?? "1.0.0");
+        var app = await StartAsync($"http://127.0.0.1:{args.ElementAtOrDefault(0) ?? "5030"}", $"{running.Major}.{running.Minor + 1}.0");
         Console.WriteLine($"Release feed stand-in on {app.Urls.First()}");
         await app.WaitForShutdownAsync();
     }

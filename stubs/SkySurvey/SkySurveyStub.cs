@@ -64,11 +64,10 @@ public static partial class SkySurveyStub
     [GeneratedRegex(@"/Norder\d{1,2}/Dir\d+/Npix\d+\.jpg$")]
     private static partial Regex TilePath();
 
-    /// <summary><c>dotnet run --project stubs/SkySurvey -- [--port 5031]</c></summary>
+    /// <summary><c>dotnet run --project stubs/SkySurvey -- [port, 5031]</c></summary>
     public static async Task Main(string[] args)
     {
-        var at = Array.IndexOf(args, "--port");
-        var app = await StartAsync($"http://127.0.0.1:{(at >= 0 ? args[at + 1] : "5031")}");
+        var app = await StartAsync($"http://127.0.0.1:{args.FirstOrDefault() ?? "5031"}");
         Console.WriteLine($"Sky survey stand-in on {app.Urls.First()}");
         await app.WaitForShutdownAsync();
     }

@@ -18,7 +18,7 @@ namespace IxvoRia.Stubs.TailscaleApi;
 public static class TailscaleApi
 {
     public static void Main(string[] args) =>
-        StartAsync(args.FirstOrDefault() ?? "http://127.0.0.1:5033").GetAwaiter().GetResult().WaitForShutdown();
+        StartAsync($"http://127.0.0.1:{args.FirstOrDefault() ?? "5033"}").GetAwaiter().GetResult().WaitForShutdown();
 
     /// <summary>Serves on <paramref name="urls"/> until the returned app is stopped.</summary>
     public static async Task<WebApplication> StartAsync(string urls)

@@ -17,7 +17,7 @@ public static class ToolDownloads
     private const UnixFileMode Executable = (UnixFileMode)0b111_101_101;
 
     public static void Main(string[] args) =>
-        StartAsync(args.FirstOrDefault() ?? "http://127.0.0.1:5034").GetAwaiter().GetResult().WaitForShutdown();
+        StartAsync($"http://127.0.0.1:{args.FirstOrDefault() ?? "5034"}").GetAwaiter().GetResult().WaitForShutdown();
 
     /// <summary>Serves on <paramref name="urls"/> until the returned app is stopped.</summary>
     public static async Task<WebApplication> StartAsync(string urls)
