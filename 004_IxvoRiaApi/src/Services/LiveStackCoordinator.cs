@@ -30,7 +30,6 @@ public sealed class LiveStackCoordinator : ILiveStackNotifier
     private sealed class BucketState
     {
         public int Running;
-        public int Queued;
         public int PhotoCount;
         public DateTimeOffset? UpdatedAt;
     }
@@ -43,6 +42,8 @@ public sealed class LiveStackCoordinator : ILiveStackNotifier
     private readonly IHubContext<IxvoRiaHub> _hub;
     private readonly ILogger<LiveStackCoordinator> _logger;
     private readonly ITaskQueue _tasks;
+    // One notification at a time looks for the bucket's task and queues it, so two at once queue one.
+    private readonly SemaphoreSlim _enqueueGate = new(1, 1);
 
     public LiveStackCoordinator(
         IServiceScopeFactory scopeFactory,
@@ -64,16 +65,19 @@ public sealed class LiveStackCoordinator : ILiveStackNotifier
 
     public async Task LightFrameDownloadedAsync(Guid bucketId, CancellationToken ct = default)
     {
-        var state = _states.GetOrAdd(bucketId, _ => new BucketState());
-        if (Interlocked.CompareExchange(ref state.Queued, 1, 0) != 0) return;
+        var correlation = $"livestack:{bucketId}";
+        await _enqueueGate.WaitAsync(ct);
         try
         {
-            await _tasks.EnqueueAsync(LiveStackTaskHandler.TaskType, "Live stack", new LiveStackJob(bucketId), $"livestack:{bucketId}", ct: ct);
+            using var scope = _scopeFactory.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<IxvoRiaDbContext>();
+            if (await db.WorkTasks.AnyAsync(t => t.CorrelationId == correlation && (t.Status == WorkTaskStatus.Queued || t.Status == WorkTaskStatus.Running), ct))
+                return;
+            await _tasks.EnqueueAsync(LiveStackTaskHandler.TaskType, "Live stack", new LiveStackJob(bucketId), correlation, ct: ct);
         }
-        catch
+        finally
         {
-            Volatile.Write(ref state.Queued, 0);
-            throw;
+            _enqueueGate.Release();
         }
     }
 
@@ -126,7 +130,6 @@ public sealed class LiveStackCoordinator : ILiveStackNotifier
         finally
         {
             Volatile.Write(ref state.Running, 0);
-            Volatile.Write(ref state.Queued, 0);
         }
     }
 
