@@ -48,10 +48,10 @@ internal static class ServerApi
     public static async Task<JsonElement> JsonAsync(this HttpResponseMessage response) =>
         JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
 
-    /// <summary>Asks every 200 ms, up to a minute, until the server's background work answers true.</summary>
-    public static async Task<bool> UntilAsync(Func<Task<bool>> done)
+    /// <summary>Asks every 200 ms, up to <paramref name="seconds"/>, until the server's background work answers true.</summary>
+    public static async Task<bool> UntilAsync(Func<Task<bool>> done, int seconds = 60)
     {
-        for (var i = 0; i < 300; i++)
+        for (var i = 0; i < seconds * 5; i++)
         {
             if (await done()) return true;
             await Task.Delay(200);

@@ -33,11 +33,9 @@ public class OutsideServiceApiTests(ServerFixture server)
                 await service.StopAsync(default);
                 await service.StartAsync(default);
             }
-            JsonElement status;
-            var polls = 0;
-            do await Task.Delay(polls++ * 10);
-            while (!((status = await (await Http.GetAsync("/api/sky-survey/status")).JsonAsync()).GetProperty("available").GetBoolean()
-                && status.GetProperty("hipsAvailable").GetBoolean() && status.GetProperty("deepSkyAvailable").GetInt32() == 5) && polls < 100);
+            JsonElement status = default;
+            await ServerApi.UntilAsync(async () => (status = await (await Http.GetAsync("/api/sky-survey/status")).JsonAsync()).GetProperty("available").GetBoolean()
+                && status.GetProperty("hipsAvailable").GetBoolean() && status.GetProperty("deepSkyAvailable").GetInt32() == 5, 50);
 
             Assert.Equal(5, status.GetProperty("deepSkyTotal").GetInt32());
             var objects = status.GetProperty("objects").EnumerateArray().ToList();
@@ -89,10 +87,9 @@ public class OutsideServiceApiTests(ServerFixture server)
         var updates = server.App.Services.GetRequiredService<UpdateService>();
         await updates.StopAsync(default);
         await updates.StartAsync(default);
-        JsonElement status;
-        var polls = 0;
-        do await Task.Delay(polls++ * 10);
-        while ((status = await (await Http.GetAsync("/api/updates/status")).JsonAsync()).GetProperty("latestVersion").GetString() != version && polls < 100);
+        JsonElement status = default;
+        await ServerApi.UntilAsync(async () =>
+            (status = await (await Http.GetAsync("/api/updates/status")).JsonAsync()).GetProperty("latestVersion").GetString() == version, 50);
         Assert.Equal(version, status.GetProperty("latestVersion").GetString());
         return status;
     }

@@ -125,13 +125,9 @@ public class PlatformApiTests(ServerFixture server)
 
         using var started = await Http.PostAsJsonAsync("/api/workshop/analyze", new { photoId = photo.Id });
         var jobId = (await started.JsonAsync()).GetProperty("jobId").GetString();
-        JsonElement job;
-        var polls = 0;
-        do
-        {
-            await Task.Delay(polls++ * 20);
-            job = await (await Http.GetAsync($"/api/workshop/jobs/{jobId}")).JsonAsync();
-        } while (job.GetProperty("status").GetString() == "running" && polls < 60);
+        JsonElement job = default;
+        await ServerApi.UntilAsync(async () =>
+            (job = await (await Http.GetAsync($"/api/workshop/jobs/{jobId}")).JsonAsync()).GetProperty("status").GetString() != "running", 35);
         File.Delete(file);
         Assert.Equal("done", job.GetProperty("status").GetString());
         var result = job.GetProperty("result");

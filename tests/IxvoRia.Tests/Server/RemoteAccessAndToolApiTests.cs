@@ -32,12 +32,7 @@ public class RemoteAccessAndToolApiTests(ServerFixture server)
     private async Task ConnectAndLeaveAsync(string provider, object part)
     {
         async Task<JsonElement> Status() => (await (await Http.GetAsync("/api/remote-access")).JsonAsync()).GetProperty(provider);
-        async Task<bool> Eventually(Func<JsonElement, bool> holds)
-        {
-            for (var until = DateTime.UtcNow.AddSeconds(40); DateTime.UtcNow < until; await Task.Delay(200))
-                if (holds(await Status())) return true;
-            return false;
-        }
+        Task<bool> Eventually(Func<JsonElement, bool> holds) => ServerApi.UntilAsync(async () => holds(await Status()), 40);
         var body = new Dictionary<string, object> { ["provider"] = provider, [provider] = part };
         try
         {
@@ -111,8 +106,8 @@ public class RemoteAccessAndToolApiTests(ServerFixture server)
             {
                 Assert.Equal(HttpStatusCode.Accepted, (await Http.PostAsync($"/api/optional-tools/{tool}/install", null)).StatusCode);
                 string? status = null;
-                for (var i = 0; i < 100 && status is not ("Ready" or "Failed"); i++, await Task.Delay(100))
-                    status = (await (await Http.GetAsync($"/api/optional-tools/{tool}")).JsonAsync()).GetProperty("status").GetString();
+                await ServerApi.UntilAsync(async () =>
+                    (status = (await (await Http.GetAsync($"/api/optional-tools/{tool}")).JsonAsync()).GetProperty("status").GetString()) is "Ready" or "Failed", 10);
                 Assert.Equal("Ready", status);
             }
             var rc = await (await Http.GetAsync("/api/rc-astro?live=true")).JsonAsync();
