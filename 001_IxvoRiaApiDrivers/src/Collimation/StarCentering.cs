@@ -81,8 +81,7 @@ public static class StarCentering
             while (true)
             {
                 var beforeN = baseline;
-                // A failed North nudge ends the run, but the East nudge result below is not
-                // checked.
+                // A failed North or East nudge ends the run.
                 if (!await nudge(MoveDirection.North, probeMs)) return new CenteringResult(CenteringOutcome.MountUnavailable, Offset(baseline), targetR, moves, null);
                 moves++;
                 var afterN = await locate();
@@ -94,7 +93,7 @@ public static class StarCentering
                 if (Math.Sqrt(nx * nx + ny * ny) > maxTapPx)
                     return new CenteringResult(CenteringOutcome.MountTooFast, Offset(afterN), targetR, moves, null);
 
-                await nudge(MoveDirection.East, probeMs);
+                if (!await nudge(MoveDirection.East, probeMs)) return new CenteringResult(CenteringOutcome.MountUnavailable, Offset(afterN), targetR, moves, null);
                 moves++;
                 var afterE = await locate();
                 if (afterE is null) return new CenteringResult(CenteringOutcome.StarLost, Offset(afterN), targetR, moves, null);

@@ -59,4 +59,18 @@ public class DonutCollimationTests
         Assert.InRange(r.FieldLines.Iy, 245, 255);
         Assert.InRange(r.Measurement.AngleDegrees, 24.6, 28.6);
     }
+
+    [Fact]
+    public async Task Centering_stops_as_mount_unavailable_when_the_East_calibration_nudge_fails()
+    {
+        // A star off centre in a 600x400 frame; the mount takes the North nudge and refuses the East one.
+        var nudges = new List<MoveDirection>();
+        var result = await StarCentering.RunAsync(
+            () => Task.FromResult<StarShot?>(new StarShot(450, 300, 600, 400)),
+            (dir, _) => { nudges.Add(dir); return Task.FromResult(dir != MoveDirection.East); },
+            null, maxMoves: 20, tapMs: 200, maxTapFraction: 0.2, targetFraction: StarCentering.GoalFraction, zoneFraction: 0.5);
+
+        Assert.Equal(CenteringOutcome.MountUnavailable, result.Outcome);
+        Assert.Equal([MoveDirection.North, MoveDirection.East], nudges);
+    }
 }
