@@ -36,6 +36,7 @@ public sealed class IndigoClient : IAsyncDisposable
     // already torn down. Guid.NewGuid() is unique per registration by construction.
     private readonly ConcurrentDictionary<Guid, Watcher> _watchers = new();
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(5) };
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
 
     private volatile TcpClient? _socket;
     private volatile bool _connected;
@@ -564,7 +565,9 @@ public sealed class IndigoClient : IAsyncDisposable
             ?? throw new IndigoException("", "", $"Not connected to the INDIGO server at {_host}:{_port}.");
 
         var bytes = Encoding.UTF8.GetBytes(message + "\n");
-        await socket.GetStream().WriteAsync(bytes, ct);
+        await _sendLock.WaitAsync(ct);
+        try { await socket.GetStream().WriteAsync(bytes, ct); }
+        finally { _sendLock.Release(); }
     }
 
     private static string Literal(object? value) => value switch
