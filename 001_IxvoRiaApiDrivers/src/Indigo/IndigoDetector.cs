@@ -127,7 +127,7 @@ public sealed class IndigoDetector : ITelescopeDetector
 
                 var stream = tcp.GetStream();
                 var request = Encoding.UTF8.GetBytes(
-                    "{ \"getProperties\": { \"version\": 512, \"client\": \"IxvoRia\" } }\\n");
+                    "{ \"getProperties\": { \"version\": 512, \"client\": \"IxvoRia\" } }\n");
                 await stream.WriteAsync(request, readCts.Token);
 
                 var buffer = new byte[8 * 1024];

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using IxvoRia.Api.Drivers.Indigo;
 using IxvoRia.Api.Drivers.Nina.Phd2;
@@ -59,5 +61,33 @@ public class Phd2AndIndigoProtocolTests
         var item = vector["EXPOSURE"]!;
         Assert.Equal((IndigoPropertyType.Number, "rw", 12.5, 0d, 3600d), (vector.Type, vector.Permission, item.AsNumber(), item.Min, item.Max));
         Assert.Same(vector, client.Get("CCD Sim", "CCD_EXPOSURE"));
+    }
+
+    [Fact]
+    public async Task Indigo_detector_sends_getProperties_as_one_line_and_knows_the_reply()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            var probe = new IndigoDetector().ProbeAsync("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, default);
+            // The HTTP banner probe comes first; closing it (and its retry) sends the detector on to the handshake.
+            TcpClient handshake;
+            string? line;
+            while (true)
+            {
+                handshake = await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
+                line = await new StreamReader(handshake.GetStream()).ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
+                if (line?.StartsWith("GET ", StringComparison.Ordinal) != true) break;
+                handshake.Dispose();
+            }
+            using var connection = handshake;
+            using (var request = JsonDocument.Parse(line!))
+                Assert.True(request.RootElement.TryGetProperty("getProperties", out _));
+
+            await connection.GetStream().WriteAsync("{ \"defTextVector\": { \"version\": 512, \"device\": \"Server\" } }\n"u8.ToArray());
+            Assert.True(await probe);
+        }
+        finally { listener.Stop(); }
     }
 }
