@@ -137,6 +137,13 @@ public sealed class IndigoFocuserOps : IFocuserOps, IAsyncDisposable
             throw new TimeoutException(
                 $"The autofocus run on '{agent}' did not finish within {AutofocusTimeout.TotalMinutes:F0} minutes.");
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            // A cancelled run could still be moving the focuser, so it is aborted before the
+            // cancellation is passed on.
+            await AbortAsync(client, agent);
+            throw;
+        }
 
         // This is resolved after the run because the device that publishes position may be the
         // agent or the focuser, following the same rule as for moves.
@@ -177,8 +184,8 @@ public sealed class IndigoFocuserOps : IFocuserOps, IAsyncDisposable
         }
         catch (Exception ex)
         {
-            // A failure to abort is logged and swallowed so it cannot hide the timeout being
-            // reported.
+            // A failure to abort is logged and swallowed so it cannot hide the timeout or
+            // cancellation being reported.
             _log.LogDebug(ex, "INDIGO could not abort the focus run on '{Agent}'", agent);
         }
     }
