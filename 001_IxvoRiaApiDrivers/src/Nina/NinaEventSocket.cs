@@ -245,17 +245,20 @@ namespace IxvoRia.Api.Drivers.Nina
         /// <summary>
         /// How many of <paramref name="pending"/>'s last entries the live frames in
         /// <paramref name="held"/> already are: the longest run matched pair-for-pair by
-        /// event name.
+        /// event name and, where both carry one, time.
         /// </summary>
         static int Overlap(IReadOnlyList<NinaHistoricEvent> pending, IReadOnlyList<NinaEvent> held)
         {
             // Tries the longest run first; example: pending ends A,B,C and held starts B,C,D gives
-            // 2. Matching is by name only, so repeated names can match different events.
+            // 2. Matching is by name and, when both sides carry one, by time, so repeated names
+            // with different times stay distinct.
             for (int n = Math.Min(pending.Count, held.Count); n > 0; n--)
             {
                 bool matches = true;
                 for (int i = 0; i < n && matches; i++)
-                    matches = string.Equals(held[i].Event, pending[pending.Count - n + i].Event, StringComparison.Ordinal);
+                    matches = string.Equals(held[i].Event, pending[pending.Count - n + i].Event, StringComparison.Ordinal)
+                        && (held[i].Time is null || pending[pending.Count - n + i].Time is null
+                            || held[i].Time == pending[pending.Count - n + i].Time);
                 if (matches) return n;
             }
             return 0;
