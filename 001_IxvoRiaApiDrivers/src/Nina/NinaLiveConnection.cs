@@ -131,7 +131,7 @@ public sealed class NinaLiveConnection : ITelescopeLiveConnection, IAsyncDisposa
         }
     }
 
-    /// <summary>Repoints the API client and event socket at a new host.</summary>
+    /// <summary>Repoints the API client, event socket and PHD2 client at a new host.</summary>
     public void UpdateHost(string host)
     {
         // Case-insensitive so a host that differs only in letter case keeps the existing client
@@ -141,6 +141,12 @@ public sealed class NinaLiveConnection : ITelescopeLiveConnection, IAsyncDisposa
         // The shared HttpClient is reused; only the API wrapper is rebuilt for the new host.
         _api = new NinaApiClient(_http, host, _ctx.ApiPort, _ctx.Log, "v2");
         _socket?.UpdateHost(host);
+        if (_phd2 is { } oldPhd2)
+        {
+            _ = oldPhd2.DisposeAsync().AsTask();
+            _phd2 = new Phd2Client(host, _phd2Port, OnPhd2GuideStep, OnPhd2ConnectionChanged, _ctx.Log);
+            _phd2.Start();
+        }
     }
 
     // --- Guiding: poll the guider graph over REST -------------------------------------
