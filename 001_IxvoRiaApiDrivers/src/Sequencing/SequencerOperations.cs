@@ -25,7 +25,13 @@ public static class SequencerOperations
     /// Uses ordinal comparison, so lookups are case-sensitive: "mount.slew" is not a member.
     /// </summary>
     private static IReadOnlySet<string> Freeze(IEnumerable<string> ids) =>
-        new HashSet<string>(ids, StringComparer.Ordinal);
+        SetBuilder.Freeze(ids);
+
+    private static class SetBuilder
+    {
+        internal static IReadOnlySet<string> Freeze(IEnumerable<string> ids) =>
+            new HashSet<string>(ids, StringComparer.Ordinal);
+    }
 
     /// <summary>
     /// Builds All as the union of every family's set. A HashSet drops any duplicates, so a new
@@ -63,7 +69,7 @@ public static class SequencerOperations
         /// Listing order does not matter, because the set is unordered. Each constant must be
         /// listed here to count as a valid step.
         /// </summary>
-        public static readonly IReadOnlySet<string> All = Freeze(new[]
+        public static readonly IReadOnlySet<string> All = SetBuilder.Freeze(new[]
         {
             Slew, Park, Unpark, GoHome, SetTracking, Stop, Center, ReadState, MeasurePolarAlignment
         });
@@ -78,7 +84,7 @@ public static class SequencerOperations
         public const string CoolTo = "Camera.CoolTo";
         public const string Warm = "Camera.Warm";
         public const string AbortExposure = "Camera.AbortExposure";
-        public static readonly IReadOnlySet<string> All = Freeze(new[]
+        public static readonly IReadOnlySet<string> All = SetBuilder.Freeze(new[]
         {
             CaptureAndSave, SetTemperature, ReadTemperature, CoolTo, Warm, AbortExposure
         });
@@ -90,7 +96,7 @@ public static class SequencerOperations
         public const string GetFilterNames = "FilterWheel.GetFilterNames";
         public const string Select = "FilterWheel.Select";
         public static readonly IReadOnlySet<string> All =
-            Freeze(new[] { GetFilterNames, Select });
+            SetBuilder.Freeze(new[] { GetFilterNames, Select });
     }
 
     public static class Guiding
@@ -100,7 +106,7 @@ public static class SequencerOperations
         public const string Stop = "Guiding.Stop";
         public const string Dither = "Guiding.Dither";
         public const string ClearCalibration = "Guiding.ClearCalibration";
-        public static readonly IReadOnlySet<string> All = Freeze(new[]
+        public static readonly IReadOnlySet<string> All = SetBuilder.Freeze(new[]
         {
             Start, Stop, Dither, ClearCalibration
         });
@@ -112,7 +118,7 @@ public static class SequencerOperations
         public const string GetPosition = "Focuser.GetPosition";
         public const string Move = "Focuser.Move";
         public const string Autofocus = "Focuser.Autofocus";
-        public static readonly IReadOnlySet<string> All = Freeze(new[]
+        public static readonly IReadOnlySet<string> All = SetBuilder.Freeze(new[]
         {
             GetPosition, Move, Autofocus
         });
@@ -125,7 +131,7 @@ public static class SequencerOperations
         public const string CloseCover = "FlatPanel.CloseCover";
         public const string LightOn = "FlatPanel.LightOn";
         public const string LightOff = "FlatPanel.LightOff";
-        public static readonly IReadOnlySet<string> All = Freeze(new[]
+        public static readonly IReadOnlySet<string> All = SetBuilder.Freeze(new[]
         {
             OpenCover, CloseCover, LightOn, LightOff
         });
