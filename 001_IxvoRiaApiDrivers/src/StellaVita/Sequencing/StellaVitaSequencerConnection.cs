@@ -84,11 +84,15 @@ internal sealed class StellaVitaSequencerConnection : IAsyncDisposable
         }
         catch (RpcException ex) when (ex.StatusCode == StatusCode.Unavailable)
         {
-            // Unavailable is caught first because it means no answer at all; every other status is
-            // reported as a refusal with the controller's own detail.
+            // Unavailable is caught first because it means no answer at all; every other status, except
+            // the run's own cancellation, is reported as a refusal with the controller's own detail.
             throw new InvalidOperationException(
                 $"The StellaVita controller did not answer, so IxvoRia could not {what}. Check that it is " +
                 $"powered on and reachable on the network.", ex);
+        }
+        catch (RpcException ex) when (ex.StatusCode == StatusCode.Cancelled && ct.IsCancellationRequested)
+        {
+            throw new OperationCanceledException(ex.Message, ex, ct);
         }
         catch (RpcException ex)
         {
