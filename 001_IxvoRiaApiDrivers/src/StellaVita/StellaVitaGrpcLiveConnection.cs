@@ -42,7 +42,7 @@ public sealed class StellaVitaGrpcLiveConnection : ITelescopeLiveConnection, IAs
 
 	/// <summary>
 	/// Whether the current link received any frame from the controller on the
-	/// server-streaming RPC. Reset to false once per link after the handshake. Drives
+	/// server-streaming RPC. Reset to false after each handshake and each drop. Drives
 	/// the "reset backoff to 1 s after a recovered disconnect" rule: a single
 	/// successful frame is enough to call the connection healthy.
 	/// </summary>
@@ -217,6 +217,7 @@ public sealed class StellaVitaGrpcLiveConnection : ITelescopeLiveConnection, IAs
 				// short; only consecutive handshake-only failures march up the schedule.
 				if (_streamHadData) attempt = 0;
 				else attempt++;
+				_streamHadData = false;
 			}
 
 			if (ct.IsCancellationRequested) break;
