@@ -237,7 +237,7 @@ internal sealed class StellaVitaRtspStreamer : IAsyncDisposable
                 // is buffered; otherwise frames would tear and drift out of alignment.
                 while (read < frameSize)
                 {
-                    var n = await stdout.ReadAsync(buf.AsMemory(read, frameSize - read), ct);
+                    var n = await stdout.ReadAsync(buf.AsMemory(read, frameSize - read), localFrame == 0 ? startupCts.Token : ct);
                     // End of stream means ffmpeg stopped, so returning lets the outer loop back
                     // off and reconnect.
                     if (n <= 0) return;
