@@ -35,6 +35,7 @@ public sealed class BackfocusCheckEngine
     private const bool SagInsideMeansTooLong = true;
 
     private readonly ConcurrentDictionary<Guid, Run> _runs;
+    private readonly object _startLock = new();
 
     private sealed class Run
     {
@@ -73,18 +74,21 @@ public sealed class BackfocusCheckEngine
         var run = new Run { CaptureDir = captureDir };
         // Only one run per telescope at a time. A second Start while a run is still active returns
         // that run's state and does not start another.
-        if (!_runs.TryAdd(ctx.TelescopeId, run))
+        lock (_startLock)
         {
-            var existing = _runs[ctx.TelescopeId];
-            var ph = existing.State.Phase;
-            if (ph is not ("done" or "error" or "cancelled")) return existing.State;
-            // Replaces only a finished run, so GetState and Cancel then refer to the new run. The
-            // new run gets its own fresh CancellationTokenSource.
-            _runs[ctx.TelescopeId] = run;
-        }
+            if (!_runs.TryAdd(ctx.TelescopeId, run))
+            {
+                var existing = _runs[ctx.TelescopeId];
+                var ph = existing.State.Phase;
+                if (ph is not ("done" or "error" or "cancelled")) return existing.State;
+                // Replaces only a finished run, so GetState and Cancel then refer to the new run. The
+                // new run gets its own fresh CancellationTokenSource.
+                _runs[ctx.TelescopeId] = run;
+            }
 
-        run.State = new BackfocusCheckState(ctx.TelescopeId, "autofocus", "Running autofocus…",
-            null, null, new List<BackfocusSample>(), null, null);
+            run.State = new BackfocusCheckState(ctx.TelescopeId, "autofocus", "Running autofocus…",
+                null, null, new List<BackfocusSample>(), null, null);
+        }
         onUpdate(run.State);
 
         // Runs in the background. Start returns at once with the "autofocus" state, and any
