@@ -104,12 +104,11 @@ public class CollaborationProjectsController : ControllerBase
             .Where(cs => ids.Contains(cs.CollaborationProjectId) && cs.Type == CollaborationSessionType.Contribution)
             .Select(cs => new { cs.CollaborationProjectId, cs.SessionId })
             .ToListAsync(ct);
-        // A session linked to one project more than once keeps only its first project, so its
-        // frames are never counted twice and the sessionToProject lookup below always finds the
-        // key.
+        // A session maps to each distinct project it is linked to, so its frames count once per
+        // project and the sessionToProject lookup below always finds the key.
         var sessionToProject = sessionLinks
             .GroupBy(c => c.SessionId)
-            .ToDictionary(g => g.Key, g => g.First().CollaborationProjectId);
+            .ToDictionary(g => g.Key, g => g.Select(c => c.CollaborationProjectId).Distinct().ToList());
         var contribSessionIds = sessionToProject.Keys.ToList();
 
         // Pending is always 0 here: every downloaded light frame of a contributed session counts
@@ -123,7 +122,8 @@ public class CollaborationProjectsController : ControllerBase
             .GroupBy(ph => ph.PhotoBucket!.SessionId)
             .Select(g => new { SessionId = g.Key, Count = g.Count() })
             .ToListAsync(ct))
-            .GroupBy(x => sessionToProject[x.SessionId])
+            .SelectMany(x => sessionToProject[x.SessionId], (x, projectId) => new { ProjectId = projectId, x.Count })
+            .GroupBy(x => x.ProjectId)
             .ToDictionary(g => g.Key, g => new { Approved = g.Sum(x => x.Count), Pending = 0, Total = g.Sum(x => x.Count) });
 
         var applicationCounts = await _db.Collaborators
