@@ -157,6 +157,7 @@ public partial class PhotosController : ControllerBase
             var remainingPhotos = await jty.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
             if (remainingPhotos == 0)
             {
+                await RepointBucketReferencesAsync(bucket.Id, targetBucket.Id);
                 jty.PhotoBuckets.Remove(bucket);
                 await jty.SaveChangesAsync();
             }

@@ -150,6 +150,24 @@ public class CatalogApiTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task A_default_dark_bucket_emptied_by_a_new_frame_temperature_gives_way_to_the_frames_new_bucket()
+    {
+        var rig = await server.SeedRigAsync();
+        var dark = new Photo { PhotoBucketId = rig.DarkBucketId, FileName = $"Dark_{rig.PhotoId}.fit", SourcePath = $"/Autorun/Dark/Dark_{rig.PhotoId}.fit" };
+        await server.InDbAsync(db =>
+        {
+            db.Add(dark);
+            return db.PhotoBuckets.Where(b => b.Id == rig.LightBucketId).ExecuteUpdate(u => u.SetProperty(b => b.DefaultDarkBucketId, rig.DarkBucketId));
+        });
+
+        Assert.Equal(HttpStatusCode.NoContent, (await Http.PutAsJsonAsync($"/api/photos/{dark.Id}/temperature", new { temperature = -10 })).StatusCode);
+        var (darkBucketId, defaultDarkId) = await server.InDbAsync(db =>
+            (db.Photos.Find(dark.Id)!.PhotoBucketId, db.PhotoBuckets.Find(rig.LightBucketId)!.DefaultDarkBucketId));
+        Assert.NotEqual(rig.DarkBucketId, darkBucketId);
+        Assert.Equal(darkBucketId, defaultDarkId);
+    }
+
+    [Fact]
     public async Task A_photo_is_shared_by_a_public_link_until_the_share_is_removed()
     {
         var rig = await server.SeedRigAsync();
