@@ -104,15 +104,20 @@ public partial class PhotosController : ControllerBase
         // a worker that picks up a frame right away finds it in the queued state.
         await _db.SaveChangesAsync();
 
-        if (_projectAssessments is not null)
+        try
         {
-            await _projectAssessments.EvaluatePhotosAsync(
-                photos.Select(x => x.Id),
-                HttpContext.RequestAborted);
+            if (_projectAssessments is not null)
+            {
+                await _projectAssessments.EvaluatePhotosAsync(
+                    photos.Select(x => x.Id),
+                    HttpContext.RequestAborted);
+            }
         }
-
-        foreach (var photo in photos)
-            _downloadService.Enqueue(photo.Id);
+        finally
+        {
+            foreach (var photo in photos)
+                _downloadService.Enqueue(photo.Id);
+        }
 
         // The count covers only the frames requeued by this call and is zero when none were
         // eligible.
