@@ -207,7 +207,7 @@ public class PublicCollaborationController : ControllerBase
             existing = await _db.Collaborators.FirstOrDefaultAsync(
                 c => c.CollaborationProjectId == project.Id && c.ReturnToken == request.ReturnToken, ct);
         }
-        else
+        else if (project.AccessMode != CollaborationAccessMode.ApplicationRequired)
         {
             existing = await _db.Collaborators.FirstOrDefaultAsync(c =>
                 c.CollaborationProjectId == project.Id

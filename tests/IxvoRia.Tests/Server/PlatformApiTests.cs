@@ -10,6 +10,7 @@ using IxvoRia.Api.Services;
 using IxvoRia.Stubs.LicensingServer;
 using IxvoRia.Tests.Web;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -199,6 +200,22 @@ public class PlatformApiTests(ServerFixture server)
         Assert.Equal("Uploading", status.GetProperty("status").GetString());
         Assert.Equal(HttpStatusCode.NoContent, (await Http.DeleteAsync($"/api/sessions/manual-upload/{batchId}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync($"/api/sessions/manual-upload/{batchId}/status")).StatusCode);
+    }
+
+    [Fact]
+    public async Task An_application_only_collaboration_refuses_an_upload_under_an_approved_name_without_its_return_token()
+    {
+        var project = new CollaborationProject { ProjectName = "M 42", AccessMode = CollaborationAccessMode.ApplicationRequired };
+        var approved = new Collaborator { CollaborationProject = project, DisplayName = $"Ann {Guid.NewGuid():N}", ReturnToken = Guid.NewGuid().ToString("N"),
+            Kind = CollaboratorKind.Anonymous, ApplicationStatus = ApplicationStatus.Approved };
+        await server.InDbAsync(db => db.Add(approved));
+        using var scope = server.App.Services.CreateScope();
+        // Called on the controller itself: the collaboration routes stay gated while the licence-fed flag is off.
+        var collab = ActivatorUtilities.CreateInstance<PublicCollaborationController>(scope.ServiceProvider);
+        collab.ControllerContext = new() { HttpContext = new DefaultHttpContext { RequestServices = scope.ServiceProvider } };
+
+        var result = await collab.UploadInit(project.AstroKey, new CollabUploadInitRequest(approved.DisplayName, "Redcat", [new("m42.fits", 10)]), default);
+        Assert.Equal(StatusCodes.Status403Forbidden, Assert.IsAssignableFrom<ObjectResult>(result).StatusCode);
     }
 
     /// <summary>The tus request that creates the first reserved file of an upload batch.</summary>
