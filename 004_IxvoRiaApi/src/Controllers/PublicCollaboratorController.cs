@@ -708,6 +708,7 @@ public class PublicCollaboratorController : ControllerBase
                 CollaborationProjectId = collab.CollaborationProjectId,
                 Status = status,
                 StartedAt = DateTimeOffset.UtcNow,
+                CompletedAt = status == SessionStatus.Completed ? DateTimeOffset.UtcNow : null,
             };
             _db.Sessions.Add(session);
         }
