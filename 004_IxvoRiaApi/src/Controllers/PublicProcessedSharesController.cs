@@ -104,8 +104,7 @@ public class PublicProcessedSharesController : ControllerBase
     }
 
     /// <summary>
-    /// Preview serves the HD PNG file yet checks no Allow flag, so it stays reachable when
-    /// AllowHdPng is false.
+    /// Preview serves the HD PNG file where AllowHdPng permits it, and the thumbnail otherwise.
     /// </summary>
     [HttpGet("preview")]
     public async Task<IActionResult> GetPreview(string token)
@@ -116,11 +115,11 @@ public class PublicProcessedSharesController : ControllerBase
         var share = gated.Share!;
 
         var photo = share.ProcessedPhoto;
-        var path = pathResolver.ToAbsolute(photo.HdPngPath);
+        var path = pathResolver.ToAbsolute(share.AllowHdPng ? photo.HdPngPath : photo.ThumbnailPath);
         if (path == null || !System.IO.File.Exists(path))
             return NotFound();
 
-        return PhysicalFile(path, "image/png");
+        return PhysicalFile(path, share.AllowHdPng ? "image/png" : "image/jpeg");
     }
 
     [HttpGet("hd")]
