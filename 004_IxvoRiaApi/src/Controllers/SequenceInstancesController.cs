@@ -49,20 +49,21 @@ public class SequenceInstancesController : ControllerBase
     [HttpGet]
     public async Task<IActionResult> GetAll([FromQuery] string? status, CancellationToken ct)
     {
-        // The status filter runs after Take, so it picks from the 50 most recent runs only; a
-        // status with no match among those returns an empty list even if older runs have it.
-        List<SequenceInstance> instances = await _db.SequenceInstances.AsNoTracking().OrderByDescending(r => r.StartedAt).Take(RecentLimit).ToListAsync(ct);
-        IReadOnlyList<SequenceInstanceDto> result = instances.Select(r => SequenceRunDtoMapper.ToDto(r)).ToList();
+        // The status filter runs before Take, so it returns the 50 most recent runs with that
+        // status.
+        IQueryable<SequenceInstance> query = _db.SequenceInstances.AsNoTracking();
         if (!string.IsNullOrWhiteSpace(status))
         {
-            // The status is parsed only after the query has run, so an unknown status still costs
-            // one database read before the 400.
+            // The status is parsed before the query runs, so an unknown status is refused without
+            // a database read.
             if (!Enum.TryParse<SequenceInstanceStatus>(status, ignoreCase: true, out var parsed))
             {
                 return BadRequest(new { error = "Status '" + status + "' is not one of pending, running, paused, succeeded, failed, canceled." });
             }
-            result = result.Where(i => i.Status == parsed).ToList();
+            query = query.Where(r => r.Status == parsed);
         }
+        List<SequenceInstance> instances = await query.OrderByDescending(r => r.StartedAt).Take(RecentLimit).ToListAsync(ct);
+        IReadOnlyList<SequenceInstanceDto> result = instances.Select(r => SequenceRunDtoMapper.ToDto(r)).ToList();
         return Ok(result);
     }
 
