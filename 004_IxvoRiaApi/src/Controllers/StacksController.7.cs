@@ -147,7 +147,7 @@ public partial class StacksController(IxvoRiaDbContext db, SirilProcessingServic
     public async Task<IActionResult> GetEntryPhotos(Guid id, Guid entryId)
     {
         var entry = await db.StackLightEntries
-            .FirstOrDefaultAsync(e => e.Id == entryId && e.StackId == id);
+            .FirstOrDefaultAsync(e => e.Id == entryId && e.StackLightGroupId == id);
         if (entry == null) return NotFound();
 
         var photos = await db.StackLightEntryPhotos
