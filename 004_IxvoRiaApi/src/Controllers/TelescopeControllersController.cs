@@ -556,6 +556,9 @@ public class TelescopeControllersController(
             if (controller is null || controller.Type == detected)
                 return;
 
+            // A port that was only the default for the saved type follows the detected type's default.
+            if (controller.JsonRpcPort == DefaultPortFor(controller.Type))
+                controller.JsonRpcPort = DefaultPortFor(detected);
             controller.Type = detected;
             await scopedDb.SaveChangesAsync();
 
