@@ -9,7 +9,8 @@ namespace IxvoRia.Api.Data.Migrations
     /// Mosaic Growth (IxvoRia-Mosaic-Growth-Spec.md §10.2/§10.7/§11.1). Purely
     /// additive: one new project-scoped table, new columns on
     /// <c>ImagingProjects</c>, and a nullable <c>MosaicPanelId</c> on
-    /// <c>ProjectCaptureIntents</c> and <c>ProjectExecutions</c>. Nothing is
+    /// <c>ProjectCaptureIntents</c>, <c>ProjectExecutions</c> and
+    /// <c>ProjectFrameAssessments</c>. Nothing is
     /// backfilled and no existing column changes, so a v0.9.x database upgrades
     /// unchanged and every single-target project behaves exactly as before.
     /// </summary>
@@ -132,6 +133,12 @@ namespace IxvoRia.Api.Data.Migrations
                 type: "TEXT",
                 nullable: true);
 
+            migrationBuilder.AddColumn<Guid>(
+                name: "MosaicPanelId",
+                table: "ProjectFrameAssessments",
+                type: "TEXT",
+                nullable: true);
+
             migrationBuilder.CreateIndex(
                 name: "IX_ProjectExecutions_MosaicPanelId",
                 table: "ProjectExecutions",
@@ -191,6 +198,10 @@ namespace IxvoRia.Api.Data.Migrations
             migrationBuilder.DropColumn(
                 name: "MosaicPanelId",
                 table: "ProjectCaptureIntents");
+
+            migrationBuilder.DropColumn(
+                name: "MosaicPanelId",
+                table: "ProjectFrameAssessments");
 
             // Downgrading discards the mosaic settings stored in these columns; they are not
             // restored by a later Up.
