@@ -664,10 +664,10 @@ public static class HostBootstrap
             var buckets = db.PhotoBuckets.Include(b => b.Photos).ToList();
             loadSw.Stop();
             var photoCount = buckets.Sum(b => b.Photos.Count);
-            // Tuple equality treats two null ChannelIds as equal, so unlinked buckets can merge
-            // with each other. Exposure, temperature and gain are compared exactly.
+            // Tuple equality treats two null ChannelIds as equal, so unlinked buckets are also
+            // keyed by filter. Exposure, temperature and gain are compared exactly.
             var duplicateGroups = buckets
-                .GroupBy(b => (b.SessionId, b.PhotoType, b.ChannelId, b.ExposureSeconds, b.Temperature, b.Gain))
+                .GroupBy(b => (b.SessionId, b.PhotoType, b.ChannelId, b.ChannelId.HasValue ? null : b.Filter, b.ExposureSeconds, b.Temperature, b.Gain))
                 .Where(g => g.Count() > 1);
             var bucketsMerged = 0;
             foreach (var group in duplicateGroups)
@@ -709,6 +709,14 @@ public static class HostBootstrap
                     db.PhotoBuckets
                         .Where(b => b.DefaultFlatBucketId == dupe.Id)
                         .ExecuteUpdate(s => s.SetProperty(b => b.DefaultFlatBucketId, (Guid?)keeper.Id));
+                    // The tracked copies keep the old values, so they are moved to the keeper too.
+                    foreach (var tracked in buckets)
+                    {
+                        if (tracked.DefaultDarkBucketId == dupe.Id)
+                            tracked.DefaultDarkBucketId = keeper.Id;
+                        if (tracked.DefaultFlatBucketId == dupe.Id)
+                            tracked.DefaultFlatBucketId = keeper.Id;
+                    }
                     db.Sessions
                         .Where(s => s.DefaultBiasBucketId == dupe.Id)
                         .ExecuteUpdate(s => s.SetProperty(s2 => s2.DefaultBiasBucketId, (Guid?)keeper.Id));
