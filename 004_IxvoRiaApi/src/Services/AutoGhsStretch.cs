@@ -75,9 +75,9 @@ internal static class AutoGhsStretch
         foreach (var line in lines.Take(startAt)) before.AppendLine(line);
         before.AppendLine($"save {SirilScript.Quote(input)}");
 
-        // The preamble ends at the first empty line, so a script with no blank line repeats in
-        // full, placeholder included.
-        var preamble = lines.TakeWhile(line => line.Length > 0).ToList();
+        // The preamble ends at the first empty line or at the stretch, whichever comes first, so
+        // the placeholder is never repeated.
+        var preamble = lines.Take(startAt).TakeWhile(line => line.Length > 0).ToList();
         // Only the first placeholder is replaced here; any later one stays in rest and is handled
         // on the next pass.
         var rest = lines.Skip(startAt + 1).ToList();
