@@ -304,7 +304,7 @@ public class ChannelRehomeService : BackgroundService
             // example, an emptied bucket at -10 with survivors at -8 and -15 merges into -8,
             // because the differences are 2 against 5.
             var mergeTarget = survivors
-                .Where(b => b.Id != bucket.Id)
+                .Where(b => b.Id != bucket.Id && b.PhotoType == bucket.PhotoType)
                 .OrderBy(b => Math.Abs((b.Temperature ?? int.MaxValue) - (bucket.Temperature ?? 0)))
                 .ThenBy(b => b.Id)
                 .FirstOrDefault();
