@@ -712,7 +712,9 @@ public sealed class CollaborationMatchService : BackgroundService
 		// Oldest rows first, at most 25 per tick. Rows at the attempt limit are left out even when
 		// they are still Detected.
 		List<CollaborationAutoUploadLog> queue = await db.CollaborationAutoUploadLogs
-			.Where(l => l.Status == AutoUploadStatus.Detected && l.Attempts < MaxAttempts)
+			.Where(l => l.Status == AutoUploadStatus.Detected && l.Attempts < MaxAttempts
+				&& l.JoinedCollaboration.IsActive
+				&& (l.JoinedCollaboration.Mode != ContributionMode.Integrated || l.HostBucketId != null))
 			.OrderBy(l => l.CreatedAt)
 			.Take(UploadsPerTick)
 			.Include(l => l.JoinedCollaboration)
