@@ -112,7 +112,7 @@ public sealed class CollaborationUploadClient
         if (init2 == null || init2.Files.Count == 0) return null;
 
         // Send each file to its reserved tus slot, matched back by file name (the host echoes names).
-        var byName = slots.ToDictionary(s => s.FileName, s => s);
+        var byName = slots.GroupBy(s => s.FileName).ToDictionary(g => g.Key, g => new Queue<ApplySlot>(g));
         long transferred = 0;
         // Files are sent one after another in the host's order; the first failed upload stops the
         // batch and returns null, leaving the earlier uploads on the host.
@@ -120,7 +120,7 @@ public sealed class CollaborationUploadClient
         {
             // A name the host reserved that no slot has aborts the apply, since there is no local
             // path to send for it.
-            if (!byName.TryGetValue(f.FileName, out var slot))
+            if (!byName.TryGetValue(f.FileName, out var sameName) || !sameName.TryDequeue(out var slot))
             {
                 _logger.LogWarning("Collab apply: host reserved an unexpected file {File}", f.FileName);
                 return null;
