@@ -61,7 +61,7 @@ public static class ContributorResolver
         // when both names are empty.
         var telName = string.IsNullOrWhiteSpace(telescopeName) ? "Telescope" : telescopeName.Trim();
         // Lookup is by full name only, not project, so a collaborator whose old telescope vanished
-        // is re-linked to any existing telescope already carrying that name.
+        // is re-linked to an existing telescope carrying that name only if no collaborator owns it.
         var telescope = await FindOrCreateTelescopeAsync(db, $"{name}'s {telName}", projectId, logger, ct);
 
         if (collaborator is null)
@@ -146,7 +146,8 @@ public static class ContributorResolver
         IxvoRiaDbContext db, string fullName, Guid projectId, ILogger logger, CancellationToken ct)
     {
         // The telescope is saved before it is returned, so callers can store its Id straight away.
-        var telescope = await db.Telescopes.FirstOrDefaultAsync(t => t.Name == fullName, ct);
+        var telescope = await db.Telescopes.FirstOrDefaultAsync(
+            t => t.Name == fullName && !db.Collaborators.Any(c => c.ContributorTelescopeId == t.Id), ct);
         if (telescope is not null) return telescope;
 
         telescope = new Telescope
