@@ -129,8 +129,9 @@ public class DiscoveryProxyService : BackgroundService
             {
                 // The -C check just before makes this insert happen at most once, so repeated
                 // sweeps do not stack duplicate rules.
-                await RunAsync("iptables", ["-t", "nat", "-I", "POSTROUTING", "1", "-o", "eth0",
-                    "-s", VpnCgnatCidr, "-j", "MASQUERADE"], false, ct);
+                if (!await RunAsync("iptables", ["-t", "nat", "-I", "POSTROUTING", "1", "-o", "eth0",
+                    "-s", VpnCgnatCidr, "-j", "MASQUERADE"], false, ct))
+                    return;
                 _log.LogInformation("Discovery proxy: installed VPN→eth0 MASQUERADE for {Cidr}", VpnCgnatCidr);
             }
             _masqueradeInstalled = true;
@@ -268,26 +269,30 @@ public class DiscoveryProxyService : BackgroundService
         // Creating the chain fails once it exists, so the error is ignored; the flush after it
         // then clears any old rules.
         await RunAsync("iptables", ["-t", "nat", "-N", chain], ignoreErrors: true, ct: ct);
-        await RunAsync("iptables", ["-t", "nat", "-F", chain], ignoreErrors: false, ct: ct);
+        if (!await RunAsync("iptables", ["-t", "nat", "-F", chain], ignoreErrors: false, ct: ct))
+            throw new InvalidOperationException($"Could not flush {chain}");
 
         foreach (var (proto, port) in Ports)
         {
-            await RunAsync("iptables", ["-t", "nat", "-A", chain,
+            if (!await RunAsync("iptables", ["-t", "nat", "-A", chain,
                 "-i", iface, "-p", proto, "--dport", port.ToString(), "-j", "DNAT",
-                "--to-destination", targetIp], ignoreErrors: false, ct: ct);
+                "--to-destination", targetIp], ignoreErrors: false, ct: ct))
+                throw new InvalidOperationException($"Could not add DNAT rule to {chain}");
         }
 
         // The UDP 4720 discovery beacon is redirected to the local port rather than forwarded.
-        await RunAsync("iptables", ["-t", "nat", "-A", chain,
+        if (!await RunAsync("iptables", ["-t", "nat", "-A", chain,
             "-i", iface, "-p", "udp", "--dport", "4720",
-            "-j", "REDIRECT", "--to-ports", "4720"], ignoreErrors: false, ct: ct);
+            "-j", "REDIRECT", "--to-ports", "4720"], ignoreErrors: false, ct: ct))
+            throw new InvalidOperationException($"Could not add REDIRECT rule to {chain}");
 
         // The jump is only added when missing; on a retarget the chain is flushed and refilled in
         // place, so PREROUTING keeps a single jump.
         if (!await RunAsync("iptables", ["-t", "nat", "-C", "PREROUTING", "-i", iface,
-                "-j", chain], ignoreErrors: true, ct: ct))
-            await RunAsync("iptables", ["-t", "nat", "-I", "PREROUTING", "1", "-i", iface,
-                "-j", chain], ignoreErrors: false, ct: ct);
+                "-j", chain], ignoreErrors: true, ct: ct)
+            && !await RunAsync("iptables", ["-t", "nat", "-I", "PREROUTING", "1", "-i", iface,
+                "-j", chain], ignoreErrors: false, ct: ct))
+            throw new InvalidOperationException($"Could not link {chain} into PREROUTING");
     }
 
     /// <summary>
