@@ -330,6 +330,9 @@ public sealed partial class HierarchicalDeletionService
             .Where(p => p.TargetSpaceObjectId == id)
             .ExecuteUpdateAsync(s => s.SetProperty(p => p.TargetSpaceObjectId, (Guid?)null));
 
+        obj = await _db.SpaceObjects.IgnoreQueryFilters()
+            .FirstOrDefaultAsync(o => o.Id == id);
+        if (obj == null) return;
         _db.SpaceObjects.Remove(obj);
         await _db.SaveChangesAsync();
         await EmitAsync("SpaceObjectDeleted", new SpaceObjectDeletedEvent(id));
