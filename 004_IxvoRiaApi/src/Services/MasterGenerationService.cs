@@ -478,8 +478,17 @@ public class MasterGenerationService
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
 
-        // Cancellation stops the wait and throws, but does not kill the siril-cli process.
-        await process.WaitForExitAsync(ct);
+        // Cancellation stops the wait, kills the siril-cli process tree, and throws.
+        try
+        {
+            await process.WaitForExitAsync(ct);
+        }
+        catch (OperationCanceledException)
+        {
+            try { process.Kill(entireProcessTree: true); }
+            catch (Exception ex) { _logger.LogWarning(ex, "Failed to kill siril-cli process for {Script}", scriptPath); }
+            throw;
+        }
 
         // siril-cli exit code 0/1 treated as success; anything above fails.
         if (process.ExitCode > 1)
