@@ -247,34 +247,39 @@ public class PhotoIngestionService : IPhotoIngestionService
                 reusable = reusable.Where(s => s.StartedAt >= windowStart && s.StartedAt <= windowEnd);
             }
 
-            // When several sessions match, the most recently started one is reused.
-            var existing = await reusable
-                .OrderByDescending(s => s.StartedAt)
-                .FirstOrDefaultAsync(ct);
+            // Serialize the lookup -> create path per telescope (or controller) so concurrent photos
+            // share one session.
+            using (await _sessionLocks.AcquireAsync(resolvedTelescopeId ?? telescopeControllerId ?? Guid.Empty, ct))
+            {
+                // When several sessions match, the most recently started one is reused.
+                var existing = await reusable
+                    .OrderByDescending(s => s.StartedAt)
+                    .FirstOrDefaultAsync(ct);
 
-            if (existing == null)
-            {
-                session = new Session
+                if (existing == null)
                 {
-                    SpaceObjectId = isCalibration ? null : spaceObject.Id,
-                    TelescopeId = resolvedTelescopeId,
-                    TelescopeControllerId = telescopeControllerId,
-                    StartedAt = photoStartedUtc,
-                };
-                db.Sessions.Add(session);
-                // Saved here so session.Id exists for the bucket lookup, lock key and later links.
-                await db.SaveChangesAsync(ct);
-                sessionWasCreated = true;
-                _logger.LogInformation("Created new {Kind} session for {Object} on controller {Controller}",
-                    resolvedTelescopeId.HasValue ? "telescope" : "Unknown-telescope",
-                    isCalibration ? "calibration" : objectName,
-                    controllerEntity?.Name ?? telescopeControllerId?.ToString() ?? "(none)");
-            }
-            else
-            {
-                session = existing;
-                // If this photo is earliest so far, back-fill the session's anchor.
-                if (photoStartedUtc < session.StartedAt) session.StartedAt = photoStartedUtc;
+                    session = new Session
+                    {
+                        SpaceObjectId = isCalibration ? null : spaceObject.Id,
+                        TelescopeId = resolvedTelescopeId,
+                        TelescopeControllerId = telescopeControllerId,
+                        StartedAt = photoStartedUtc,
+                    };
+                    db.Sessions.Add(session);
+                    // Saved here so session.Id exists for the bucket lookup, lock key and later links.
+                    await db.SaveChangesAsync(ct);
+                    sessionWasCreated = true;
+                    _logger.LogInformation("Created new {Kind} session for {Object} on controller {Controller}",
+                        resolvedTelescopeId.HasValue ? "telescope" : "Unknown-telescope",
+                        isCalibration ? "calibration" : objectName,
+                        controllerEntity?.Name ?? telescopeControllerId?.ToString() ?? "(none)");
+                }
+                else
+                {
+                    session = existing;
+                    // If this photo is earliest so far, back-fill the session's anchor.
+                    if (photoStartedUtc < session.StartedAt) session.StartedAt = photoStartedUtc;
+                }
             }
         }
 
