@@ -47,10 +47,12 @@ public sealed class ProjectConstraintTests
     }
 
     [Theory]
-    // Polaris never sets from Paris; a target at -80° never rises; 90° is not an allowed minimum.
+    // Polaris never sets from Paris; a target at -80° never rises; 90° is not an allowed minimum; a number sent as text is refused.
     [InlineData(89.26, """{"version":1,"minimumAltitudeDegrees":30,"minimumContinuousMinutes":60}""", ProjectConstraintVerdict.Satisfied, null)]
     [InlineData(-80.0, """{"version":1,"minimumAltitudeDegrees":30,"minimumContinuousMinutes":60}""", ProjectConstraintVerdict.Unsatisfied, "AltitudeNeverSatisfied")]
     [InlineData(89.26, """{"version":1,"minimumAltitudeDegrees":90,"minimumContinuousMinutes":60}""", ProjectConstraintVerdict.Unknown, "MinimumAltitudeOutOfRange")]
+    [InlineData(89.26, """{"version":1,"minimumAltitudeDegrees":"30","minimumContinuousMinutes":60}""", ProjectConstraintVerdict.Unknown, "MinimumAltitudeOutOfRange")]
+    [InlineData(89.26, """{"version":"1","minimumAltitudeDegrees":30,"minimumContinuousMinutes":60}""", ProjectConstraintVerdict.Unknown, "ConstraintVersionUnsupported")]
     public void AltitudeWindowNeedsTheTargetHighEnough(double dec, string config, ProjectConstraintVerdict expected, string? issue)
     {
         var result = Evaluate(DateTimeOffset.Parse("2026-12-13T23:30:00Z"), "AltitudeWindow", config, target: new ObjectCoordinates(2.53, dec));

@@ -104,6 +104,7 @@ public static class ProjectConstraintJson
 		// left at 0.
 		return root.ValueKind == JsonValueKind.Object
 			&& root.TryGetProperty(name, out var property)
+			&& property.ValueKind == JsonValueKind.Number
 			&& property.TryGetInt32(out value);
 	}
 
@@ -112,6 +113,7 @@ public static class ProjectConstraintJson
 		value = 0;
 		return root.ValueKind == JsonValueKind.Object
 			&& root.TryGetProperty(name, out var property)
+			&& property.ValueKind == JsonValueKind.Number
 			&& property.TryGetDouble(out value)
 			&& double.IsFinite(value);
 	}
