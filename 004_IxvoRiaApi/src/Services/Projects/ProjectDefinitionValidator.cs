@@ -796,6 +796,7 @@ public sealed class ProjectDefinitionValidator(
         // The version must be a JSON number that fits in an Int32 and equals 1. The string "1"
         // fails.
         if (!element.TryGetProperty("version", out var version)
+            || version.ValueKind != JsonValueKind.Number
             || !version.TryGetInt32(out var versionNumber) || versionNumber != 1)
         {
             error("AcquisitionSettingsVersionUnsupported",
