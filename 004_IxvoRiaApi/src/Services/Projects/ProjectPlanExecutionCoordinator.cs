@@ -317,12 +317,28 @@ public sealed class ProjectPlanExecutionCoordinator
             .Select(x => new { x.Key, Count = x.Count() })
             .ToDictionaryAsync(x => x.Key, x => x.Count, ct);
         var goalIds = execution.Goals.Select(x => x.GoalId).ToArray();
-        // The budget is the goal's project-wide target minus the in-flight intents for this
-        // execution only, and it is clamped at zero. The subtraction is done in long so the result
+        // Frames that count toward the goal on this execution's panel (or on no panel): those
+        // assessed and not rejected, plus those exposed and still waiting for their file.
+        var assessed = await db.ProjectFrameAssessments.AsNoTracking()
+            .Where(x => goalIds.Contains(x.GoalId) && x.MosaicPanelId == execution.MosaicPanelId
+                && x.EffectiveDecision != ProjectEffectiveDecision.Rejected)
+            .GroupBy(x => x.GoalId)
+            .Select(x => new { x.Key, Count = x.Count() })
+            .ToDictionaryAsync(x => x.Key, x => x.Count, ct);
+        var ingesting = await db.ProjectCaptureIntents.AsNoTracking()
+            .Where(x => goalIds.Contains(x.GoalId) && x.MosaicPanelId == execution.MosaicPanelId
+                && x.State == ProjectCaptureIntentState.ExposureCompleted)
+            .GroupBy(x => x.GoalId)
+            .Select(x => new { x.Key, Count = x.Count() })
+            .ToDictionaryAsync(x => x.Key, x => x.Count, ct);
+        // The budget is the goal's target minus those frames and the in-flight intents for this
+        // execution, and it is clamped at zero. The subtraction is done in long so the result
         // cannot wrap below int.MinValue. Example: a target of 10 with 4 committed and 7 awaiting
         // gives max(0, -1) = 0. A disabled goal always gets 0.
         return execution.Goals.ToDictionary(x => x.GoalId, x => x.Goal.IsEnabled
-            ? (int)Math.Max(0L, (long)x.Goal.TargetFrames - committed.GetValueOrDefault(x.GoalId)
+            ? (int)Math.Max(0L, (long)x.Goal.TargetFrames - assessed.GetValueOrDefault(x.GoalId)
+                - ingesting.GetValueOrDefault(x.GoalId)
+                - committed.GetValueOrDefault(x.GoalId)
                 - awaiting.GetValueOrDefault(x.GoalId))
             : 0);
     }
