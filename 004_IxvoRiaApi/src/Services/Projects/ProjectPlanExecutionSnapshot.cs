@@ -40,7 +40,10 @@ public sealed record ProjectPlanExecutionSnapshot(
             0,
             arithmetic - (ReleasedByGoalId?.GetValueOrDefault(goalId) ?? 0));
         // With no budget map, or no entry for this goal, there is no cap.
-        int releasableByGoal = RemainingGoalBudgets?.GetValueOrDefault(goalId) ?? int.MaxValue;
+        int releasableByGoal =
+            RemainingGoalBudgets is not null && RemainingGoalBudgets.TryGetValue(goalId, out int budget)
+                ? budget
+                : int.MaxValue;
         return Math.Min(afterReleases, releasableByGoal);
     }
 
