@@ -62,7 +62,7 @@ public sealed class ProjectRigCapabilityProbe(
             {
                 verdict = RigOperationVerdict.Undecided($"Timed out while checking {operationId} on '{rig.TelescopeName}'.");
             }
-            catch (Exception exception)
+            catch (Exception exception) when (exception is not OperationCanceledException)
             {
                 logger.LogWarning(exception, "Project capability probe failed for {ControllerId} {Operation}", rig.ControllerId, operationId);
                 verdict = RigOperationVerdict.Undecided($"Could not check {operationId} on '{rig.TelescopeName}'.");
@@ -113,7 +113,7 @@ public sealed class ProjectRigCapabilityProbe(
                 {
                     verdict = ProjectFilterListVerdict.Unknown($"Timed out while reading the filter list from '{rig.TelescopeName}'.");
                 }
-                catch (Exception exception)
+                catch (Exception exception) when (exception is not OperationCanceledException)
                 {
                     logger.LogWarning(exception, "Project filter-list probe failed for {ControllerId}", rig.ControllerId);
                     verdict = ProjectFilterListVerdict.Unknown($"Could not read the filter list from '{rig.TelescopeName}'.");
