@@ -17,7 +17,7 @@ public sealed class ProjectSchedulerTests
 {
     private static readonly DateTimeOffset Now = DateTimeOffset.Parse("2026-12-13T23:00:00Z");
 
-    private static async Task<(ProjectsTestHost Host, Guid Telescope, ImagingProject Low, ImagingProject High)> SeedAsync(bool lowIsRunning)
+    private static async Task<(ProjectsTestHost Host, Guid Telescope, ImagingProject Low, ImagingProject High)> SeedAsync(bool lowIsRunning, bool highHasWork = true)
     {
         var host = new ProjectsTestHost(Now, services =>
         {
@@ -29,7 +29,7 @@ public sealed class ProjectSchedulerTests
         });
         var telescope = ProjectsTestHost.OnlineTelescope(Now);
         var channel = new Channel { Name = "Narrow Ha", Code = "NHa", FilterName = "Ha" };
-        ImagingProject Project(string name, int priority)
+        ImagingProject Project(string name, int priority, bool goalEnabled = true)
         {
             var project = new ImagingProject { Name = name, Priority = priority, Status = ImagingProjectStatus.Active, ActivatedAt = Now.AddDays(-1) };
             var target = new ProjectTarget
@@ -39,13 +39,13 @@ public sealed class ProjectSchedulerTests
                     CenteringSettings.Default, ProjectSubsystemPolicy.Required, DitherSettings.Default, ProjectSubsystemPolicy.Disabled, null,
                     ProjectMeridianFlipSettings.Default)).GetRawText(),
             };
-            target.Goals.Add(new ProjectChannelGoal { Target = target, Channel = channel, TargetFrames = 20, ExposureSeconds = 300, IsEnabled = true, SelectionMode = ProjectChannelSelectionMode.Auto });
+            target.Goals.Add(new ProjectChannelGoal { Target = target, Channel = channel, TargetFrames = 20, ExposureSeconds = 300, IsEnabled = goalEnabled, SelectionMode = ProjectChannelSelectionMode.Auto });
             project.Targets.Add(target);
             project.Assignments.Add(new ProjectTelescopeAssignment { Project = project, TelescopeId = telescope.Id, IsEnabled = true });
             return project;
         }
         var low = Project("M 42", 1);
-        var high = Project("IC 434", 5);
+        var high = Project("IC 434", 5, highHasWork);
         await host.SeedAsync(db =>
         {
             db.Telescopes.Add(telescope);
@@ -92,6 +92,21 @@ public sealed class ProjectSchedulerTests
         var stopped = await host.InScopeAsync(sp => sp.GetRequiredService<IxvoRiaDbContext>().ProjectExecutions.AsNoTracking().SingleAsync());
         Assert.Equal(ProjectExecutionStatus.StopRequested, stopped.Status);
         Assert.StartsWith("HigherPriorityProject:", stopped.StopReason);
+    }
+
+    [Fact]
+    public async Task AHigherPriorityProjectWithNoWorkLeavesTheRunningOneAlone()
+    {
+        var (host, _, low, high) = await SeedAsync(lowIsRunning: true, highHasWork: false);
+        using var __ = host;
+        var snapshot = await host.InScopeAsync(sp => sp.GetRequiredService<ProjectSchedulerCoordinator>().EvaluateAllAsync());
+
+        var rig = Assert.Single(snapshot.Rigs);
+        Assert.Equal("NoAllocatableWork", rig.Candidates.Single(x => x.ProjectId == high.Id).ReasonCode);
+        Assert.Equal(low.Id, rig.WinnerProjectId);
+        Assert.DoesNotContain("RigStopRequested", rig.Actions);
+        var running = await host.InScopeAsync(sp => sp.GetRequiredService<IxvoRiaDbContext>().ProjectExecutions.AsNoTracking().SingleAsync());
+        Assert.Equal(ProjectExecutionStatus.Running, running.Status);
     }
 
     [Fact]

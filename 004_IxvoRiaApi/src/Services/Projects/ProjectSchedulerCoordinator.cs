@@ -406,7 +406,9 @@ public sealed class ProjectSchedulerCoordinator(
 
         // The active goal can replace a parked earlier goal, so account for
         // the rig's already-reserved work when evaluating remaining concurrency.
-        if (current is not null)
+        if (current is not null
+            && current.TargetId == assignment.TargetId
+            && current.AssignmentId == assignment.AssignmentId)
         {
             var reservedByGoal = await db.ProjectExecutionGoals
                 .AsNoTracking()
