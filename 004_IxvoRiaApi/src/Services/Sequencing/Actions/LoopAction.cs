@@ -190,7 +190,7 @@ public sealed class LoopAction : ISequenceAction
         // Continue port compares against that same moment. Resolving "05:30" afresh each time would make a
         // loop that ran past it look as though tomorrow's 05:30 already arrived.
         DateTimeOffset? deadline = kind == UntilTime
-            ? state?.DeadlineUtc ?? NextOccurrenceUtc(_now(), untilTime)
+            ? (ctx.EnteredPort == "Continue" ? state?.DeadlineUtc : null) ?? NextOccurrenceUtc(_now(), untilTime)
             : null;
 
         Dictionary<string, SequenceValue> outputs = new(StringComparer.Ordinal)
