@@ -159,6 +159,9 @@ public sealed class ScriptAction : ISequenceAction
             errors.Add(new ActionValidationIssue("empty-script", "This Script item has no code in it. Write the script or delete the node."));
         }
 
+        CheckDeclarations(config?.DeclaredInputs, "input", errors);
+        CheckDeclarations(config?.DeclaredOutputs, "output", errors);
+
         // Only a timeout that is present is range-checked; leaving it out is valid and means the
         // default.
         if (config?.TimeoutSeconds is { } timeout and (< MinTimeoutSeconds or > MaxTimeoutSeconds)) {
