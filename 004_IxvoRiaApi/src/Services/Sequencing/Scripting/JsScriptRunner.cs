@@ -430,15 +430,15 @@ public sealed class JsScriptRunner
                     continue;
                 }
 
-                var value = globalObject.Get(name);
-                // An unseeded name set to undefined is treated as never written.
-                if (value.IsUndefined())
-                {
-                    continue;
-                }
-
                 try
                 {
+                    var value = globalObject.Get(name);
+                    // An unseeded name set to undefined is treated as never written.
+                    if (value.IsUndefined())
+                    {
+                        continue;
+                    }
+
                     writes[name] = ToJson(value, depth: 0);
                 }
                 catch (Exception)
@@ -451,15 +451,15 @@ public sealed class JsScriptRunner
 
             foreach (var entry in entries)
             {
-                var value = globalObject.Get(entry.Name);
-                if (value.IsUndefined())
-                {
-                    continue;
-                }
-
                 JsonElement converted;
                 try
                 {
+                    var value = globalObject.Get(entry.Name);
+                    if (value.IsUndefined())
+                    {
+                        continue;
+                    }
+
                     converted = ToJson(value, depth: 0);
                 }
                 catch (Exception)
@@ -507,20 +507,20 @@ public sealed class JsScriptRunner
         var unassigned = new List<string>();
         foreach (var port in declaredOutputs)
         {
-            var portValue = outputsObject.Get(port);
-            // A declared port that is missing or explicitly set to undefined counts as unassigned;
-            // null is a value.
-            if (portValue.IsUndefined())
-            {
-                unassigned.Add(port);
-                continue;
-            }
-
             try
             {
+                var portValue = outputsObject.Get(port);
+                // A declared port that is missing or explicitly set to undefined counts as
+                // unassigned; null is a value.
+                if (portValue.IsUndefined())
+                {
+                    unassigned.Add(port);
+                    continue;
+                }
+
                 collected[port] = ToJson(portValue, depth: 0);
             }
-            catch (InvalidOperationException ex)
+            catch (Exception ex)
             {
                 // The first port that cannot be converted fails the whole run, discarding ports
                 // already collected.
