@@ -60,6 +60,21 @@ public class SequenceExpansionTests
         Assert.Equal(expanded.Items.Select(i => i.Id), again.Definition!.Items.Select(i => i.Id));
     }
 
+    [Fact]
+    public async Task An_empty_nested_sequence_leads_the_call_straight_to_its_exit()
+    {
+        var empty = Definition([Item(1, "Start"), Item(3, "End")], [Link(1, 3)], id: ChildId, name: "Child");
+
+        var result = await SequenceExpansion.ExpandAsync(Caller(ParentId, ChildId), Store(empty));
+
+        Assert.Empty(result.Errors);
+        var expanded = result.Definition!;
+        var exit = Assert.Single(expanded.Items, i => i.DisplayName == "Child › done");
+        var graph = new SequenceGraph(SequenceDefinitionSnapshot.Parse(SequenceDefinitionSnapshot.Compile(expanded)));
+        Assert.Equal(exit.Id, graph.Successor(Id(2), "Out"));
+        Assert.Equal(Id(3), graph.Successor(exit.Id, "Out"));
+    }
+
     [Theory]
     [InlineData("cycle", "nested-sequence-cycle")]
     [InlineData("missing", "nested-sequence-missing")]

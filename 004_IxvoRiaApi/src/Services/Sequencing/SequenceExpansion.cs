@@ -293,7 +293,7 @@ public static class SequenceExpansion
         }
         // The first link out of the nested Start becomes a link from the caller's "Out" port to
         // the copy of that link's target.
-        links.Add(new SequenceLinkDto(Derive(caller.Id, EnterLinkSeed), caller.Id, "Out", Derive(caller.Id, start2.ToItemId), start2.ToPort));
+        links.Add(new SequenceLinkDto(Derive(caller.Id, EnterLinkSeed), caller.Id, "Out", start2.ToItemId == end.Id ? exit.Id : Derive(caller.Id, start2.ToItemId), start2.ToPort));
         foreach (var link in target.Links ?? Array.Empty<SequenceLinkDto>())
         {
             // Links out of Start are dropped because the entry link above stands in for them.
