@@ -46,14 +46,14 @@ public static class SequenceFailureProse
     {
         if (exception is TaskCanceledException && exception.InnerException is TimeoutException)
         {
-            return false;
+            return true;
         }
 
         for (System.Exception current = exception; current != null; current = current.InnerException)
         {
             if (current is TaskCanceledException tce && current.InnerException is TimeoutException)
             {
-                return false;
+                return true;
             }
 
             // The walk goes from the outer exception inward, so an HttpRequestException wrapping a
