@@ -1019,10 +1019,26 @@ public sealed partial class SequenceInterpreter
                     return true;
                 }
 
-                var resolved = ResolveInputs(state, root, _actions.Get(root.ActionTypeId));
-                // Watcher kinds other than the meridian watcher always count as enabled here, but
-                // only the meridian kind is evaluated in the poll loop below.
-                return resolved["Enabled"].AsBool();
+                // An Enabled input bound to a variable can change while the run goes on, so it is
+                // re-read on every poll below instead of being settled here.
+                if (state.Graph.BindingsFor(root.Id).Any(b =>
+                        b.Direction == SequenceBindingDirection.In && b.ParameterName == "Enabled" && b.VariableId is not null))
+                {
+                    return true;
+                }
+
+                try
+                {
+                    var resolved = ResolveInputs(state, root, _actions.Get(root.ActionTypeId));
+                    // Watcher kinds other than the meridian watcher always count as enabled here, but
+                    // only the meridian kind is evaluated in the poll loop below.
+                    return !resolved.TryGetValue("Enabled", out var enabledValue) || enabledValue.AsBool();
+                }
+                catch (Exception)
+                {
+                    // Inputs that cannot be resolved yet are evaluated again on each poll.
+                    return true;
+                }
             })
             .ToList();
         if (enabledRoots.Count == 0)
@@ -1065,6 +1081,11 @@ public sealed partial class SequenceInterpreter
                         try
                         {
                             var inputs = ResolveInputs(state, root, _actions.Get(root.ActionTypeId));
+                            if (inputs.TryGetValue("Enabled", out var enabledNow) && !enabledNow.AsBool())
+                            {
+                                continue;
+                            }
+
                             var target = inputs["Target"].AsObject<ObjectCoordinates>(_valueTypes);
                             var before = inputs["MinutesBeforeMeridian"].AsDouble();
                             var after = inputs["MinutesAfterMeridian"].AsDouble();
