@@ -155,10 +155,12 @@ public sealed class SequenceRoleSemanticValidatorRegistry
             definition, meridianWait, "MinutesAfterMeridian", SequenceBindingDirection.In,
             "MinutesAfterMeridian", SequenceVariableScope.Input, problems);
 
-        var start = definition.Items.SingleOrDefault(x => x.ActionTypeId == "Start");
-        var end = definition.Items.SingleOrDefault(x => x.ActionTypeId == "End");
+        var starts = definition.Items.Where(x => x.ActionTypeId == "Start").ToList();
+        var ends = definition.Items.Where(x => x.ActionTypeId == "End").ToList();
+        var start = starts.Count == 1 ? starts[0] : null;
+        var end = ends.Count == 1 ? ends[0] : null;
         // Without exactly one Start and one End there is no path to test, so the path rules are
-        // skipped; SingleOrDefault throws if either appears twice.
+        // skipped, including when either appears twice.
         if (start is null || end is null)
             return;
 
