@@ -88,6 +88,7 @@ public sealed class SystemSequenceSeeder
             }
             catch (Exception ex)
             {
+                db.ChangeTracker.Clear();
                 _logger.LogError(ex,
                     "The shipped sequence '{SystemKey}' could not be installed. It will be missing from the Marketplace until this is fixed.",
                     manifest.SystemKey);
