@@ -80,7 +80,7 @@ public static class SessionViewMapper
             b.Photos.Count,
             b.Photos.Count(p => p.DownloadStatus == DownloadStatus.Downloaded),
             b.Session.Telescope?.Name ?? "Unknown telescope",
-            timedPhotos.FirstOrDefault()?.CapturedAt,
+            timedPhotos.FirstOrDefault(p => p.CapturedAt.HasValue)?.CapturedAt,
             timedPhotos.LastOrDefault()?.CapturedAt,
             sample?.Id,
             MasterInfoMapper.Map(b, pathResolver),
