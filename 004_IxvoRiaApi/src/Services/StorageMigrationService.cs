@@ -34,6 +34,7 @@ public class StorageMigrationService(
     private volatile string? _error;
     private volatile bool _running;
     private volatile bool _completed;
+    private readonly object _startLock = new();
 
     /// <summary>
     /// Gets the current migration status.
@@ -186,13 +187,15 @@ public class StorageMigrationService(
     /// Starts the storage migration to the specified device.
     /// </summary>
     public void StartMigration(string devicePath, bool copyData) {
-        // This check and the set below are not atomic, so two calls at the same moment can both
-        // start a migration.
-        if (_running) {
-            throw new InvalidOperationException("Migration is already in progress.");
-        }
+        // This check and the set below happen under one lock, so only one of two calls at the same
+        // moment can start a migration.
+        lock (_startLock) {
+            if (_running) {
+                throw new InvalidOperationException("Migration is already in progress.");
+            }
 
-        _running = true;
+            _running = true;
+        }
         _completed = false;
         _error = null;
         _stage = null;
