@@ -327,6 +327,11 @@ public class TailscaleClientService : BackgroundService
         // This includes the no-state case with a just-minted key. The minted key is not part of
         // the hash, so the key is stable across mints.
         var configKey = ComputeConfigKey(apiToken, overrideKey, loginServer);
+        // A manual key saved after the daemon came up on other settings replaces the saved
+        // identity, so it is passed even with state present.
+        if (stateExists && !string.IsNullOrEmpty(overrideKey)
+            && _lastSuccessfulConfigKey is not null && _lastSuccessfulConfigKey != configKey)
+            authKeyForStartup = overrideKey;
 
         // Skip rebuilding the daemon if nothing has changed AND the daemon
         // is currently up. Without this, every 30s health poll would

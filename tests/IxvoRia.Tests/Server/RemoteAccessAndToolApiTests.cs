@@ -94,6 +94,41 @@ public class RemoteAccessAndToolApiTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task Tailscale_logs_in_again_with_an_auth_key_saved_while_it_runs()
+    {
+        await using var control = await TailscaleApi.StartAsync("http://127.0.0.1:0");
+        var url = control.Urls.First();
+        const string state = "/var/lib/tailscale/tailscaled.state";
+        var kept = File.Exists(state) ? await File.ReadAllBytesAsync(state) : null;
+        if (kept is not null) File.Delete(state);
+        var saved = (Settings.TailscaleCliPath, Settings.TailscaledPath, Settings.TailscaleApiUrl);
+        (Settings.TailscaleCliPath, Settings.TailscaledPath, Settings.TailscaleApiUrl) = (Stub("tailscale/tailscale"), Stub("tailscale/tailscaled"), url);
+        using var admin = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", "tskey-api-test") } };
+        async Task<int> Devices() => (await (await admin.GetAsync(url + "/api/v2/tailnet/-/devices")).JsonAsync()).GetProperty("devices").GetArrayLength();
+        async Task<string?> State() => (await (await Http.GetAsync("/api/remote-access")).JsonAsync()).GetProperty("tailscale").GetProperty("status").GetProperty("state").GetString();
+        try
+        {
+            await Http.PutAsJsonAsync("/api/remote-access", new { provider = "tailscale", tailscale = new { loginServer = url, apiToken = "tskey-client-rekey" } });
+            Assert.True(await ServerApi.UntilAsync(async () => await State() == "running", 40));
+            Assert.Equal(1, await Devices());
+            var key = (await (await admin.PostAsJsonAsync(url + "/api/v2/tailnet/-/keys",
+                new { capabilities = new { devices = new { create = new { tags = new[] { "tag:ixvoria" } } } } })).JsonAsync()).GetProperty("key").GetString();
+            await Http.PutAsJsonAsync("/api/remote-access", new { provider = "tailscale", tailscale = new { loginServer = url, apiToken = "tskey-client-rekey", authKey = key } });
+            // The new key logs this machine in as a node of its own.
+            Assert.True(await ServerApi.UntilAsync(async () => await Devices() == 2, 40));
+        }
+        finally
+        {
+            await Http.PutAsJsonAsync("/api/remote-access", new { provider = "none" });
+            await ServerApi.UntilAsync(async () => await State() == "disabled", 40);
+            await server.InDbAsync(db => db.UserSettings.First().TailscaleAuthKey = null);
+            (Settings.TailscaleCliPath, Settings.TailscaledPath, Settings.TailscaleApiUrl) = saved;
+            if (File.Exists(state)) File.Delete(state);
+            if (kept is not null) await File.WriteAllBytesAsync(state, kept);
+        }
+    }
+
+    [Fact]
     public async Task GraXpert_and_the_RC_Astro_tools_install_from_their_downloads()
     {
         await using var downloads = await ToolDownloads.StartAsync("http://127.0.0.1:0");
