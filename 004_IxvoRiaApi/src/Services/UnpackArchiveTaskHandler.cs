@@ -104,6 +104,14 @@ public sealed class UnpackArchiveTaskHandler : ITaskHandler, ITaskRecoveryPartic
             .Select(id => id.ToString())
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
+        // Legacy uploads that already had a task of any status (for example one kept after an
+        // Error) are not queued again.
+        var knownCorrelations = (await db.WorkTasks
+                .Where(t => t.Type == TaskType && t.CorrelationId != null)
+                .Select(t => t.CorrelationId!)
+                .ToListAsync(ct))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+
         var uploadsRoot = Path.Combine(pathResolver.BasePath, "uploads");
         // With no uploads folder there is nothing to scan; batch recovery above has already run.
         if (!Directory.Exists(uploadsRoot))
@@ -117,7 +125,7 @@ public sealed class UnpackArchiveTaskHandler : ITaskHandler, ITaskRecoveryPartic
             // here.
             if (ownedDirs.Contains(dirName))
                 continue;
-            if (activeCorrelations.Contains(dirName))
+            if (activeCorrelations.Contains(dirName) || knownCorrelations.Contains(dirName))
                 continue;
 
             var manifestPath = Path.Combine(dir, "manifest.json");
@@ -139,7 +147,7 @@ public sealed class UnpackArchiveTaskHandler : ITaskHandler, ITaskRecoveryPartic
                 // folder is deleted.
                 manifest = JsonSerializer.Deserialize<UploadManifest>(json);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogWarning(ex, "Failed to parse manifest at {Path}; deleting upload dir", manifestPath);
                 TryDeleteDirectory(dir);

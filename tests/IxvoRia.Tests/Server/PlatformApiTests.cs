@@ -280,4 +280,27 @@ public class PlatformApiTests(ServerFixture server)
         Assert.True(await ServerApi.UntilAsync(() => server.InDbAsync(db =>
             db.Photos.Any(p => p.FileName == name && p.PhotoBucket!.Session.TelescopeId == rig.TelescopeId))));
     }
+
+    [Fact]
+    public async Task A_multipart_upload_whose_unpack_failed_is_not_queued_again_at_startup()
+    {
+        var rig = await server.SeedRigAsync();
+        var uploadId = Guid.NewGuid();
+        using var scope = server.App.Services.CreateScope();
+        var dir = Path.Combine(scope.ServiceProvider.GetRequiredService<IStoragePathResolver>().BasePath, "uploads", uploadId.ToString());
+        Directory.CreateDirectory(dir);
+        await File.WriteAllTextAsync(Path.Combine(dir, "manifest.json"),
+            JsonSerializer.Serialize(new UploadManifest(uploadId, rig.TelescopeId, null, null, DateTimeOffset.UtcNow)));
+        await server.InDbAsync(db => db.WorkTasks.Add(new WorkTask { Type = UnpackArchiveTaskHandler.TaskType, Title = "u",
+            Status = WorkTaskStatus.Failed, CorrelationId = uploadId.ToString() }));
+        try
+        {
+            await scope.ServiceProvider.GetServices<ITaskHandler>().OfType<UnpackArchiveTaskHandler>().Single().RecoverAsync(scope.ServiceProvider, default);
+            Assert.Equal(1, await server.InDbAsync(db => db.WorkTasks.Count(t => t.CorrelationId == uploadId.ToString())));
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
 }
