@@ -29,6 +29,7 @@ public sealed class TiltCheckEngine
     private const int MaxStaleRefetches = 8;
 
     private readonly ConcurrentDictionary<Guid, Run> _runs = new();
+    private readonly object _startLock = new();
 
     public TiltCheckEngine(ILogger log) => Log = log;
 
@@ -59,18 +60,21 @@ public sealed class TiltCheckEngine
         var run = new Run { CaptureDir = captureDir };
         // Only one run is kept per telescope. While a run is still active, a second Start returns
         // that run's state and starts nothing new.
-        if (!_runs.TryAdd(ctx.TelescopeId, run))
+        lock (_startLock)
         {
-            var existing = _runs[ctx.TelescopeId];
-            var ph = existing.State.Phase;
-            if (ph is not ("done" or "error" or "cancelled")) return existing.State;
-            // A finished, failed or cancelled run is replaced, which also discards its state.
-            _runs[ctx.TelescopeId] = run;
-        }
+            if (!_runs.TryAdd(ctx.TelescopeId, run))
+            {
+                var existing = _runs[ctx.TelescopeId];
+                var ph = existing.State.Phase;
+                if (ph is not ("done" or "error" or "cancelled")) return existing.State;
+                // A finished, failed or cancelled run is replaced, which also discards its state.
+                _runs[ctx.TelescopeId] = run;
+            }
 
-        var zones = ZoneFocusMeasure.ZoneNames.Select(n => new TiltCheckZone(n)).ToArray();
-        run.State = new TiltCheckState(ctx.TelescopeId, "autofocus", "Running autofocus…", null, null,
-            new List<TiltCheckSample>(), zones, null, null);
+            var zones = ZoneFocusMeasure.ZoneNames.Select(n => new TiltCheckZone(n)).ToArray();
+            run.State = new TiltCheckState(ctx.TelescopeId, "autofocus", "Running autofocus…", null, null,
+                new List<TiltCheckSample>(), zones, null, null);
+        }
         onUpdate(run.State);
 
         // This runs without being awaited. Callers follow progress only through onUpdate and
