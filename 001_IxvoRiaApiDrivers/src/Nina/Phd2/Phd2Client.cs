@@ -23,6 +23,7 @@ public sealed class Phd2Client : IAsyncDisposable
     private readonly ILogger _log;
     private readonly CancellationTokenSource _cts = new();
     private readonly ConcurrentDictionary<int, TaskCompletionSource<JsonElement>> _pending = new();
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
     private int _nextId;
     private volatile TcpClient? _client;
     private volatile bool _connected;
@@ -322,7 +323,9 @@ public sealed class Phd2Client : IAsyncDisposable
                 : JsonSerializer.Serialize(new { method, @params = parameters, id });
             var bytes = Encoding.UTF8.GetBytes(requestJson + "\r\n");
 
-            await client.GetStream().WriteAsync(bytes, ct);
+            await _sendLock.WaitAsync(ct);
+            try { await client.GetStream().WriteAsync(bytes, ct); }
+            finally { _sendLock.Release(); }
 
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(RpcTimeout);
