@@ -68,6 +68,8 @@ namespace IxvoRia.Api.Drivers.Nina
             DateTimeOffset startedAt = DateTimeOffset.UtcNow - EventClockSkew;
 
             await _api.StartAutoFocusAsync(ct);
+            // A cancelled wait also cancels NINA's run, so the focuser is not left moving unattended.
+            using var cancelRun = ct.Register(() => _ = _api.CancelAutoFocusAsync(CancellationToken.None));
 
             DateTime deadline = DateTime.UtcNow + AutofocusTimeout;
             while (DateTime.UtcNow < deadline)

@@ -129,9 +129,10 @@ public sealed class NinaCollimationSession : ICollimationSession, IAsyncDisposab
 
         _ctx.Log.LogInformation("Collimation autofocus: starting on {Host}", _ctx.Host);
 
-        // Cancellation before this point leaves NINA untouched; after it, a timeout also cancels
-        // NINA's run.
+        // Cancellation before this point leaves NINA untouched; after it, a cancel or a timeout
+        // also cancels NINA's run.
         await _api.StartAutoFocusAsync(ct);
+        using var cancelRun = ct.Register(() => _ = _api.CancelAutoFocusAsync(CancellationToken.None));
 
         var deadline = DateTime.UtcNow + AutofocusTimeout;
 
