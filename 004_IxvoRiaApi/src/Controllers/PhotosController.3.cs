@@ -84,6 +84,7 @@ public partial class PhotosController : ControllerBase
             var remaining = await jty.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
             if (remaining == 0)
             {
+                await RepointBucketReferencesAsync(bucket.Id, targetBucket.Id);
                 jty.PhotoBuckets.Remove(bucket);
                 await jty.SaveChangesAsync();
             }

@@ -337,6 +337,7 @@ public partial class PhotosController : ControllerBase
         var remaining = await _db.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
         if (remaining == 0)
         {
+            await RepointBucketReferencesAsync(bucket.Id, targetBucket.Id);
             _db.PhotoBuckets.Remove(bucket);
             await _db.SaveChangesAsync();
         }

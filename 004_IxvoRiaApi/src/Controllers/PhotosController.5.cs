@@ -228,6 +228,7 @@ namespace IxvoRia.Api.Controllers
             // was its last frame.
             if (remaining == 0)
             {
+                await RepointBucketReferencesAsync(bucket.Id, targetBucket.Id);
                 jty.PhotoBuckets.Remove(bucket);
                 await jty.SaveChangesAsync();
             }
