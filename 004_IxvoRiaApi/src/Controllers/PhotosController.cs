@@ -155,16 +155,21 @@ public partial class PhotosController : ControllerBase
 
         await _db.SaveChangesAsync();
 
-        if (_projectAssessments is not null)
+        try
         {
-            await _projectAssessments.EvaluatePhotosAsync(
-                new[] { id },
-                HttpContext.RequestAborted);
+            if (_projectAssessments is not null)
+            {
+                await _projectAssessments.EvaluatePhotosAsync(
+                    new[] { id },
+                    HttpContext.RequestAborted);
+            }
         }
-
-        // Enqueueing happens after the save so the worker sees the cleared record and not the
-        // stale one.
-        _downloadService.Enqueue(id);
+        finally
+        {
+            // Enqueueing happens after the save so the worker sees the cleared record and not the
+            // stale one.
+            _downloadService.Enqueue(id);
+        }
         return Ok(new { success = true });
     }
 
