@@ -6,9 +6,10 @@ namespace IxvoRia.Api.Services;
 /// <summary>
 /// Merges duplicate photo buckets within one session.
 ///
-/// Buckets count as duplicates when they share type, channel, exposure, temperature and gain.
-/// Exposure is ignored for flats. The bucket with the lowest id is kept. The duplicate's photos
-/// are moved onto the kept bucket, and the kept bucket's time range is widened to cover both.
+/// Buckets count as duplicates when they share type, channel, exposure, temperature and gain;
+/// buckets without a channel must also share their filter. Exposure is ignored for flats. The
+/// bucket with the lowest id is kept. The duplicate's photos are moved onto the kept bucket, and
+/// the kept bucket's time range is widened to cover both.
 /// A missing default dark or flat is taken from the duplicate. References to the duplicate are
 /// re-pointed at the kept bucket (see <see cref="BucketReferenceRepointer.RepointAsync"/>)
 /// before the duplicate is removed.
@@ -27,7 +28,7 @@ public static class BucketDeduplicator
         var merged = false;
         // Flats are keyed with exposure 0, so flats with different exposures merge.
         foreach (var group in buckets.GroupBy(b =>
-            (b.PhotoType, b.ChannelId, Exposure: b.PhotoType == Models.PhotoType.Flat ? 0 : b.ExposureSeconds, b.Temperature, b.Gain)))
+            (b.PhotoType, b.ChannelId, b.ChannelId.HasValue ? null : b.Filter, Exposure: b.PhotoType == Models.PhotoType.Flat ? 0 : b.ExposureSeconds, b.Temperature, b.Gain)))
         {
             var ordered = group.OrderBy(b => b.Id).ToList();
             if (ordered.Count < 2) continue;

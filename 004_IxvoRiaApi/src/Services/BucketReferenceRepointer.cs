@@ -67,5 +67,11 @@ public static class BucketReferenceRepointer
         // A bucket that pointed to the loser as its own default ends up pointing to the winner.
         await db.PhotoBuckets.Where(b => b.DefaultDarkBucketId == fromId).ExecuteUpdateAsync(s => s.SetProperty(b => b.DefaultDarkBucketId, toId), ct);
         await db.PhotoBuckets.Where(b => b.DefaultFlatBucketId == fromId).ExecuteUpdateAsync(s => s.SetProperty(b => b.DefaultFlatBucketId, toId), ct);
+        // The bulk updates leave tracked buckets with the old id, so they are moved to the winner too.
+        foreach (Models.PhotoBucket b in db.PhotoBuckets.Local)
+        {
+            if (b.DefaultDarkBucketId == fromId) b.DefaultDarkBucketId = toId;
+            if (b.DefaultFlatBucketId == fromId) b.DefaultFlatBucketId = toId;
+        }
     }
 }
