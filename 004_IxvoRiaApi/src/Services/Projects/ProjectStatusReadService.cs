@@ -374,6 +374,7 @@ public sealed partial class ProjectStatusReadService(
             // Only a finite number is accepted. A missing key, a non-number, NaN or infinity all
             // give null, as do empty or malformed JSON.
             return document.RootElement.TryGetProperty("minimumAltitudeDegrees", out var altitude)
+                && altitude.ValueKind == JsonValueKind.Number
                 && altitude.TryGetDouble(out var value) && double.IsFinite(value)
                     ? value
                     : null;

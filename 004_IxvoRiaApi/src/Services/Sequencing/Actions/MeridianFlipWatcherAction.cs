@@ -104,22 +104,22 @@ public sealed class MeridianFlipWatcherAction : ISequenceAction
             // The older before value is stored with the opposite sign, so the converted minutes
             // are negated to come out positive like the current field.
             double oldPositiveBeforeMeridian = root.TryGetProperty("beforeMeridianDegrees", out JsonElement beforeElement)
-                && beforeElement.TryGetDouble(out double beforeDegrees)
+                && beforeElement.ValueKind == JsonValueKind.Number && beforeElement.TryGetDouble(out double beforeDegrees)
                     ? -MeridianMath.DegreesToMinutesFromMeridian(beforeDegrees)
                     : defaults.MinutesBeforeMeridian;
             // The older after value needs no negation; it is converted as is.
             double oldNegativeAfterMeridian = root.TryGetProperty("afterMeridianDegrees", out JsonElement afterElement)
-                && afterElement.TryGetDouble(out double afterDegrees)
+                && afterElement.ValueKind == JsonValueKind.Number && afterElement.TryGetDouble(out double afterDegrees)
                     ? MeridianMath.DegreesToMinutesFromMeridian(afterDegrees)
                     : defaults.MinutesAfterMeridian;
             // A missing or non-integer field falls back to its default rather than failing the
             // whole read; Read applies no range checks, so out-of-range values pass through.
             int poll = root.TryGetProperty("pollSeconds", out JsonElement pollElement)
-                    && pollElement.TryGetInt32(out int pollSeconds)
+                    && pollElement.ValueKind == JsonValueKind.Number && pollElement.TryGetInt32(out int pollSeconds)
                 ? pollSeconds
                 : defaults.PollSeconds;
             int maximumWait = root.TryGetProperty("maximumWaitMinutes", out JsonElement waitElement)
-                    && waitElement.TryGetInt32(out int wait)
+                    && waitElement.ValueKind == JsonValueKind.Number && waitElement.TryGetInt32(out int wait)
                 ? wait
                 : defaults.MaximumWaitMinutes;
             return new Config(
