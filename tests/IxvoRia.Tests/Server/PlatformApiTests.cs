@@ -10,6 +10,7 @@ using IxvoRia.Api.Services;
 using IxvoRia.Stubs.LicensingServer;
 using IxvoRia.Tests.Web;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -201,6 +202,22 @@ public class PlatformApiTests(ServerFixture server)
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync($"/api/sessions/manual-upload/{batchId}/status")).StatusCode);
     }
 
+    [Fact]
+    public async Task An_application_only_collaboration_refuses_an_upload_under_an_approved_name_without_its_return_token()
+    {
+        var project = new CollaborationProject { ProjectName = "M 42", AccessMode = CollaborationAccessMode.ApplicationRequired };
+        var approved = new Collaborator { CollaborationProject = project, DisplayName = $"Ann {Guid.NewGuid():N}", ReturnToken = Guid.NewGuid().ToString("N"),
+            Kind = CollaboratorKind.Anonymous, ApplicationStatus = ApplicationStatus.Approved };
+        await server.InDbAsync(db => db.Add(approved));
+        using var scope = server.App.Services.CreateScope();
+        // Called on the controller itself: the collaboration routes stay gated while the licence-fed flag is off.
+        var collab = ActivatorUtilities.CreateInstance<PublicCollaborationController>(scope.ServiceProvider);
+        collab.ControllerContext = new() { HttpContext = new DefaultHttpContext { RequestServices = scope.ServiceProvider } };
+
+        var result = await collab.UploadInit(project.AstroKey, new CollabUploadInitRequest(approved.DisplayName, "Redcat", [new("m42.fits", 10)]), default);
+        Assert.Equal(StatusCodes.Status403Forbidden, Assert.IsAssignableFrom<ObjectResult>(result).StatusCode);
+    }
+
     /// <summary>The tus request that creates the first reserved file of an upload batch.</summary>
     private static HttpRequestMessage TusCreate(JsonElement reserved, long length, bool tus = true)
     {
@@ -262,5 +279,28 @@ public class PlatformApiTests(ServerFixture server)
         server.App.Services.GetRequiredService<ITaskQueue>().Enqueue(await server.InDbAsync(db => db.WorkTasks.Single(t => t.CorrelationId == uploadId).Id));
         Assert.True(await ServerApi.UntilAsync(() => server.InDbAsync(db =>
             db.Photos.Any(p => p.FileName == name && p.PhotoBucket!.Session.TelescopeId == rig.TelescopeId))));
+    }
+
+    [Fact]
+    public async Task A_multipart_upload_whose_unpack_failed_is_not_queued_again_at_startup()
+    {
+        var rig = await server.SeedRigAsync();
+        var uploadId = Guid.NewGuid();
+        using var scope = server.App.Services.CreateScope();
+        var dir = Path.Combine(scope.ServiceProvider.GetRequiredService<IStoragePathResolver>().BasePath, "uploads", uploadId.ToString());
+        Directory.CreateDirectory(dir);
+        await File.WriteAllTextAsync(Path.Combine(dir, "manifest.json"),
+            JsonSerializer.Serialize(new UploadManifest(uploadId, rig.TelescopeId, null, null, DateTimeOffset.UtcNow)));
+        await server.InDbAsync(db => db.WorkTasks.Add(new WorkTask { Type = UnpackArchiveTaskHandler.TaskType, Title = "u",
+            Status = WorkTaskStatus.Failed, CorrelationId = uploadId.ToString() }));
+        try
+        {
+            await scope.ServiceProvider.GetServices<ITaskHandler>().OfType<UnpackArchiveTaskHandler>().Single().RecoverAsync(scope.ServiceProvider, default);
+            Assert.Equal(1, await server.InDbAsync(db => db.WorkTasks.Count(t => t.CorrelationId == uploadId.ToString())));
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
     }
 }
