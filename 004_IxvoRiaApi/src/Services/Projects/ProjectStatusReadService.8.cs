@@ -1,5 +1,0 @@
-namespace IxvoRia.Api.Services.Projects;
-
-public sealed partial class ProjectStatusReadService
-{
-}
