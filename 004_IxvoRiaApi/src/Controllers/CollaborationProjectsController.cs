@@ -273,15 +273,15 @@ public class CollaborationProjectsController : ControllerBase
             var session = await _db.Sessions.FirstOrDefaultAsync(s => s.Id == sid, ct);
             if (session == null) return NotFound(new { error = "Session not found." });
 
-            var (sk, sd) = await ResolveSessionCoordsAsync(sid, ct);
-            if (sk == null || sd == null)
+            var (sessionRa, sessionDec) = await ResolveSessionCoordsAsync(sid, ct);
+            if (sessionRa == null || sessionDec == null)
             {
                 return BadRequest(new { error =
                     "Could not read sky coordinates from this session's frames. Pick a session whose frames carry OBJCTRA/OBJCTDEC or a plate solve, or enter coordinates manually." });
             }
 
-            ra = sk;
-            dec = sd;
+            ra = sessionRa;
+            dec = sessionDec;
             objectId ??= session.SpaceObjectId;
             telescopeId ??= session.TelescopeId;
         }

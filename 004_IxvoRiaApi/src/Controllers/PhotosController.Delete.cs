@@ -16,7 +16,7 @@ public partial class PhotosController : ControllerBase
     [HttpDelete("photos/{id:guid}")]
     public async Task<IActionResult> DeletePhoto(Guid id, [FromServices] ITaskQueue taskQueue, [FromQuery] bool deleteFromController = false)
     {
-        var photo = await jty.Photos
+        var photo = await _db.Photos
             .Include(p => p.PhotoBucket)
                 .ThenInclude(b => b!.Session)
             .FirstOrDefaultAsync(p => p.Id == id);
@@ -37,7 +37,7 @@ public partial class PhotosController : ControllerBase
         var now = DateTimeOffset.UtcNow;
         // The update filters only by id and is not combined with the tracked entity loaded above.
         // That entity therefore still shows IsDeleted false for the rest of this request.
-        await jty.Photos
+        await _db.Photos
             .Where(p => p.Id == id)
             .ExecuteUpdateAsync(s => s
                 .SetProperty(p => p.IsDeleted, true)
@@ -45,15 +45,15 @@ public partial class PhotosController : ControllerBase
 
         // The evaluator and the session invalidator are optional. When either is null its step is
         // skipped, and the delete still succeeds.
-        if (jug != null)
-            await jug.EvaluatePhotosAsync(new[] { id }, HttpContext.RequestAborted);
+        if (_projectAssessments != null)
+            await _projectAssessments.EvaluatePhotosAsync(new[] { id }, HttpContext.RequestAborted);
 
-        if (jui != null && sessionId != Guid.Empty)
-            await jui.InvalidateSessionAsync(sessionId, HttpContext.RequestAborted);
+        if (_projectProgress != null && sessionId != Guid.Empty)
+            await _projectProgress.InvalidateSessionAsync(sessionId, HttpContext.RequestAborted);
 
         // Clients are told about this photo only. BucketDeleted and SessionDeleted stay false because
         // this endpoint never removes the bucket or session.
-        await jub.Clients.Group("all").SendAsync("PhotoDeleted", new PhotoDeletedEvent(
+        await _hubContext.Clients.Group("all").SendAsync("PhotoDeleted", new PhotoDeletedEvent(
             id, bucketId, sessionId, BucketDeleted: false, SessionDeleted: false));
 
         // Phase 2 — background cleanup.
@@ -63,7 +63,7 @@ public partial class PhotosController : ControllerBase
             new CleanupJob("Photo", id, null, deleteFromController),
             correlationId: $"Photo:{id}");
 
-        jue.LogInformation("Soft-deleted photo {Id}; enqueued cleanup (controller={Remote})", id, deleteFromController);
+        _logger.LogInformation("Soft-deleted photo {Id}; enqueued cleanup (controller={Remote})", id, deleteFromController);
 
         return NoContent();
     }
@@ -79,7 +79,7 @@ public partial class PhotosController : ControllerBase
         // mode, so a bad query string never rejects the request.
         if (stackMode is not (StackModePhotos or StackModeStacks)) stackMode = StackModePhotos;
 
-        var bucket = await jty.PhotoBuckets
+        var bucket = await _db.PhotoBuckets
             .Include(b => b.Session)
             .FirstOrDefaultAsync(b => b.Id == bucketId);
 
@@ -101,14 +101,14 @@ public partial class PhotosController : ControllerBase
 
             // Soft-delete the photos + the bucket. Files stay on disk; the
             // cleanup task removes them.
-            await jty.Photos.Where(p => p.PhotoBucketId == bucketId)
+            await _db.Photos.Where(p => p.PhotoBucketId == bucketId)
                 .ExecuteUpdateAsync(s => s
                     .SetProperty(p => p.IsDeleted, true)
                     .SetProperty(p => p.DeletedAt, now));
 
             // The bucket was loaded above, so zero rows here means it disappeared between the read
             // and the update. The photos update has already run by this point.
-            var bucketRows = await jty.PhotoBuckets.Where(b => b.Id == bucketId)
+            var bucketRows = await _db.PhotoBuckets.Where(b => b.Id == bucketId)
                 .ExecuteUpdateAsync(s => s
                     .SetProperty(b => b.IsDeleted, true)
                     .SetProperty(b => b.DeletedAt, now));
@@ -119,9 +119,9 @@ public partial class PhotosController : ControllerBase
         else
         {
             // Stack mode: soft-delete the stacks that take this bucket as a light.
-            stackIds = await jty.Stacks.Where(s => s.LightEntries.Any(e => e.LightBucketId == bucketId))
+            stackIds = await _db.Stacks.Where(s => s.LightEntries.Any(e => e.LightBucketId == bucketId))
                 .Select(s => s.Id).ToListAsync();
-            await jty.Stacks.Where(s => stackIds.Contains(s.Id))
+            await _db.Stacks.Where(s => stackIds.Contains(s.Id))
                 .ExecuteUpdateAsync(s => s
                     .SetProperty(x => x.IsDeleted, true)
                     .SetProperty(x => x.DeletedAt, now));
@@ -129,19 +129,19 @@ public partial class PhotosController : ControllerBase
             await BroadcastBucketsChangedAsync();
         }
 
-        if (jug != null)
+        if (_projectAssessments != null)
         {
             // In stacks mode the photos stay live, and this re-evaluates all of them. In photos
             // mode it re-evaluates the rows that were just soft-deleted. Either way the list may
             // be empty, and then the evaluator is skipped.
-            var photoIds = await jty.Photos.Where(p => p.PhotoBucketId == bucketId)
+            var photoIds = await _db.Photos.Where(p => p.PhotoBucketId == bucketId)
                 .Select(p => p.Id).ToListAsync();
             if (photoIds.Count > 0)
-                await jug.EvaluatePhotosAsync(photoIds, HttpContext.RequestAborted);
+                await _projectAssessments.EvaluatePhotosAsync(photoIds, HttpContext.RequestAborted);
         }
 
-        if (jui != null && sessionId != Guid.Empty)
-            await jui.InvalidateSessionAsync(sessionId, HttpContext.RequestAborted);
+        if (_projectProgress != null && sessionId != Guid.Empty)
+            await _projectProgress.InvalidateSessionAsync(sessionId, HttpContext.RequestAborted);
 
         // Phase 2: enqueue the background cleanup. In stacks mode each soft-deleted stack gets its
         // own job, since a Bucket job would remove the photos this mode keeps. Correlations are
@@ -155,7 +155,7 @@ public partial class PhotosController : ControllerBase
                 new CleanupJob(entityType, targetId, stackMode, deleteFromController),
                 correlationId: $"{entityType}:{targetId}");
 
-        jue.LogInformation("Soft-deleted bucket {BucketId} (mode={Mode}); enqueued cleanup (controller={Remote})",
+        _logger.LogInformation("Soft-deleted bucket {BucketId} (mode={Mode}); enqueued cleanup (controller={Remote})",
             bucketId, stackMode, deleteFromController);
 
         return NoContent();
@@ -165,10 +165,10 @@ public partial class PhotosController : ControllerBase
     private const string StackModePhotos = "photos", StackModeStacks = "stacks", TargetTypeBucket = "Bucket";
 
     private Task RepointBucketReferencesAsync(Guid fromId, Guid toId)
-        => BucketReferenceRepointer.RepointAsync(jty, fromId, toId);
+        => BucketReferenceRepointer.RepointAsync(_db, fromId, toId);
 
     private Task BroadcastBucketsChangedAsync()
-        => jub.Clients.Group("all").SendAsync("BucketMetadataChanged", new BucketMetadataChangedEvent());
+        => _hubContext.Clients.Group("all").SendAsync("BucketMetadataChanged", new BucketMetadataChangedEvent());
 
     /// <summary>
     /// Each file is deleted on its own, so a failure on the FITS file is logged and does not stop
@@ -178,21 +178,21 @@ public partial class PhotosController : ControllerBase
     {
         if (!string.IsNullOrEmpty(photo.LocalPath))
         {
-            var absolute = jua.ToAbsolute(photo.LocalPath);
+            var absolute = _pathResolver.ToAbsolute(photo.LocalPath);
             if (absolute != null && System.IO.File.Exists(absolute))
             {
                 try { System.IO.File.Delete(absolute); }
-                catch (Exception ex) { jue.LogWarning(ex, "Failed to delete FITS {Path}", absolute); }
+                catch (Exception ex) { _logger.LogWarning(ex, "Failed to delete FITS {Path}", absolute); }
             }
         }
 
         if (!string.IsNullOrEmpty(photo.ThumbnailPath))
         {
-            var absoluteThumb = jua.ToAbsolute(photo.ThumbnailPath);
+            var absoluteThumb = _pathResolver.ToAbsolute(photo.ThumbnailPath);
             if (absoluteThumb != null && System.IO.File.Exists(absoluteThumb))
             {
                 try { System.IO.File.Delete(absoluteThumb); }
-                catch (Exception ex) { jue.LogWarning(ex, "Failed to delete thumbnail {Path}", absoluteThumb); }
+                catch (Exception ex) { _logger.LogWarning(ex, "Failed to delete thumbnail {Path}", absoluteThumb); }
             }
         }
     }
@@ -204,7 +204,7 @@ public partial class PhotosController : ControllerBase
     private void DeleteMasterFileFromDisk(PhotoBucket bucket)
     {
         if (string.IsNullOrEmpty(bucket.MasterPath)) return;
-        var absolute = jua.ToAbsolute(bucket.MasterPath);
+        var absolute = _pathResolver.ToAbsolute(bucket.MasterPath);
         if (absolute == null) return;
 
         try
@@ -213,7 +213,7 @@ public partial class PhotosController : ControllerBase
             var thumbPath = absolute + ".thumb.jpg";
             if (System.IO.File.Exists(thumbPath)) System.IO.File.Delete(thumbPath);
         }
-        catch (Exception ex) { jue.LogWarning(ex, "Failed to delete master {Path}", absolute); }
+        catch (Exception ex) { _logger.LogWarning(ex, "Failed to delete master {Path}", absolute); }
     }
 
     /// <summary>
@@ -228,7 +228,7 @@ public partial class PhotosController : ControllerBase
         // assignment, session default or bucket default still refers to it.
         if (bucket == null) return (false, false);
 
-        var remaining = await jty.Photos
+        var remaining = await _db.Photos
             .Where(p => p.PhotoBucketId == bucket.Id)
             .CountAsync();
         if (remaining > 0) return (false, false);
@@ -236,15 +236,15 @@ public partial class PhotosController : ControllerBase
         var stillReferenced = await IsBucketReferencedAsync(bucket.Id);
         if (stillReferenced)
         {
-            jue.LogDebug("Bucket {BucketId} is empty but still referenced — keeping it.", bucket.Id);
+            _logger.LogDebug("Bucket {BucketId} is empty but still referenced — keeping it.", bucket.Id);
             return (false, false);
         }
 
         // The files go first and then the row. If SaveChanges fails, the master file is already
         // gone.
         DeleteMasterFileFromDisk(bucket);
-        jty.PhotoBuckets.Remove(bucket);
-        await jty.SaveChangesAsync();
+        _db.PhotoBuckets.Remove(bucket);
+        await _db.SaveChangesAsync();
 
         // The session is only checked after the bucket row has been removed, so the bucket count
         // can reach zero.
@@ -258,12 +258,12 @@ public partial class PhotosController : ControllerBase
     /// </summary>
     private async Task<bool> IsBucketReferencedAsync(Guid bucketId)
     {
-        if (await jty.StackLightEntries.AnyAsync(e =>
+        if (await _db.StackLightEntries.AnyAsync(e =>
             e.LightBucketId == bucketId || e.FlatBucketId == bucketId || e.DarkBucketId == bucketId)) return true;
-        if (await jty.StackBiasAssignments.AnyAsync(a => a.BiasBucketId == bucketId)) return true;
+        if (await _db.StackBiasAssignments.AnyAsync(a => a.BiasBucketId == bucketId)) return true;
 
-        return await jty.Sessions.AnyAsync(s => s.DefaultBiasBucketId == bucketId)
-            || await jty.PhotoBuckets.AnyAsync(b =>
+        return await _db.Sessions.AnyAsync(s => s.DefaultBiasBucketId == bucketId)
+            || await _db.PhotoBuckets.AnyAsync(b =>
                 b.DefaultDarkBucketId == bucketId || b.DefaultFlatBucketId == bucketId);
     }
 
@@ -275,13 +275,13 @@ public partial class PhotosController : ControllerBase
 
         // This counts every bucket row for the session. Whether soft-deleted buckets are counted
         // depends on the context's query filters.
-        var anyBucket = await jty.PhotoBuckets.CountAsync(b => b.SessionId == session.Id);
+        var anyBucket = await _db.PhotoBuckets.CountAsync(b => b.SessionId == session.Id);
         if (anyBucket > 0) return false;
 
-        jty.Sessions.Remove(session);
-        await jty.SaveChangesAsync();
+        _db.Sessions.Remove(session);
+        await _db.SaveChangesAsync();
 
-        await jub.Clients.Group("all").SendAsync("SessionDeleted",
+        await _hubContext.Clients.Group("all").SendAsync("SessionDeleted",
             new SessionDeletedEvent(session.Id));
 
         return true;
@@ -290,7 +290,7 @@ public partial class PhotosController : ControllerBase
     [HttpDelete("photo-buckets/{bucketId:guid}/master")]
     public async Task<IActionResult> DeleteMaster(Guid bucketId)
     {
-        var bucket = await jty.PhotoBuckets.FindAsync(bucketId);
+        var bucket = await _db.PhotoBuckets.FindAsync(bucketId);
         if (bucket == null) return NotFound();
 
         // A managed (locked) bucket's master cannot be deleted.
@@ -300,7 +300,7 @@ public partial class PhotosController : ControllerBase
         // same result.
         if (string.IsNullOrEmpty(bucket.MasterPath)) return NoContent();
 
-        var absolutePath = jua.ToAbsolute(bucket.MasterPath);
+        var absolutePath = _pathResolver.ToAbsolute(bucket.MasterPath);
         // Unlike the cleanup helper, a failed delete here is not caught, so the request fails
         // before the fields are cleared.
         if (absolutePath != null && System.IO.File.Exists(absolutePath))
@@ -318,8 +318,8 @@ public partial class PhotosController : ControllerBase
         bucket.IsMasterBiasCalibrated = false;
         bucket.MasterBiasBucketId = null;
 
-        await jty.SaveChangesAsync();
-        jue.LogInformation("Deleted master for bucket {BucketId}", bucketId);
+        await _db.SaveChangesAsync();
+        _logger.LogInformation("Deleted master for bucket {BucketId}", bucketId);
 
         return NoContent();
     }
@@ -330,7 +330,7 @@ public partial class PhotosController : ControllerBase
         // Validate the bucket exists and is a calibration type before
         // enqueuing — the user gets immediate feedback rather than waiting
         // for the task to fail.
-        var bucket = await jty.PhotoBuckets.FindAsync(bucketId);
+        var bucket = await _db.PhotoBuckets.FindAsync(bucketId);
         if (bucket == null) return NotFound();
 
         // Can't rebuild the master of a managed (locked) bucket.
@@ -346,7 +346,7 @@ public partial class PhotosController : ControllerBase
         var correlation = MasterGenerationTaskHandler.CorrelationFor(bucketId);
         // This check and the enqueue below are separate steps. Two requests at the same moment can
         // both find nothing and both enqueue a task.
-        var existingId = await jty.WorkTasks
+        var existingId = await _db.WorkTasks
             .Where(t => t.CorrelationId == correlation &&
                         (t.Status == WorkTaskStatus.Queued || t.Status == WorkTaskStatus.Running))
             .Select(t => (Guid?)t.Id)

@@ -29,11 +29,11 @@ public partial class PhotosController : ControllerBase
         // staged on the tracked bucket still need to be saved.
         if (bucket.ChannelId == targetChannelId)
         {
-            await jty.SaveChangesAsync();
+            await _db.SaveChangesAsync();
             return;
         }
 
-        var target = await jty.PhotoBuckets
+        var target = await _db.PhotoBuckets
             .Include(b => b.Session).ThenInclude(s => s.Telescope)
             .Include(b => b.Session).ThenInclude(s => s.SpaceObject)
             .FirstOrDefaultAsync(b => b.Id != bucket.Id
@@ -64,7 +64,7 @@ public partial class PhotosController : ControllerBase
             // References to the source bucket have to move to the destination before the source is
             // marked for removal. Otherwise they would still point at a deleted row.
             await RepointBucketReferencesAsync(bucket.Id, target.Id);
-            jty.PhotoBuckets.Remove(bucket);
+            _db.PhotoBuckets.Remove(bucket);
         }
         else
         {
@@ -76,12 +76,12 @@ public partial class PhotosController : ControllerBase
         // change is still saved even when a file stays where it was.
         foreach (var p in bucket.Photos)
         {
-            try { jtz.RelocatePhotoFile(p); }
-            catch (Exception ex) { jue.LogWarning(ex, "Relocate failed for photo {Id}", p.Id); }
+            try { _downloadService.RelocatePhotoFile(p); }
+            catch (Exception ex) { _logger.LogWarning(ex, "Relocate failed for photo {Id}", p.Id); }
         }
         // One save commits the re-parenting, the merged time range and the removal of the source
         // together.
-        await jty.SaveChangesAsync();
+        await _db.SaveChangesAsync();
     }
 
     /// <summary>
@@ -92,7 +92,7 @@ public partial class PhotosController : ControllerBase
     /// </summary>
     private async Task<IActionResult> SetPhotoExposureInternal(Guid id, double newExposure)
     {
-        var photo = await jty.Photos
+        var photo = await _db.Photos
             .Include(p => p.PhotoBucket).ThenInclude(b => b!.Session).ThenInclude(s => s.Telescope)
             .Include(p => p.PhotoBucket).ThenInclude(b => b!.Session).ThenInclude(s => s.SpaceObject)
             .FirstOrDefaultAsync(p => p.Id == id);
@@ -104,7 +104,7 @@ public partial class PhotosController : ControllerBase
         // uses exact equality.
         if (Math.Abs(bucket.ExposureSeconds - newExposure) < 0.001) return NoContent();
 
-        var targetBucket = await jty.PhotoBuckets.FirstOrDefaultAsync(b =>
+        var targetBucket = await _db.PhotoBuckets.FirstOrDefaultAsync(b =>
             b.SessionId == bucket.SessionId
             && b.PhotoType == bucket.PhotoType
             && b.ChannelId == bucket.ChannelId
@@ -127,10 +127,10 @@ public partial class PhotosController : ControllerBase
                 StartedAt = photo.CapturedAt,
                 EndedAt = photo.CapturedAt,
             };
-            jty.PhotoBuckets.Add(targetBucket);
+            _db.PhotoBuckets.Add(targetBucket);
             // Saved right away so the new bucket gets a persisted Id before the photo is pointed
             // at it.
-            await jty.SaveChangesAsync();
+            await _db.SaveChangesAsync();
         }
         // Session is already included via the chain above; copy it so the
         // file-path resolver doesn't need to re-query it downstream.
@@ -140,18 +140,18 @@ public partial class PhotosController : ControllerBase
         photo.PhotoBucket = targetBucket;
         // The file is moved before the save. If the move throws, the new bucket assignment is
         // still saved and only a warning is logged.
-        try { jtz.RelocatePhotoFile(photo); }
-        catch (Exception ex) { jue.LogWarning(ex, "Relocate failed for photo {Id}", photo.Id); }
-        await jty.SaveChangesAsync();
+        try { _downloadService.RelocatePhotoFile(photo); }
+        catch (Exception ex) { _logger.LogWarning(ex, "Relocate failed for photo {Id}", photo.Id); }
+        await _db.SaveChangesAsync();
 
         // Counted in the database after the save, so the number reflects the photo that just left.
         // Empty buckets are removed so that no zero-photo group remains listed.
-        var remaining = await jty.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
+        var remaining = await _db.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
         if (remaining == 0)
         {
             await RepointBucketReferencesAsync(bucket.Id, targetBucket.Id);
-            jty.PhotoBuckets.Remove(bucket);
-            await jty.SaveChangesAsync();
+            _db.PhotoBuckets.Remove(bucket);
+            await _db.SaveChangesAsync();
         }
 
         return NoContent();
@@ -162,7 +162,7 @@ public partial class PhotosController : ControllerBase
     /// exists.</summary>
     private async Task<IActionResult> SetBucketExposureInternal(Guid bucketId, double newExposure)
     {
-        var bucket = await jty.PhotoBuckets
+        var bucket = await _db.PhotoBuckets
             .Include(b => b.Photos)
             .Include(b => b.Session).ThenInclude(s => s.Telescope)
             .Include(b => b.Session).ThenInclude(s => s.SpaceObject)
@@ -172,9 +172,9 @@ public partial class PhotosController : ControllerBase
 
         // Serialize against aggregation of this session so a stacking job
         // can't pick up the half-moved bucket.
-        using var _ = await jud.AcquireAsync(bucket.SessionId, HttpContext.RequestAborted);
+        using var _ = await _sessionLocks.AcquireAsync(bucket.SessionId, HttpContext.RequestAborted);
 
-        var targetBucket = await jty.PhotoBuckets
+        var targetBucket = await _db.PhotoBuckets
             .Include(b => b.Session).ThenInclude(s => s.Telescope)
             .Include(b => b.Session).ThenInclude(s => s.SpaceObject)
             .FirstOrDefaultAsync(b => b.Id != bucket.Id
@@ -200,7 +200,7 @@ public partial class PhotosController : ControllerBase
             targetBucket.DefaultFlatBucketId ??= bucket.DefaultFlatBucketId;
 
             await RepointBucketReferencesAsync(bucket.Id, targetBucket.Id);
-            jty.PhotoBuckets.Remove(bucket);
+            _db.PhotoBuckets.Remove(bucket);
         }
         else
         {
@@ -214,12 +214,12 @@ public partial class PhotosController : ControllerBase
         // existing target bucket, they relocate along with it.
         foreach (var p in bucket.Photos)
         {
-            try { jtz.RelocatePhotoFile(p); }
-            catch (Exception ex) { jue.LogWarning(ex, "Relocate failed for photo {Id}", p.Id); }
+            try { _downloadService.RelocatePhotoFile(p); }
+            catch (Exception ex) { _logger.LogWarning(ex, "Relocate failed for photo {Id}", p.Id); }
         }
         // Everything is saved before the broadcast, so clients that re-query on the change
         // notification see the new layout.
-        await jty.SaveChangesAsync();
+        await _db.SaveChangesAsync();
         await BroadcastBucketsChangedAsync();
         return NoContent();
     }
@@ -236,7 +236,7 @@ public partial class PhotosController : ControllerBase
         [FromQuery] string? filter,
         [FromQuery] Guid? channelId)
     {
-        var query = jty.PhotoBuckets
+        var query = _db.PhotoBuckets
             .Include(b => b.Photos)
             .Include(b => b.Session).ThenInclude(s => s.SpaceObject)
             .Include(b => b.Session).ThenInclude(s => s.Telescope)
@@ -258,7 +258,7 @@ public partial class PhotosController : ControllerBase
 
         // Channel info is loaded once for the whole listing and then looked up per bucket, instead
         // of being queried once for each row.
-        var channels = await jty.LoadChannelInfoMapAsync();
+        var channels = await _db.LoadChannelInfoMapAsync();
         return Ok(buckets.Select(b => new BucketPickerItem(
             b.Id,
             b.PhotoType.ToString(),
@@ -284,9 +284,9 @@ public partial class PhotosController : ControllerBase
     [HttpGet("photo-buckets/{bucketId:guid}/master/thumbnail")]
     public async Task<IActionResult> GetMasterThumbnail(Guid bucketId)
     {
-        var bucket = await jty.PhotoBuckets.FindAsync(bucketId);
+        var bucket = await _db.PhotoBuckets.FindAsync(bucketId);
         if (bucket is null || string.IsNullOrEmpty(bucket.MasterPath)) return NotFound();
-        var fitsPath = jua.ToAbsolute(bucket.MasterPath);
+        var fitsPath = _pathResolver.ToAbsolute(bucket.MasterPath);
         if (fitsPath is null || !System.IO.File.Exists(fitsPath)) return NotFound();
 
         // The version number in the thumbnail file name means that raising it gives new cache
@@ -308,9 +308,9 @@ public partial class PhotosController : ControllerBase
     [HttpGet("photo-buckets/{bucketId:guid}/master/fits")]
     public async Task<IActionResult> GetMasterFits(Guid bucketId)
     {
-        var bucket = await jty.PhotoBuckets.FindAsync(bucketId);
+        var bucket = await _db.PhotoBuckets.FindAsync(bucketId);
         if (bucket is null || string.IsNullOrEmpty(bucket.MasterPath)) return NotFound();
-        var fitsAbsolute = jua.ToAbsolute(bucket.MasterPath);
+        var fitsAbsolute = _pathResolver.ToAbsolute(bucket.MasterPath);
         if (fitsAbsolute is null || !System.IO.File.Exists(fitsAbsolute)) return NotFound();
 
         // Range processing lets clients resume or split large FITS downloads.

@@ -19,7 +19,7 @@ namespace IxvoRia.Api.Controllers
         // are merged into it and this bucket is removed. Files are relocated on disk.
         private async Task<IActionResult> SetBucketFilterInternal(Guid bucketId, string newFilter)
         {
-            var bucket = await jty.PhotoBuckets
+            var bucket = await _db.PhotoBuckets
                 .Include(b => b.Photos)
                 .Include(b => b.Session!).ThenInclude(s => s!.Telescope)
                 .Include(b => b.Session!).ThenInclude(s => s!.SpaceObject)
@@ -31,7 +31,7 @@ namespace IxvoRia.Api.Controllers
             // the directory monitor can't interleave its unique-index lookups between
             // our property updates and the SaveChanges, or between the channel-merge
             // delete and its save.
-            using var _ = await jud.AcquireAsync(bucket.SessionId, HttpContext.RequestAborted);
+            using var _ = await _sessionLocks.AcquireAsync(bucket.SessionId, HttpContext.RequestAborted);
 
             // Apply new filter to all frames.
             foreach (var photo in bucket.Photos)
@@ -40,14 +40,14 @@ namespace IxvoRia.Api.Controllers
             }
 
             // Resolve the channel that the new filter would land in.
-            var targetChannelId = await juc.ResolveOrCreateChannelIdAsync(
+            var targetChannelId = await _channelCatalog.ResolveOrCreateChannelIdAsync(
                 bucket.Session!.TelescopeId, newFilter, bucket.PhotoType, HttpContext.RequestAborted);
 
             // When the channel stays the same, only the frames' raw filters change. No bucket
             // moves and no files move.
             if (targetChannelId == bucket.ChannelId)
             {
-                await jty.SaveChangesAsync();
+                await _db.SaveChangesAsync();
                 await BroadcastBucketsChangedAsync();
                 return NoContent();
             }
@@ -55,7 +55,7 @@ namespace IxvoRia.Api.Controllers
             // Channel changes. If a sibling bucket already exists at the target
             // channel (e.g. the user just defined a Ha alias), we merge into it
             // instead of renaming — otherwise the unique index would collide.
-            var sibling = await jty.PhotoBuckets
+            var sibling = await _db.PhotoBuckets
                 .Include(b => b.Session!).ThenInclude(s => s!.Telescope)
                 .Include(b => b.Session!).ThenInclude(s => s!.SpaceObject)
                 .FirstOrDefaultAsync(b =>
@@ -98,7 +98,7 @@ namespace IxvoRia.Api.Controllers
 
                 // This removal comes only after every frame and reference has been moved to the
                 // sibling, so that saving does not delete rows that still point at this bucket.
-                jty.PhotoBuckets.Remove(bucket);
+                _db.PhotoBuckets.Remove(bucket);
             }
             else
             {
@@ -114,11 +114,11 @@ namespace IxvoRia.Api.Controllers
             {
                 // A file that fails to move is only logged. The database change is still saved, so
                 // the stored bucket can differ from the file's location on disk.
-                try { jtz.RelocatePhotoFile(photo); }
-                catch (Exception ex) { jue.LogWarning(ex, "Relocate failed for photo {Id}", photo.Id); }
+                try { _downloadService.RelocatePhotoFile(photo); }
+                catch (Exception ex) { _logger.LogWarning(ex, "Relocate failed for photo {Id}", photo.Id); }
             }
 
-            await jty.SaveChangesAsync();
+            await _db.SaveChangesAsync();
             await BroadcastBucketsChangedAsync();
             return NoContent();
         }
@@ -136,7 +136,7 @@ namespace IxvoRia.Api.Controllers
 
             // Only channels marked valid can be pinned. A Guid that exists but is not selectable
             // is rejected the same way as an unknown one.
-            var ok = await jty.Channels.AnyAsync(c => c.Id == cid && c.IsValid);
+            var ok = await _db.Channels.AnyAsync(c => c.Id == cid && c.IsValid);
             if (!ok)
                 return (null, BadRequest(new { error = "Unknown or non-selectable channel." }));
 
@@ -148,7 +148,7 @@ namespace IxvoRia.Api.Controllers
         // bucket whose channel is the resolved one — no filter rewrite.
         private async Task<IActionResult> SetPhotoChannelInternal(Guid id, Guid? manualChannelId)
         {
-            var photo = await jty.Photos
+            var photo = await _db.Photos
                 .Include(p => p.PhotoBucket!)
                 .ThenInclude(b => b!.Session!)
                 .ThenInclude(s => s!.Telescope)
@@ -170,17 +170,17 @@ namespace IxvoRia.Api.Controllers
             // A manual channel always wins. Null means resolving from the frame's own raw filter
             // again.
             var targetChannelId = manualChannelId
-                ?? await juc.ResolveOrCreateChannelIdAsync(
+                ?? await _channelCatalog.ResolveOrCreateChannelIdAsync(
                     bucket.Session!.TelescopeId, photo.RawFilter, bucket.PhotoType, HttpContext.RequestAborted);
 
             if (targetChannelId == bucket.ChannelId)
             {
-                await jty.SaveChangesAsync();
+                await _db.SaveChangesAsync();
                 await BroadcastBucketsChangedAsync();
                 return NoContent();
             }
 
-            var targetBucket = await jty.PhotoBuckets
+            var targetBucket = await _db.PhotoBuckets
                 .FirstOrDefaultAsync(b => b.SessionId == bucket.SessionId &&
                                           b.PhotoType == bucket.PhotoType &&
                                           b.ChannelId == targetChannelId &&
@@ -202,10 +202,10 @@ namespace IxvoRia.Api.Controllers
                     StartedAt = photo.CapturedAt,
                     EndedAt = photo.CapturedAt
                 };
-                jty.PhotoBuckets.Add(targetBucket);
+                _db.PhotoBuckets.Add(targetBucket);
                 // The new bucket is saved before the photo is pointed at it, so it exists as its
                 // own row before the move is saved.
-                await jty.SaveChangesAsync();
+                await _db.SaveChangesAsync();
             }
             // targetBucket may have been loaded without its Session. Attaching the already-loaded
             // session lets the path built during relocation resolve the telescope and space
@@ -215,22 +215,22 @@ namespace IxvoRia.Api.Controllers
             photo.PhotoBucketId = targetBucket.Id;
             photo.PhotoBucket = targetBucket;
 
-            try { jtz.RelocatePhotoFile(photo); }
-            catch (Exception ex) { jue.LogWarning(ex, "Relocate failed for photo {Id}", photo.Id); }
+            try { _downloadService.RelocatePhotoFile(photo); }
+            catch (Exception ex) { _logger.LogWarning(ex, "Relocate failed for photo {Id}", photo.Id); }
 
             // Save the bucket move BEFORE removing the vacated source bucket.
-            await jty.SaveChangesAsync();
+            await _db.SaveChangesAsync();
 
             // Safe cleanup now — only after the move is persisted, so a failed save
             // can never strand a photo in a deleted bucket.
-            var remaining = await jty.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
+            var remaining = await _db.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
             // The source bucket is removed only when nothing is left in it. Zero means this photo
             // was its last frame.
             if (remaining == 0)
             {
                 await RepointBucketReferencesAsync(bucket.Id, targetBucket.Id);
-                jty.PhotoBuckets.Remove(bucket);
-                await jty.SaveChangesAsync();
+                _db.PhotoBuckets.Remove(bucket);
+                await _db.SaveChangesAsync();
             }
 
             await BroadcastBucketsChangedAsync();
@@ -240,7 +240,7 @@ namespace IxvoRia.Api.Controllers
         // Pin whole bucket to a channel (or revert to auto), moving every frame.
         private async Task<IActionResult> SetBucketChannelInternal(Guid bucketId, Guid? manualChannelId)
         {
-            var bucket = await jty.PhotoBuckets
+            var bucket = await _db.PhotoBuckets
                 .Include(b => b.Photos)
                 .Include(b => b.Session!).ThenInclude(s => s!.Telescope)
                 .Include(b => b.Session!).ThenInclude(s => s!.SpaceObject)
@@ -250,7 +250,7 @@ namespace IxvoRia.Api.Controllers
             if (bucket.PhotoType == PhotoType.Dark || bucket.PhotoType == PhotoType.Bias)
                 return BadRequest(new { error = "Dark/Bias frames have no channel." });
 
-            using var _ = await jud.AcquireAsync(bucket.SessionId, HttpContext.RequestAborted);
+            using var _ = await _sessionLocks.AcquireAsync(bucket.SessionId, HttpContext.RequestAborted);
 
             foreach (var photo in bucket.Photos)
                 photo.ManualChannelId = manualChannelId;
@@ -270,11 +270,11 @@ namespace IxvoRia.Api.Controllers
                 {
                     // Each frame is resolved on its own. Frames whose filter still maps to the
                     // bucket's channel stay where they are.
-                    var tcid = await juc.ResolveOrCreateChannelIdAsync(
+                    var tcid = await _channelCatalog.ResolveOrCreateChannelIdAsync(
                         bucket.Session!.TelescopeId, photo.RawFilter, bucket.PhotoType, HttpContext.RequestAborted);
                     if (tcid == bucket.ChannelId) continue;
 
-                    var target = await jty.PhotoBuckets
+                    var target = await _db.PhotoBuckets
                         .FirstOrDefaultAsync(b => b.SessionId == bucket.SessionId &&
                                                   b.PhotoType == bucket.PhotoType &&
                                                   b.ChannelId == tcid &&
@@ -297,10 +297,10 @@ namespace IxvoRia.Api.Controllers
                             StartedAt = photo.CapturedAt,
                             EndedAt = photo.CapturedAt
                         };
-                        jty.PhotoBuckets.Add(target);
+                        _db.PhotoBuckets.Add(target);
                         // The save happens inside the loop so that a second frame resolving to the
                         // same channel reuses this bucket instead of creating a duplicate.
-                        await jty.SaveChangesAsync();
+                        await _db.SaveChangesAsync();
                     }
                     target.Session = bucket.Session;
                     photo.PhotoBucketId = target.Id;
@@ -308,28 +308,28 @@ namespace IxvoRia.Api.Controllers
                 }
 
                 // The frame moves are saved before any file is touched.
-                await jty.SaveChangesAsync();
+                await _db.SaveChangesAsync();
 
                 // Relocate every frame of the session.
-                var moved = await jty.Photos
+                var moved = await _db.Photos
                     .Include(p => p.PhotoBucket!).ThenInclude(b => b!.Session!).ThenInclude(s => s!.Telescope)
                     .Include(p => p.PhotoBucket!).ThenInclude(b => b!.Session!).ThenInclude(s => s!.SpaceObject)
                     .Where(p => p.PhotoBucket!.SessionId == bucket.SessionId)
                     .ToListAsync();
                 foreach (var photo in moved)
                 {
-                    try { jtz.RelocatePhotoFile(photo); }
-                    catch (Exception ex) { jue.LogWarning(ex, "Relocate failed for photo {Id}", photo.Id); }
+                    try { _downloadService.RelocatePhotoFile(photo); }
+                    catch (Exception ex) { _logger.LogWarning(ex, "Relocate failed for photo {Id}", photo.Id); }
                 }
-                await jty.SaveChangesAsync();
+                await _db.SaveChangesAsync();
 
                 // The count is taken only after the moves are saved, so a failed save cannot leave
                 // frames in a deleted bucket.
-                var remaining = await jty.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
+                var remaining = await _db.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
                 if (remaining == 0)
                 {
-                    jty.PhotoBuckets.Remove(bucket);
-                    await jty.SaveChangesAsync();
+                    _db.PhotoBuckets.Remove(bucket);
+                    await _db.SaveChangesAsync();
                 }
             }
 

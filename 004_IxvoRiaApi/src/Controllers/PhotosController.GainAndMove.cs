@@ -16,7 +16,7 @@ public partial class PhotosController : ControllerBase
     [HttpPut("photos/{id:guid}/gain")]
     public async Task<IActionResult> SetPhotoGain(Guid id, [FromBody] SetPhotoGainRequest request)
     {
-        var photo = await jty.Photos
+        var photo = await _db.Photos
             .Include(p => p.PhotoBucket).ThenInclude(b => b!.Session).ThenInclude(s => s!.Telescope)
             .Include(p => p.PhotoBucket).ThenInclude(b => b!.Session).ThenInclude(s => s!.SpaceObject)
             .FirstOrDefaultAsync(p => p.Id == id);
@@ -34,7 +34,7 @@ public partial class PhotosController : ControllerBase
         if (bucket != null && bucket.Gain != request.Gain)
         {
             // Migrate the frame into the bucket with the same filter + exposure + temperature and the new gain.
-            var targetBucket = await jty.PhotoBuckets
+            var targetBucket = await _db.PhotoBuckets
                 .FirstOrDefaultAsync(b => b.SessionId == bucket.SessionId
                     && b.PhotoType == bucket.PhotoType
                     && b.ChannelId == bucket.ChannelId
@@ -55,10 +55,10 @@ public partial class PhotosController : ControllerBase
                     StartedAt = photo.CapturedAt,
                     EndedAt = photo.CapturedAt,
                 };
-                jty.PhotoBuckets.Add(targetBucket);
+                _db.PhotoBuckets.Add(targetBucket);
                 // Saving here gives the new bucket its Id before the photo's foreign key is set
                 // below.
-                await jty.SaveChangesAsync();
+                await _db.SaveChangesAsync();
             }
             // The new or looked-up bucket was loaded without its session, but path building needs
             // Telescope and SpaceObject. Attaching the already-loaded session supplies them.
@@ -71,27 +71,27 @@ public partial class PhotosController : ControllerBase
             // path.
             try
             {
-                jtz.RelocatePhotoFile(photo);
+                _downloadService.RelocatePhotoFile(photo);
             }
             catch (Exception ex)
             {
-                jue.LogWarning(ex, "Relocate failed for photo {Id}", photo.Id);
+                _logger.LogWarning(ex, "Relocate failed for photo {Id}", photo.Id);
             }
-            await jty.SaveChangesAsync();
+            await _db.SaveChangesAsync();
 
             // The old bucket is deleted once its last frame has left, so that changing gain does
             // not leave empty groups behind.
-            var remaining = await jty.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
+            var remaining = await _db.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
             if (remaining == 0)
             {
                 await RepointBucketReferencesAsync(bucket.Id, targetBucket.Id);
-                jty.PhotoBuckets.Remove(bucket);
-                await jty.SaveChangesAsync();
+                _db.PhotoBuckets.Remove(bucket);
+                await _db.SaveChangesAsync();
             }
         }
         else
         {
-            await jty.SaveChangesAsync();
+            await _db.SaveChangesAsync();
         }
         return NoContent();
     }
@@ -101,13 +101,13 @@ public partial class PhotosController : ControllerBase
     {
         var ct = HttpContext.RequestAborted;
 
-        var destination = await jty.PhotoBuckets
+        var destination = await _db.PhotoBuckets
             .Include(b => b.Session).ThenInclude(s => s!.SpaceObject)
             .FirstOrDefaultAsync(b => b.Id == request.DestinationBucketId, ct);
         if (destination == null)
             return NotFound();
 
-        var photos = await jty.Photos
+        var photos = await _db.Photos
             .Include(p => p.PhotoBucket).ThenInclude(b => b!.Session).ThenInclude(s => s!.SpaceObject)
             .Where(p => request.PhotoIds.Contains(p.Id))
             .ToListAsync(ct);
@@ -140,7 +140,7 @@ public partial class PhotosController : ControllerBase
         var ids = photos.Select(p => p.Id).ToList();
         // Only links to stacks whose light entry is not the destination bucket are reported. Links
         // that already point at the destination survive the move.
-        var willUngroup = await jty.StackLightEntryPhotos
+        var willUngroup = await _db.StackLightEntryPhotos
             .Where(ep => ids.Contains(ep.PhotoId)
                 && ep.StackLightEntry.LightBucketId != destination.Id)
             .Select(ep => new MoveAffectedStack(ep.StackLightEntry.StackId, ep.StackLightEntry.Stack.Name))
@@ -169,13 +169,13 @@ public partial class PhotosController : ControllerBase
         // Both session locks are taken only after the confirmation check, so a request that
         // returns 409 never holds a lock. Everything up to here may be stale by the time the locks
         // are held.
-        using var locks = await jud.AcquireAllAsync(new[] { source.SessionId, destination.SessionId }, ct);
+        using var locks = await _sessionLocks.AcquireAllAsync(new[] { source.SessionId, destination.SessionId }, ct);
 
         // Re-reads bucket membership under the locks. A concurrent move may already have taken
         // some of these frames, and they are counted as skipped rather than moved twice. Example:
         // 5 ids are requested, 4 are found and 1 has since left the source, so skipped = 1 + 1 =
         // 2.
-        var stillInSource = (await jty.Photos
+        var stillInSource = (await _db.Photos
             .Where(p => ids.Contains(p.Id) && p.PhotoBucketId == source.Id)
             .Select(p => p.Id)
             .ToListAsync(ct))
@@ -200,7 +200,7 @@ public partial class PhotosController : ControllerBase
         // The new bucket id must be saved before the files are relocated, because
         // RelocateMovedFilesAsync reloads the photos from the database and derives paths from the
         // persisted bucket and session.
-        await jty.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         var movedIds = movable.Select(p => p.Id).ToList();
 
         var relocated = await RelocateMovedFilesAsync(movedIds, ct);
@@ -211,15 +211,15 @@ public partial class PhotosController : ControllerBase
         await RecomputeBucketWindowAsync(source.Id, ct);
         await RecomputeBucketWindowAsync(destination.Id, ct);
 
-        if (juh != null)
-            await juh.ReconcileAfterMetadataAsync(movedIds, ct);
-        if (jug != null)
-            await jug.EvaluatePhotosAsync(movedIds, ct);
-        if (jui != null)
+        if (_projectAttribution != null)
+            await _projectAttribution.ReconcileAfterMetadataAsync(movedIds, ct);
+        if (_projectAssessments != null)
+            await _projectAssessments.EvaluatePhotosAsync(movedIds, ct);
+        if (_projectProgress != null)
         {
-            await jui.InvalidateSessionAsync(source.SessionId, ct);
+            await _projectProgress.InvalidateSessionAsync(source.SessionId, ct);
             if (destination.SessionId != source.SessionId)
-                await jui.InvalidateSessionAsync(destination.SessionId, ct);
+                await _projectProgress.InvalidateSessionAsync(destination.SessionId, ct);
         }
 
         // Runs last, after the windows are recomputed and the caches invalidated, so the source
@@ -227,7 +227,7 @@ public partial class PhotosController : ControllerBase
         var (bucketDeleted, sessionDeleted) = await DeleteBucketIfEmptyAsync(source, source.Session);
         await BroadcastBucketsChangedAsync();
 
-        jue.LogInformation(
+        _logger.LogInformation(
             "Moved {Moved} photo(s) (skipped {Skipped}) from bucket {SourceBucket} (session {SourceSession}) to bucket {DestinationBucket} (session {DestinationSession}); pinned={Pinned}, {Relocated} file(s) relocated, {Dropped} stale stack link(s) dropped, sourceBucketDeleted={BucketDeleted}, sourceSessionDeleted={SessionDeleted}",
             movable.Count, skipped, source.Id, source.SessionId, destination.Id, destination.SessionId,
             pin, relocated, stackLinksDropped, bucketDeleted, sessionDeleted);
@@ -260,7 +260,7 @@ public partial class PhotosController : ControllerBase
     {
         if (bucket.ChannelId == null)
             return null;
-        var channel = juc.GetChannel(bucket.ChannelId);
+        var channel = _channelCatalog.GetChannel(bucket.ChannelId);
         if (channel == null)
             return bucket.Filter;
         // Uses the channel's code if it is valid, otherwise its filter name, and finally the
@@ -288,7 +288,7 @@ public partial class PhotosController : ControllerBase
 
     private async Task<int> RelocateMovedFilesAsync(List<Guid> photoIds, CancellationToken ct)
     {
-        var movedPhotos = await jty.Photos
+        var movedPhotos = await _db.Photos
             .Include(p => p.PhotoBucket).ThenInclude(b => b!.Session).ThenInclude(s => s!.Telescope)
             .Include(p => p.PhotoBucket).ThenInclude(b => b!.Session).ThenInclude(s => s!.TelescopeController)
             .Include(p => p.PhotoBucket).ThenInclude(b => b!.Session).ThenInclude(s => s!.SpaceObject)
@@ -302,29 +302,29 @@ public partial class PhotosController : ControllerBase
             {
                 // Counts only files that RelocatePhotoFile reports as moved. Failures are logged,
                 // and the loop continues with the other photos.
-                if (jtz!.RelocatePhotoFile(photo))
+                if (_downloadService!.RelocatePhotoFile(photo))
                     relocated++;
             }
             catch (Exception ex)
             {
-                jue.LogWarning(ex, "Move relocate failed for photo {Id}", photo.Id);
+                _logger.LogWarning(ex, "Move relocate failed for photo {Id}", photo.Id);
             }
         }
-        await jty.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return relocated;
     }
 
     private async Task<int> DropStaleStackLinksAsync(List<Guid> photoIds, Guid destinationBucketId, CancellationToken ct)
     {
-        var stale = await jty.StackLightEntryPhotos
+        var stale = await _db.StackLightEntryPhotos
             .Include(ep => ep.StackLightEntry)
             .Where(ep => photoIds.Contains(ep.PhotoId) && ep.StackLightEntry.LightBucketId != destinationBucketId)
             .ToListAsync(ct);
         if (stale.Count == 0)
             return 0;
 
-        jty.StackLightEntryPhotos.RemoveRange(stale);
-        await jty.SaveChangesAsync(ct);
+        _db.StackLightEntryPhotos.RemoveRange(stale);
+        await _db.SaveChangesAsync(ct);
         return stale.Count;
     }
 }

@@ -129,8 +129,8 @@ public partial class PhotosController : ControllerBase
             await _db.SaveChangesAsync();
         }
 
-        if (_projectFrames is not null)
-            await _projectFrames.EvaluatePhotosAsync([id], HttpContext.RequestAborted);
+        if (_projectAssessments is not null)
+            await _projectAssessments.EvaluatePhotosAsync([id], HttpContext.RequestAborted);
 
         // A missing photo or bucket gives Guid.Empty, so no session invalidation happens.
         if (_projectProgress is not null && sessionId != Guid.Empty)
@@ -249,8 +249,8 @@ public partial class PhotosController : ControllerBase
             }
         }
 
-        if (_projectFrames is not null)
-            await _projectFrames.EvaluatePhotosAsync(affectedPhotoIds, ct);
+        if (_projectAssessments is not null)
+            await _projectAssessments.EvaluatePhotosAsync(affectedPhotoIds, ct);
 
         await BroadcastBucketsChangedAsync();
 

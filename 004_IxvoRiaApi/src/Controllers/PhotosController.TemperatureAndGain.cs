@@ -14,7 +14,7 @@ public partial class PhotosController : ControllerBase
     [HttpPut("photo-buckets/{bucketId:guid}/temperature")]
     public async Task<IActionResult> SetBucketTemperature(Guid bucketId, [FromBody] SetBucketTemperatureRequest request, CancellationToken ct)
     {
-        var bucket = await jty.PhotoBuckets
+        var bucket = await _db.PhotoBuckets
             .Include(b => b.Photos)
             .Include(b => b.Session).ThenInclude(s => s.Telescope)
             .Include(b => b.Session).ThenInclude(s => s.SpaceObject)
@@ -26,14 +26,14 @@ public partial class PhotosController : ControllerBase
 
         // Holds the per-session lock until the method returns, so concurrent bucket edits in the
         // same session cannot both pick or merge into the same target.
-        using var _ = await jud.AcquireAsync(bucket.SessionId, ct);
+        using var _ = await _sessionLocks.AcquireAsync(bucket.SessionId, ct);
 
         foreach (var p in bucket.Photos) { p.Temperature = request.Temperature; p.IsTemperatureManual = true; }
 
         // The target must match every grouping key except temperature, which must equal the new
         // value. The bucket itself is excluded, so a request that keeps the current temperature
         // finds no target and only relabels it.
-        var target = await jty.PhotoBuckets
+        var target = await _db.PhotoBuckets
             .Include(b => b.Session).ThenInclude(s => s.Telescope)
             .Include(b => b.Session).ThenInclude(s => s.SpaceObject)
             .FirstOrDefaultAsync(b =>
@@ -57,7 +57,7 @@ public partial class PhotosController : ControllerBase
             // Other references to the bucket are moved to the target before it is removed, so
             // nothing still points at a deleted bucket.
             await RepointBucketReferencesAsync(bucket.Id, target.Id);
-            jty.PhotoBuckets.Remove(bucket);
+            _db.PhotoBuckets.Remove(bucket);
         }
         else
         {
@@ -69,10 +69,10 @@ public partial class PhotosController : ControllerBase
         // Runs before SaveChanges so files are moved according to the photos' new bucket settings.
         // A failed move is only logged, and the database change is still saved.
         foreach (var p in bucket.Photos)
-            try { jtz.RelocatePhotoFile(p); }
-            catch (Exception ex) { jue.LogWarning(ex, "Relocate failed for photo {Id}", p.Id); }
+            try { _downloadService.RelocatePhotoFile(p); }
+            catch (Exception ex) { _logger.LogWarning(ex, "Relocate failed for photo {Id}", p.Id); }
 
-        await jty.SaveChangesAsync();
+        await _db.SaveChangesAsync();
         await BroadcastBucketsChangedAsync();
         return NoContent();
     }
@@ -80,13 +80,13 @@ public partial class PhotosController : ControllerBase
     [HttpPatch("photos/{id:guid}/approval")]
     public async Task<IActionResult> SetPhotoApproval(Guid id, [FromBody] SetPhotoApprovalRequest request)
     {
-        var photo = await jty.Photos.Include(p => p.PhotoBucket).FirstOrDefaultAsync(p => p.Id == id);
+        var photo = await _db.Photos.Include(p => p.PhotoBucket).FirstOrDefaultAsync(p => p.Id == id);
         if (photo == null) return NotFound();
         if (CollaborationLockGuard.IsLocked(photo.PhotoBucket)) return CollaborationLockGuard.LockedResult();
 
         // Approval goes through an optional service. Without it registered, the request fails with
         // an exception instead of returning a status.
-        await (juf ?? throw new InvalidOperationException("Photo approval services are not registered."))
+        await (_photoApprovals ?? throw new InvalidOperationException("Photo approval services are not registered."))
             .SetApprovalAsync(photo, request.IsApproved, HttpContext.RequestAborted);
         return NoContent();
     }
@@ -94,7 +94,7 @@ public partial class PhotosController : ControllerBase
     [HttpPut("photos/{id:guid}/temperature")]
     public async Task<IActionResult> SetPhotoTemperature(Guid id, [FromBody] SetPhotoTemperatureRequest request)
     {
-        var photo = await jty.Photos
+        var photo = await _db.Photos
             .Include(p => p.PhotoBucket)
                 .ThenInclude(b => b.Session).ThenInclude(s => s.Telescope)
             .Include(p => p.PhotoBucket)
@@ -114,7 +114,7 @@ public partial class PhotosController : ControllerBase
         {
             // No id exclusion is needed here because the current bucket's temperature differs from
             // the requested one, so it cannot match.
-            var targetBucket = await jty.PhotoBuckets.FirstOrDefaultAsync(b =>
+            var targetBucket = await _db.PhotoBuckets.FirstOrDefaultAsync(b =>
                 b.SessionId == bucket.SessionId &&
                 b.PhotoType == bucket.PhotoType &&
                 b.ChannelId == bucket.ChannelId &&
@@ -138,9 +138,9 @@ public partial class PhotosController : ControllerBase
                     StartedAt = photo.CapturedAt,
                     EndedAt = photo.CapturedAt
                 };
-                jty.PhotoBuckets.Add(targetBucket);
+                _db.PhotoBuckets.Add(targetBucket);
                 // Saves the new bucket before the photo is pointed at it.
-                await jty.SaveChangesAsync();
+                await _db.SaveChangesAsync();
             }
 
             // Gives the target the already-loaded session with its telescope and object, which the
@@ -148,23 +148,23 @@ public partial class PhotosController : ControllerBase
             targetBucket.Session = bucket.Session;
             photo.PhotoBucketId = targetBucket.Id;
             photo.PhotoBucket = targetBucket;
-            try { jtz.RelocatePhotoFile(photo); }
-            catch (Exception ex) { jue.LogWarning(ex, "Relocate failed for photo {Id}", photo.Id); }
-            await jty.SaveChangesAsync();
+            try { _downloadService.RelocatePhotoFile(photo); }
+            catch (Exception ex) { _logger.LogWarning(ex, "Relocate failed for photo {Id}", photo.Id); }
+            await _db.SaveChangesAsync();
 
             // Counted after the move is saved, so the moved photo is no longer included. A source
             // bucket left empty is deleted.
-            var remainingPhotos = await jty.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
+            var remainingPhotos = await _db.Photos.CountAsync(p => p.PhotoBucketId == bucket.Id);
             if (remainingPhotos == 0)
             {
                 await RepointBucketReferencesAsync(bucket.Id, targetBucket.Id);
-                jty.PhotoBuckets.Remove(bucket);
-                await jty.SaveChangesAsync();
+                _db.PhotoBuckets.Remove(bucket);
+                await _db.SaveChangesAsync();
             }
         }
         else
         {
-            await jty.SaveChangesAsync();
+            await _db.SaveChangesAsync();
         }
 
         return NoContent();
@@ -173,7 +173,7 @@ public partial class PhotosController : ControllerBase
     [HttpPut("photo-buckets/{bucketId:guid}/gain")]
     public async Task<IActionResult> SetBucketGain(Guid bucketId, [FromBody] SetBucketGainRequest request)
     {
-        var bucket = await jty.PhotoBuckets
+        var bucket = await _db.PhotoBuckets
             .Include(b => b.Photos)
             .Include(b => b.Session).ThenInclude(s => s.Telescope)
             .Include(b => b.Session).ThenInclude(s => s.SpaceObject)
@@ -181,13 +181,13 @@ public partial class PhotosController : ControllerBase
         if (bucket == null) return NotFound();
         if (CollaborationLockGuard.IsLocked(bucket)) return CollaborationLockGuard.LockedResult();
 
-        using var _ = await jud.AcquireAsync(bucket.SessionId, HttpContext.RequestAborted);
+        using var _ = await _sessionLocks.AcquireAsync(bucket.SessionId, HttpContext.RequestAborted);
 
         foreach (var p in bucket.Photos) { p.Gain = request.Gain; p.IsGainManual = true; }
 
         // Same as the temperature merge, but here the target keeps the bucket's temperature and
         // must have the new gain.
-        var target = await jty.PhotoBuckets
+        var target = await _db.PhotoBuckets
             .Include(b => b.Session).ThenInclude(s => s.Telescope)
             .Include(b => b.Session).ThenInclude(s => s.SpaceObject)
             .FirstOrDefaultAsync(b =>
@@ -204,7 +204,7 @@ public partial class PhotosController : ControllerBase
             target.DefaultDarkBucketId ??= bucket.DefaultDarkBucketId;
             target.DefaultFlatBucketId ??= bucket.DefaultFlatBucketId;
             await RepointBucketReferencesAsync(bucket.Id, target.Id);
-            jty.PhotoBuckets.Remove(bucket);
+            _db.PhotoBuckets.Remove(bucket);
         }
         else
         {
@@ -213,10 +213,10 @@ public partial class PhotosController : ControllerBase
         }
 
         foreach (var p in bucket.Photos)
-            try { jtz.RelocatePhotoFile(p); }
-            catch (Exception ex) { jue.LogWarning(ex, "Relocate failed for photo {Id}", p.Id); }
+            try { _downloadService.RelocatePhotoFile(p); }
+            catch (Exception ex) { _logger.LogWarning(ex, "Relocate failed for photo {Id}", p.Id); }
 
-        await jty.SaveChangesAsync();
+        await _db.SaveChangesAsync();
         await BroadcastBucketsChangedAsync();
         return NoContent();
     }

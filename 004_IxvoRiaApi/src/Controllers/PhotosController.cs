@@ -45,21 +45,6 @@ public partial class PhotosController : ControllerBase
         _projectProgress = projectProgress;
     }
 
-    // The other pieces of this class name the same fields jty … jui (in field order), and
-    // _projectFrames for the assessment coordinator.
-    private IxvoRiaDbContext jty => _db;
-    private IFileDownloadService jtz => _downloadService;
-    private IStoragePathResolver jua => _pathResolver;
-    private IHubContext<IxvoRiaHub> jub => _hubContext;
-    private IChannelCatalog juc => _channelCatalog;
-    private SessionLockManager jud => _sessionLocks;
-    private ILogger<PhotosController> jue => _logger;
-    private PhotoApprovalService? juf => _photoApprovals;
-    private ProjectFrameAssessmentCoordinator? jug => _projectAssessments;
-    private ProjectCaptureAttributionCoordinator? juh => _projectAttribution;
-    private IProjectProgressInvalidator? jui => _projectProgress;
-    private ProjectFrameAssessmentCoordinator? _projectFrames => _projectAssessments;
-
     [HttpGet("photo-buckets/{bucketId:guid}/photos")]
     public async Task<IActionResult> GetPhotos(Guid bucketId)
     {

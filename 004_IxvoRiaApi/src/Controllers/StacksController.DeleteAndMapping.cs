@@ -14,7 +14,7 @@ public partial class StacksController : ControllerBase
     {
         // ResultPhotos is included twice so both its Metadata and Shares load with the stack
         // before removal.
-        var stack = await kec.Stacks
+        var stack = await _db.Stacks
             .Include(s => s.ResultPhotos).ThenInclude(p => p.Metadata)
             .Include(s => s.ResultPhotos).ThenInclude(p => p.Shares)
             .Include(s => s.ProcessedPhotos)
@@ -29,7 +29,7 @@ public partial class StacksController : ControllerBase
             // own.
             foreach (var rel in new[] { pp.FitsPath, pp.FullResPngPath, pp.HdPngPath, pp.ThumbnailPath })
             {
-                var abs = kee.ToAbsolute(rel);
+                var abs = _pathResolver.ToAbsolute(rel);
                 // Paths that do not resolve or files already gone are skipped, so a repeated
                 // delete does not throw on them.
                 if (abs is not null && System.IO.File.Exists(abs))
@@ -39,16 +39,16 @@ public partial class StacksController : ControllerBase
 
         DeleteStackFolder(id);
 
-        kec.Stacks.Remove(stack);
-        await kec.SaveChangesAsync();
+        _db.Stacks.Remove(stack);
+        await _db.SaveChangesAsync();
         return NoContent();
     }
 
     private void DeleteStackFolder(Guid stackId)
     {
         // The folder itself is kept (keepResults: true); only its work contents are cleaned up.
-        SirilProcessingService.CleanUpStackWorkDir(kee.BasePath, stackId,
-            keg, keepResults: true);
+        SirilProcessingService.CleanUpStackWorkDir(_pathResolver.BasePath, stackId,
+            _logger, keepResults: true);
     }
 
     private static StackListItem MapListItem(Stack s) => new(
@@ -69,7 +69,7 @@ public partial class StacksController : ControllerBase
         List<StackContributorDto>? contributors = null)
     {
         // An empty or unresolved result path reports the result file as absent.
-        var resultAbs = kee.ToAbsolute(s.ResultPath);
+        var resultAbs = _pathResolver.ToAbsolute(s.ResultPath);
         return new StackDetail(
         s.Id,
         s.Name,
@@ -102,7 +102,7 @@ public partial class StacksController : ControllerBase
         // Per-filter stats are only computed once the stack has completed.
         s.ProcessingStatus == "Completed"
             ? SirilProcessingService.ComputeFilterStats(
-                SirilProcessingService.LoadProcessingLog(s.Id, s.ProcessingLog, kee.BasePath),
+                SirilProcessingService.LoadProcessingLog(s.Id, s.ProcessingLog, _pathResolver.BasePath),
                 s.LightEntries)
             : null,
         s.EdgeCropping,
@@ -139,7 +139,7 @@ public partial class StacksController : ControllerBase
             b.StartedAt,
             b.EndedAt,
             stat?.FirstPhotoId,
-            IxvoRia.Api.Services.MasterInfoMapper.Map(b, downloaded, kee),
+            IxvoRia.Api.Services.MasterInfoMapper.Map(b, downloaded, _pathResolver),
             b.Session.TelescopeId,
             b.ChannelId,
             info);

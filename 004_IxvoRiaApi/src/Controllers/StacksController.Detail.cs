@@ -12,7 +12,7 @@ public partial class StacksController : ControllerBase
     public async Task<IActionResult> GetById(Guid id)
     {
         // Split query keeps the many nested includes from multiplying rows in one joined result.
-        var stack = await kec.Stacks
+        var stack = await _db.Stacks
             .AsSplitQuery()
             .Include(s => s.LightEntries).ThenInclude(e => e.LightBucket).ThenInclude(b => b.Session).ThenInclude(s => s.SpaceObject)
             .Include(s => s.LightEntries).ThenInclude(e => e.FlatBucket).ThenInclude(f => f.Session).ThenInclude(s => s.SpaceObject)
@@ -47,7 +47,7 @@ public partial class StacksController : ControllerBase
 
         // Per-bucket stats in one grouped query; buckets with no photos get no dictionary entry,
         // so lookups downstream must allow a missing key.
-        var photoStats = await kec.Photos
+        var photoStats = await _db.Photos
             .Where(p => p.PhotoBucketId.HasValue && allBucketIds.Contains(p.PhotoBucketId.Value))
             .GroupBy(p => p.PhotoBucketId!.Value)
             .Select(g => new BucketPhotoStats(
@@ -72,13 +72,13 @@ public partial class StacksController : ControllerBase
         var allBuckets = stack.LightEntries.SelectMany(e => new PhotoBucket?[] { e.LightBucket, e.FlatBucket, e.DarkBucket })
             .Concat(stack.BiasAssignments.Select(a => (PhotoBucket?)a.BiasBucket))
             .Where(b => b is not null).Cast<PhotoBucket>().ToList();
-        var channelMap = await Api.Services.ChannelLookupExtensions.LoadChannelInfoMapAsync(kec);
+        var channelMap = await Api.Services.ChannelLookupExtensions.LoadChannelInfoMapAsync(_db);
 
         List<StackContributorDto>? contributors = null;
         // Contributors stay null, not empty, when the stack belongs to no collaboration project.
         if (stack.CollaborationProjectId is { } pid)
         {
-            contributors = await kec.Collaborators
+            contributors = await _db.Collaborators
                 .Where(c => c.CollaborationProjectId == pid && c.ContributorTelescopeId != null)
                 .Select(c => new StackContributorDto(c.Id, c.DisplayName, c.ContributorTelescopeId!.Value, c.Kind == CollaboratorKind.Host))
                 .ToListAsync();

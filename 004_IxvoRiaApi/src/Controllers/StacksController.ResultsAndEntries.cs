@@ -14,10 +14,10 @@ public partial class StacksController : ControllerBase
     [HttpGet("{id:guid}/download-result")]
     public async Task<IActionResult> DownloadResult(Guid id)
     {
-        var stack = await kec.Stacks.FindAsync(id);
+        var stack = await _db.Stacks.FindAsync(id);
         if (stack == null) return NotFound();
 
-        var fullPath = kee.ToAbsolute(stack.ResultPath);
+        var fullPath = _pathResolver.ToAbsolute(stack.ResultPath);
         if (string.IsNullOrEmpty(fullPath) || !System.IO.File.Exists(fullPath))
             return NotFound(new { message = "Result file not found." });
 
@@ -31,12 +31,12 @@ public partial class StacksController : ControllerBase
     [HttpGet("{id:guid}/download-script")]
     public async Task<IActionResult> DownloadScript(Guid id)
     {
-        var stack = await kec.Stacks.FindAsync(id);
+        var stack = await _db.Stacks.FindAsync(id);
         if (stack == null) return NotFound();
 
         // The script path depends only on the stack id, so the file exists only after a stack run
         // has written it.
-        var scriptPath = Path.Combine(kee.BasePath, "stacks", id.ToString(), "stack.ssf");
+        var scriptPath = Path.Combine(_pathResolver.BasePath, "stacks", id.ToString(), "stack.ssf");
         if (!System.IO.File.Exists(scriptPath))
             return NotFound(new { message = "Script not found. Run the stack first to generate the Siril script." });
 
@@ -48,10 +48,10 @@ public partial class StacksController : ControllerBase
     [HttpGet("{id:guid}/result-photos")]
     public async Task<IActionResult> GetResultPhotos(Guid id)
     {
-        var stack = await kec.Stacks.FindAsync(id);
+        var stack = await _db.Stacks.FindAsync(id);
         if (stack == null) return NotFound();
 
-        var photos = await kec.Photos
+        var photos = await _db.Photos
             .Include(p => p.Metadata)
             .Where(p => p.StackId == id)
             .OrderBy(p => p.Filter)
@@ -64,10 +64,10 @@ public partial class StacksController : ControllerBase
     [HttpGet("{id:guid}/result-files")]
     public async Task<IActionResult> ListResultFiles(Guid id)
     {
-        var stack = await kec.Stacks.FindAsync(id);
+        var stack = await _db.Stacks.FindAsync(id);
         if (stack == null) return NotFound();
 
-        var fullPath = kee.ToAbsolute(stack.ResultPath);
+        var fullPath = _pathResolver.ToAbsolute(stack.ResultPath);
         // A missing result is not an error here; the list is simply empty.
         if (string.IsNullOrEmpty(fullPath) || !System.IO.File.Exists(fullPath))
             return Ok(Array.Empty<object>());
@@ -99,10 +99,10 @@ public partial class StacksController : ControllerBase
     [HttpGet("{id:guid}/result-fits/{fileName}")]
     public async Task<IActionResult> GetResultFits(Guid id, string fileName)
     {
-        var stack = await kec.Stacks.FindAsync(id);
+        var stack = await _db.Stacks.FindAsync(id);
         if (stack == null) return NotFound();
 
-        var fullPath = kee.ToAbsolute(stack.ResultPath);
+        var fullPath = _pathResolver.ToAbsolute(stack.ResultPath);
         if (string.IsNullOrEmpty(fullPath) || !System.IO.File.Exists(fullPath))
             return NotFound();
 
@@ -140,15 +140,15 @@ public partial class StacksController : ControllerBase
     [HttpGet("{id:guid}/result-thumbnail/{fileName}")]
     public async Task<IActionResult> GetResultThumbnail(Guid id, string fileName)
     {
-        var stack = await kec.Stacks.FindAsync(id);
+        var stack = await _db.Stacks.FindAsync(id);
         if (stack == null) return NotFound();
 
-        var fullPath = kee.ToAbsolute(stack.ResultPath);
+        var fullPath = _pathResolver.ToAbsolute(stack.ResultPath);
         if (string.IsNullOrEmpty(fullPath) || !System.IO.File.Exists(fullPath))
             return NotFound();
 
         fileName = Path.GetFileName(fileName);
-        var thumbnailDir = Path.Combine(kee.BasePath, "stacks", id.ToString(), ".thumbnails");
+        var thumbnailDir = Path.Combine(_pathResolver.BasePath, "stacks", id.ToString(), ".thumbnails");
         // The cached thumbnail name is derived from the entry name without its extension, e.g.
         // "M31_stacked.fit" becomes "M31_stacked_v7.jpg" in the stack's .thumbnails folder; names
         // that differ only by extension share one cached thumbnail.
@@ -192,7 +192,7 @@ public partial class StacksController : ControllerBase
     {
         // A session belongs to the stack only if it has a bias assignment row, so a missing row is
         // reported as the session not being part of the stack.
-        var assignment = await kec.StackBiasAssignments
+        var assignment = await _db.StackBiasAssignments
             .FirstOrDefaultAsync(a => a.StackId == id && a.SessionId == sessionId);
 
         if (assignment == null)
@@ -202,7 +202,7 @@ public partial class StacksController : ControllerBase
         // otherwise nothing is changed and 400 is returned.
         if (request.BiasBucketId.HasValue)
         {
-            var bucket = await kec.PhotoBuckets.FindAsync(request.BiasBucketId.Value);
+            var bucket = await _db.PhotoBuckets.FindAsync(request.BiasBucketId.Value);
             if (bucket == null) return BadRequest(new { message = "Bias bucket not found" });
             if (bucket.PhotoType != PhotoType.Bias)
                 return BadRequest(new { message = "Specified bucket is not of type Bias" });
@@ -214,7 +214,7 @@ public partial class StacksController : ControllerBase
             assignment.BiasBucketId = null;
         }
 
-        await kec.SaveChangesAsync();
+        await _db.SaveChangesAsync();
         return NoContent();
     }
 
@@ -222,17 +222,17 @@ public partial class StacksController : ControllerBase
     [HttpDelete("{id:guid}/light-entries/{entryId:guid}")]
     public async Task<IActionResult> RemoveLightEntry(Guid id, Guid entryId)
     {
-        var entry = await kec.StackLightEntries
+        var entry = await _db.StackLightEntries
             .Include(e => e.LightBucket)
             .FirstOrDefaultAsync(e => e.Id == entryId && e.StackId == id);
         if (entry == null) return NotFound();
 
         var removedSessionId = entry.LightBucket.SessionId;
-        kec.StackLightEntries.Remove(entry);
-        await kec.SaveChangesAsync();
+        _db.StackLightEntries.Remove(entry);
+        await _db.SaveChangesAsync();
 
         // If no other entries reference this session, clean up its bias assignment
-        var remainingForSession = await kec.StackLightEntries
+        var remainingForSession = await _db.StackLightEntries
             .Include(e => e.LightBucket)
             .AnyAsync(e => e.StackId == id && e.LightBucket.SessionId == removedSessionId);
 
@@ -240,12 +240,12 @@ public partial class StacksController : ControllerBase
         // this stack still uses a bucket from that session.
         if (!remainingForSession)
         {
-            var biasAssignment = await kec.StackBiasAssignments
+            var biasAssignment = await _db.StackBiasAssignments
                 .FirstOrDefaultAsync(a => a.StackId == id && a.SessionId == removedSessionId);
             if (biasAssignment != null)
             {
-                kec.StackBiasAssignments.Remove(biasAssignment);
-                await kec.SaveChangesAsync();
+                _db.StackBiasAssignments.Remove(biasAssignment);
+                await _db.SaveChangesAsync();
             }
         }
 
@@ -256,14 +256,14 @@ public partial class StacksController : ControllerBase
     [HttpPut("{id:guid}/light-entries/{entryId:guid}")]
     public async Task<IActionResult> SetFlat(Guid id, Guid entryId, [FromBody] SetFlatRequest request)
     {
-        var entry = await kec.StackLightEntries
+        var entry = await _db.StackLightEntries
             .FirstOrDefaultAsync(e => e.Id == entryId && e.StackId == id);
         if (entry == null) return NotFound();
 
         // A null bucket id clears the flat; a given id must name an existing bucket of type Flat.
         if (request.FlatBucketId.HasValue)
         {
-            var bucket = await kec.PhotoBuckets.FindAsync(request.FlatBucketId.Value);
+            var bucket = await _db.PhotoBuckets.FindAsync(request.FlatBucketId.Value);
             if (bucket == null) return BadRequest(new { message = "Flat bucket not found" });
             if (bucket.PhotoType != PhotoType.Flat)
                 return BadRequest(new { message = "Specified bucket is not of type Flat" });
@@ -275,7 +275,7 @@ public partial class StacksController : ControllerBase
             entry.FlatBucketId = null;
         }
 
-        await kec.SaveChangesAsync();
+        await _db.SaveChangesAsync();
         return NoContent();
     }
 
@@ -283,14 +283,14 @@ public partial class StacksController : ControllerBase
     [HttpPut("{id:guid}/light-entries/{entryId:guid}/dark")]
     public async Task<IActionResult> SetDark(Guid id, Guid entryId, [FromBody] SetDarkRequest request)
     {
-        var entry = await kec.StackLightEntries
+        var entry = await _db.StackLightEntries
             .FirstOrDefaultAsync(e => e.Id == entryId && e.StackId == id);
         if (entry == null) return NotFound();
 
         // A null bucket id clears the dark; a given id must name an existing bucket of type Dark.
         if (request.DarkBucketId.HasValue)
         {
-            var bucket = await kec.PhotoBuckets.FindAsync(request.DarkBucketId.Value);
+            var bucket = await _db.PhotoBuckets.FindAsync(request.DarkBucketId.Value);
             if (bucket == null) return BadRequest(new { message = "Dark bucket not found" });
             if (bucket.PhotoType != PhotoType.Dark)
                 return BadRequest(new { message = "Specified bucket is not of type Dark" });
@@ -302,7 +302,7 @@ public partial class StacksController : ControllerBase
             entry.DarkBucketId = null;
         }
 
-        await kec.SaveChangesAsync();
+        await _db.SaveChangesAsync();
         return NoContent();
     }
 
@@ -310,22 +310,22 @@ public partial class StacksController : ControllerBase
     [HttpPatch("{id:guid}/light-entries/{entryId:guid}/photos/{photoId:guid}/approval")]
     public async Task<IActionResult> SetEntryPhotoApproval(Guid id, Guid entryId, Guid photoId, [FromBody] SetStackPhotoApprovalRequest request)
     {
-        var entry = await kec.StackLightEntries
+        var entry = await _db.StackLightEntries
             .FirstOrDefaultAsync(e => e.Id == entryId && e.StackId == id);
         if (entry == null) return NotFound();
 
         // The photo is matched by entry id as well as photo id, so a photo that is in the stack
         // under another entry is not found here.
-        var stackPhoto = await kec.StackLightEntryPhotos
+        var stackPhoto = await _db.StackLightEntryPhotos
             .FirstOrDefaultAsync(p => p.StackLightEntryId == entryId && p.PhotoId == photoId);
         if (stackPhoto == null) return NotFound(new { message = "Photo is not part of this stack entry" });
 
         stackPhoto.IsApproved = request.IsApproved;
-        await kec.SaveChangesAsync();
+        await _db.SaveChangesAsync();
 
         // Clients are notified only after the change is saved, so listeners that reload will see
         // the new approval state.
-        await kef.Clients.Group("all").SendAsync(
+        await _hubContext.Clients.Group("all").SendAsync(
             "StackPhotoApprovalChanged",
             new StackPhotoApprovalChangedEvent(id, entryId, photoId, request.IsApproved));
 
@@ -336,16 +336,16 @@ public partial class StacksController : ControllerBase
     [HttpPatch("{id:guid}/light-entries/{entryId:guid}/auto-accept")]
     public async Task<IActionResult> SetEntryAutoAccept(Guid id, Guid entryId, [FromBody] SetAutoAcceptRequest request)
     {
-        var entry = await kec.StackLightEntries
+        var entry = await _db.StackLightEntries
             .FirstOrDefaultAsync(e => e.Id == entryId && e.StackId == id);
         if (entry == null) return NotFound();
 
         entry.AutoAcceptNewPhotos = request.AutoAcceptNewPhotos;
-        await kec.SaveChangesAsync();
+        await _db.SaveChangesAsync();
 
         // Clients are notified only after the change is saved, so listeners that reload will see
         // the new auto-accept value.
-        await kef.Clients.Group("all").SendAsync(
+        await _hubContext.Clients.Group("all").SendAsync(
             "StackEntryAutoAcceptChanged",
             new StackEntryAutoAcceptChangedEvent(id, entryId, request.AutoAcceptNewPhotos));
 
@@ -358,7 +358,7 @@ public partial class StacksController : ControllerBase
     {
         // The light entries are loaded with the stack so that every one of them is tracked and
         // updated in a single save.
-        var stack = await kec.Stacks
+        var stack = await _db.Stacks
             .Include(s => s.LightEntries)
             .FirstOrDefaultAsync(s => s.Id == id);
         if (stack == null) return NotFound();
@@ -367,9 +367,9 @@ public partial class StacksController : ControllerBase
         foreach (var entry in stack.LightEntries)
             entry.AutoAcceptNewPhotos = request.AutoAcceptNewPhotos;
 
-        await kec.SaveChangesAsync();
+        await _db.SaveChangesAsync();
 
-        await kef.Clients.Group("all").SendAsync(
+        await _hubContext.Clients.Group("all").SendAsync(
             "StackAutoAcceptChanged",
             new StackAutoAcceptChangedEvent(id, request.AutoAcceptNewPhotos));
 

@@ -31,12 +31,6 @@ public partial class StacksController : ControllerBase
         _graxpert = graxpert;
     }
 
-    // The other pieces of this class name the same fields kec, kee, kef and keg.
-    private IxvoRiaDbContext kec => _db;
-    private IStoragePathResolver kee => _pathResolver;
-    private IHubContext<IxvoRiaHub> kef => _hubContext;
-    private ILogger<StacksController> keg => _logger;
-
     [HttpGet]
     public async Task<IActionResult> GetAll()
     {

@@ -167,13 +167,13 @@ public class DiscoveryProxyService : BackgroundService
             StringComparison.OrdinalIgnoreCase);
         // The lowest Id wins when several controllers qualify, so the target stays the same from
         // one sweep to the next.
-        var sd = await db.TelescopeControllers
+        var targetController = await db.TelescopeControllers
             .Where(c => c.IpAddress != null && c.RemoteAccessEnabled)
             .OrderBy(c => c.Id)
             .FirstOrDefaultAsync(ct);
         // Leaving Deep mode gives a null target, so every chain is removed below while the
         // controller row stays untouched.
-        var target = deepMode ? sd?.IpAddress : null;
+        var target = deepMode ? targetController?.IpAddress : null;
 
         // Called on every sweep, so the host routing follows the mode even when no VPN interface
         // is present.

@@ -16,14 +16,14 @@ public partial class SirilProcessingService
     {
         public bool IsOsc
         {
-            get => ogu;
-            init => ogu = value;
+            get => _isOsc;
+            init => _isOsc = value;
         }
 
         public Data.SeededChannels.OscExtractionPlan Extraction
         {
-            get => ogv;
-            init => ogv = value;
+            get => _extraction;
+            init => _extraction = value;
         }
     }
 

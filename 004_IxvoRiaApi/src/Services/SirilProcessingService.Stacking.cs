@@ -21,8 +21,8 @@ public partial class SirilProcessingService
 {
     internal partial record EntryScriptInfo
     {
-        private bool ogu;
-        private SeededChannels.OscExtractionPlan ogv = null!;
+        private bool _isOsc;
+        private SeededChannels.OscExtractionPlan _extraction = null!;
     }
 
     private static readonly TimeSpan CalibrationDownloadTimeout = TimeSpan.FromMinutes(30);
