@@ -1,8 +1,6 @@
 using IxvoRia.Api.Drivers.Sequencing;
 using IxvoRia.Api.Drivers.Workshop;
 using Microsoft.Extensions.Logging;
-using HttpHttpClient = System.Net.Http.HttpClient;
-using HttpHttpRequestException = System.Net.Http.HttpRequestException;
 
 namespace IxvoRia.Api.Drivers.Nina.Sequencing;
 
@@ -49,7 +47,7 @@ public sealed class NinaMountOpsProvider(
 
         // A fresh client per probe, disposed when the probe returns, with its time limit set by
         // the deadline below.
-        using var http = new HttpHttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        using var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(ProbeTimeout);
         var api = new NinaApiClient(http, rig.Host, rig.ApiPort, loggers.CreateLogger<NinaMountOpsProvider>(), "v2");
@@ -69,7 +67,7 @@ public sealed class NinaMountOpsProvider(
                 $"error ({ex.Message}), so whether {NinaPolarAlignmentRefusal.PluginName} is " +
                 "installed there is unknown. The step finds out when it runs, and stops with the reason if it cannot.");
         }
-        catch (Exception ex) when (ex is HttpHttpRequestException or OperationCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
             // The probe deadline or an unreachable host: we never heard an answer.
             return RigOperationVerdict.Undecided(
