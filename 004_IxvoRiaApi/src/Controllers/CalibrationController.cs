@@ -108,7 +108,7 @@ public class CalibrationController(
         // bucket's own value, and an empty bucket also falls back.
         int? computedTemp = b.Photos.Count > 0 && b.Photos.All(p => p.Temperature.HasValue && !p.IsTemperatureManual)
             ? (int)Math.Round(b.Photos.Average(p => (double)p.Temperature!.Value))
-            : (int?)b.Temperature;
+            : b.Temperature;
 
         // Same test as the average above, so IsTemperatureLocked is true exactly when the
         // temperature was computed from photos.

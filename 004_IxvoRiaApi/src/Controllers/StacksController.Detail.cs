@@ -70,7 +70,7 @@ public partial class StacksController : ControllerBase
         // Flattens every non-null bucket for mapping; the same bucket can appear more than once
         // here.
         var allBuckets = stack.LightEntries.SelectMany(e => new PhotoBucket?[] { e.LightBucket, e.FlatBucket, e.DarkBucket })
-            .Concat(stack.BiasAssignments.Select(a => (PhotoBucket?)a.BiasBucket))
+            .Concat(stack.BiasAssignments.Select(a => a.BiasBucket))
             .Where(b => b is not null).Cast<PhotoBucket>().ToList();
         var channelMap = await Api.Services.ChannelLookupExtensions.LoadChannelInfoMapAsync(_db);
 

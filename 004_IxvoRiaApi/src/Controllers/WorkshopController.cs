@@ -91,11 +91,11 @@ public class WorkshopController : ControllerBase
                 && p.PhotoBucket.Session.SpaceObjectId == objectId
                 && p.PhotoBucket.PhotoType == PhotoType.Light)
             .GroupBy(p => p.PhotoBucket.SessionId)
-            .OrderByDescending(g => g.Max(p => (DateTimeOffset?)p.CapturedAt))
+            .OrderByDescending(g => g.Max(p => p.CapturedAt))
             .Select(g => new WorkshopSessionDto(
                 g.Key,
-                g.Min(p => (DateTimeOffset?)p.CapturedAt),
-                g.Max(p => (DateTimeOffset?)p.CapturedAt),
+                g.Min(p => p.CapturedAt),
+                g.Max(p => p.CapturedAt),
                 g.Count()))
             .ToListAsync();
 

@@ -138,7 +138,7 @@ internal static class BlackPoint
         var planeBytes = planeSamples * bytesPerSample;
         // Checked before any reads, so the per-sample ReadExactly calls cannot run past the end of
         // the file.
-        if (file.Length < dataStart + (long)planes * planeBytes)
+        if (file.Length < dataStart + planes * planeBytes)
             throw new InvalidOperationException($"'{Path.GetFileName(path)}' ends before its image data does.");
 
         // 16-bit data is brought to the 0..1 scale of float data. With BZERO 32768 and BSCALE 1, a

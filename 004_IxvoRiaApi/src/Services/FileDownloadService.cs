@@ -524,7 +524,7 @@ public class FileDownloadService : BackgroundService, IFileDownloadService
             : new[] { "_unknown", SanitizePath(session.TelescopeController?.Alias ?? session.TelescopeControllerId?.ToString() ?? "controller") };
 
         // If the file name is rooted, Path.Combine drops every segment before it.
-        var path = Path.Combine(
+        return Path.Combine(
         [
             "telescopes", .. telescopeDirs,
             SanitizePath(objectName),
@@ -533,8 +533,6 @@ public class FileDownloadService : BackgroundService, IFileDownloadService
             BuildBucketFolderName(bucket, _channelCatalog.GetChannel(bucket.ChannelId)),
             photo.FileName
         ]);
-
-        return path;
     }
 
     /// <summary>

@@ -108,7 +108,7 @@ public partial class SirilProcessingService
     private async Task<bool> EnsureCalibrationDownloadedAsync(IxvoRiaDbContext db, Stack stack, Guid stackId, StackLogWriter logWriter)
     {
         var bucketIds = stack.LightEntries.SelectMany(e => new[] { e.DarkBucketId, e.FlatBucketId })
-            .Concat(stack.BiasAssignments.Select(a => (Guid?)a.BiasBucketId))
+            .Concat(stack.BiasAssignments.Select(a => a.BiasBucketId))
             .Where(id => id is not null).Select(id => id!.Value).Distinct().ToList();
         if (bucketIds.Count == 0) return true;
 

@@ -296,8 +296,7 @@ public class TailscaleClientService : BackgroundService
                     await _api.EnsureTagOwnerAsync(apiToken, tailnet, "tag:ixvoria", ct);
 
                     var description = "IxvoRia " + SanitizeHostname(Environment.MachineName);
-                    var authKey = await _api.CreateAuthKeyAsync(apiToken, tailnet, description, ct);
-                    authKeyForStartup = authKey;
+                    authKeyForStartup = await _api.CreateAuthKeyAsync(apiToken, tailnet, description, ct);
                     _log.LogInformation("Minted Tailscale auth key for fresh daemon registration");
                 }
                 catch (Exception ex)

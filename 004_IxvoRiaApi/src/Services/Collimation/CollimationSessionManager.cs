@@ -164,8 +164,7 @@ public sealed class CollimationSessionManager
 
         // The run gets CancellationToken.None because the request token ends with the HTTP call;
         // the run is stopped only through its own Cts via CancelAsync.
-        var run = Task.Run(() => RunAsync(active), CancellationToken.None);
-        active.RunTask = run;
+        active.RunTask = Task.Run(() => RunAsync(active), CancellationToken.None);
         return new CollimationStartOutcome(CollimationStartStatus.Started, active.LastState!);
     }
 
@@ -379,8 +378,7 @@ public sealed class CollimationSessionManager
         {
             try
             {
-                var m = await a.Session.MeasureAsync(round, p => OnPreview(a, p), ct);
-                return m;
+                return await a.Session.MeasureAsync(round, p => OnPreview(a, p), ct);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)

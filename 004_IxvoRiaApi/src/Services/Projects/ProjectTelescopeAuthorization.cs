@@ -18,13 +18,11 @@ public static class ProjectTelescopeAuthorization
     {
         // Both timestamps must be present; a controller never marked online or a telescope never
         // marked ready is not ready. Equal timestamps count as ready.
-        var isReady = controller != null
+        return controller != null
             && TelescopeOnlineStatus.IsOnline(telescope, controller)
             && controller.OnlineSince is { } onlineSince
             && telescope.ProjectReadyAt is { } readyAt
             && readyAt >= onlineSince;
-
-        return isReady;
     }
 }
 
@@ -64,9 +62,7 @@ public sealed class ProjectTelescopeAuthorizationReader
             .OrderBy(x => x.Name)
             .ToListAsync(ct);
 
-        IReadOnlyList<ProjectTelescopeAuthorizationDto> result = await DescribeAsync(telescopes, ct);
-
-        return result;
+        return await DescribeAsync(telescopes, ct);
     }
 
     // A one-element window of the batch describe below, so single and batch cannot report
@@ -76,9 +72,7 @@ public sealed class ProjectTelescopeAuthorizationReader
         IReadOnlyList<ProjectTelescopeAuthorizationDto> described = await DescribeAsync(new[] { telescope }, ct);
         // The batch returns one entry per input telescope in input order, so index 0 is this
         // telescope.
-        ProjectTelescopeAuthorizationDto result = described[0];
-
-        return result;
+        return described[0];
     }
 
     // The live runs of a batch are read once for all of it rather than once per telescope.
@@ -95,7 +89,7 @@ public sealed class ProjectTelescopeAuthorizationReader
         // a Single() failing the whole page.
         var live = await (
             from run in _db.SequenceInstances
-            where nullableIds.Contains((Guid?)run.TelescopeId)
+            where nullableIds.Contains(run.TelescopeId)
                 && (run.Status == SequenceInstanceStatus.Pending || run.Status == SequenceInstanceStatus.Running)
                 && ProcedureOrigins.Contains(run.Origin)
             select new { run.Id, run.SequenceId, run.TelescopeId, run.Origin, run.CreatedAt, run.StartedAt })

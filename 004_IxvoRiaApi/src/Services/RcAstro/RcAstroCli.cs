@@ -581,12 +581,10 @@ public sealed partial class RcAstroCli(IRcAstroProcess process, IOptions<AppSett
 		var provider = message.Text("name") is { Length: > 0 } name ? name : message.Text("provider");
 		// The provider is appended only when it differs from the device name, so "CUDA (CUDA)" is
 		// never produced.
-		var described = !string.IsNullOrEmpty(provider)
+		return !string.IsNullOrEmpty(provider)
 			&& !string.Equals(provider, accelerator, StringComparison.OrdinalIgnoreCase)
 			? accelerator + " (" + provider + ")"
 			: accelerator;
-
-		return described;
 	}
 
 	/// <summary>Whether an exit status means the process crashed (a signal or a negative status).</summary>

@@ -123,8 +123,7 @@ public sealed class SequenceValueTypeRegistry
     {
         if (SequenceValueTypes.IsPrimitive(typeName))
         {
-            var ok = SequenceValue.TryCreate(typeName, json, this, out _, out error);
-            return ok;
+            return SequenceValue.TryCreate(typeName, json, this, out _, out error);
         }
         if (!_types.TryGetValue(typeName ?? string.Empty, out var entry))
         {

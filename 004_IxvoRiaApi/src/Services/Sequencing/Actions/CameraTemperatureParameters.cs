@@ -38,7 +38,7 @@ public static class CameraTemperatureParameters
 
     public static SequenceParameterDescriptor ToleranceParameter()
         => new(Tolerance, ParameterDirection.In, "Double", false,
-            ((double)DefaultToleranceC).ToString(System.Globalization.CultureInfo.InvariantCulture),
+            DefaultToleranceC.ToString(System.Globalization.CultureInfo.InvariantCulture),
             "How close counts as arrived, in degrees Celsius. Tighter for darks, where the sensor must really be at the temperature the library matches against.");
 
     public static SequenceParameterDescriptor TimeoutParameter()
