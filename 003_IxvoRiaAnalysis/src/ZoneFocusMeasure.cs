@@ -59,12 +59,12 @@ public static class ZoneFocusMeasure
         int zw = (int)(w * 0.2), zh = (int)(h * 0.2);
         var zones = new[] { (0, 0), (w - zw, 0), ((w - zw) / 2, (h - zh) / 2), (0, h - zh), (w - zw, h - zh) };
         var perZone = new List<double>[ZoneCount];
-        for (int z = 0; z < 5; z++) perZone[z] = new List<double>();
+        for (int z = 0; z < ZoneCount; z++) perZone[z] = new List<double>();
 
         for (int i = 0; i < xs.Count; i++)
         {
             int zone = -1;
-            for (int z = 0; z < 5; z++)
+            for (int z = 0; z < ZoneCount; z++)
             {
                 // The zones do not overlap, because each spans 20% of an axis. A star outside all
                 // five is ignored. The break keeps a star counted once.
@@ -82,7 +82,7 @@ public static class ZoneFocusMeasure
         }
 
         var result = new double?[ZoneCount];
-        for (int z = 0; z < 5; z++)
+        for (int z = 0; z < ZoneCount; z++)
         {
             if (perZone[z].Count < MinStarsPerZone)
             {
@@ -123,7 +123,7 @@ public static class ZoneFocusMeasure
         var zones = new[] { (0, 0), (w - zw, 0), ((w - zw) / 2, (h - zh) / 2), (0, h - zh), (w - zw, h - zh) };
         var result = new ZoneDetail[ZoneCount];
 
-        for (int z = 0; z < 5; z++)
+        for (int z = 0; z < ZoneCount; z++)
         {
             var (med, sigma) = ZoneStats(img, w, zones[z].Item1, zones[z].Item2, zw, zh);
             // Connected components: the star blob is one component. Brightest
@@ -664,8 +664,8 @@ public static class ZoneFocusMeasure
         for (long i = 0; i < pixels.Length; i++) imgD[i] = pixels[i];
         int zw = (int)(w * 0.2), zh = (int)(h * 0.2);
         var zones = new[] { (0, 0), (w - zw, 0), ((w - zw) / 2, (h - zh) / 2), (0, h - zh), (w - zw, h - zh) };
-        var outZones = new (string table, List<CompDiag> comps)[5];
-        for (int z = 0; z < 5; z++)
+        var outZones = new (string table, List<CompDiag> comps)[ZoneCount];
+        for (int z = 0; z < ZoneCount; z++)
         {
             var (med, sigma) = ZoneStats(imgD, w, zones[z].Item1, zones[z].Item2, zw, zh);
             var comps = Components(imgD, w, zones[z].Item1, zones[z].Item2, zw, zh, med, sigma);

@@ -348,7 +348,7 @@ public static class HostBootstrap
         builder.Services.AddSingleton<ITelescopeDetector, AsiAirDetector>();
         builder.Services.AddSingleton<ITelescopeDetector, IndigoDetector>();
         builder.Services.AddSingleton<ITelescopeDetector, StellaVitaDetector>();
-        builder.Services.AddSingleton<ITelescopeDetector>(_ => new NinaDetector(null, 1888));
+        builder.Services.AddSingleton<ITelescopeDetector>(_ => new NinaDetector(null, NinaDriver.DefaultApiPort));
 
         builder.Services.AddSingleton<ITelescopeDriverRegistry, TelescopeDriverRegistry>();
 

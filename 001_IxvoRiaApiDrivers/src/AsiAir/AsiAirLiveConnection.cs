@@ -22,7 +22,7 @@ public sealed class AsiAirLiveConnection : ITelescopeLiveConnection, IAsyncDispo
             ?? throw new InvalidOperationException("An AsiAir live connection needs the AsiAir services on the context.");
         // Lease on the shared connection for this controller at port 4400; disposing it releases
         // the lease.
-        _guider = _connections.Acquire(ctx.ControllerId, 4400, ctx.TelescopeId, ctx.TelescopeName, ctx.Host);
+        _guider = _connections.Acquire(ctx.ControllerId, AsiAirPorts.Guider, ctx.TelescopeId, ctx.TelescopeName, ctx.Host);
     }
 
     public Guid TelescopeId { get; }

@@ -53,7 +53,7 @@ public sealed class IndigoDetector : ITelescopeDetector
     public int Priority => 90;
 
     public Task<bool> ProbeAsync(string ipAddress, CancellationToken ct)
-        => ProbeAsync(ipAddress, 7624, ct);
+        => ProbeAsync(ipAddress, IndigoClient.DefaultPort, ct);
 
     public async Task<bool> ProbeAsync(string ipAddress, int port, CancellationToken ct)
     {
@@ -62,7 +62,7 @@ public sealed class IndigoDetector : ITelescopeDetector
         if (!IPAddress.TryParse(ipAddress, out _)) return false;
         // Zero or a negative port falls back to the default rather than failing, so callers may
         // pass 0 to mean "unspecified".
-        if (port <= 0) port = 7624;
+        if (port <= 0) port = IndigoClient.DefaultPort;
 
         // The HTTP banner is tried first because it needs no protocol knowledge. The TCP handshake
         // runs only when the banner is missing or does not match, so a single probe can cost up to

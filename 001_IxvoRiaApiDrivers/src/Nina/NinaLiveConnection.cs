@@ -43,7 +43,7 @@ public sealed class NinaLiveConnection : ITelescopeLiveConnection, IAsyncDisposa
     private readonly AutorunStateStore _autorunStore;
     private readonly INinaImageIngestQueue _ingestQueue;
 
-    public NinaLiveConnection(LiveConnectionContext ctx, int phd2Port = 4400)
+    public NinaLiveConnection(LiveConnectionContext ctx, int phd2Port = Phd2Client.DefaultPort)
     {
         _ctx = ctx;
         _phd2Port = phd2Port;

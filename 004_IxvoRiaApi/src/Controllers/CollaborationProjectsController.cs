@@ -39,10 +39,10 @@ public class CollaborationProjectsController : ControllerBase
     /// <summary>Get the standard radius presets (in degrees).</summary>
     [HttpGet("presets")]
     public IActionResult Presets() => Ok(new RadiusPresetsResponse(
-        Close: 0.5,
-        Medium: 1.5,
-        Far: 3.0,
-        MaxCustom: 30.0));
+        Close: CollaborationRadii.CloseDegrees,
+        Medium: CollaborationRadii.MediumDegrees,
+        Far: CollaborationRadii.FarDegrees,
+        MaxCustom: CollaborationRadii.MaxCustomDegrees));
 
     /// <summary>
     /// Sessions that have a target object - the candidate "targets" a host
@@ -200,7 +200,7 @@ public class CollaborationProjectsController : ControllerBase
         {
             // The pattern rejects null, zero, negatives and anything above 30, so exactly 30 is
             // accepted and the Value read below never sees null.
-            if (req.InterestRadiusDegrees is not > 0 or > 30.0)
+            if (req.InterestRadiusDegrees is not > 0 or > CollaborationRadii.MaxCustomDegrees)
                 return BadRequest(new { error = "Custom radius must be between 0 and 30 degrees." });
             radius = req.InterestRadiusDegrees!.Value;
         }

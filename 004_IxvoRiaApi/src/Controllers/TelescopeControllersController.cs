@@ -1,5 +1,8 @@
 using IxvoRia.Api.Data;
 using IxvoRia.Api.Drivers;
+using IxvoRia.Api.Drivers.AsiAir;
+using IxvoRia.Api.Drivers.Indigo;
+using IxvoRia.Api.Drivers.Nina;
 using IxvoRia.Api.DTOs;
 using IxvoRia.Api.Hubs;
 using IxvoRia.Api.Mapping;
@@ -181,9 +184,9 @@ public class TelescopeControllersController(
     // The conventional default port for each type — used when the operator states a type but no port.
     private static int DefaultPortFor(TelescopeType? type) => type switch
     {
-        TelescopeType.Nina => 1888,
-        TelescopeType.Indigo => 7624,
-        _ => 4400
+        TelescopeType.Nina => NinaDriver.DefaultApiPort,
+        TelescopeType.Indigo => IndigoDriver.DefaultPort,
+        _ => AsiAirPorts.Guider
     };
 
     /// <summary>

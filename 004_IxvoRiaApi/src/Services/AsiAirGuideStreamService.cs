@@ -65,7 +65,7 @@ public sealed class AsiAirGuideStreamService : BackgroundService
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(5);
     private static readonly int[] BackoffSeconds = { 1, 5, 15, 30 };
     private const int HandshakeBytes = 84;
-    private const int GuideStreamPort = 4500;
+    private const int GuideStreamPort = AsiAirPorts.GuideVideo;
     private const int CropSize = 9;
     private const int DisplayScale = 18;
 
@@ -218,7 +218,7 @@ public sealed class AsiAirGuideStreamService : BackgroundService
             var host = !string.IsNullOrWhiteSpace(row.IpAddress) ? row.IpAddress : row.Hostname;
             if (string.IsNullOrEmpty(host)) continue;
             _imagerLeases[row.Id] = _asiAirConnections.Acquire(
-                row.Id, 4700, row.TelescopeId!.Value, row.Name, host);
+                row.Id, AsiAirPorts.Imager, row.TelescopeId!.Value, row.Name, host);
         }
 
         // Start streamers for newly-wanted controllers.
@@ -596,7 +596,7 @@ public sealed class AsiAirGuideStreamService : BackgroundService
         {
             try
             {
-                await using var lease = _connections.Acquire(_controllerId, 4400, _telescopeId, _telescopeName, _host);
+                await using var lease = _connections.Acquire(_controllerId, AsiAirPorts.Guider, _telescopeId, _telescopeName, _host);
                 var conn = lease.Connection;
 
                 try

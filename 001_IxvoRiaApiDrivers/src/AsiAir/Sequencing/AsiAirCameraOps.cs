@@ -36,7 +36,7 @@ public sealed class AsiAirCameraOps : ICameraOps
     /// every later call until disposal.
     /// </summary>
     private AsiAirJsonRpcConnection Imager =>
-        (_lease ??= _connections.Acquire(_ctx.ControllerId, 4700, _ctx.TelescopeId, _ctx.TelescopeName, _ctx.Host)).Connection;
+        (_lease ??= _connections.Acquire(_ctx.ControllerId, AsiAirPorts.Imager, _ctx.TelescopeId, _ctx.TelescopeName, _ctx.Host)).Connection;
 
     public Task CaptureAndSaveAsync(CaptureSpec spec, CancellationToken ct) =>
         throw AsiAirCameraOpsProvider.Refuse("Camera.CaptureAndSave");

@@ -42,7 +42,7 @@ public sealed class AsiAirGuidingOps : IGuidingOps
     /// first use and kept until disposal.
     /// </summary>
     private AsiAirJsonRpcConnection Guider =>
-        (_lease ??= _connections.Acquire(_ctx.ControllerId, 4400,
+        (_lease ??= _connections.Acquire(_ctx.ControllerId, AsiAirPorts.Guider,
             _ctx.TelescopeId, _ctx.TelescopeName, _ctx.Host)).Connection;
 
     /// <summary>

@@ -32,7 +32,7 @@ public sealed class AsiAirMountOps : IMountOps
     /// Same port as guiding (4400), but this instance holds its own lease.
     /// </summary>
     private AsiAirJsonRpcConnection Mount =>
-        (_lease ??= _connections.Acquire(_ctx.ControllerId, 4400,
+        (_lease ??= _connections.Acquire(_ctx.ControllerId, AsiAirPorts.Guider,
             _ctx.TelescopeId, _ctx.TelescopeName, _ctx.Host)).Connection;
 
     public Task SlewAsync(ObjectCoordinates target, CenteringSettings centering, CancellationToken ct) =>

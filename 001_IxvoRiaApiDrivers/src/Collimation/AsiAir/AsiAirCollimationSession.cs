@@ -55,8 +55,8 @@ public sealed class AsiAirCollimationSession : ICollimationSession, IAsyncDispos
         _method = ctx.MeasureMethod == "fieldlines" ? "fieldlines" : null;
     }
 
-    private AsiAirJsonRpcConnection Imager => AcquireShared(ref _imagerLease, 4700);
-    private AsiAirJsonRpcConnection Mount => AcquireShared(ref _mountLease, 4400);
+    private AsiAirJsonRpcConnection Imager => AcquireShared(ref _imagerLease, AsiAirPorts.Imager);
+    private AsiAirJsonRpcConnection Mount => AcquireShared(ref _mountLease, AsiAirPorts.Guider);
 
     /// <summary>
     /// Leases once per port and reuses it; the ref parameter writes the lease back into the field,

@@ -19,7 +19,7 @@ public sealed class AsiAirFocuserOps : IFocuserOps, IAsyncDisposable
         // Leased eagerly in the constructor on the shared 4700 connection; released only by
         // DisposeAsync.
         _lease = connections.Acquire(ctx.ControllerId,
-            4700, ctx.TelescopeId, ctx.TelescopeName, ctx.Host);
+            AsiAirPorts.Imager, ctx.TelescopeId, ctx.TelescopeName, ctx.Host);
         _log = log;
     }
 

@@ -33,7 +33,7 @@ public sealed class AsiAirFrameSnapService : IFrameCaptureService, ITelescopeCap
         // Each snap leases its own connection and preview client; both are released when the
         // method returns.
         await using var lease = _connections.Acquire(controllerId,
-            4700, telescopeId, telescopeName, host);
+            AsiAirPorts.Imager, telescopeId, telescopeName, host);
         var imager = lease.Connection;
 
         await using var preview = new AsiAirPreviewClient(host, _log);

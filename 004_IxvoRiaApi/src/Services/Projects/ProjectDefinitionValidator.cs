@@ -396,11 +396,11 @@ public sealed class ProjectDefinitionValidator(
                           "Choose a supported sky darkness requirement.",
                           $"{path}.darknessRequirement", targetId: targetId);
             // ±720 minutes is ±12 hours either side of sunset. Null skips the check.
-            if (target.SunsetOffsetMinutes is < -720 or > 720)
+            if (target.SunsetOffsetMinutes is < -OffsetObservingWindow.MaximumOffsetMinutes or > OffsetObservingWindow.MaximumOffsetMinutes)
                 structure("ObservingOffsetOutOfRange",
                           "Sunset offset must be between -720 and 720 minutes.",
                           $"{path}.sunsetOffsetMinutes", targetId: targetId);
-            if (target.SunriseOffsetMinutes is < -720 or > 720)
+            if (target.SunriseOffsetMinutes is < -OffsetObservingWindow.MaximumOffsetMinutes or > OffsetObservingWindow.MaximumOffsetMinutes)
                 structure("ObservingOffsetOutOfRange",
                           "Sunrise offset must be between -720 and 720 minutes.",
                           $"{path}.sunriseOffsetMinutes", targetId: targetId);

@@ -21,9 +21,9 @@ public sealed class AltitudeWindowConstraintEvaluator(TimeProvider timeProvider)
                 Description: "Minimum target altitude in degrees; 90 itself is not allowed."),
             new("minimumContinuousMinutes", "Int", true, 0, 720,
                 Description: "How long the capture window must remain available."),
-            new("riseOffsetMinutes", "Int", false, -720, 720,
+            new("riseOffsetMinutes", "Int", false, -OffsetObservingWindow.MaximumOffsetMinutes, OffsetObservingWindow.MaximumOffsetMinutes,
                 Description: "Minutes after the rising altitude crossing to start; negative means before. Default 0."),
-            new("setOffsetMinutes", "Int", false, -720, 720,
+            new("setOffsetMinutes", "Int", false, -OffsetObservingWindow.MaximumOffsetMinutes, OffsetObservingWindow.MaximumOffsetMinutes,
                 Description: "Minutes after the falling altitude crossing to stop; negative means before. Default 0.")
         ]).ToJson());
 

@@ -54,15 +54,15 @@ public sealed class DarknessConstraintEvaluator(TimeProvider timeProvider) : IPr
                 "sunsetOffsetMinutes",
                 "Int",
                 Required: false,
-                Min: -720,
-                Max: 720,
+                Min: -MaximumOffsetMinutes,
+                Max: MaximumOffsetMinutes,
                 Description: "Minutes after sunset to start; negative means before. Default 0."),
             new SequenceFieldSchema(
                 "sunriseOffsetMinutes",
                 "Int",
                 Required: false,
-                Min: -720,
-                Max: 720,
+                Min: -MaximumOffsetMinutes,
+                Max: MaximumOffsetMinutes,
                 Description: "Minutes after sunrise to stop; negative means before. Default 0."),
         ]).ToJson());
 

@@ -745,11 +745,11 @@ public static class ProjectSequenceValueCodecs
             type,
             "enabled", "everyFrames", "pixels", "settlePixels", "settleSeconds", "timeoutSeconds", "raOnly");
         bool enabled = ReadBool(Required(json, "enabled", type), $"{type}.enabled");
-        int everyFrames = OptionalInt(json, "everyFrames", 1, type);
-        double pixels = OptionalDouble(json, "pixels", 3.0, type);
-        double settlePixels = OptionalDouble(json, "settlePixels", 1.5, type);
-        double settleSeconds = OptionalDouble(json, "settleSeconds", 10.0, type);
-        double timeout = OptionalDouble(json, "timeoutSeconds", 60.0, type);
+        int everyFrames = OptionalInt(json, "everyFrames", DitherSettings.DefaultEveryFrames, type);
+        double pixels = OptionalDouble(json, "pixels", DitherSettings.DefaultAmount, type);
+        double settlePixels = OptionalDouble(json, "settlePixels", DitherSettings.DefaultSettlePixels, type);
+        double settleSeconds = OptionalDouble(json, "settleSeconds", DitherSettings.DefaultSettleSeconds, type);
+        double timeout = OptionalDouble(json, "timeoutSeconds", DitherSettings.DefaultSettleTimeoutSeconds, type);
         bool raOnly = OptionalBool(json, "raOnly", false, type);
         if (everyFrames is < 1 or > 1000)
             Fail($"{type}.everyFrames must be between 1 and 1000.");
