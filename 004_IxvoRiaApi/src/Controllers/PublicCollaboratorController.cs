@@ -13,7 +13,7 @@ namespace IxvoRia.Api.Controllers;
 /// <summary>
 /// Collaborator endpoints for the public return link — no session, the
 /// (<c>astroKey</c>, <c>returnToken</c>) pair is the credential. The return
-/// link is the collaborator's own identity (#26): reads, upload init, manifest
+/// link is the collaborator's own identity: reads, upload init, manifest
 /// reconcile and device self-management live here. Every action is keyed by
 /// the URL, and every resource is additionally checked against the owning
 /// collaborator's scope.
@@ -61,7 +61,7 @@ public class PublicCollaboratorController : ControllerBase
         var collab = await LoadAsync(astroKey, returnToken, ct);
         if (collab == null) return Gone();
 
-        // Pending applicants see only the pending notice (#42): sessions (which carry
+        // Pending applicants see only the pending notice: sessions (which carry
         // photo counts) are withheld until approval. `ContributionAllowed` mirrors
         // `LoadScoped`'s gate; an Approved collaborator on a Visible project is fine.
         var contributionAllowed = ContributionAllowed(collab);
@@ -500,7 +500,7 @@ public class PublicCollaboratorController : ControllerBase
     }
 
     /// <summary>
-    /// Collaborator departure (#48): "Leave collaboration" marks the collaborator
+    /// Collaborator departure: "Leave collaboration" marks the collaborator
     /// inactive, after which any further use of the link returns 410. No restore.
     /// Idempotent.
     /// </summary>
@@ -608,7 +608,7 @@ public class PublicCollaboratorController : ControllerBase
         return NoContent();
     }
 
-    /// <summary>Photo removal (#47). Collaborators have no session, so the return link's
+    /// <summary>Photo removal. Collaborators have no session, so the return link's
     /// own scope is the authz: the photo must sit in a session of the collaborator's own
     /// telescope. Same shared deletion pipeline as the host endpoint.</summary>
     [HttpDelete("photos/{photoId:guid}")]
@@ -627,7 +627,7 @@ public class PublicCollaboratorController : ControllerBase
         return NoContent();
     }
 
-    /// <summary>Wipes an own-session bucket (#47 second slice) through the shared deletion
+    /// <summary>Wipes an own-session bucket through the shared deletion
     /// pipeline. A bucket still used by the host's stacks answers 409.</summary>
     [HttpDelete("buckets/{bucketId:guid}")]
     public async Task<IActionResult> DeleteBucket(string astroKey, string returnToken, Guid bucketId, CancellationToken ct)
@@ -755,7 +755,7 @@ public class PublicCollaboratorController : ControllerBase
         if (!Enum.TryParse<PhotoType>(request.PhotoType, out var pt))
             return BadRequest(new { error = "Invalid PhotoType." });
 
-        // Channel code beats the raw filter for referential identity (#252);
+        // Channel code beats the raw filter for referential identity;
         // an unknown code is a client bug.
         Guid? channelId = null;
         if (request.ChannelCode != null)
@@ -879,7 +879,7 @@ public class PublicCollaboratorController : ControllerBase
     }
 
     /// <summary>
-    /// Idempotent manifest reconciliation against the collaborator's own scope (#26):
+    /// Idempotent manifest reconciliation against the collaborator's own scope:
     /// externally managed photos, buckets and sessions whose external ids are no longer
     /// in the manifest are removed. Buckets targeted by a live upload batch are left
     /// alone, buckets still used by the host's stacks stay, and a session is only
@@ -1014,7 +1014,7 @@ public class PublicCollaboratorController : ControllerBase
     /// Builds the full set of sessions the collaborator owns (all sessions under
     /// their own telescope), each with the same shape `GET /api/sessions` uses on
     /// the host side. Excludes Audition sessions — those are sandboxes for an
-    /// in-progress collaboration (#338).
+    /// in-progress collaboration.
     /// </summary>
     private async Task<List<SessionResponse>> BuildSessionsAsync(Collaborator collab, CancellationToken ct)
     {

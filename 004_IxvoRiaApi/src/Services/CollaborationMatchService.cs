@@ -12,7 +12,7 @@ using Microsoft.AspNetCore.SignalR;
 namespace IxvoRia.Api.Services;
 
 /// <summary>
-/// Phase 2: the participant's auto-upload watcher. On a timer, for every active joined project, it
+/// The participant's auto-upload watcher. On a timer, for every active joined project, it
 /// matches the host's circle of interest against local data and uploads matching files to the host.
 /// Upload state is persisted per frame, so progress and failures survive restarts.
 /// </summary>
@@ -140,7 +140,7 @@ public sealed class CollaborationMatchService : BackgroundService
 	}
 
 
-	/// <summary>Phase 3: pull the host's decision for this participant and update the
+	/// <summary>Pull the host's decision for this participant and update the
 	/// local mirror. Skipped once a terminal state was observed.</summary>
 	private async Task SyncApplicationStatusAsync(IxvoRiaDbContext db, CancellationToken ct)
 	{
@@ -210,7 +210,7 @@ public sealed class CollaborationMatchService : BackgroundService
 		}
 	}
 
-	/// <summary>Phase 2 matching: scan local light frames not yet logged for this collaboration,
+	/// <summary>Scan local light frames not yet logged for this collaboration,
 	/// test their pointing against the host circle and the data scope, and record each one as
 	/// queued or skipped.</summary>
 	private async Task MatchLightsAsync(IxvoRiaDbContext db, JoinedCollaboration j, CancellationToken ct)
@@ -287,7 +287,7 @@ public sealed class CollaborationMatchService : BackgroundService
 
 	/// <summary>Does a local record fall within the collaboration's data scope? Data newer
 	/// than the join follows the auto-upload setting; older data follows the per-project
-	/// scope (Phase 6): All = everything, Manual = explicitly selected sessions and buckets,
+	/// scope: All = everything, Manual = explicitly selected sessions and buckets,
 	/// None = nothing.</summary>
 	internal static bool IsInDataScope(
 		JoinedCollaboration j,
@@ -312,7 +312,7 @@ public sealed class CollaborationMatchService : BackgroundService
 		};
 	}
 
-	/// <summary>Phase 7: queue the calibration frames linked to the sessions that already
+	/// <summary>Queue the calibration frames linked to the sessions that already
 	/// contribute in-scope light frames (the light buckets' default dark/flat, the session
 	/// default bias and the bias assignments).</summary>
 	private async Task EnqueueAssignedCalibrationAsync(IxvoRiaDbContext db, JoinedCollaboration j, CancellationToken ct)

@@ -16,7 +16,7 @@ namespace IxvoRia.Api.Services;
 public partial class MetadataIndexingService : BackgroundService
 {
     /// <summary>
-    /// Phase 5 of the pattern-split pass: when no photo and no assignment/default reference
+    /// Last step of the pattern-split pass: when no photo and no assignment/default reference
     /// points at this bucket any more, remove it rather than leave an empty source bucket behind.
     /// </summary>
     private async Task DeleteBucketIfEmptyAndUnreferencedAsync(

@@ -7,7 +7,7 @@ namespace IxvoRia.Api.Services;
 /// endpoint(s) — in practice a <c>/camera.png</c> / <c>/camera.jpg</c> long-poller.
 /// Each consumer registers a stable per-"intent" id via Subscribe and Pings it
 /// on every request, so two independent in-page readers (e.g. <c>view.html</c>
-/// and <c>guidestarchart.html</c>, which own distinct UUIDs — see #15 Wave 4)
+/// and <c>guidestarchart.html</c>, which own distinct UUIDs)
 /// coexist as two subscribers for one telescope. The 1 Hz diagnostic HFD
 /// polling gates on whether ANY subscriber is active for that telescope — when
 /// none is, the diagnostic HFD service stops pushing snapshots and calling

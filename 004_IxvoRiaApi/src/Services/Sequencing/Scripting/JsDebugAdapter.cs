@@ -9,7 +9,7 @@ using Jint.Runtime.Debugger;
 namespace IxvoRia.Api.Services.Sequencing.Scripting;
 
 /// <summary>
-/// Wires a Jint runtime to the sequencing debugger (Phase 18): statement breakpoints, stepping,
+/// Wires a Jint runtime to the sequencing debugger: statement breakpoints, stepping,
 /// and a serialized view of the pause. One per script execution, created on the debug path only.
 /// </summary>
 /// <remarks>

@@ -2,7 +2,7 @@ namespace IxvoRia.Api.Services.Sequencing.Scripting;
 
 /// <summary>
 /// The ceilings a sequence script is allowed to consume, so a script that loops forever does one
-/// item's worth of work and nothing more. (Phase 15.)
+/// item's worth of work and nothing more.
 /// </summary>
 /// <param name="Timeout">How long the script may run before it is cancelled.</param>
 /// <param name="MaxStatements">Max statements Jint may execute before giving a script-catchable error.</param>
