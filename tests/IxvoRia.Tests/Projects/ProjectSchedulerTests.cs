@@ -130,6 +130,33 @@ public sealed class ProjectSchedulerTests
         Assert.Equal("RigBusy", (await host.InScopeAsync(sp => sp.GetRequiredService<ProjectAllocationService>().ReserveNextAsync(telescopeId, Now))).RejectionCode);
     }
 
+    [Fact]
+    public async Task AcceptedFramesUseUpTheGoalBudgetAndRejectedOnesDoNot()
+    {
+        var (host, _, low, _) = await SeedAsync(lowIsRunning: true);
+        using var __ = host;
+        var target = low.Targets.Single();
+        var goal = target.Goals.Single();
+        var executionId = await host.InScopeAsync(sp => sp.GetRequiredService<IxvoRiaDbContext>().ProjectExecutions.Select(x => x.Id).SingleAsync());
+        var executions = new ProjectPlanExecutionCoordinator(host.Services.GetRequiredService<IServiceScopeFactory>(), TimeProvider.System);
+        Task AddFramesAsync(ProjectEffectiveDecision decision, int count) => host.SeedAsync(db =>
+        {
+            for (var i = 0; i < count; i++)
+            {
+                var intent = new ProjectCaptureIntent { ExecutionId = executionId, TargetId = target.Id, GoalId = goal.Id, ChannelId = goal.ChannelId, ExposureSeconds = 300, TargetName = "M 42", State = ProjectCaptureIntentState.Matched };
+                db.ProjectCaptureIntents.Add(intent);
+                db.ProjectFrameAssessments.Add(new ProjectFrameAssessment { ProjectId = low.Id, TargetId = target.Id, ExecutionId = executionId, GoalId = goal.Id, CaptureIntentId = intent.Id, PhotoId = Guid.NewGuid(), EffectiveDecision = decision });
+            }
+        });
+
+        // Of the goal's 20 frames, 19 are accepted; a rejected one is retaken, so one frame is left.
+        await AddFramesAsync(ProjectEffectiveDecision.Accepted, 19);
+        await AddFramesAsync(ProjectEffectiveDecision.Rejected, 1);
+        Assert.Equal(1, (await executions.SnapshotAsync(executionId)).RemainingGoalBudgets![goal.Id]);
+        await AddFramesAsync(ProjectEffectiveDecision.Accepted, 1);
+        Assert.Equal(0, (await executions.SnapshotAsync(executionId)).RemainingGoalBudgets![goal.Id]);
+    }
+
     /// <summary>A rig on which every requested goal is feasible and no constraint applies.</summary>
     private sealed class ReadyRig(IxvoRiaDbContext db) : IProjectAssignmentReadinessService
     {

@@ -99,6 +99,22 @@ public class CoreChannelResolutionTests
             [(telescope.Id, "H"), (telescope.Id, "Lum"), (telescope.Id, "")]));
         Assert.Equal("Ha", Assert.Single(resolved).Value.Code);
     }
+
+    [Fact]
+    public async Task Channel_less_light_buckets_of_different_filters_are_not_merged()
+    {
+        await using var host = new CoreTestHost();
+        var session = new Session { Telescope = new Telescope { Name = "Scope", Alias = "scope" }, SpaceObject = new SpaceObject { Name = "M31" } };
+        await host.WithDbAsync(async db =>
+        {
+            foreach (var filter in new[] { "Ha", "OIII" })
+                db.PhotoBuckets.Add(new PhotoBucket { Session = session, PhotoType = PhotoType.Light, Filter = filter, ExposureSeconds = 300 });
+            return await db.SaveChangesAsync();
+        });
+
+        Assert.False(await host.WithDbAsync(db => BucketDeduplicator.DedupAsync(db, session.Id)));
+        Assert.Equal(2, await host.WithDbAsync(db => db.PhotoBuckets.CountAsync(b => b.SessionId == session.Id)));
+    }
 }
 
 /// <summary>TaskRunnerService: lanes run independently, a row's lane wins over its handler's, and recovery after a restart.</summary>
