@@ -710,7 +710,8 @@ public sealed class CollaborationMatchService : BackgroundService
 	private async Task ProcessUploadsAsync(IxvoRiaDbContext db, CancellationToken ct)
 	{
 		// Oldest rows first, at most 25 per tick. Rows at the attempt limit are left out even when
-		// they are still Detected.
+		// they are still Detected. Rows of inactive joins, and integrated rows whose host bucket
+		// has not been mirrored yet, keep their status and are reconsidered on later ticks.
 		List<CollaborationAutoUploadLog> queue = await db.CollaborationAutoUploadLogs
 			.Where(l => l.Status == AutoUploadStatus.Detected && l.Attempts < MaxAttempts
 				&& l.JoinedCollaboration.IsActive
@@ -725,16 +726,6 @@ public sealed class CollaborationMatchService : BackgroundService
 			if (ct.IsCancellationRequested)
 			{
 				break;
-			}
-			// Rows of inactive joins keep their status and are reconsidered on later ticks.
-			if (!log.JoinedCollaboration.IsActive)
-			{
-				continue;
-			}
-			// Integrated uploads wait until the frame's host bucket has been mirrored.
-			if (log.JoinedCollaboration.Mode == ContributionMode.Integrated && log.HostBucketId == null)
-			{
-				continue;
 			}
 			Photo? photo = await db.Photos.FindAsync(new object[] { log.PhotoId }, ct);
 			// Local frame no longer available (moved/removed before the upload ran)? Stop retrying.
