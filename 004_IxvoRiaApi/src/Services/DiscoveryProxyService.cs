@@ -269,30 +269,36 @@ public class DiscoveryProxyService : BackgroundService
         // Creating the chain fails once it exists, so the error is ignored; the flush after it
         // then clears any old rules.
         await RunAsync("iptables", ["-t", "nat", "-N", chain], ignoreErrors: true, ct: ct);
-        if (!await RunAsync("iptables", ["-t", "nat", "-F", chain], ignoreErrors: false, ct: ct))
-            throw new InvalidOperationException($"Could not flush {chain}");
+        await IptablesOrThrowAsync(["-t", "nat", "-F", chain], $"Could not flush {chain}", ct);
 
         foreach (var (proto, port) in Ports)
         {
-            if (!await RunAsync("iptables", ["-t", "nat", "-A", chain,
+            await IptablesOrThrowAsync(["-t", "nat", "-A", chain,
                 "-i", iface, "-p", proto, "--dport", port.ToString(), "-j", "DNAT",
-                "--to-destination", targetIp], ignoreErrors: false, ct: ct))
-                throw new InvalidOperationException($"Could not add DNAT rule to {chain}");
+                "--to-destination", targetIp], $"Could not add DNAT rule to {chain}", ct);
         }
 
         // The UDP 4720 discovery beacon is redirected to the local port rather than forwarded.
-        if (!await RunAsync("iptables", ["-t", "nat", "-A", chain,
+        await IptablesOrThrowAsync(["-t", "nat", "-A", chain,
             "-i", iface, "-p", "udp", "--dport", "4720",
-            "-j", "REDIRECT", "--to-ports", "4720"], ignoreErrors: false, ct: ct))
-            throw new InvalidOperationException($"Could not add REDIRECT rule to {chain}");
+            "-j", "REDIRECT", "--to-ports", "4720"], $"Could not add REDIRECT rule to {chain}", ct);
 
         // The jump is only added when missing; on a retarget the chain is flushed and refilled in
         // place, so PREROUTING keeps a single jump.
         if (!await RunAsync("iptables", ["-t", "nat", "-C", "PREROUTING", "-i", iface,
-                "-j", chain], ignoreErrors: true, ct: ct)
-            && !await RunAsync("iptables", ["-t", "nat", "-I", "PREROUTING", "1", "-i", iface,
-                "-j", chain], ignoreErrors: false, ct: ct))
-            throw new InvalidOperationException($"Could not link {chain} into PREROUTING");
+                "-j", chain], ignoreErrors: true, ct: ct))
+            await IptablesOrThrowAsync(["-t", "nat", "-I", "PREROUTING", "1", "-i", iface,
+                "-j", chain], $"Could not link {chain} into PREROUTING", ct);
+    }
+
+    /// <summary>
+    /// Runs one chain-setup command; a failure throws, so the target is not recorded as applied
+    /// and the next sweep rebuilds the chain.
+    /// </summary>
+    private async Task IptablesOrThrowAsync(string[] args, string failure, CancellationToken ct)
+    {
+        if (!await RunAsync("iptables", args, ignoreErrors: false, ct: ct))
+            throw new InvalidOperationException(failure);
     }
 
     /// <summary>
