@@ -373,11 +373,9 @@ public sealed partial class ProjectStatusReadService(
             using var document = JsonDocument.Parse(configJson);
             // Only a finite number is accepted. A missing key, a non-number, NaN or infinity all
             // give null, as do empty or malformed JSON.
-            return document.RootElement.TryGetProperty("minimumAltitudeDegrees", out var altitude)
-                && altitude.ValueKind == JsonValueKind.Number
-                && altitude.TryGetDouble(out var value) && double.IsFinite(value)
-                    ? value
-                    : null;
+            return ProjectConstraintJson.TryGetFiniteDouble(document.RootElement, "minimumAltitudeDegrees", out var value)
+                ? value
+                : null;
         }
         catch (JsonException)
         {
