@@ -104,8 +104,8 @@ public sealed class UnpackArchiveTaskHandler : ITaskHandler, ITaskRecoveryPartic
             .Select(id => id.ToString())
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-        // Legacy uploads that already had a task of any status (for example one kept after an
-        // Error) are not queued again.
+        // Legacy uploads that already have a task, whatever its status (queued, running, or one
+        // kept after an Error), are not queued again.
         var knownCorrelations = (await db.WorkTasks
                 .Where(t => t.Type == TaskType && t.CorrelationId != null)
                 .Select(t => t.CorrelationId!)
@@ -125,7 +125,7 @@ public sealed class UnpackArchiveTaskHandler : ITaskHandler, ITaskRecoveryPartic
             // here.
             if (ownedDirs.Contains(dirName))
                 continue;
-            if (activeCorrelations.Contains(dirName) || knownCorrelations.Contains(dirName))
+            if (knownCorrelations.Contains(dirName))
                 continue;
 
             var manifestPath = Path.Combine(dir, "manifest.json");
