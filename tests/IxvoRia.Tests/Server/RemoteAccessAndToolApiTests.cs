@@ -70,8 +70,9 @@ public class RemoteAccessAndToolApiTests(ServerFixture server)
         Assert.Equal((Environment.MachineName, false), (peer.GetProperty("hostname").GetString(), peer.GetProperty("connected").GetBoolean()));
     }
 
-    [Fact]
-    public async Task Tailscale_logs_in_with_a_key_minted_at_its_control_stand_in_and_stops_when_turned_off()
+    /// <summary>Runs <paramref name="body"/> with the Tailscale settings pointed at the stand-in clients and at a control
+    /// stand-in, whose address it is given.</summary>
+    private async Task WithTailscaleStandInAsync(Func<string, Task> body)
     {
         await using var control = await TailscaleApi.StartAsync("http://127.0.0.1:0");
         var url = control.Urls.First();
@@ -83,7 +84,7 @@ public class RemoteAccessAndToolApiTests(ServerFixture server)
         (Settings.TailscaleCliPath, Settings.TailscaledPath, Settings.TailscaleApiUrl) = (Stub("tailscale/tailscale"), Stub("tailscale/tailscaled"), url);
         try
         {
-            await ConnectAndLeaveAsync("tailscale", new { loginServer = url, apiToken = "tskey-client-test" });
+            await body(url);
         }
         finally
         {
@@ -94,15 +95,12 @@ public class RemoteAccessAndToolApiTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Tailscale_logs_in_again_with_an_auth_key_saved_while_it_runs()
+    public Task Tailscale_logs_in_with_a_key_minted_at_its_control_stand_in_and_stops_when_turned_off() =>
+        WithTailscaleStandInAsync(url => ConnectAndLeaveAsync("tailscale", new { loginServer = url, apiToken = "tskey-client-test" }));
+
+    [Fact]
+    public Task Tailscale_logs_in_again_with_an_auth_key_saved_while_it_runs() => WithTailscaleStandInAsync(async url =>
     {
-        await using var control = await TailscaleApi.StartAsync("http://127.0.0.1:0");
-        var url = control.Urls.First();
-        const string state = "/var/lib/tailscale/tailscaled.state";
-        var kept = File.Exists(state) ? await File.ReadAllBytesAsync(state) : null;
-        if (kept is not null) File.Delete(state);
-        var saved = (Settings.TailscaleCliPath, Settings.TailscaledPath, Settings.TailscaleApiUrl);
-        (Settings.TailscaleCliPath, Settings.TailscaledPath, Settings.TailscaleApiUrl) = (Stub("tailscale/tailscale"), Stub("tailscale/tailscaled"), url);
         using var admin = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", "tskey-api-test") } };
         async Task<int> Devices() => (await (await admin.GetAsync(url + "/api/v2/tailnet/-/devices")).JsonAsync()).GetProperty("devices").GetArrayLength();
         async Task<string?> State() => (await (await Http.GetAsync("/api/remote-access")).JsonAsync()).GetProperty("tailscale").GetProperty("status").GetProperty("state").GetString();
@@ -122,11 +120,8 @@ public class RemoteAccessAndToolApiTests(ServerFixture server)
             await Http.PutAsJsonAsync("/api/remote-access", new { provider = "none" });
             await ServerApi.UntilAsync(async () => await State() == "disabled", 40);
             await server.InDbAsync(db => db.UserSettings.First().TailscaleAuthKey = null);
-            (Settings.TailscaleCliPath, Settings.TailscaledPath, Settings.TailscaleApiUrl) = saved;
-            if (File.Exists(state)) File.Delete(state);
-            if (kept is not null) await File.WriteAllBytesAsync(state, kept);
         }
-    }
+    });
 
     [Fact]
     public async Task GraXpert_and_the_RC_Astro_tools_install_from_their_downloads()
