@@ -64,9 +64,10 @@ public class AppSettings
     public int ScanIntervalSeconds { get; set; } = 15;
 
     /// <summary>
-    /// Hours between consecutive exposures that keep them in the same session.
+    /// Hours between consecutive exposures that keep them in the same session; 12 hours keeps
+    /// one night's exposures together and each night apart.
     /// </summary>
-    public int SessionAutoGroupingHours { get; set; } = 680;
+    public int SessionAutoGroupingHours { get; set; } = 12;
     /// <summary>
     /// 48 hours, so calibration frames up to two days apart stay grouped together.
     /// </summary>

@@ -282,6 +282,28 @@ public class PlatformApiTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task Frames_of_one_target_a_week_apart_go_into_two_sessions()
+    {
+        var rig = await server.SeedRigAsync();
+        var names = new[] { $"m31-{Guid.NewGuid():N}.fits", $"m31-{Guid.NewGuid():N}.fits" };
+        using var scope = server.App.Services.CreateScope();
+        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        var files = new FormFileCollection();
+        foreach (var (name, night) in names.Zip(new[] { "2026-01-01T22:00:00", "2026-01-08T22:00:00" }))
+        {
+            var fits = StarFieldFits(20, 20, "IMAGETYP= 'Light'", "OBJECT  = 'M 31'", $"DATE-OBS= '{night}'");
+            files.Add(new FormFile(new MemoryStream(fits), 0, fits.Length, "files", name));
+        }
+        http.Request.Form = new FormCollection(null, files);
+        var sessions = ActivatorUtilities.CreateInstance<SessionsController>(scope.ServiceProvider);
+        sessions.ControllerContext = new() { HttpContext = http };
+        await sessions.ManualUpload(rig.TelescopeId, null, null, scope.ServiceProvider.GetRequiredService<ITaskQueue>(), default);
+
+        Assert.True(await ServerApi.UntilAsync(() => server.InDbAsync(db => db.Photos.Count(p => names.Contains(p.FileName)) == 2)));
+        Assert.Equal(2, await server.InDbAsync(db => db.Photos.Where(p => names.Contains(p.FileName)).Select(p => p.PhotoBucket!.SessionId).Distinct().Count()));
+    }
+
+    [Fact]
     public async Task A_multipart_upload_whose_unpack_failed_is_not_queued_again_at_startup()
     {
         var rig = await server.SeedRigAsync();
