@@ -182,9 +182,9 @@ public partial class StacksController(IxvoRiaDbContext db, SirilProcessingServic
     [HttpDelete("{id:guid}")]
     public async Task<IActionResult> DeleteStack(Guid id)
     {
-        // This looks up a stack light entry, and the same id is used to build every result and
-        // working path below.
-        var stack = await db.StackLightEntries
+        // This looks up the stack, and the same id is used to build every result and working path
+        // below.
+        var stack = await db.Stacks
             .Include(s => s.Photos)
             .FirstOrDefaultAsync(s => s.Id == id);
 
@@ -192,8 +192,8 @@ public partial class StacksController(IxvoRiaDbContext db, SirilProcessingServic
 
         var photoIds = stack.Photos.Select(p => p.PhotoId).ToArray();
 
-        db.StackLightEntries.Remove(stack);
-        // The row is committed before the file cleanup. An IO exception below leaves the entry
+        db.Stacks.Remove(stack);
+        // The row is committed before the file cleanup. An IO exception below leaves the stack
         // deleted with some files still on disk.
         await db.SaveChangesAsync();
 
