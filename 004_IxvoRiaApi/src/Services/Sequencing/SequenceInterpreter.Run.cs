@@ -100,7 +100,7 @@ public sealed partial class SequenceInterpreter
                 // The monitor ends with the run; how it stopped does not matter any more.
             }
             await devices.DisposeAllAsync();
-            _runControl.Unregister(instanceId);
+            _runControl.Unregister(instanceId, cancel);
         }
     }
 

@@ -44,10 +44,16 @@ public sealed class SequenceRunControl
         return token;
     }
 
-    public void Unregister(Guid instanceId)
+    /// <summary>
+    /// Ends the run that <paramref name="token"/> came from. An older run that a newer Register
+    /// replaced leaves the newer run's registration and debug session in place.
+    /// </summary>
+    public void Unregister(Guid instanceId, CancellationToken token)
     {
-        if (_runs.TryRemove(instanceId, out var registration))
-            registration.Cts.Dispose();
+        if (!_runs.TryGetValue(instanceId, out var registration) || registration.Token != token
+            || !_runs.TryRemove(KeyValuePair.Create(instanceId, registration)))
+            return;
+        registration.Cts.Dispose();
         if (_debugSessions.TryRemove(instanceId, out var session))
             session.Dispose();
     }
@@ -98,7 +104,13 @@ public sealed class SequenceRunControl
 
     private sealed class RunRegistration
     {
+        public RunRegistration() => Token = Cts.Token;
+
         public CancellationTokenSource Cts { get; } = new();
+
+        /// <summary>Kept apart from Cts, whose Token cannot be read once Register has disposed it.</summary>
+        public CancellationToken Token { get; }
+
         /// <summary>
         /// Volatile because request handlers write it while the running sequence reads it on
         /// another thread.
