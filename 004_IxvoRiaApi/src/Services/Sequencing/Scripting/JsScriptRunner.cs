@@ -637,9 +637,13 @@ public sealed class JsScriptRunner
         {
             var array = value.AsArray();
             var items = new List<JsonElement>();
+            // A script sets an array's length at no cost, so the copy is held to the run's memory
+            // limit as the script itself was.
+            var memory = array.Engine.Constraints.Find<Jint.Constraints.MemoryLimitConstraint>();
             // Holes in a sparse array read as undefined and are stored as null.
             for (uint index = 0; index < array.Length; index++)
             {
+                memory?.Check();
                 items.Add(ToJson(array[index], depth + 1));
             }
 
