@@ -1,4 +1,11 @@
+using IxvoRia.Api.Drivers;
 using IxvoRia.Api.Drivers.Collimation;
+using IxvoRia.Api.Hubs;
+using IxvoRia.Api.Services.Collimation;
+using IxvoRia.Tests.Projects;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace IxvoRia.Tests.Analysis;
 
@@ -72,5 +79,66 @@ public class DonutCollimationTests
 
         Assert.Equal(CenteringOutcome.MountUnavailable, result.Outcome);
         Assert.Equal([MoveDirection.North, MoveDirection.East], nudges);
+    }
+
+    [Fact]
+    public async Task Two_starts_at_once_on_one_telescope_run_one_session_and_a_cancel_ends_it()
+    {
+        var now = DateTimeOffset.UtcNow;
+        using var host = new ProjectsTestHost(now);
+        var telescope = ProjectsTestHost.OnlineTelescope(now);
+        await host.SeedAsync(db => db.Telescopes.Add(telescope));
+        var controller = new RacingController();
+        var manager = new CollimationSessionManager(host.Services.GetRequiredService<IServiceScopeFactory>(), controller,
+            new GeometricCollimationAdvisor(), host.Services.GetRequiredService<IHubContext<IxvoRiaHub>>(),
+            NullLogger<CollimationSessionManager>.Instance);
+        Task<CollimationStartOutcome> Start() => manager.StartAsync(telescope.Id, null, null, measureOnly: true, CancellationToken.None);
+
+        // The first start waits inside CreateSession until the second has made its session too.
+        var first = Task.Run(Start);
+        await controller.FirstCreating.Task;
+        var second = await Start();
+        await manager.CancelAsync(telescope.Id);
+
+        Assert.Equal(new[] { CollimationStartStatus.Started, CollimationStartStatus.AlreadyRunning },
+            new[] { (await first).Status, second.Status }.Order());
+        Assert.All(controller.Sessions, s => Assert.True(s.Disposed));
+    }
+
+    private sealed class RacingController : ICollimationControllerRegistry, ICollimationController
+    {
+        private readonly CountdownEvent _both = new(2);
+        public TaskCompletionSource FirstCreating { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public List<WaitingSession> Sessions { get; } = [];
+        public TelescopeType Type => TelescopeType.AsiAir;
+        public bool CollimationAvailable => true;
+        public bool IsAvailable(TelescopeType type) => true;
+        public ICollimationController Get(TelescopeType type) => this;
+
+        public ICollimationSession CreateSession(CollimationRunContext ctx)
+        {
+            var session = new WaitingSession();
+            lock (Sessions) Sessions.Add(session);
+            FirstCreating.TrySetResult();
+            _both.Signal();
+            _both.Wait(TimeSpan.FromSeconds(5));
+            return session;
+        }
+    }
+
+    /// <summary>A session whose measurement waits until the run is cancelled.</summary>
+    private sealed class WaitingSession : ICollimationSession
+    {
+        public bool Disposed { get; private set; }
+        public Task<AutofocusResult> AutofocusAsync(Action<FocusSample> onSample, CancellationToken ct) => throw new NotSupportedException();
+        public Task DefocusAsync(int steps, CancellationToken ct) => throw new NotSupportedException();
+
+        public async Task<CollimationMeasurement> MeasureAsync(int round, Action<CollimationFramePreview> onPreview, CancellationToken ct)
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            throw new OperationCanceledException(ct);
+        }
+
+        public ValueTask DisposeAsync() { Disposed = true; return ValueTask.CompletedTask; }
     }
 }

@@ -127,9 +127,9 @@ public sealed class CollimationSessionManager
             return new CollimationStartOutcome(CollimationStartStatus.Offline, null);
 
         // A finished run (Completed, Cancelled or Failed) left in the dictionary does not block a
-        // new start; it is simply replaced below.
-        if (_active.TryGetValue(telescopeId, out var existing) && existing.LastState is { } prev && IsRunning(prev.Phase))
-            return new CollimationStartOutcome(CollimationStartStatus.AlreadyRunning, prev);
+        // new start; it is simply replaced below. An entry with no state yet is a run being started.
+        if (_active.TryGetValue(telescopeId, out var existing) && (existing.LastState is not { } prev || IsRunning(prev.Phase)))
+            return new CollimationStartOutcome(CollimationStartStatus.AlreadyRunning, existing.LastState);
 
         var controller = _controllerRegistry.Get(telescope.Type);
         var endpoint = telescope.TelescopeController?.IpAddress ?? telescope.TelescopeController?.Hostname;
@@ -156,9 +156,14 @@ public sealed class CollimationSessionManager
             AutoCenter = autoCenter,
         };
 
-        // The new run replaces any earlier entry before the background task starts, so GetState
-        // and the preview getters see it immediately.
-        _active[telescopeId] = active;
+        // The new run replaces the earlier entry before the background task starts, so GetState
+        // and the preview getters see it immediately; it is stored only if the entry is still the
+        // one checked above, so a start racing this one for the same telescope ends as AlreadyRunning.
+        if (!(existing is null ? _active.TryAdd(telescopeId, active) : _active.TryUpdate(telescopeId, active, existing)))
+        {
+            await session.DisposeAsync();
+            return new CollimationStartOutcome(CollimationStartStatus.AlreadyRunning, GetState(telescopeId));
+        }
         SetPhase(active, measureOnly ? CollimationPhase.Measuring : CollimationPhase.Focusing,
             measureOnly ? "Star analysis…" : "Engaging mount tracking…");
 
