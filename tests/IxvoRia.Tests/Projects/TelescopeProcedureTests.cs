@@ -1,6 +1,7 @@
 using IxvoRia.Api.Data;
 using IxvoRia.Api.Models.Procedures;
 using IxvoRia.Api.Services.Procedures;
+using IxvoRia.Api.Services.Projects.Sequencing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -23,6 +24,13 @@ public sealed class TelescopeProcedureTests
     {
         var problems = TelescopeProcedureRules.Validate(@event, steps.Split(','));
         Assert.Equal(codes, string.Join(",", problems.Select(x => x.Code)));
+    }
+
+    [Fact]
+    public void StandDownSettingsReadTheWarmFlagWhateverTheCaseOfItsName()
+    {
+        using var json = System.Text.Json.JsonDocument.Parse("""{"version":4,"steps":["Park"],"WarmAfterwards":true}""");
+        Assert.True(ProjectSequenceValueCodecs.DecodeSafeIdleSettings(json.RootElement).WarmAfterwards);
     }
 
     [Theory]

@@ -619,7 +619,7 @@ public static class ProjectSequenceValueCodecs
         };
         // Versions before 4 always warm afterwards.
         bool warmAfterwards = version < 4
-            || (json.TryGetProperty("warmAfterwards", out JsonElement warm)
+            || (TryGet(json, "warmAfterwards", out JsonElement warm)
                 && ReadBool(warm, $"{SequenceValueTypeRegistry.ProjectSafeIdleSettingsCustomType} field 'warmAfterwards'"));
         // Validation runs after conversion, so a legacy value whose mapped step breaks the
         // StandDown rules still fails.
