@@ -218,6 +218,18 @@ public class PlatformApiTests(ServerFixture server)
         Assert.Equal(StatusCodes.Status403Forbidden, Assert.IsAssignableFrom<ObjectResult>(result).StatusCode);
     }
 
+    /// <summary>Posts the frames to the multipart manual-upload action, as its form's "files".</summary>
+    private static Task MultipartUploadAsync(IServiceProvider services, Guid telescopeId, ITaskQueue queue, params (string Name, byte[] Fits)[] frames)
+    {
+        var http = new DefaultHttpContext { RequestServices = services };
+        var files = new FormFileCollection();
+        files.AddRange(frames.Select(f => new FormFile(new MemoryStream(f.Fits), 0, f.Fits.Length, "files", f.Name)));
+        http.Request.Form = new FormCollection(null, files);
+        var sessions = ActivatorUtilities.CreateInstance<SessionsController>(services);
+        sessions.ControllerContext = new() { HttpContext = http };
+        return sessions.ManualUpload(telescopeId, null, null, queue, default);
+    }
+
     /// <summary>The tus request that creates the first reserved file of an upload batch.</summary>
     private static HttpRequestMessage TusCreate(JsonElement reserved, long length, bool tus = true)
     {
@@ -266,13 +278,9 @@ public class PlatformApiTests(ServerFixture server)
         var name = $"m31-{Guid.NewGuid():N}.fits";
         var fits = StarFieldFits(200, 150, "IMAGETYP= 'Light'", "OBJECT  = 'M 31'");
         using var scope = server.App.Services.CreateScope();
-        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        http.Request.Form = new FormCollection(null, new FormFileCollection { new FormFile(new MemoryStream(fits), 0, fits.Length, "files", name) });
-        var sessions = ActivatorUtilities.CreateInstance<SessionsController>(scope.ServiceProvider);
-        sessions.ControllerContext = new() { HttpContext = http };
         // A queue that never runs the unpack stands for a server stopped right after the upload was spooled.
         var lost = new TusUploadServiceTests.Queue();
-        await sessions.ManualUpload(rig.TelescopeId, null, null, lost, default);
+        await MultipartUploadAsync(scope.ServiceProvider, rig.TelescopeId, lost, (name, fits));
 
         await scope.ServiceProvider.GetServices<ITaskHandler>().OfType<UnpackArchiveTaskHandler>().Single().RecoverAsync(scope.ServiceProvider, default);
         var uploadId = ((ManualUploadJob)lost.Queued.Single().Payload!).UploadId.ToString();
@@ -287,17 +295,9 @@ public class PlatformApiTests(ServerFixture server)
         var rig = await server.SeedRigAsync();
         var names = new[] { $"m31-{Guid.NewGuid():N}.fits", $"m31-{Guid.NewGuid():N}.fits" };
         using var scope = server.App.Services.CreateScope();
-        var http = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        var files = new FormFileCollection();
-        foreach (var (name, night) in names.Zip(new[] { "2026-01-01T22:00:00", "2026-01-08T22:00:00" }))
-        {
-            var fits = StarFieldFits(20, 20, "IMAGETYP= 'Light'", "OBJECT  = 'M 31'", $"DATE-OBS= '{night}'");
-            files.Add(new FormFile(new MemoryStream(fits), 0, fits.Length, "files", name));
-        }
-        http.Request.Form = new FormCollection(null, files);
-        var sessions = ActivatorUtilities.CreateInstance<SessionsController>(scope.ServiceProvider);
-        sessions.ControllerContext = new() { HttpContext = http };
-        await sessions.ManualUpload(rig.TelescopeId, null, null, scope.ServiceProvider.GetRequiredService<ITaskQueue>(), default);
+        await MultipartUploadAsync(scope.ServiceProvider, rig.TelescopeId, scope.ServiceProvider.GetRequiredService<ITaskQueue>(),
+            [.. names.Zip(new[] { "2026-01-01T22:00:00", "2026-01-08T22:00:00" }, (name, night) =>
+                (name, StarFieldFits(20, 20, "IMAGETYP= 'Light'", "OBJECT  = 'M 31'", $"DATE-OBS= '{night}'")))]);
 
         Assert.True(await ServerApi.UntilAsync(() => server.InDbAsync(db => db.Photos.Count(p => names.Contains(p.FileName)) == 2)));
         Assert.Equal(2, await server.InDbAsync(db => db.Photos.Where(p => names.Contains(p.FileName)).Select(p => p.PhotoBucket!.SessionId).Distinct().Count()));
